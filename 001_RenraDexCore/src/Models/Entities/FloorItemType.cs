@@ -1,0 +1,12 @@
+namespace RenraDex.Core.Models.Entities;
+
+/// <summary>
+/// Zero, Item, is the default value.
+/// </summary>
+public enum FloorItemType
+{
+    Item = 0,
+    Money = 1,
+    Cps = 2,
+    Effect = 3,
+}

@@ -1,0 +1,23 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using RenraDex.Game.Animation;
+using RenraDex.Game.Core;
+using RenraDex.Game.UI;
+using RenraDex.Game.Input;
+
+namespace RenraDex.Game.Rendering
+{
+    public enum CursorType
+    {
+        /// <summary>
+        /// Normal is 0 and therefore the default cursor value.
+        /// </summary>
+        Normal,
+        Pickup,
+        Butcher,
+        Npc,
+        Trade,
+        Attack,
+        Magnifier
+    }
+}

@@ -1,0 +1,21 @@
+using System.Collections.Concurrent;
+using System.Numerics;
+using System.Buffers.Binary;
+using RenraDex.Game.Rendering;
+using RenraDex.Game.Rendering.Cloth;
+using RenraDex.Game.Rendering.ModernAssets;
+using RenraDex.Game.Rendering.Skeletal;
+using SharpGLTF.Schema2;
+using SharpGLTF.Geometry;
+
+namespace RenraDex.Game.Rendering
+{
+    public enum ModelSourceFormat
+    {
+        /// <summary>
+        /// Legacy is 0, so an unset format reads as Legacy.
+        /// </summary>
+        Legacy,
+        Modern
+    }
+}

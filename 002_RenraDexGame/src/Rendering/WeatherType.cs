@@ -1,0 +1,22 @@
+namespace RenraDex.Game.Rendering
+{
+    public enum WeatherType
+    {
+        /// <summary>
+        /// Sunset, Sunrise and Night have different numbers here than in TimeOfDay (Night is 11
+        /// here and 3 there). Casting between the two enums does not map names.
+        /// </summary>
+        None,
+        Rain,
+        Snow,
+        Wind,
+        Leaves,
+        Sandstorm,
+        Thunderstorm,
+        HeavyRain,
+        Sunset,
+        Sunrise,
+        Cloudy,
+        Night
+    }
+}

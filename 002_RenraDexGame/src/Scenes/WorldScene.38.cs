@@ -1,0 +1,551 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using RenraDex.Core;
+using RenraDex.Core.Content;
+using RenraDex.Core.Models.Entities;
+using RenraDex.Core.Models.Items;
+using RenraDex.Core.Network.Packets;
+using RenraDex.Game.Content;
+using RenraDex.Game.Rendering;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using RenraDex.Game.AI;
+
+namespace RenraDex.Game.Scenes;
+
+public partial class WorldScene : Scene
+{
+    private sealed partial class mv
+    {
+        /// <summary>
+        /// Handles talking to a companion player. Always returns true, so the click counts as
+        /// handled on every path, including when a rejection line or a "gathering thoughts"
+        /// placeholder is all that is shown.
+        /// </summary>
+        internal bool eiu(uint uid, uint mesh, string name)
+        {
+            uint localUid;
+            RenraDex.Core.Models.Entities.Player existing;
+            string playerName;
+            // With no world or no local player this falls back to 0, and 0 is also the value that
+            // marks a companion as having no master. The ownership checks below depend on that
+            // overlap.
+            System.Nullable<uint> localUidValue = eii._worldState?.LocalPlayer?.UID;
+            localUid = localUidValue.GetValueOrDefault();
+            RenraDex.Core.Models.Entities.WorldState worldState = eii._worldState;
+            RenraDex.Core.Models.Entities.Player found;
+            if ((object)worldState == null)
+            {
+                found = null;
+            }
+            else
+            {
+                found = System.Linq.Enumerable.FirstOrDefault<RenraDex.Core.Models.Entities.Player>(worldState.Players, new System.Func<RenraDex.Core.Models.Entities.Player, bool>((RenraDex.Core.Models.Entities.Player p) => {
+                    return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+                }));
+            }
+
+            existing = found;
+            // Another player's companion only gets a rejection line. A companion with master 0
+            // passes through to the AI dialog here.
+            if ((object)existing != null && existing.IsCompanion && existing.CivilianMasterUID != 0 && existing.CivilianMasterUID != localUid)
+            {
+                eii._dialogSystem.AddText(WorldScene.GetCompanionRejectionLine(mesh));
+                eii._dialogSystem.SetAvatar((ushort)mesh);
+                eii._dialogSystem.SetNpcName(name);
+                // The current NPC uid and mesh are set before Show, so later dialog replies go to
+                // this companion rather than to the previous NPC.
+                eii._currentNpcUID = uid;
+                eii._currentNpcMesh = (ushort)mesh;
+                eii._dialogSystem.Show(uid);
+                return true;
+            }
+
+            // Pending advice is delivered ahead of any new conversation, and only to the
+            // companion's own master. Because the local uid falls back to 0, an unowned companion
+            // also matches when no local player is present.
+            if (existing?.CompanionHasPendingAdvice == true && existing.CivilianMasterUID == localUid)
+            {
+                eii.RequestCompanionAdvice(existing, 0);
+                return true;
+            }
+
+            // Without a chat token the AI dialog cannot open. The placeholder leaves the current
+            // NPC uid and mesh untouched, so they still point at whatever NPC was set before.
+            if (!ChatTokenManager.HasToken)
+            {
+                eii._dialogSystem.AddText("Give me a moment... I'm gathering my thoughts.");
+                eii._dialogSystem.SetAvatar((ushort)mesh);
+                eii._dialogSystem.SetNpcName(name);
+                eii._dialogSystem.Show(uid);
+                return true;
+            }
+
+            playerName = eii._worldState?.LocalPlayer?.Name ?? "Player";
+            eii._currentNpcUID = uid;
+            eii._currentNpcMesh = (ushort)mesh;
+            RenraDex.Core.Models.Entities.WorldState currentWorldState = eii._worldState;
+            RenraDex.Core.Models.Entities.Player foundCompanion;
+            if ((object)currentWorldState == null)
+            {
+                foundCompanion = null;
+            }
+            else
+            {
+                // The list is searched a second time here. The player list may have changed since
+                // the earlier lookup, and the callback below uses whatever this search finds.
+                foundCompanion = System.Linq.Enumerable.FirstOrDefault<RenraDex.Core.Models.Entities.Player>(currentWorldState.Players, new System.Func<RenraDex.Core.Models.Entities.Player, bool>((RenraDex.Core.Models.Entities.Player p) => {
+                    return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+                }));
+            }
+
+            Player companion = foundCompanion;
+            // Actions go through only when the companion was found. If the companion left the
+            // world, the AI reply still shows, but it has no effect on the companion.
+            eii._dialogSystem.OpenCompanionAIDialog(mesh, name, playerName, eii.BuildGameContext, delegate(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
+            {
+                if ((object)companion != null)
+                {
+                    eii.ApplyCompanionActions(companion, actions);
+                }
+            });
+            return true;
+        }
+    }
+
+    private sealed class mw
+    {
+        public uint uid;
+        public RenraDex.Core.Models.Entities.Player companion;
+        public WorldScene.mv eiv;
+        internal bool eiw(RenraDex.Core.Models.Entities.Player p)
+        {
+            return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+        }
+
+        internal bool eix(RenraDex.Core.Models.Entities.Player p)
+        {
+            return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+        }
+
+        /// <summary>
+        /// This is the same action callback in closure form. A null companion makes it do nothing.
+        /// </summary>
+        internal void eiy(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
+        {
+            if ((object)companion != null)
+            {
+                eiv.eii.ApplyCompanionActions(companion, actions);
+            }
+        }
+    }
+
+    private sealed class mz
+    {
+        public string targetName;
+        public WorldScene eiz;
+        public RenraDex.Core.Models.Entities.Player companion;
+        internal bool eja(RenraDex.Core.Models.Entities.Player p)
+        {
+            // The match ignores case and only considers companions. A companion with a null name
+            // never matches, and if two companions share a name, FirstOrDefault-style callers get
+            // the first one.
+            return p.IsCompanion && ((RenraDex.Core.Models.Entities.Entity)p).Name != null && ((RenraDex.Core.Models.Entities.Entity)p).Name.Equals(targetName, System.StringComparison.OrdinalIgnoreCase);
+        }
+
+        internal void ejb(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
+        {
+            eiz.ApplyCompanionActions(companion, actions);
+        }
+    }
+
+    private sealed class ne
+    {
+        public string itemContentRoot;
+        public WorldScene ejg;
+        public RenraDex.Game.Rendering.TextureLoader textureLoader;
+        public System.Func<string, Microsoft.Xna.Framework.Graphics.Texture2D> iconTextureLoader;
+        /// <summary>
+        /// Runs as a background work item. The packaged content is tried first and a loose file
+        /// under itemContentRoot is the fallback. If neither source exists, nothing is loaded and
+        /// nothing is logged.
+        /// </summary>
+        internal void ejh(object state)
+        {
+            string itemTypeText = GameContentManager.ReadText("config/itemtype.ini");
+            string itemAddText;
+            int itemTypeCount;
+            string itemTypePath;
+            int itemTypeFileCount;
+            if (itemTypeText != null)
+            {
+                itemTypeCount = ItemTypeLoader.LoadFromContent(itemTypeText, "config/itemtype.ini");
+                LogFile.Write($"[PERF] ItemTypeLoader: {itemTypeCount} items loaded (background)");
+            }
+            else
+            {
+                itemTypePath = System.IO.Path.Combine(itemContentRoot, "config", "itemtype.ini");
+                if (RenraDex.Core.Content.ContentFile.Exists(itemTypePath))
+                {
+                    itemTypeFileCount = ItemTypeLoader.Load(itemTypePath);
+                    LogFile.Write($"[PERF] ItemTypeLoader: {itemTypeFileCount} items loaded from file (background)");
+                }
+            }
+
+            // ItemAdd is loaded on its own path, separate from itemtype, so a missing itemtype.ini
+            // does not block it.
+            itemAddText = GameContentManager.ReadText("config/ItemAdd.ini");
+            int itemAddCount;
+            if (itemAddText != null)
+            {
+                itemAddCount = ItemPlusStatLoader.LoadFromContent(itemAddText, "config/ItemAdd.ini");
+                LogFile.Write($"[PERF] ItemPlusStatLoader: {itemAddCount} entries loaded (background)");
+                // This return skips the file fallback. Once the packaged copy loads, the loose
+                // file is never read.
+                return;
+            }
+
+            string itemAddPath = System.IO.Path.Combine(itemContentRoot, "config", "ItemAdd.ini");
+            if (RenraDex.Core.Content.ContentFile.Exists(itemAddPath))
+            {
+                int itemAddFileCount = ItemPlusStatLoader.Load(itemAddPath);
+                LogFile.Write($"[PERF] ItemPlusStatLoader: {itemAddFileCount} entries loaded from file (background)");
+            }
+        }
+
+        internal void eji(string msg)
+        {
+            ejg._chatManager.AddSystemMessage(msg);
+        }
+
+        /// <summary>
+        /// If the window is hidden, it is opened and centred before auto-fill runs, so the recipe
+        /// always fills a visible window.
+        /// </summary>
+        internal void ejj(MsgRecipeCatalog.Recipe recipe)
+        {
+            System.Collections.Generic.List<System.ValueTuple<uint, uint>> withdraws;
+            if (ejg._craftingWindow != null && !ejg._craftingWindow.IsVisible)
+            {
+                ejg._craftingWindow.Open(0u, 0u);
+                int viewportWidth = ejg.Game.GraphicsDevice.Viewport.Width;
+                int viewportHeight = ejg.Game.GraphicsDevice.Viewport.Height;
+                ejg._craftingWindow.CenterOnScreen(viewportWidth, viewportHeight);
+            }
+
+            if (ejg._craftingWindow != null)
+            {
+                if (!ejg._craftingWindow.AutoFillFromRecipe(recipe, ejg._inventory))
+                {
+                    // When the inventory lacks ingredients, the bank fills the gap. An empty or
+                    // null plan means the bank cannot cover it either.
+                    withdraws = RecipeCatalogCache.PlanBankWithdraws(ejg._inventory, recipe);
+                    if (withdraws != null && withdraws.Count > 0)
+                    {
+                        ejg.SendBankWithdraws(withdraws);
+                        ejg._screenNotification?.Show($"Withdrawing {withdraws.Count} ingredient(s) from the bank…");
+                        // The retry has a delay because the withdrawn items arrive only after the
+                        // server replies. Filling right away would fail again.
+                        ejg.RetryAutoFillAfterDelayAsync(recipe);
+                    }
+                    else
+                    {
+                        ejg._screenNotification?.Show("You don't have all the ingredients for '" + recipe.Name + "'.");
+                    }
+                }
+            }
+        }
+
+        internal void ejk(MsgRecipeCatalog.Recipe recipe)
+        {
+            ejg._recipeTrackerOverlay?.Track(recipe);
+        }
+
+        internal void ejl(MsgRecipeCatalog.Category category, ushort page)
+        {
+            try
+            {
+                // Each page holds 8 recipes. A send failure is logged and swallowed, so the UI
+                // never sees the exception.
+                ejg._networkManager.SendRaw(MsgRecipeCatalog.BuildQuery(category, page, 8));
+                LogFile.Write($"[WorldScene] Sent RecipeCatalogQuery category={category} page={page}");
+            }
+            catch (System.Exception ex)
+            {
+                LogFile.Error("[WorldScene] RecipeCatalogQuery send failed: " + ex.Message);
+            }
+        }
+
+        internal int ejm(uint itemId)
+        {
+            // Returns 0 when the banker window does not exist, so callers cannot tell it apart
+            // from a real quantity of zero.
+            return (ejg._materialBankerWindow != null) ? ejg._materialBankerWindow.GetCachedQuantity(itemId) : 0;
+        }
+
+        internal void ejn(uint itemId)
+        {
+            try
+            {
+                ejg._networkManager.SendRaw(MsgMonsterLocate.CreateItemQuery(itemId));
+                LogFile.Write($"[WorldScene] Sent MonsterLocateByItem itemId={itemId}");
+            }
+            catch (System.Exception ex)
+            {
+                LogFile.Error("[WorldScene] MonsterLocateByItem send failed: " + ex.Message);
+            }
+        }
+
+        internal bool ejo(int x, int y)
+        {
+            return ejg._inspectEquipWindow?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal bool ejp(int x, int y)
+        {
+            return ejg._tradeConfirmDialog?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal bool ejq(int x, int y)
+        {
+            return ejg._vendorConfirmDialog?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal bool ejr(int x, int y)
+        {
+            return ejg._travelConfirmDialog?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal bool ejs(int x, int y)
+        {
+            return ejg._voiceChatConsentDialog?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal bool ejt(int x, int y)
+        {
+            return ejg._forgeLogWindow?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal void eju(GameItem item)
+        {
+            ejg._forgeLogWindow.OpenFor(item.UID, item.ItemID);
+        }
+
+        internal void ejv()
+        {
+            // Works as a toggle: a visible window is closed, and the recipe panel is left as it
+            // is.
+            if (ejg._craftingWindow.IsVisible)
+            {
+                ejg._craftingWindow.Close();
+                return;
+            }
+
+            ejg._craftingWindow.Open(0u, 0u);
+            int viewportWidth = ejg.Game.GraphicsDevice.Viewport.Width;
+            int viewportHeight = ejg.Game.GraphicsDevice.Viewport.Height;
+            ejg._craftingWindow.CenterOnScreen(viewportWidth, viewportHeight);
+            if (ejg._recipeBookPanel != null)
+            {
+                ejg._recipeBookPanel.Show();
+                // The panel sits to the right of the centred window, 280 + 16 px beyond the
+                // half-offset. With a viewport 1280 wide, the x offset is (1280 -
+                // MeshViewerPreviewSize)/2 + 296.
+                ejg._recipeBookPanel.Position = new Vector2(
+                    (viewportWidth - MeshViewerPreviewSize) / 2f + 280f + 16f,
+                    (viewportHeight - 680) / 2f);
+            }
+        }
+
+        internal void ejw()
+        {
+            ejg._lockWindow.Toggle();
+        }
+
+        internal bool ejx(int x, int y)
+        {
+            // The coordinates passed in are ignored. The window checks the mouse position itself.
+            return ejg._facePickerWindow.IsMouseOver();
+        }
+
+        internal void ejy(int itemId, bool isRightHand)
+        {
+            EquipmentSlot slot = isRightHand ? EquipmentSlot.RightHand : EquipmentSlot.LeftHand;
+            ejg.SyncEquipmentToLocalPlayer(slot, (uint)itemId, 0);
+        }
+
+        internal void ejz(int bodyType)
+        {
+            // The model is updated first and the player Body second. A null model manager still
+            // lets the Body change go through.
+            ManagedCharacter managedCharacter = ejg._characterModelManager?.GetOrCreateCharacter(ejg._worldState.LocalPlayer);
+            if ((object)managedCharacter != null)
+            {
+                managedCharacter.SetDebugBodyType(bodyType);
+            }
+
+            ejg._worldState.LocalPlayer.Body = (uint)bodyType;
+        }
+
+        internal void eka(int itemId, ushort color)
+        {
+            ejg.SyncEquipmentToLocalPlayer(EquipmentSlot.Armor, (uint)itemId, color);
+        }
+
+        internal void ekb(int itemId, ushort color)
+        {
+            ejg.SyncEquipmentToLocalPlayer(EquipmentSlot.Headgear, (uint)itemId, color);
+        }
+
+        internal void ekc(ushort hairId)
+        {
+            // Hair is written before the model refresh, because UpdateFromPlayer reads it from the
+            // player.
+            ejg._worldState.LocalPlayer.Hair = hairId;
+            ManagedCharacter managedCharacter = ejg._characterModelManager?.GetOrCreateCharacter(ejg._worldState.LocalPlayer);
+            if ((object)managedCharacter == null)
+            {
+                return;
+            }
+
+            managedCharacter.UpdateFromPlayer(ejg._worldState.LocalPlayer);
+        }
+
+        internal void ekd(int boneIdx)
+        {
+            ejg._weaponBoneIndex = boneIdx;
+            ManagedCharacter managedCharacter = ejg._characterModelManager?.GetOrCreateCharacter(ejg._worldState.LocalPlayer);
+            if ((object)managedCharacter != null)
+            {
+                managedCharacter.SetRightHandBoneIndex(boneIdx);
+            }
+
+            // These are static renderer settings, so the highlight applies to every rendered
+            // model, not only the local player.
+            SkinnedModelRenderer.HighlightedBoneIndex = boneIdx;
+        }
+
+        internal void eke(int boneIdx)
+        {
+            ejg._hairBoneIndex = boneIdx;
+            // A static override, so it affects hair on every ManagedCharacter.
+            ManagedCharacter.HairBoneOverride = boneIdx;
+            SkinnedModelRenderer.HighlightedBoneIndex = boneIdx;
+        }
+
+        internal void ekf(bool on)
+        {
+            SkinnedModelRenderer.BoneWeightVisualizationMode = on;
+            // The highlight is synced to the browser's current bone, so turning visualization on
+            // shows that bone right away.
+            SkinnedModelRenderer.HighlightedBoneIndex = ejg._boneBrowserWindow.CurrentBoneIndex;
+        }
+
+        internal void ekg(bool on)
+        {
+            ManagedCharacter.DrawSkeletonInSamePass = on;
+            // 0 means no skeleton is drawn for any uid. It is used when the overlay is off or
+            // there is no local player.
+            ManagedCharacter.DrawSkeletonForUID = ((!on || (object)ejg._worldState.LocalPlayer == null) ? 0u : ejg._worldState.LocalPlayer.UID);
+        }
+
+        internal bool ekh(int mx, int my)
+        {
+            return ejg._modernAnimBrowser != null && ejg._modernAnimBrowser.IsMouseOver(mx, my);
+        }
+
+        internal void eki()
+        {
+            if (ejg._inspectMode)
+            {
+                ejg.ExitInspectMode();
+            }
+            else
+            {
+                ejg.EnterInspectMode();
+            }
+        }
+
+        internal bool ekj(int x, int y)
+        {
+            return ejg._magnifierButton?.IsMouseOver(x, y) ?? false;
+        }
+
+        internal bool ekk(int mx, int my)
+        {
+            return ejg._proceduralInspector.IsMouseOver(mx, my);
+        }
+
+        internal Texture2D ekl(string path)
+        {
+            try
+            {
+                // Any load failure is logged and becomes null. A successful load is premultiplied
+                // so it blends correctly.
+                Texture2D texture2D = textureLoader.LoadTexture(path, false);
+                if ((object)texture2D != null)
+                {
+                    texture2D = textureLoader.EnsurePremultiplied(texture2D, true);
+                }
+
+                return texture2D;
+            }
+            catch (System.Exception ex)
+            {
+                LogFile.Write("[WorldScene] Failed to load icon texture: " + path + " - " + ex.Message);
+            }
+
+            return null;
+        }
+
+        internal object ekm(string path)
+        {
+            return iconTextureLoader(path);
+        }
+
+        internal object ekn(string path)
+        {
+            return iconTextureLoader(path);
+        }
+    }
+
+    private sealed class nh
+    {
+        public uint targetUID;
+        internal bool ekr(RenraDex.Core.Models.Entities.Player p)
+        {
+            return ((RenraDex.Core.Models.Entities.Entity)p).UID == targetUID;
+        }
+    }
+
+    private sealed partial class oh : System.Collections.Generic.IEnumerable<System.Int32>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<System.Int32>, System.Collections.IEnumerator, System.IDisposable
+    {
+        private int emf;
+        private int emg;
+        private int emh;
+        public WorldScene emi;
+        private WorldScene.ne emj;
+        private string emk;
+        private string eml;
+        private string emm;
+        private string emn;
+        [System.Diagnostics.DebuggerHidden]
+        public oh(int state)
+        {
+            emf = state;
+            // Records the creating thread. GetEnumerator uses it to decide whether this instance
+            // can be reused instead of cloned.
+            emh = System.Environment.CurrentManagedThreadId;
+        }
+
+        [System.Diagnostics.DebuggerHidden]
+        void System.IDisposable.Dispose()
+        {
+        }
+    }
+}

@@ -27,7 +27,12 @@ public enum ChunkFlags : byte
     HasStringTable = 1 << 0,
     SolidCompression = 1 << 1,
     StoredFiles = 1 << 2,
-    SharedSegments = 1 << 3
+    SharedSegments = 1 << 3,
+    CryptoPresent = 1 << 4,
+    PerFileChunksPresent = 1 << 5,
+    PreserveExact = 1 << 6,
+    Solid = SolidCompression,
+    StoredIncompressible = StoredFiles
 }
 
 /// <summary>

@@ -504,7 +504,7 @@ namespace RenraDex.Core.Maps
     /// <summary>
     /// JSON model for coverset deserialization.
     /// </summary>
-    internal class CoversetJsonData
+    public class CoversetJsonData
     {
         /// <summary>
         /// Snake_case names must match the keys in the coverset JSON files; a missing key reads as
@@ -523,7 +523,7 @@ namespace RenraDex.Core.Maps
         public List<CoverJsonData> Covers { get; set; } = new();
     }
 
-    internal class CoversetPageJsonData
+    public class CoversetPageJsonData
     {
         [JsonPropertyName("width")]
         public int Width { get; set; }
@@ -535,7 +535,7 @@ namespace RenraDex.Core.Maps
         public string Name { get; set; } = "";
     }
 
-    internal class CoverJsonData
+    public class CoverJsonData
     {
         /// <summary>
         /// Index into Pages; it is not validated against the page count.

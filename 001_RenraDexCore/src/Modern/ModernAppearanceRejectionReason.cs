@@ -17,5 +17,7 @@ public enum ModernAppearanceRejectionReason
     CatalogMismatch,
     StaleIncarnation,
     StaleRevision,
-    ConflictingRevision
+    ConflictingRevision,
+    AbaRevision,
+    SameRevisionConflict = ConflictingRevision
 }

@@ -23,5 +23,8 @@ public enum ModernBodyRegion
 public enum ModernEquipmentMode
 {
     Skinned,
-    Rigid
+    Rigid,
+    SkinnedModel = Skinned,
+    InBody = Skinned,
+    Socketed = Rigid
 }

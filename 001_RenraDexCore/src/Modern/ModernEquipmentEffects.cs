@@ -161,7 +161,7 @@ internal static class ModernEquipmentJson
     /// Exactly 64 characters of 0-9 or a-f; uppercase hex is rejected.
     /// </summary>
     internal static string Hash(string value)=>value.Length!=64||value.Any(static c=>c is<'0' or>'9' and<'a' or>'f')?throw Bad("Equipment requires a lowercase SHA-256 hash."):value;
-    internal static int Integer(JsonElement item,string field,int min,int max){var value=item.GetProperty(field);if(value.ValueKind!=JsonValueKind.Number||!value.TryGetInt32(out var decoded)||decoded<min||decoded>max)throw Bad("Invalid equipment integer: "+field);return decoded;}
+    internal static int Integer(JsonElement item,string field,int min=0,int max=ushort.MaxValue){var value=item.GetProperty(field);if(value.ValueKind!=JsonValueKind.Number||!value.TryGetInt32(out var decoded)||decoded<min||decoded>max)throw Bad("Invalid equipment integer: "+field);return decoded;}
     internal static uint ItemId(JsonElement item){var value=item.GetProperty("itemId");if(value.ValueKind!=JsonValueKind.Number||!value.TryGetUInt32(out var decoded)||decoded==0)throw Bad("Equipment itemId must be a positive unsigned integer.");return decoded;}
     internal static ModernAssetFile File(JsonElement item,long maxBytes,string extension)
     {

@@ -6,7 +6,14 @@ namespace RenraDex.Core.Modern;
 public enum ModernMotionMode
 {
     Automatic,
-    PreBaked
+    PreBaked,
+    Off,
+    CpuProxy,
+    Gpu = Automatic,
+    GpuCloth = Automatic,
+    LiveCloth = Automatic,
+    Ready = Automatic,
+    Disabled = Off
 }
 
 /// <summary>
@@ -16,5 +23,7 @@ public enum ModernMotionSubject
 {
     Other,
     Avatar,
-    Companion
+    Companion,
+    Player = Avatar,
+    Master = Avatar
 }

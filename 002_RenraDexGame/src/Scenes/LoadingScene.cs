@@ -1,13 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using RenraDex.Core.Data;
 using RenraDex.Core.Network;
-using RenraDex.Game.Animation;
-using RenraDex.Game.Core;
-using RenraDex.Game.Network;
-using RenraDex.Game.Rendering.DMaps;
 using RenraDex.Game.Rendering.ModernAssets;
-using RenraDex.Game.Scenes.Models;
 using RenraDex.Game.UI;
 using RenraDex.Game.Rendering;
 namespace RenraDex.Game.Scenes;

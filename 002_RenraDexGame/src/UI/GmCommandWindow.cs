@@ -69,7 +69,7 @@ public sealed class GmCommandWindow : IDisposable, IUiSurface
     private readonly GraphicsDevice _graphics;
     private readonly ChatManager? _chat;
     private readonly Theme _theme;
-    public ModernAssets.ModernGaitCalibration? AnimationCalibration { get; set; }
+    public Rendering.ModernAssets.ModernGaitCalibration? AnimationCalibration { get; set; }
 
     /// <summary>
     /// Detail rows for one of the four gait entries from LoadSection. Ids 1–4 map as: above 2 is

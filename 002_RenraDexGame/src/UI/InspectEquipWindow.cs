@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using RenraDex.Core.Models.Items;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Rendering;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;

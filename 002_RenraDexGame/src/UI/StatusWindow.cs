@@ -11,6 +11,8 @@ using RenraDex.Core.Models.Skills;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Rendering;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
+using CharacterClass = RenraDex.Core.Models.Entities.CharacterClass;
 
 namespace RenraDex.Game.UI;
 

@@ -20,6 +20,8 @@ public sealed class UpdateInstallWindow : Form
     {
         /// <summary>Nothing was installed: the caller handles the game.</summary>
         NothingToInstall,
+        /// <summary>The caller goes on to start the game (nothing was installed).</summary>
+        Continue = NothingToInstall,
         /// <summary>The update was installed and the game relaunched.</summary>
         Installed,
         /// <summary>An update could not be installed.</summary>

@@ -14,7 +14,7 @@ namespace RenraDex.Game.Updates;
 
 public static class UpdateApplier
 {
-    private const string CDN_BASE = "https://cdn.example/updates/";
+    private static readonly string CDN_BASE = UpdateService.FeedBase;
     private const string STAGING_DIR = "_update_staging";
     private const int MaxConcurrentDownloads = 4;
     private const int MaxDownloadAttempts = 5;
@@ -123,7 +123,7 @@ public static class UpdateApplier
         // the path with the hash as a query string.
         string CurrentUrl(string legacy, string hash) =>
             manifest.PayloadLayout == "sha256-v1"
-                ? "https://cdn.example/updates/blobs/" + hash.ToLowerInvariant()
+                ? CDN_BASE + "blobs/" + hash.ToLowerInvariant()
                 : CDN_BASE + legacy + "?h=" + hash;
         var payloads = new List<(string Url, string Relative, string Hash, long Size)>();
         foreach (var path in updateResult.FilesToUpdate.Where(path => !UpdateTransaction.IsLocalUserState(path)))

@@ -71,7 +71,7 @@ public class DMapConverter
             for (int x = 0; x < puzzle.Width; x++)
             {
                 ushort tile = puzzle.GetTileIndex(x, y);
-                map.Tiles.SetCell(x, y, new TileCell(TilesetId: 0, LocalId: tile));
+                map.Tiles.SetCell(x, y, new TileCell(0, tile));
             }
         }
         return map;

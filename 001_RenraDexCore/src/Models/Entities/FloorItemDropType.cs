@@ -10,5 +10,10 @@ public enum FloorItemDropType : byte
     Effect = 10,
     RemoveEffect = 12,
     LegacyRemoveEffect = 11,
-    Appear = 3
+    Appear = 3,
+    /// <summary>Name the game uses for Drop.</summary>
+    Add = Drop,
+    Owner = 4,
+    ServerRemove = 5,
+    Cache = 6
 }

@@ -9,4 +9,7 @@ public enum FloorItemType
     Money = 1,
     Cps = 2,
     Effect = 3,
+    /// <summary>Name the game uses for Cps.</summary>
+    ConquerPoints = Cps,
+    MoneyBag = 4,
 }

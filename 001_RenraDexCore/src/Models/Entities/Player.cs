@@ -4,7 +4,7 @@ using System.Linq;
 using RenraDex.Core.Movement;
 using RenraDex.Core.Modern;
 using RenraDex.Core.Network.Packets;
-using RenraDex.Core.Network.Packets.MsgAttack;
+using static RenraDex.Core.Network.Packets.MsgAttack;
 using RenraDex.Core.Models.Skills;
 
 namespace RenraDex.Core.Models.Entities

@@ -37,7 +37,16 @@ namespace RenraDex.Core.Network.Packets
             InteractionStopEffect = 50,
             InMoveSpell = 53,        // In-move spell
             BlueDamage = 55,
-            BackFire = 57
+            BackFire = 57,
+            SuperCrash = 58,         // Ranged-style crash hit, resolved on arrow impact
+            Jump = 59,               // OpponentUID carries the map destination, not a UID
+            // Names the game uses for the values above
+            Attack = Physical,
+            Melee = Physical,
+            RangedAttack = Archer,
+            JumpAttack = InMoveSpell,
+            Kill = Death,
+            CounterKill = CounterKillSwitch
         }
 
         [Flags]

@@ -76,13 +76,13 @@ namespace RenraDex.Core.Network.Packets
         /// </summary>
         public static byte[] BuildClaim()
         {
-            var w = new PacketWriter(GamePackets.ClaimRewardDay);
+            var w = new PacketWriter(GamePackets.DailyRewardsClaim);
             return w.Finalize();
         }
 
         public static byte[] BuildQuery()
         {
-            var w = new PacketWriter(GamePackets.BuildDailyRewards);
+            var w = new PacketWriter(GamePackets.DailyRewardsQuery);
             return w.Finalize();
         }
     }

@@ -82,7 +82,8 @@ public static class UpdateFeed
                 NotesMarkdown = metadata.GetValueOrDefault("releaseNotes", ""),
             });
         }
-        return Results.Json(new { Assets = assets });
+        // Velopack's feed names its members in PascalCase; the default policy would lower them.
+        return Results.Json(new { Assets = assets }, new System.Text.Json.JsonSerializerOptions());
     }
 
     /// <summary>A package of the feed.</summary>

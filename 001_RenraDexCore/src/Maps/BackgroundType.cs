@@ -9,5 +9,9 @@ public enum BackgroundType
     SolidColor = 1,
     Image = 2,
     Parallax = 3,
-    Animated = 4
+    Animated = 4,
+    /// <summary>The renderer's name for <see cref="Parallax"/>: a second image background.</summary>
+    Image2 = Parallax,
+    /// <summary>The renderer's name for <see cref="Animated"/>.</summary>
+    AnimatedImage = Animated
 }

@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using RenraDex.Core.Debug;
 
 namespace RenraDex.Game.Audio;
 

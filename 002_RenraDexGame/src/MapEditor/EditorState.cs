@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using RenraDex.Game.Rendering.DMaps;
 
 namespace RenraDex.Game.MapEditor
 {

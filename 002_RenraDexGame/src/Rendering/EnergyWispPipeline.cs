@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Spine;
-using Spine.MonoGame;
 using System;
 using System.Collections.Generic;
 using System.Linq;

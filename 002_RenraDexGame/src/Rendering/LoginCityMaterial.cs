@@ -3,7 +3,6 @@ using RenraDex.Game.Rendering.Cloth;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Spine;
-using Spine.MonoGame;
 
 namespace RenraDex.Game.Rendering
 {

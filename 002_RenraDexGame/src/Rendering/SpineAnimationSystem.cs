@@ -582,7 +582,7 @@ namespace RenraDex.Game.Rendering
     /// <summary>
     /// Spine TextureLoader that loads textures from GameContentManager
     /// </summary>
-    internal class ContentSpineTextureLoader : TextureLoader
+    internal class ContentSpineTextureLoader : Spine.TextureLoader
     {
         private readonly GraphicsDevice _graphicsDevice;
         private readonly string _basePath;

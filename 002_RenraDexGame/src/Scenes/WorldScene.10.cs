@@ -11,20 +11,17 @@ using RenraDex.Game.Audio;
 using RenraDex.Game.Combat;
 using RenraDex.Core.Network;
 using RenraDex.Core.Network.Packets;
-using RenraDex.Core.Auth;
 using RenraDex.Core.Models;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
 using RenraDex.Core.Models.Skills;
-using RenraDex.Core.Protocol;
-using RenraDex.Game.Lighting;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Rendering.Entities;
 using RenraDex.Game.UI;
 using Microsoft.Win32;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
 
 namespace RenraDex.Game.Scenes;
 

@@ -4,7 +4,6 @@ using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.UI;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Utilities;
 using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Cryptography;
 using Microsoft.Xna.Framework;

@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Spine;
 using FontStashSharp;
 using RenraDex.Core;
 using RenraDex.Core.Content;
@@ -15,7 +14,6 @@ using RenraDex.Core.Network.Packets;
 using RenraDex.Core.Maps;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.UI;
-using RenraDex.Game.UI.Controls;
 
 namespace RenraDex.Game.Scenes;
 

@@ -8,12 +8,9 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Game.Cursors;
-using RenraDex.Game.Networking;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Effects;
 using RenraDex.Game.UI;
-using RenraDex.Game.UI.Chat;
 using RenraDex.Game.Maps;
 using ModernAssets = RenraDex.Game.Rendering.ModernAssets;
 

@@ -11,7 +11,6 @@ using Microsoft.Xna.Framework.Input;
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.C3;
-using RenraDex.Core.States;
 using RenraDex.Game;
 using RenraDex.Game.UI;
 using RenraDex.Game.Rendering;

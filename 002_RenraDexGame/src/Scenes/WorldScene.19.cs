@@ -7,23 +7,15 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text.Json;
 using RenraDex.Core;
-using RenraDex.Core.Attributes;
-using RenraDex.Core.Constants;
-using RenraDex.Core.Diagnostics;
-using RenraDex.Core.Messaging;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.UI;
-using RenraDex.Core.Security;
-using RenraDex.Game.Diagnostics;
 using FontStashSharp;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using MonoGameAssets.Models;
-using CAttack = RenraDex.Core.Messaging.Attack;
 using RenraDex.Game.Audio;
 
 #nullable enable

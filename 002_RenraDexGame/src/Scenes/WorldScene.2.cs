@@ -6,21 +6,17 @@ using System.Text.Json;
 using RenraDex.Core;
 using RenraDex.Core.Models;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Enums;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Handlers;
 using RenraDex.Core.Network.Packets;
-using RenraDex.Game.Particles;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Cloth;
 using RenraDex.Game.UI;
-using RenraDex.Game.Voice;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using FontStashSharp;
-using Spine;
 
 namespace RenraDex.Game.Scenes;
 

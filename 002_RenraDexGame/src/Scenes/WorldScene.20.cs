@@ -5,24 +5,16 @@ using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Core.Models;
-using RenraDex.Core.Game;
-using RenraDex.Core.Packets;
 using RenraDex.Core.Movement;
-using RenraDex.Core.Personality;
 using RenraDex.Game.Maps;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.ModernAssets;
 using RenraDex.Game.UI;
-using RenraDex.Game.UiConstants;
 using System.Linq;
 using System;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 using RenraDex.Core.Modern;
-using RenraDex.Core.Modern.Upstream;
 using System.Net.Http;
-using RenraDex.Core.Persistence;
-using RenraDex.Core.Systems;
-using static RenraDex.Core.Persistence.PreferenceManager;
 namespace RenraDex.Game.Scenes;
 
 // ==========================================

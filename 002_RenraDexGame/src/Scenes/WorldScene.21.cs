@@ -15,13 +15,7 @@ using Microsoft.Xna.Framework.Audio;
 using RenraDex.Game.Rendering;
 using RenraDex.Core.Models;
 using RenraDex.Core.Models.Items;
-using RenraDex.Game.Procedural;
-using RenraDex.Game.Update;
 using RenraDex.Game.AI;
-using RenraDex.Game.Shaders;
-using RenraDex.Game.Collision;
-using RenraDex.Game.Analytics;
-using RenraDex.Game.Controls;
 
 namespace RenraDex.Game.Scenes;
 

@@ -16,21 +16,13 @@ using RenraDex.Core;
 using RenraDex.Core.Models;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Network.Connection;
-using RenraDex.Core.Network.Constants;
 using RenraDex.Core.Network.Cryptography;
 using RenraDex.Core.Network.Packets;
-using RenraDex.Game.Inputs;
 using RenraDex.Game.Maps;
-using RenraDex.Game.Platform;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Cloth;
 using RenraDex.Game.Rendering.Effects;
-using RenraDex.Game.Rendering.Entities;
-using RenraDex.Game.Rendering.Sprites;
-using RenraDex.Game.Systems;
 using RenraDex.Game.UI;
-using RenraDex.Game.UI.Minimap;
-using RenraDex.Game.Localization;
 
 namespace RenraDex.Game.Scenes;
 

@@ -11,17 +11,13 @@ using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;
-using RenraDex.Game.Effects;
 using RenraDex.Game.Maps;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.ModernAssets;
-using RenraDex.Game.Rendering.Spine;
 using RenraDex.Game.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using RenraDex.Core.Models.Combat;
-using RenraDex.Game.Utility;
 
 namespace RenraDex.Game.Scenes;
 

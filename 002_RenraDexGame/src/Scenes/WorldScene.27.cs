@@ -8,28 +8,15 @@ using FontStashSharp;
 using System.Net.Http;
 using RenraDex.Core;
 using RenraDex.Core.Network;
-using RenraDex.Core.Protocol;
-using RenraDex.Core.Events;
-using RenraDex.Core.Services;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Enums;
-using RenraDex.Core.Network.Packets.Game;
-using RenraDex.Core.Rendering;
-using RenraDex.Core.Rendering.Pipeline;
-using RenraDex.Core.Rendering.Spell;
 using RenraDex.Core.Models;
-using RenraDex.Game.Controllers;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.ModernAssets;
-using RenraDex.Game.Rendering.Modern;
 using RenraDex.Game.UI;
-using RenraDex.Game.Systems;
-using RenraDex.Game.Input;
 using DiscordRPC;
 using System.IO;
 using System.Text.Json;
 using RenraDex.Core.Content;
-using ISpine = RenraDex.Core.Assets;
 using RenraDex.Core.Movement;
 
 namespace RenraDex.Game.Scenes

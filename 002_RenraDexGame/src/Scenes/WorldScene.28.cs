@@ -6,28 +6,20 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using RenraDex.Core;
-using RenraDex.Core.Models.Data;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
-using RenraDex.Core.Models.World;
 using RenraDex.Core.Models.Skills;
-using RenraDex.Core.Network.Account;
-using RenraDex.Core.Account;
-using RenraDex.Core.Network.Protocol;
 using RenraDex.Core.Chat;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Animation;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Audio.TTS;
 using RenraDex.Game.UI;
-using RenraDex.Game.Scenes.UI;
 using Spine; // Required for Spine animation
 using FontStashSharp;
 
 using RenraDex.Game.AI;
-using RenraDex.Game.AI.Navigation;
 
 namespace RenraDex.Game.Scenes;
 

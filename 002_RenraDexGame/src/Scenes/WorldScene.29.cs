@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RenraDex.Game.Transitions;
-using RenraDex.Game.Models;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -14,10 +12,8 @@ using RenraDex.Game.UI;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Effects;
 using RenraDex.Game.Audio;
-using RenraDex.Game.Core;
 using RenraDex.Game.Maps;
 using RenraDex.Core.Movement;
-using RenraDex.Core.Models.Packets;
 using RenraDex.Core.Models.Skills;
 using RenraDex.Core.Models.Items;
 using RenraDex.Game.AI;

@@ -5,12 +5,10 @@ using RenraDex.Core.Network;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
-using RenraDex.Core.Systems;
 using RenraDex.Core.Movement;
 using RenraDex.Game;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Effects;
-using RenraDex.Game.Systems;
 using RenraDex.Game.UI;
 
 namespace RenraDex.Game.Scenes;

@@ -1,16 +1,7 @@
 using RenraDex.Core;
-using RenraDex.Core.Constants;
-using RenraDex.Core.Controllers;
-using RenraDex.Core.Crypto;
-using RenraDex.Core.Effects;
-using RenraDex.Core.Helpers;
-using RenraDex.Core.IO;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
-using RenraDex.Core.Models.Map;
 using RenraDex.Core.Models.Skills;
-using RenraDex.Core.Models.Social;
-using RenraDex.Core.Models.Types;
 using RenraDex.Core.Network;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Handlers;

@@ -1,14 +1,9 @@
 using RenraDex.Core;
-using RenraDex.Core.Constants;
-using RenraDex.Core.Models.Disguise;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Maps;
-using RenraDex.Core.Models.Requests;
 using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;
-using RenraDex.Game.Graphics;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Cloth;
 using RenraDex.Game.UI;

@@ -10,17 +10,13 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Network.Connection;
-using RenraDex.Core.Rendering;
-using RenraDex.Core.Texts;
 using RenraDex.Game.Maps;
 using RenraDex.Game.Rendering;
-using RenderRectangle = RenraDex.Core.Rendering.Rectangle;
 using FontStashSharp;
 using RenraDex.Core.Movement;
 using RenraDex.Game.UI;
 using RenraDex.Core;
 using RenraDex.Game.Content;
-using RenraDex.Core.Constants;
 
 namespace RenraDex.Game.Scenes
 {

@@ -17,8 +17,6 @@ using RenraDex.Game.Audio;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Cloth;
 using RenraDex.Game.Rendering.Hair;
-using RenraDex.Game.Rendering.Mesh;
-using RenraDex.Game.Rendering.Model;
 using RenraDex.Game.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -3,28 +3,20 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
-using RenraDex.Game.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using RenraDex.Game.Network;
 using RenraDex.Core;
 using RenraDex.Core.Network;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
 using RenraDex.Core.Models.Skills;
-using RenraDex.Core.Models.Player;
-using RenraDex.Core.Models.World;
 using RenraDex.Game.UI;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Rendering.TgaRenderer;
-using RenraDex.Game.Rendering.TgaRenderer.Spine;
 using RenraDex.Core.Content;
 using RenraDex.Game.Content;
-using RenraDex.Game.Voice;
-using RenraDex.Game.Content.GlTF;
 
 namespace RenraDex.Game.Scenes
 {

@@ -2,27 +2,19 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Game.Maps;
-using RenraDex.Game.Maps.Testing;
 using RenraDex.Core;
 using RenraDex.Core.Companions;
 using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Game.Particles;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Rendering.CharacterComposition;
 using RenraDex.Game.Rendering.Cloth;
-using RenraDex.Game.Rendering.CpuSkinning;
 using RenraDex.Game.Rendering.Effects;
-using RenraDex.Game.Rendering.GpuSkinning;
 using RenraDex.Game.Rendering.Hair;
-using RenraDex.Game.Rendering.MaterialAssets;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Cryptography;
-using RenraDex.Game.Sounds;
 using RenraDex.Game.UI;
-using RenraDex.Game.UI.Dialogs;
 
 namespace RenraDex.Game.Scenes
 {

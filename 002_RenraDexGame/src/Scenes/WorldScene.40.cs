@@ -1,12 +1,6 @@
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Maps;
 using RenraDex.Core.Network;
-using RenraDex.Core.Network.Tcp;
-using RenraDex.Game.Input;
-using RenraDex.Game.Network;
-using RenraDex.Game.Network.Handlers;
 using RenraDex.Game.Rendering.Effects;
-using RenraDex.Game.UI.Windows;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Chat;
-using RenraDex.Core.Constants;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Core.Maps;
@@ -16,18 +14,11 @@ using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
 using RenraDex.Core.Models.Skills;
 using RenraDex.Core.Movement;
-using RenraDex.Game.Assets;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Combat;
-using RenraDex.Game.Effects;
-using RenraDex.Game.Input;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.UI;
-using RenraDex.Game.Weather;
 using RenraDex.Game.Rendering.ModernAssets;
-using RenraDex.Game.Rendering.Encounters;
-using RenraDex.Game.Rendering.Mounts;
-using RenraDex.Game.UI.Serendipity;
 using IoPath = System.IO.Path;
 
 namespace RenraDex.Game.Scenes
@@ -156,8 +147,6 @@ namespace RenraDex.Game.Scenes
         /// <summary>Current top center text (white)</summary>
         private string _centerTopText = string.Empty;
 
-        /// <summary>Scene item type for depth-sorted rendering (NPC vs SobNpc).</summary>
-        private enum SceneItemType { Npc, SobNpc }
 
         /// <summary>Unified scene item for depth-sorted ground prop + player rendering.</summary>
         private readonly List<(float depthKey, SceneItemType type, int index)> _sceneItems = new List<(float depthKey, SceneItemType type, int index)>();

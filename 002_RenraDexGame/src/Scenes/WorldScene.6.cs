@@ -9,7 +9,6 @@ using RenraDex.Core;
 using RenraDex.Core.Chat;
 using RenraDex.Core.Maps;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Combat;
 using RenraDex.Core.Movement;
 using RenraDex.Core.Network;
 using RenraDex.Core.Network.Connection;

@@ -352,7 +352,7 @@ namespace RenraDex.Game.Scenes
                         return;
 
                     // Run the inventory UI initialization one step per frame.
-                    _inventoryUiInitialization ??= LoadInventoryAndEquipmentUI().GetEnumerator();
+                    _inventoryUiInitialization ??= LoadUiStages().GetEnumerator();
                     if (_inventoryUiInitialization.MoveNext())
                         return;
                     _inventoryUiInitialization.Dispose();

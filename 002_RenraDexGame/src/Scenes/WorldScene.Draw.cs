@@ -1,7 +1,4 @@
-using RenraDex.Game.Decorations;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Systems;
-using RenraDex.Game.Systems.Audio;
 using RenraDex.Game.UI;
 
 using System;
@@ -14,7 +11,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Packets;
 using System.Linq;
 
 namespace RenraDex.Game.Scenes

@@ -11,22 +11,13 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Maps;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Content;
-using RenraDex.Game.Data;
-using RenraDex.Game.Input;
-using RenraDex.Game.Managers;
 using RenraDex.Game.Maps;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.IndependentWorld3D;
-using RenraDex.Game.Rendering.StaticFallback;
-using RenraDex.Game.Rendering.ModernUnits;
-using RenraDex.Game.UI.Panels;
-using RenraDex.Game.UI.Settings;
 using RenraDex.Game.UI;
-using RenraDex.Game.UI.Panels.Lottery;
 
 namespace RenraDex.Game.Scenes
 {

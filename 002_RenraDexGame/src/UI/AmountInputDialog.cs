@@ -270,14 +270,14 @@ namespace RenraDex.Game.UI
 
             // Theme-aware palette + shared panel/cartouche/button pipeline.
             var palette = new ThemePalette();
-            ProceduralUI.DrawPanel(spriteBatch, pixel, _dialogRect, palette, fade: _fadeAlpha);
+            ProceduralUI.DrawPanel(spriteBatch, pixel, _dialogRect, palette, opacity: _fadeAlpha);
 
             if (!string.IsNullOrEmpty(_title) && titleFont != null)
             {
                 // Title in a gilded cartouche for hierarchy.
                 var titleBar = new Rectangle(_dialogRect.X + 10, _dialogRect.Y + 8, DialogWidth - 20, 30);
                 ProceduralUI.DrawCartouche(spriteBatch, pixel, titleBar, palette, _title, titleFont,
-                    icon: UiIcon.Silver, fade: _fadeAlpha);
+                    icon: UiIcon.Silver, opacity: _fadeAlpha);
             }
 
             // Draw message
@@ -311,7 +311,7 @@ namespace RenraDex.Game.UI
 
             // Draw Max button
             ProceduralUI.DrawButton(spriteBatch, pixel, _maxButtonRect, palette,
-                state: _maxHovered ? ProceduralUI.ButtonState.Hover : ProceduralUI.ButtonState.Normal, fade: _fadeAlpha);
+                state: _maxHovered ? ProceduralUI.ButtonState.Hover : ProceduralUI.ButtonState.Normal, opacity: _fadeAlpha);
             var maxText = "Max";
             var maxSize = font.MeasureString(maxText);
             int maxX = _maxButtonRect.X + (_maxButtonRect.Width - (int)maxSize.X) / 2;
@@ -320,7 +320,7 @@ namespace RenraDex.Game.UI
 
             // Draw OK button
             ProceduralUI.DrawButton(spriteBatch, pixel, _okButtonRect, palette,
-                state: _okHovered ? ProceduralUI.ButtonState.Hover : ProceduralUI.ButtonState.Normal, fade: _fadeAlpha);
+                state: _okHovered ? ProceduralUI.ButtonState.Hover : ProceduralUI.ButtonState.Normal, opacity: _fadeAlpha);
             var okText = "OK";
             var okTextSize = font.MeasureString(okText);
             int okX = _okButtonRect.X + (_okButtonRect.Width - (int)okTextSize.X) / 2;
@@ -329,7 +329,7 @@ namespace RenraDex.Game.UI
 
             // Draw Cancel button
             ProceduralUI.DrawButton(spriteBatch, pixel, _cancelButtonRect, palette,
-                state: _cancelHovered ? ProceduralUI.ButtonState.Hover : ProceduralUI.ButtonState.Normal, fade: _fadeAlpha);
+                state: _cancelHovered ? ProceduralUI.ButtonState.Hover : ProceduralUI.ButtonState.Normal, opacity: _fadeAlpha);
             var cancelText = "Cancel";
             var cancelTextSize = font.MeasureString(cancelText);
             int cancelX = _cancelButtonRect.X + (_cancelButtonRect.Width - (int)cancelTextSize.X) / 2;

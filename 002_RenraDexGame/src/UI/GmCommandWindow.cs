@@ -543,7 +543,7 @@ public sealed class GmCommandWindow : IDisposable, IUiSurface
                 DetailAction("give", "Crear en mi inventario", () => Send(GmMenuCommands.Item(e.Id, item?.IsEquipment ?? false ? Value("plus", 0) : 0, item?.IsEquipment ?? false ? Value("bless", 0) : 0, item?.IsEquipment ?? false ? Value("enchant", 0) : 0, item?.IsEquipment ?? false ? Value("socket1", 0) : 0, item?.IsEquipment ?? false ? Value("socket2", 0) : 0, Value("count", 1), item?.IsEquipment ?? false ? Value("effect", 0) : 0), "Crear " + e.Name));
                 break;
             case "Habilidades":
-                var levels = MagicTypeLoader.GetSpellLevels((ushort)e.Id)?.Select(x => x.Level).Distinct().OrderBy(x => x).ToArray() ?? Array.Empty<int>();
+                var levels = MagicTypeLoader.GetSpellLevels((ushort)e.Id)?.Select(x => (int)x.Level).Distinct().OrderBy(x => x).ToArray() ?? Array.Empty<int>();
                 // Only levels that exist are offered. The default is the highest one.
                 Pick(ref y, "spellLevel", "Nivel", levels.Select(l => (x: l, $"Nivel {l}")).ToArray(), levels.LastOrDefault());
                 Note(ref y, "Añade o actualiza esta habilidad. Sólo aparecen niveles existentes.", 76);

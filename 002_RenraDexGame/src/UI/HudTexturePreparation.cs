@@ -138,7 +138,7 @@ internal sealed class HudTexturePreparation : IDisposable
             throw new InvalidDataException("HUD image exceeds the encoded preparation limit.");
         // Identify reads only the stream header. Load later receives bytes
         // already owned by this immutable-file request.
-        ImageInfo info = Image.Identify(bytes);
+        IImageInfo info = Image.Identify(bytes);
         if (info.Width <= 0 || info.Height <= 0 || info.Width > MaxDimension
             || info.Height > MaxDimension || (long)info.Width * info.Height > MaxPixels)
             throw new InvalidDataException("HUD image exceeds the decoded preparation limit.");

@@ -369,7 +369,7 @@ public class InventoryWindow : IUiSurface
             int screenW = device?.Viewport.Width ?? 1920;
             return new Vector2(screenW - 80, 80);
         }
-        return InventoryChrome.CurrencyAnchor((int)_position.X, (int)_position.Y, cpsPlate: false);
+        return InventoryChrome.CurrencyAnchor((int)_position.X, (int)_position.Y, cps: false);
     }
 
     /// <summary>Right-hand currency plate. Open: in the footer; closed: parked up-right.</summary>
@@ -381,7 +381,7 @@ public class InventoryWindow : IUiSurface
             int screenW = device?.Viewport.Width ?? 1920;
             return new Vector2(screenW - 80, 116);
         }
-        return InventoryChrome.CurrencyAnchor((int)_position.X, (int)_position.Y, cpsPlate: true);
+        return InventoryChrome.CurrencyAnchor((int)_position.X, (int)_position.Y, cps: true);
     }
 
     public bool IsMouseOver(int mouseX, int mouseY)

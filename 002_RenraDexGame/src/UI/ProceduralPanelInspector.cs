@@ -51,12 +51,12 @@ public class ProceduralPanelInspector : IUiSurface
         var bounds = Bounds;
 
         // Window
-        ProceduralUI.DrawPanel(sb, pixel, bounds, _theme.Palette, _theme.PanelEffect, noiseTex: null, stainTex: null);
+        ProceduralUI.DrawPanel(sb, pixel, bounds, _theme.Palette, _theme.PanelEffect, noiseTexture: null, stainTexture: null);
 
         var headerBounds = new Rectangle(bounds.X + 12, bounds.Y + 3, bounds.Width - 24, 30);
         // Size-11 font used for every caption in the window, not only the header.
         var headerFont = fontSystem.GetFont(11);
-        ProceduralUI.DrawCartouche(sb, pixel, headerBounds, _theme.Palette, "Procedural Panel Inspector — F10", fontSystem, iconTex: null, icon: UiIcon.Settings);
+        ProceduralUI.DrawCartouche(sb, pixel, headerBounds, _theme.Palette, "Procedural Panel Inspector — F10", fontSystem, noiseTexture: null, icon: UiIcon.Settings);
 
         // --- Section: Panels ---
         var panelSections = new[]
@@ -70,7 +70,7 @@ public class ProceduralPanelInspector : IUiSurface
         // text.
         foreach (var (label, rect) in panelSections)
         {
-            ProceduralUI.DrawPanel(sb, pixel, rect, _theme.Palette, _theme.PanelEffect, noiseTex: null, stainTex: null);
+            ProceduralUI.DrawPanel(sb, pixel, rect, _theme.Palette, _theme.PanelEffect, noiseTexture: null, stainTexture: null);
             // Label below the panel
             sb.DrawString(headerFont, label, new Vector2(rect.X, rect.Bottom + 2), new Color(200, 200, 200));
         }

@@ -37,7 +37,12 @@ public static class ProceduralUI
         /// <summary>Button is being pressed.</summary>
         Pressed,
         /// <summary>Button is disabled.</summary>
-        Disabled
+        Disabled,
+        /// <summary>Names some windows use for the same looks: an active or selected toggle reads as pressed.</summary>
+        Default = Normal,
+        Hovered = Hover,
+        Active = Pressed,
+        Selected = Pressed
     }
 
     /// <summary>
@@ -102,7 +107,7 @@ public static class ProceduralUI
     /// <param name="noiseTexture">Optional noise texture.</param>
     /// <param name="stainTexture">Optional stain texture.</param>
     /// <param name="opacity">Panel opacity in \[0,1].</param>
-    public static void DrawPanel(SpriteBatch sb, Texture2D pixel, Rectangle dest, ThemePalette palette, Effect? panelEffect, Texture2D? noiseTexture = null, Texture2D? stainTexture = null, float opacity = 1f)
+    public static void DrawPanel(SpriteBatch sb, Texture2D pixel, Rectangle dest, ThemePalette palette, Effect? panelEffect = null, Texture2D? noiseTexture = null, Texture2D? stainTexture = null, float opacity = 1f)
     {
         // Opacity is clamped first so negative or over-1 values cannot invert or overdrive the
         // tints. Zero then skips all drawing.
@@ -213,8 +218,8 @@ public static class ProceduralUI
         Vector2 textPosition = new(MathF.Round(textLeft + ((textRight - textLeft - (textSize.X * fit)) / 2f)),
             MathF.Round(dest.Center.Y - ((textSize.Y * fit) / 2f) - 1f));
         // A black copy offset by (1,1) gives a drop shadow and is drawn before the fill colour.
-        font.DrawText(sb, label, textPosition + Vector2.One, Color.Black * opacity, Vector2.Zero, new Vector2(fit));
-        font.DrawText(sb, label, textPosition, new Color(255, 236, 189) * opacity, Vector2.Zero, new Vector2(fit));
+        font.DrawText(sb, label, textPosition + Vector2.One, Color.Black * opacity, 0f, Vector2.Zero, new Vector2(fit));
+        font.DrawText(sb, label, textPosition, new Color(255, 236, 189) * opacity, 0f, Vector2.Zero, new Vector2(fit));
     }
 
     private static int TitleTextWidth(Rectangle dest, UiIcon? icon)
@@ -295,7 +300,7 @@ public static class ProceduralUI
         // Hover swaps to light text because the lightened lacquer behind it would wash out the
         // dark ink.
         Color labelColor = (state == ButtonState.Hover ? new Color(255, 239, 198) : palette.InkDark) * iconOpacity;
-        font.DrawText(sb, label, textPosition, labelColor, Vector2.Zero, new Vector2(fit));
+        font.DrawText(sb, label, textPosition, labelColor, 0f, Vector2.Zero, new Vector2(fit));
     }
 
     /// <summary>

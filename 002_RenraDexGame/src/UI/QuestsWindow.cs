@@ -152,7 +152,7 @@ namespace RenraDex.Game.UI
 
             // -- Scrim + parchment panel
             spriteBatch.Draw(pixel, new Rectangle(0, 0, viewportWidth, viewportHeight), new Color(0, 0, 0, 140));
-            ProceduralUI.DrawPanel(spriteBatch, pixel, windowRect, _theme.Palette, _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture, glowAlpha: 1f);
+            ProceduralUI.DrawPanel(spriteBatch, pixel, windowRect, _theme.Palette, _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture, opacity: 1f);
 
             // -- Cartouche title "JOURNAL" — straddles the panel's top edge so the
             // gold-framed slab reads as a floating header badge, not a regular

@@ -378,7 +378,7 @@ namespace RenraDex.Game.UI
             var window = WindowBounds;
             ProceduralUI.DrawPanel(sb, pixel, window, _palette);
             var header = new Rectangle(window.Center.X - 160, WindowBounds.Y + 6, 320, 36);
-            ProceduralUI.DrawCartouche(sb, pixel, header, _palette, "SKILL ATLAS", titles, iconType: UiIcon.Skills);
+            ProceduralUI.DrawCartouche(sb, pixel, header, _palette, "SKILL ATLAS", titles, icon: UiIcon.Skills);
             Button(sb, pixel, fonts, CloseBounds, "X", false, MinimumTextSize);
             for (int i = 0; i < _tabs.Count; i++) Button(sb, pixel, fonts, TabBounds(i), _tabs[i].Name, _tabs[i].Id == _classId, MinimumTextSize);
 

@@ -816,7 +816,7 @@ public class StatusWindow : IUiSurface
         ProceduralUI.DrawPanel(spriteBatch, pixel, panel, palette, _theme.PanelEffect,
             _theme.NoiseTexture, _theme.StainTexture, 1f);
         Rectangle cartouche = new(_windowX + 235, _windowY - SmallButtonSize, 190, 36);
-        ProceduralUI.DrawCartouche(spriteBatch, pixel, cartouche, palette, "CHARACTER", titles, style: UiIcon.Character);
+        ProceduralUI.DrawCartouche(spriteBatch, pixel, cartouche, palette, "CHARACTER", titles, icon: UiIcon.Character);
 
         Rectangle close = new(_windowX + WindowWidth - 24, _windowY + 6, SmallButtonSize, 18);
         // Hover uses the last frame's saved mouse state, which Update sets after handling input,
@@ -1256,7 +1256,7 @@ public class StatusWindow : IUiSurface
         Rectangle list = GetAbilityListRect(magic);
         var header = new Rectangle(list.X + 28, _windowY + 82, list.Width - 56, 26);
         ProceduralUI.DrawCartouche(sb, pixel, header, P, magic ? "MAGIC & SKILLS" : "WEAPON PROFICIENCY",
-            titles, style: magic ? UiIcon.Skills : UiIcon.Character);
+            titles, icon: magic ? UiIcon.Skills : UiIcon.Character);
         string[] labels = magic ? new[] { "Skills", "Magic", "XP" } : new[] { "One-hand", "Two-hand", "Others" };
         for (int i = 0; i < labels.Length; i++)
         {

@@ -824,14 +824,14 @@ namespace RenraDex.Game.UI
                 ProceduralUI.DrawButton(spriteBatch, pixel, rect, pal, bstate);
                 var labelFont = cinzelFs?.GetFont(12f) ?? font;
                 var textSize = labelFont.MeasureString(text);
-                var textColor = disabled ? new Color(pal.InkDark, 0.5f)
+                var labelColor = disabled ? new Color(pal.InkDark, 0.5f)
                               : hovered ? pal.Gold
                               : pal.InkDark;
                 ProceduralUI.DrawTextSmooth(
                     spriteBatch, labelFont, text,
                     new Vector2(rect.X + (rect.Width - textSize.X) / 2f,
                                 rect.Y + (rect.Height - textSize.Y) / 2f - 1f),
-                    textColor);
+                    labelColor);
                 return;
             }
 

@@ -28,6 +28,10 @@ namespace RenraDex.Game.UI
         Appearance,
         Skills,
         Report,
-        Chat
+        Chat,
+        // Names some panels use for the same glyphs; the table keeps its 18 icons.
+        Locked = Lock, LockClosed = Lock, LockOpen = Unlock, CraftBuild = Craft, Quest = Quests,
+        Gold = Silver, GoldCoin = Silver, Campfire = Cooking, Chest = Storage, Inventory = Storage,
+        Success = Rewards, Experience = Rewards, ArrowRight = Quests, Buff = Skills
     }
 }

@@ -484,8 +484,8 @@ public class VendorSetupWindow : IUiSurface
                 viewport.Width, viewport.Height,
                 _iconLoader,
                 _qualityEffectLoader,
-                price: _tooltipSlot.Price,
-                priceDisplay: priceDisplay
+                overridePrice: _tooltipSlot.Price,
+                priceCurrencyName: priceDisplay
             );
         }
     }

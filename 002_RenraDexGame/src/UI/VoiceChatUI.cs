@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Models;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Game.Audio;
+using VoiceMode = RenraDex.Game.Audio.VoiceChatMode;
 
 namespace RenraDex.Game.UI;
 

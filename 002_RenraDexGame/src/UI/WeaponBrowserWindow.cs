@@ -521,7 +521,7 @@ namespace RenraDex.Game.UI
 
             var panelRect = new Rectangle(x, y, WindowWidth, WindowHeight);
             ProceduralUI.DrawPanel(spriteBatch, pixel, panelRect, palette,
-                _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture, intensity: 1.0f);
+                _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture, opacity: 1.0f);
 
             // The title cartouche straddles the top edge, starting 16 pixels above the panel. That
             // is why UiBounds extends upward.

@@ -10,5 +10,9 @@ public enum SkillStatusFlag
     ShieldBlock    = 113,
     PoisonStar     = 119,
     DefensiveStance = 126,
-    MagicDefender  = 128
+    MagicDefender  = 128,
+    // Names the status icons use for the same statuses.
+    Superman = AzureShield, SpeedDash = ShieldBlock, Oblivion = DefensiveStance, AdvanceDeath = MagicDefender, AdvanceOath = PoisonStar,
+    /// <summary>Frozen has no attach-status id the client knows yet, so 0 (never sent) keeps its icon hidden.</summary>
+    Frozen = 0,
 }

@@ -57,4 +57,8 @@ public enum StatusFlags : ulong
     /// This is bit 50, the highest defined. Bits such as 3 and 12 have no name.
     /// </summary>
     Ride             = 1UL << 50,
+
+    // Names the status icons use for the same bits.
+    Flashing = FlashingName, Cloaked = Invisible, XPList = XpFull, MagicShield = Shield, OrangeName = Stigma, Pray = Cyclone,
+    EarthAura = Dodge, HeavenAura = Fly, HeavensBlessing = HeavenBlessing, BlackSpotColdBlood = ShurikenVortex, BlackSpotTeam = FatalStrike,
 }

@@ -78,7 +78,7 @@ public static class ServerListFetcher
 
     public static async Task<List<ServerEntry>> FetchAsync(string? firebaseUrl = null)
     {
-        var baseUrl = (firebaseUrl ?? DefaultFirebaseUrl).TrimEnd('/');
+        var baseUrl = (firebaseUrl ?? Environment.GetEnvironmentVariable("FORGE_SERVER_LIST_URL") ?? DefaultFirebaseUrl).TrimEnd('/');
         var url = $"{baseUrl}/servers.json";
 
         LogFile.Write("[ServerList] Fetching from " + url);

@@ -17,6 +17,8 @@ public enum CivilianAction : byte
     CompanionAdvice  = 8,
     CompanionStatus  = 9,
     CompanionConfigure  = 10,
+    // Short names the companion menu uses.
+    Follow = ToggleFollow, Hunt = ToggleHunt, Loot = ToggleLoot, Butcher = ToggleButcher,
     /// <summary>
     /// 255 is the largest value the byte backing type holds, so it sits apart from the contiguous
     /// 0–10 range of player-requested actions.

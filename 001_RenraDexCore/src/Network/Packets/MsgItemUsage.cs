@@ -316,5 +316,8 @@ public class MsgItemUsage
         RightWeaponAccessory   = 15,
         LeftWeaponAccessory    = 16,
         SteedCrop              = 17,
+        // Names the UI and world scene use for the same positions.
+        Headwear = Helmet, Coat = Armor, WeaponR = RightWeapon, RightHand = RightWeapon, WeaponL = LeftWeapon, LeftHand = LeftWeapon,
+        Bottle = Talisman, Gourd = Talisman, DefensiveTalisman = DefenseTalisman,
     }
 }

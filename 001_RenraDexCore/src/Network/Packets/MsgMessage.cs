@@ -113,6 +113,7 @@ public class MsgMessage
         CrosTheServer = 2402,    // Cross server
         BroadcastMessage = 2500, // System broadcast
         Monster = 2600,          // Monster message
+        GM = Talk,               // GM "!" commands travel as talk lines
     }
     
     public enum MsgColor : uint
@@ -128,6 +129,8 @@ public class MsgMessage
         yellow = 16776960,
         orange = 16753920,
         purple = 8388736,
-        system = 65535
+        system = 65535,
+        // Names the UI reads for the same colours; system is cyan and Default is white.
+        White = white, Red = red, Blue = blue, Green = green, Yellow = yellow, Orange = orange, Purple = purple, Cyan = system, Default = white
     }
 }

@@ -10,6 +10,9 @@ public class MsgNpcReply
     /// </summary>
     public const ushort PacketId = 2032;
 
+    /// <summary>Reply kinds, numbered as the dialog's Option and Input actions.</summary>
+    public enum InteractionType : byte { NormalDialog = (byte)DialogAction.Option, StringInput = (byte)DialogAction.Input }
+
     /// <summary>UID of the NPC the player is talking to.</summary>
     public uint NpcUID { get; set; }
 

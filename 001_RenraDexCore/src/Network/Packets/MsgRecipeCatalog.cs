@@ -28,6 +28,8 @@ public static class MsgRecipeCatalog
         ComposedMaterials = 3,
         PlusStones        = 4,
         Meteors           = 5,
+        // Short names the recipe book uses.
+        Cure = CurativeItems, Food = CookedFoods, Comp = ComposedMaterials, PlusStone = PlusStones, Meteor = Meteors,
     }
 
     public const byte DefaultPageSize = 8;

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using RenraDex.Game.MapEditor.NativeCoord;
 namespace RenraDex.Game.MapEditor.Tabs;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using RenraDex.Core.Cloth;
 
 namespace RenraDex.Game.Rendering.Cloth;
 

@@ -1,4 +1,3 @@
-using RenraDex.Game.Rendering.Meshes;
 
 namespace RenraDex.Game.Rendering.Cloth;
 

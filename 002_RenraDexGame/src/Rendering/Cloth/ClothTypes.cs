@@ -17,7 +17,13 @@ namespace RenraDex.Game.Rendering.Cloth
     public enum CompanionClothMode
     {
         Automatic,
-        PreBaked
+        PreBaked,
+        /// <summary>Names the options and probes use for the same two policies.</summary>
+        Own = Automatic,
+        Realtime = Automatic,
+        OwnerLeader = Automatic,
+        Baked = PreBaked,
+        PrebakedParticipants = PreBaked
     }
 
     internal enum SurfaceSweepState
@@ -26,6 +32,9 @@ namespace RenraDex.Game.Rendering.Cloth
         Hit,
         InitialOverlap,
         BackfaceEncounter,
-        Unresolved
+        Unresolved,
+        Inverted,
+        /// <summary>No exterior impact: the same value as Clear.</summary>
+        Miss = Clear
     }
 }

@@ -2,9 +2,6 @@ using Microsoft.Xna.Framework;
 
 namespace RenraDex.Game.Rendering.Cloth;
 
-internal readonly record struct SurfaceFace(int A, int B, int C);
-internal enum SurfaceSweepState { Clear, Hit, InitialOverlap, Inverted, Unresolved }
-internal readonly record struct SurfaceTrajectoryCertificate(SurfaceSweepState State, int Face, float Time, float Residual, int WorkUnits);
 internal sealed partial class TriangleSurface
 {
     // Half-space constraint on a point displacement: dot(normal, delta) >= Offset.

@@ -543,11 +543,11 @@ public sealed partial class XpbdClothSolver
         foreach (var surface in triangleSurfaces)
         {
             for (int i = 0; i < positions.Length; i++) if (!settings.AllowEmbeddedAnchors||inverseMass[i]>0f)
-                    if (surface.CertifyTrajectory(previous[i], previous[i], positions[i], positions[i], false, -1).State != SurfacePathState.Clear)
+                    if (surface.CertifyTrajectory(previous[i], previous[i], positions[i], positions[i], false, -1).State != SurfaceSweepState.Clear)
                         return false;
             foreach (var distance in distances) if (distance.MeasureStretch && distance.A != distance.B && !CoveredKinematicEdge(distance.A, distance.B) &&
                 surface.CertifyTrajectory(previous[distance.A], previous[distance.B], positions[distance.A],
-                    positions[distance.B], true, AttachedRoot(distance.A, distance.B)).State != SurfacePathState.Clear)
+                    positions[distance.B], true, AttachedRoot(distance.A, distance.B)).State != SurfaceSweepState.Clear)
                 return false;
         }
         return true;

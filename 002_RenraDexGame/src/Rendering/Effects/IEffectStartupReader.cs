@@ -21,7 +21,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 using Spine;
-using Spine.MonoGame;
 
 namespace RenraDex.Game.Rendering.Effects
 {

@@ -7,7 +7,7 @@ using RenraDex.Core.Content;
 
 namespace RenraDex.Game.Rendering.IndependentWorld3D;
 
-internal sealed class IndependentPalaceMeasuredAssets : IDisposable
+internal sealed partial class IndependentPalaceMeasuredAssets : IDisposable
 {
 	internal const long MaximumTextureBytes = 2147483648;
 	internal const long MaximumGeometryBytes = 2147483648;

@@ -13,6 +13,35 @@ internal sealed class IndependentPalaceMinimap
     private string SceneSha256 { get; init; } = "";
     private string NavigationSha256 { get; init; } = "";
     private string ImageSha256 { get; init; } = "";
+    /// <summary>
+    /// Reads the registration: pixel size, world bounds and the lowercase SHA-256 of the scene,
+    /// navigation and image files it was captured from.
+    /// </summary>
+    public static IndependentPalaceMinimap Parse(byte[] json)
+    {
+        try
+        {
+            using var document = System.Text.Json.JsonDocument.Parse(json);
+            var root = document.RootElement;
+            var map = new IndependentPalaceMinimap
+            {
+                Width = root.GetProperty("width").GetInt32(), Height = root.GetProperty("height").GetInt32(),
+                MinX = root.GetProperty("minX").GetSingle(), MaxX = root.GetProperty("maxX").GetSingle(),
+                MinY = root.GetProperty("minY").GetSingle(), MaxY = root.GetProperty("maxY").GetSingle(),
+                SceneSha256 = root.GetProperty("sceneSha256").GetString() ?? "",
+                NavigationSha256 = root.GetProperty("navigationSha256").GetString() ?? "",
+                ImageSha256 = root.GetProperty("imageSha256").GetString() ?? ""
+            };
+            if (map.Width is < 1 or > 8192 || map.Height is < 1 or > 8192 || !float.IsFinite(map.MinX + map.MaxX + map.MinY + map.MaxY)
+                || map.MaxX <= map.MinX || map.MaxY <= map.MinY || !HashValid(map.SceneSha256) || !HashValid(map.NavigationSha256) || !HashValid(map.ImageSha256))
+                throw new InvalidDataException("Invalid independent minimap registration.");
+            return map;
+        }
+        catch (Exception exception) when (exception is System.Text.Json.JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            throw new InvalidDataException("Malformed independent minimap registration.", exception);
+        }
+    }
     public void Verify(byte[] scene, byte[] navigation, byte[] image)
     {
         // Size caps run before hashing so oversized input is rejected without hashing it; any byte

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Graphics;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace RenraDex.Game.Rendering.IndependentWorld3D;
 

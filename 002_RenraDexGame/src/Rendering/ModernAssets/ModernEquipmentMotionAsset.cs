@@ -125,11 +125,11 @@ public sealed class ModernEquipmentMotionAsset
     {
         DependencyReader reader=new(directory,snapshots,token);Func<ModernAssetFile,byte[]> owned=file=>reader.Read(file);
         // The motion definition must name the same asset, revision, body profile and rig as the
-        // equipment, and every component must be attached in Static mode.
+        // equipment, and every component must be skinned.
         ModernEquipmentMotionDefinition definition=ModernEquipmentMotionDefinition.Parse(owned(owner.Variant.Motion));
         if(definition.AssetId!=owner.Definition.AssetId||definition.Revision!=owner.Definition.Revision||
             definition.BodyProfile!=owner.Variant.BodyProfile||definition.RigSignature!=owner.Variant.RigSignature||
-            owner.Variant.Components.Any(c=>c.Mode!=ModernAttachmentMode.Static))throw Bad("Motion identity or attachment differs from equipment.");
+            owner.Variant.Components.Any(c=>c.Mode!=ModernEquipmentMode.Skinned))throw Bad("Motion identity or attachment differs from equipment.");
         reader.Validate(definition.Combinations.SelectMany(c=>c.Lods).SelectMany(Dependencies)
             .Concat(owner.Variant.Lods.Select(l=>l.File)).Append(owner.Variant.Model));
         // A first, declared-size check on distinct bake files; decoded resident sizes are checked

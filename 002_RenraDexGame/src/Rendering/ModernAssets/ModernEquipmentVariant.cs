@@ -1,6 +1,4 @@
 using RenraDex.Core.Modern;
-using RenraDex.Core.Rendering.Sdk;
-using RenraDex.Core.Rendering.Skeletal;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;

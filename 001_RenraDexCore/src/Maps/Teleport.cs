@@ -70,4 +70,7 @@ public class Teleport
     /// <summary>Sound played on use.</summary>
     [JsonPropertyName("sound")]
     public string? Sound { get; set; }
+
+    /// <summary>Whether the cell lies in the zone (X..X+Width-1, Y..Y+Height-1).</summary>
+    public bool Contains(int x, int y) => x >= X && x < X + Width && y >= Y && y < Y + Height;
 }

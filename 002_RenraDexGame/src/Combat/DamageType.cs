@@ -10,7 +10,7 @@ namespace RenraDex.Game.Combat
     public enum DamageType
     {
         /// <summary>
-        /// Values are implicit, 0 to 10. Inserting a member shifts every later one, so add new
+        /// Values are implicit, 0 to 12. Inserting a member shifts every later one, so add new
         /// types at the end.
         /// </summary>
         Physical,
@@ -23,6 +23,8 @@ namespace RenraDex.Game.Combat
         Poison,
         Experience,
         Outgoing,
-        OutgoingCritical
+        OutgoingCritical,
+        Self,
+        SelfCritical
     }
 }

@@ -297,7 +297,7 @@ public class HybridContentProvider : IBoundedContentProvider
     {
         // Validation runs before the retired check so malformed or escaping paths throw here
         // rather than quietly returning false.
-        BoundedContentPath.ValidateRelative(relativePath, allowRoot: false);
+        BoundedContentPath.ValidateRelative(relativePath, allowEmpty: false);
         if (ProductionContentPolicy.IsRetired(relativePath)) return false;
         if (_looseFiles.Exists(relativePath)) return true;
         var (chunk, path) = GetStrictChunkForPath(relativePath);
@@ -307,7 +307,7 @@ public class HybridContentProvider : IBoundedContentProvider
     public Stream OpenReadBounded(string relativePath, long maxBytes)
     {
         if (maxBytes < 0) throw new ArgumentOutOfRangeException(nameof(maxBytes));
-        BoundedContentPath.ValidateRelative(relativePath, allowRoot: false);
+        BoundedContentPath.ValidateRelative(relativePath, allowEmpty: false);
         if (ProductionContentPolicy.IsRetired(relativePath)) return null;
         FileStream loose = null;
         // Path is joined under RootPath directly instead of through LooseFileProvider, so a
@@ -329,7 +329,7 @@ public class HybridContentProvider : IBoundedContentProvider
 
     public IEnumerable<string> EnumerateFilesUnder(string relativeDirectory)
     {
-        BoundedContentPath.ValidateRelative(relativeDirectory, allowRoot: true);
+        BoundedContentPath.ValidateRelative(relativeDirectory, allowEmpty: true);
         if (ProductionContentPolicy.IsRetired(relativeDirectory)) return Array.Empty<string>();
         var prefix = relativeDirectory.Length == 0 ? "" : relativeDirectory + "/";
         var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -337,7 +337,7 @@ public class HybridContentProvider : IBoundedContentProvider
         {
             // Prefixes are validated each call; a stored prefix that fails validation throws
             // instead of being skipped.
-            var normalizedChunkPrefix = BoundedContentPath.ValidateRelative(chunkPrefix, allowRoot: false);
+            var normalizedChunkPrefix = BoundedContentPath.ValidateRelative(chunkPrefix, allowEmpty: false);
             // isInside: the requested folder lies within this chunk, e.g. "terrain/maps" under
             // chunk "terrain" gives sub-path "maps".
             var isInside = relativeDirectory.StartsWith(normalizedChunkPrefix + "/", StringComparison.OrdinalIgnoreCase);
@@ -370,7 +370,7 @@ public class HybridContentProvider : IBoundedContentProvider
         var subPath = "";
         foreach (var (prefix, chunk) in _chunks)
         {
-            var normalizedPrefix = BoundedContentPath.ValidateRelative(prefix, allowRoot: false);
+            var normalizedPrefix = BoundedContentPath.ValidateRelative(prefix, allowEmpty: false);
             if (!relativePath.StartsWith(normalizedPrefix + "/", StringComparison.OrdinalIgnoreCase)) continue;
             if (found != null) throw new InvalidDataException("Overlapping chunk prefixes are ambiguous for exact reads.");
             found = chunk;

@@ -1,5 +1,6 @@
 using RenraDex.Core.Content;
 using RenraDex.Core.Models;
+using RenraDex.Game.Rendering;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace RenraDex.Game.Content;

@@ -527,18 +527,18 @@ public class MapEditorPanel : IDisposable
     {
         _uploading = false;
         // A rejected upload resets progress to 0, so a later attempt starts from an empty bar.
-        _uploadProgress = result == MsgMapUpload.ResultCode.Ok ? 1f : 0f;
+        _uploadProgress = result == MsgMapUpload.ResultCode.Success ? 1f : 0f;
 
         switch (result)
         {
-            case MsgMapUpload.ResultCode.Ok:
+            case MsgMapUpload.ResultCode.Success:
                 (string msg, Color color) = ($"Map {mapId} saved to server!", new Color(80, 200, 80));
                 SetUploadStatus(msg, color, 8.0f);
                 break;
-            case MsgMapUpload.ResultCode.Denied:
+            case MsgMapUpload.ResultCode.AuthFailure:
                 SetUploadStatus("Upload denied — insufficient permissions", new Color(200, 80, 80), 8.0f);
                 break;
-            case MsgMapUpload.ResultCode.Failed:
+            case MsgMapUpload.ResultCode.DataError:
                 SetUploadStatus("Upload failed — data verification error", new Color(200, 80, 80), 8.0f);
                 break;
             case MsgMapUpload.ResultCode.IoError:

@@ -1114,7 +1114,7 @@ namespace RenraDex.Game.Maps
         /// <summary>
         /// Converts screen coordinates to entity tile coordinates.
         /// </summary>
-        public (int X, int Y) ScreenToEntity(Vector2 screenPos)
+        public (int entityX, int entityY) ScreenToEntity(Vector2 screenPos)
         {
             var worldPos = ScreenToWorld(screenPos);
             return WorldToEntity(worldPos);

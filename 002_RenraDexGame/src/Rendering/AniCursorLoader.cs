@@ -365,7 +365,7 @@ public class AniCursorLoader
                 byte a = reader.ReadByte();
                 // The palette's fourth byte is reserved, so palette colours are forced to opaque
                 // and transparency comes only from the AND mask.
-                palette[i] = new Color(r, g, b, 255);
+                palette[i] = new Color(r, g, b, (byte)255);
             }
         }
 
@@ -419,7 +419,7 @@ public class AniCursorLoader
                                 byte blue = xorData[byteOffset + 0];
                                 byte green = xorData[byteOffset + 1];
                                 byte red = xorData[byteOffset + 2];
-                                pixel = new Color(red, green, blue, 255);
+                                pixel = new Color(red, green, blue, (byte)255);
                             }
                         }
                         break;

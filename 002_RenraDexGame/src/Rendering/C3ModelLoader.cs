@@ -445,8 +445,8 @@ namespace RenraDex.Game.Rendering
                 var normal = Vector3.Up; // Default normal
 
                 // Only the low 8 bits of each bone index are kept; 0x1FF becomes 0xFF.
-                var idx0 = v.BoneIndex0 & 0xFF;
-                var idx1 = v.BoneIndex1 & 0xFF;
+                var idx0 = (int)(v.BoneIndex0 & 0xFF);
+                var idx1 = (int)(v.BoneIndex1 & 0xFF);
                 var w0 = v.BoneWeight0;
                 var w1 = v.BoneWeight1;
                 var sum = w0 + w1;
@@ -574,7 +574,7 @@ namespace RenraDex.Game.Rendering
             return dt < 1f && dr < 0.05f;
         }
 
-        private LoadedAnimation CreateAnimation(DirectC3Loader.LoadedAnimation c3Anim)
+        internal LoadedAnimation CreateAnimation(DirectC3Loader.LoadedAnimation c3Anim)
         {
             // An animation with no keyframes gives null, and callers then build no skeleton from
             // it.
@@ -640,7 +640,7 @@ namespace RenraDex.Game.Rendering
         /// Bones are flat with no parents and are named by position; the bind pose is the first
         /// keyframe's matrix, and bones past its matrix count keep identity.
         /// </summary>
-        private LoadedSkeleton CreateSkeletonFromAnimation(DirectC3Loader.LoadedAnimation c3Anim)
+        internal LoadedSkeleton CreateSkeletonFromAnimation(DirectC3Loader.LoadedAnimation c3Anim)
         {
             var skeleton = new LoadedSkeleton();
 
@@ -736,7 +736,7 @@ namespace RenraDex.Game.Rendering
         /// Both matrix types share the row-vector layout with translation in M41 to M43, so the
         /// values are copied one to one.
         /// </summary>
-        private Microsoft.Xna.Framework.Matrix ConvertMatrix(Matrix4x4 m)
+        internal Microsoft.Xna.Framework.Matrix ConvertMatrix(Matrix4x4 m)
         {
             return new Microsoft.Xna.Framework.Matrix(
                 m.M11, m.M12, m.M13, m.M14,
@@ -768,8 +768,8 @@ namespace RenraDex.Game.Rendering
                 var v = c3Mesh.Vertices[i];
                 var position = new Vector3(v.Position0.X, v.Position0.Y, v.Position0.Z);
                 var normal = Vector3.Up;
-                var idx0 = v.BoneIndex0 & 0xFF;
-                var idx1 = v.BoneIndex1 & 0xFF;
+                var idx0 = (int)(v.BoneIndex0 & 0xFF);
+                var idx1 = (int)(v.BoneIndex1 & 0xFF);
                 var w0 = v.BoneWeight0;
                 var w1 = v.BoneWeight1;
                 var sum = w0 + w1;

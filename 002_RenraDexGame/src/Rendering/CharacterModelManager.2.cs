@@ -138,7 +138,7 @@ namespace RenraDex.Game.Rendering
                 {
                     // uploadMesh is false because the base meshes were already uploaded when the
                     // model was first finalized. Only the LOD data is outstanding.
-                    _resourceManager.GltfLoader.FinalizeGpuResources(lodModel, uploadMesh: false);
+                    _resourceManager.GltfLoader.FinalizeGpuResources(lodModel);
                     lodUploaded++;
                 }
                 // LODs live on model.LodMeshes; per-NPC ModelSwap state points at them, so existing
@@ -598,7 +598,7 @@ namespace RenraDex.Game.Rendering
                     var gpuSw = Stopwatch.StartNew();
                     if (result.ParsedModernModel != null)
                     {
-                        _resourceManager.GltfLoader.FinalizeGpuResources(result.ParsedModernModel, uploadMesh: true);
+                        _resourceManager.GltfLoader.FinalizeGpuResources(result.ParsedModernModel);
                         data.Model = result.ParsedModernModel;
                         // The texture is the first mesh texture found. If none is found, the first
                         // one among the LOD meshes is used. It may stay null.
@@ -625,7 +625,7 @@ namespace RenraDex.Game.Rendering
                     {
                         // With no parsed model, the model is loaded again synchronously on the
                         // main thread. LOD GPU upload is deferred.
-                        var (modernNpcModel, npcTexture) = _resourceManager.LoadNpcModel(result.LookfaceId, uploadLodGpu: false);
+                        var (modernNpcModel, npcTexture) = _resourceManager.LoadNpcModel(result.LookfaceId);
                         data.Model = modernNpcModel;
                         data.Texture = npcTexture;
                     }

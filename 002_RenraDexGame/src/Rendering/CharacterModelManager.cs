@@ -1,10 +1,7 @@
 using RenraDex.Core;
 using RenraDex.Core.Content;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Data;
-using RenraDex.Core.Network.Packets.World;
 using RenraDex.Game.Rendering.Animation;
-using RenraDex.Game.Rendering.Shaders;
 using RenraDex.Game.Rendering.Cloth;
 using RenraDex.Game.UI;
 using System;

@@ -6,7 +6,6 @@ using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using RenraDex.Game.Core;
 
 namespace RenraDex.Game.Rendering
 {
@@ -82,15 +81,22 @@ namespace RenraDex.Game.Rendering
         FightStance = 109,
         CastStart = 110,
         CastLoop = 111,
+        Cast1 = 112,
+        Cast3 = 113,
         CastEnd = 115,
+        Defend = 119,
         Hit = 120,
         HitBack = 121,
+        Wounded = 124,
         Death = 125,
         DeathLoop = 126,
         MountIdle = 130,
         MountWalk = 131,
         MountRun = 132,
         Sit = 140,
+        Stand1 = 141,
+        Stand2 = 142,
+        GetDown = 143,
         Pickup = 150,
         Emote1 = 160,
         Emote2 = 170,

@@ -728,7 +728,7 @@ public class CombatEffectSystem
         // Item id 0 means no weapon, so quality is not looked up and the default tint is used.
         if (weaponItemId > 0)
         {
-            int quality = RenraDex.Core.Models.Items.GameItem.GetQuality(weaponItemId);
+            var quality = RenraDex.Core.Models.Items.GameItem.GetQuality(weaponItemId);
             slashColor = WeaponEffectHelper.GetQualityColor(quality);
         }
         else
@@ -765,11 +765,11 @@ public class CombatEffectSystem
         var attackerWorldPixel = EntityToWorldPixels(attackerX, attackerY);
         
         // Get weapon category ID and determine slash type
-        int categoryId = WeaponEffectHelper.GetWeaponCategory(weaponItemId);
+        var categoryId = WeaponEffectHelper.GetWeaponCategory(weaponItemId);
         SlashEffectType slashType = WeaponEffectHelper.GetSlashType(categoryId);
         
         // Get quality color based on weapon quality
-        int quality = RenraDex.Core.Models.Items.GameItem.GetQuality(weaponItemId);
+        var quality = RenraDex.Core.Models.Items.GameItem.GetQuality(weaponItemId);
         Color slashColor = WeaponEffectHelper.GetQualityColor(quality);
         
         // Stop if no valid slash type (e.g., unknown weapon)

@@ -89,7 +89,7 @@ internal sealed class CompactCompanionInstance
             throw new InvalidOperationException("Compact render layout changed after attachment.");
         playback.PreparePoseForDraw();
         var source = Sample(playback.Animator);
-        var hairOverride = playback.PrepareHairPoseForDrawGpu(source, world, requireGpu: true);
+        var hairOverride = playback.PrepareHairPoseForDrawGpu(source, world, allowGpu: true);
         var frame = playback.PreparedHairGpuFrame;
         if (frame?.IsReady == true && playback.Hair is not null)
         {

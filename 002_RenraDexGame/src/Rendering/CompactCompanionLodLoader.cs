@@ -52,9 +52,9 @@ public static class CompactCompanionLodLoader
     private static LoadedMesh Create(
         LoadedMesh source, int[] anchors, int[] indices)
     {
-        // Always builds LOD level 2 with the bind translation's final Y forced to zero.
+        // Always builds LOD level 2 with no normal offset.
         return CompanionLodAsset.CreateMesh(
-            source, 2, anchors, indices, bindTranslationFinalY: 0f);
+            source, 2, anchors, indices, normalOffset: 0f);
     }
 
     /// <summary>Validates and installs a complete, atomic LOD2 array before GPU upload.</summary>

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using RenraDex.Game.Rendering.Billboards;
 using RenraDex.Game.UI;
 using RenraDex.Core.Content;
 

@@ -10,7 +10,6 @@ using RenraDex.Core;
 using RenraDex.Core.Maps;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Rendering.Effects;
-using RenraDex.Game.Utilities;
 
 namespace RenraDex.Game.Rendering
 {

@@ -1,9 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using RenraDex.Game.Animation;
-using RenraDex.Game.Core;
 using RenraDex.Game.UI;
-using RenraDex.Game.Input;
 
 namespace RenraDex.Game.Rendering
 {

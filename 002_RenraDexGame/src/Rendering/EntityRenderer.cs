@@ -1,6 +1,4 @@
 using System.IO;
-using RenraDex.Core.Net.Packets;
-using RenraDex.Game.Rendering.Attachments;
 using RenraDex.Game.Rendering.Effects;
 using RenraDex.Game.Rendering.Hair;
 using Microsoft.Xna.Framework;

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Rendering.DataSources;
 
 namespace RenraDex.Game.Rendering
 {
@@ -23,6 +22,8 @@ namespace RenraDex.Game.Rendering
         Back = 4,
         Mount = 5,
         Garment = 6,
-        Effect = 7
+        Effect = 7,
+        /// <summary>No slot; never stored, skipped by the draw loop.</summary>
+        None = -1
     }
 }

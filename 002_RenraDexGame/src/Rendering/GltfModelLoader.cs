@@ -726,7 +726,7 @@ public class GltfModelLoader
     /// Create a LoadedAnimation from a glTF Animation.
     /// Samples bone transforms at each keyframe.
     /// </summary>
-    private LoadedAnimation? CreateAnimation(Animation gltfAnim, Dictionary<int, int>? jointMap)
+    private LoadedAnimation? CreateAnimation(SharpGLTF.Schema2.Animation gltfAnim, Dictionary<int, int>? jointMap)
     {
         using var _metrics = CompanionLoadMetrics.Measure("animation.convert");
         if (gltfAnim.Channels.Count == 0) return null;
@@ -1669,7 +1669,7 @@ public class GltfModelLoader
             decodedColorPixels += (long)info.Width * info.Height;
             if (decodedColorPixels > 16777216L) throw new InvalidDataException("Color textures exceed the 64 MiB decoded package budget.");
             cancellationToken.ThrowIfCancellationRequested();
-            using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(new SixLabors.ImageSharp.Formats.DecoderOptions { MaxFrames = 1 }, encoded);
+            using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(encoded);
             // For MASK materials, the authored embedded image supplies the alpha that each
             // replacement pixel must reproduce exactly.
             using var sourceMask = masked ? ReadEquipmentMask(root, gltf, authenticatedGlb, jsonLength, image.Width, image.Height) : null;
@@ -1729,9 +1729,9 @@ public class GltfModelLoader
             (long)offset + length > BinaryPrimitives.ReadUInt32LittleEndian(glb.Span[binary..(binary + 4)]) || (long)binary + 8 + offset + length > glb.Length)
             throw new InvalidDataException("MASK source image is outside its authenticated GLB.");
         var encoded = glb.Span.Slice(binary + 8 + offset, length);
-        var info = SixLabors.ImageSharp.Image.Identify(encoded);
+        var info = SixLabors.ImageSharp.Image.Identify(encoded.ToArray());
         if (info == null || info.Width != width || info.Height != height) throw new InvalidDataException("MASK source and replacement dimensions must match.");
-        return SixLabors.ImageSharp.Image.Load<Rgba32>(new SixLabors.ImageSharp.Formats.DecoderOptions { MaxFrames = 1 }, encoded);
+        return SixLabors.ImageSharp.Image.Load<Rgba32>(encoded);
     }
 
     public ModelGpuUploadPlan CreateGpuUploadPlan(LoadedModel model, System.Threading.CancellationToken cancellationToken = default) =>

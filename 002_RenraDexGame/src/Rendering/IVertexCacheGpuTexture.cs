@@ -4,11 +4,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
-using RenraDex.Game.Core;
-using RenraDex.Game.Rendering.DMaps;
+using HalfVector4 = Microsoft.Xna.Framework.Graphics.PackedVector.HalfVector4;
 using RenraDex.Game.Rendering.ModernAssets;
-using RenraDex.Game.Rendering.Native;
-using RenraDex.Game.World.Map;
 
 namespace RenraDex.Game.Rendering;
 

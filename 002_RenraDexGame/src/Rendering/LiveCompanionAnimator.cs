@@ -238,7 +238,7 @@ public sealed class LiveCompanionAnimator
         // A fresh instance each time cloth is enabled; a model without cloth physics data gets
         // null even when requested.
         Cloth = enabled && _model.ClothPhysics != null
-            ? new LiveClothInstance(_model.ClothPhysics)
+            ? new LiveClothInstance(_model.ClothPhysics, _model.ClothPhysics.Material)
             : null;
         _clothDeltaTime = 0;
     }
@@ -613,7 +613,7 @@ public sealed class LiveCompanionAnimator
         _surfaceDeltaTime = 0;
         // The cloth solver is recreated rather than continued across the discontinuity.
         if (ClothRequested && _model.ClothPhysics != null)
-            Cloth = new LiveClothInstance(_model.ClothPhysics);
+            Cloth = new LiveClothInstance(_model.ClothPhysics, _model.ClothPhysics.Material);
         Hair?.Reset();
         PreparedHairGpuFrame = null;
         _hairDeltaTime = 0;
@@ -758,7 +758,7 @@ public sealed class LiveCompanionAnimator
         _compactPose?.Advance(seconds);
         // A non-looping clip is not played again once its final sample
         // latches, so return to the promised locomotion here.
-        Animator.Update(seconds, advancePlaybackTimers: true);
+        Animator.Update(seconds);
         // While airborne the jump clip is driven by gameplay progress and paused; after landing it
         // returns to locomotion at the recovery fraction.
         if (State == "Jump" && _gameplayInitialized)

@@ -98,7 +98,7 @@ public sealed class LiveCompanionAssetSlot : IDisposable
                         selected = authenticated;
                     }
                     using (CompanionLoadMetrics.Measure("slot.structureValidation"))
-                        _profile.ValidateStructure(model, selected);
+                        _profile.ValidateStructure(model, selected, requireReady: false);
                     if (selected.Full)
                     {
                         using var cacheSpan = CompanionLoadMetrics.Measure("slot.cachePreparation");

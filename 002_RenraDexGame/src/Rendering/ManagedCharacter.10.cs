@@ -5,12 +5,10 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using RenraDex.Core.ThreeDSphere;
 using RenraDex.Core;
-using RenraDex.Core.Logic;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Models.Enums;
 using RenraDex.Game.UI;
+using RenraDex.Game.Content;
 
 namespace RenraDex.Game.Rendering
 {
@@ -163,7 +161,7 @@ namespace RenraDex.Game.Rendering
             {
                 // The null-forgiving operator only silences the nullable warning. A null clip is
                 // passed on purpose to clear the animator.
-                _animator.SetAnimation(null!);
+                _animator.SetAnimation((LoadedAnimation)null!);
                 // Speed goes back to normal so the next clip doesn't inherit a previous speed.
                 _animator.AnimationSpeed = 1f;
             }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using RenraDex.Core;
 using RenraDex.Game.Content;
-using RenraDex.Game.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

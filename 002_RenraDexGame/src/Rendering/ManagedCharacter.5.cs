@@ -5,7 +5,6 @@ using RenraDex.Game.Rendering.Animation;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using RenraDex.Core;
-using RenraDex.Core.Models.Animation;
 using RenraDex.Core.Models.C3;
 
 namespace RenraDex.Game.Rendering
@@ -404,13 +403,13 @@ namespace RenraDex.Game.Rendering
         /// <summary>
         /// Sets the current animation based on animation type and progress.
         /// </summary>
-        public void SetAnimation(AnimationType animation, float normalizedProgress = -1f, float animationSpeed = 1f, bool force = false)
+        public void SetAnimation(AnimationType animation, float normalizedProgress = -1f, float speedMod = 1f, bool force = false)
         {
             // Bodies that are not Modern, or have no animations, go through the legacy async path,
             // and none of the logic below runs for them.
             if (_bodyModel?.SourceFormat != ModelSourceFormat.Modern || !_bodyModel.HasAnimations)
             {
-                SetLegacyAnimationAsync(animation, normalizedProgress, animationSpeed, force);
+                SetLegacyAnimationAsync(animation, normalizedProgress, speedMod, force);
                 return;
             }
 
@@ -505,7 +504,7 @@ namespace RenraDex.Game.Rendering
             // Set animation speed from packet (or default)
             if (_animator != null)
             {
-                _animator.AnimationSpeed = animationSpeed;
+                _animator.AnimationSpeed = speedMod;
             }
 
             // Handle progress for jump animation

@@ -4,11 +4,7 @@ using RenraDex.Core.Models.Items;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using RenraDex.Game.Entities;
-using RenraDex.Game.Gameplay;
-using RenraDex.Game.Configuration;
 using RenraDex.Game.UI;
-using RenraDex.Core.Packets;
 
 namespace RenraDex.Game.Rendering;
 

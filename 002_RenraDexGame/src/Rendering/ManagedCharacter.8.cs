@@ -5,33 +5,12 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using RenraDex.Core;
-using RenraDex.Core.Config;
 using RenraDex.Game;
-using RenraDex.Game.State;
-using RenraDex.Game.System.Equipment;
 using RenraDex.Game.Rendering.Effects;
-using RenraDex.Game.Path;
 using RenraDex.Game.UI;
-using RenraDex.Game.Assets;
 
-using RenraDex.Game.Chat;
-using RenraDex.Game.Chat.Channel;
-using RenraDex.Game.Chat.Logic;
-using RenraDex.Game.Chat.Panel;
-using RenraDex.Game.UI.HUD;
-using RenraDex.Game.Scenes.Login;
-using RenraDex.Game.Scenes.Enterance;
-using RenraDex.Game.Scenes.Select;
-using RenraDex.Game.Scenes.Game;
-using RenraDex.Game.Scenes.NPC;
-using RenraDex.Game.Scenes.Main;
-using RenraDex.Game.Scenes.Inventory;
-using RenraDex.Game.Scenes.Trade;
-using RenraDex.Game.Scenes.Terrain;
 
-using RenraDex.Asf;
 
-using RenraDex.World;
 using DiscordRPC;
 
 namespace RenraDex.Game.Rendering

@@ -7,6 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using RenraDex.Core;
 using RenraDex.Core.Models.C3;
 using RenraDex.Game.Rendering;
+using RenraDex.Game.Content;
 
 namespace RenraDex.Game.Rendering
 {

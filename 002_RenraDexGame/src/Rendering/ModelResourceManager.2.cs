@@ -1717,7 +1717,7 @@ public class ModelResourceManager : IDisposable
 
                 LogFile.Write($"[GLTF] TryLoadModernModel: Found modern model for mesh {meshId} at {path}");
                 // Load GLB directly without LOD duplication.
-                var singleModel = _gltfModelLoader.Load(path, generateLods: false);
+                var singleModel = _gltfModelLoader.Load(path, skipLodGeneration: true);
                 if (singleModel != null)
                 {
                     var texture = _gltfModelLoader.ExtractTextureFromFile(path);
@@ -1765,7 +1765,7 @@ public class ModelResourceManager : IDisposable
                 }
                 
                 LogFile.Write($"[GLTF] TryLoadModernEquipment: Found modern equipment for item {itemId} at {path}");
-                var equipModel = _gltfModelLoader.Load(path, generateLods: false);
+                var equipModel = _gltfModelLoader.Load(path, skipLodGeneration: true);
                 if (equipModel != null)
                 {
                     var texture = _gltfModelLoader.ExtractTextureFromFile(path);
@@ -1806,17 +1806,17 @@ public class ModelResourceManager : IDisposable
         {
             // The full-detail file becomes LOD 0, model_M becomes LOD 1, and model.glb becomes LOD
             // 2.
-            var fullModel = _gltfModelLoader.Load(fullPath, generateLods: true, cpuOnly: cpuOnly);
+            var fullModel = _gltfModelLoader.Load(fullPath, skipLodGeneration: false, cpuOnly: cpuOnly);
             if (fullModel != null)
             {
                 // Load Medium as LOD 1
                 LogFile.Write($"[GLTF] TryLoadModernNpcModel: Using file-based LODs for lookface {lookfaceId}");
-                var mediumModel = _gltfModelLoader.Load(mediumPath, generateLods: true, cpuOnly: cpuOnly);
+                var mediumModel = _gltfModelLoader.Load(mediumPath, skipLodGeneration: false, cpuOnly: cpuOnly);
                 if (mediumModel != null)
                     fullModel.LodMeshes[1] = mediumModel.Meshes;
 
                 // Load base model.glb as LOD 2 (Low quality)
-                var lowModel = _gltfModelLoader.Load(modelPath, generateLods: true, cpuOnly: cpuOnly);
+                var lowModel = _gltfModelLoader.Load(modelPath, skipLodGeneration: false, cpuOnly: cpuOnly);
                 if (lowModel != null)
                     fullModel.LodMeshes[2] = lowModel.Meshes;
 
@@ -1838,7 +1838,7 @@ public class ModelResourceManager : IDisposable
 
         // Single model (no file-based LODs)
         LogFile.Write($"[GLTF] TryLoadModernNpcModel: Found modern NPC model for lookface {lookfaceId} at {modelPath}");
-        var npcModel = _gltfModelLoader.Load(modelPath, generateLods: false, cpuOnly: cpuOnly);
+        var npcModel = _gltfModelLoader.Load(modelPath, skipLodGeneration: true, cpuOnly: cpuOnly);
         if (npcModel != null)
         {
             var texture = cpuOnly ? null : _gltfModelLoader.ExtractTextureFromFile(modelPath);
@@ -2311,13 +2311,6 @@ public class ModelResourceManager : IDisposable
         return texture ?? _missingTexture;
     }
 
-    internal sealed class LegacyAnimationResult
-    {
-        internal LegacyAnimationResult(LoadedAnimation? animation, bool embedded)
-        { Animation = animation; Embedded = embedded; }
-        internal LoadedAnimation? Animation { get; }
-        internal bool Embedded { get; }
-    }
     internal int LegacyAnimationGeneration { get; private set; }
     private CharacterTexturePreparationQueue<LegacyAnimationResult>? _legacyAnimations;
     private Dictionary<int, string>? _legacyMotionPaths;

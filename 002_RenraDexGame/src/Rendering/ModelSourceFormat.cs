@@ -4,9 +4,7 @@ using System.Buffers.Binary;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Rendering.Cloth;
 using RenraDex.Game.Rendering.ModernAssets;
-using RenraDex.Game.Rendering.Skeletal;
 using SharpGLTF.Schema2;
-using SharpGLTF.Geometry;
 
 namespace RenraDex.Game.Rendering
 {

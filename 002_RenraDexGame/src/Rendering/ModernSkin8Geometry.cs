@@ -25,6 +25,33 @@ public static partial class ModernSkin8Policy {
 		if (!CanUse(mesh, boneCount, false, true)) throw new ArgumentException("Mesh is not eligible for modern GPU skinning.");
 		return PackVertices(mesh, boneCount);
 	}
+	/// <summary>
+	/// Packs each source vertex with its eight influences; invalid slots (non-finite or
+	/// non-positive weight, joint outside 0..boneCount-1) are zeroed and the rest renormalised to 1,
+	/// as the CPU deformer does. A non-finite vertex or one with no usable influence throws.
+	/// </summary>
+	internal static ModernSkin8Vertex[] PackVertices(LoadedMesh mesh, int boneCount) {
+		var source = mesh.SourceVertices!; var influences = mesh.FullSkinInfluences!;
+		var result = new ModernSkin8Vertex[source.Length];
+		Span<float> joints = stackalloc float[8]; Span<float> weights = stackalloc float[8];
+		for (int i = 0; i < source.Length; i++) {
+			var v = source[i]; var influence = influences[i];
+			if (!Finite(v.Position) || !Finite(v.Normal)) throw new ArgumentException("Non-finite vertex in GPU skin mesh.");
+			float total = 0;
+			for (int slot = 0; slot < 8; slot++) {
+				float weight = influence.Weight(slot); int joint = influence.Joint(slot);
+				bool valid = float.IsFinite(weight) && weight > 0 && joint >= 0 && joint < boneCount;
+				joints[slot] = valid ? joint : 0; weights[slot] = valid ? weight : 0; total += weights[slot];
+			}
+			if (total <= 1e-8f) throw new ArgumentException("GPU skin vertex has no usable influence.");
+			for (int slot = 0; slot < 8; slot++) weights[slot] /= total;
+			result[i] = new ModernSkin8Vertex {
+				Position = v.Position, Normal = v.Normal, TextureCoordinate = v.TextureCoordinate,
+				Joints0 = new(joints[0], joints[1], joints[2], joints[3]), Joints1 = new(joints[4], joints[5], joints[6], joints[7]),
+				Weights0 = new(weights[0], weights[1], weights[2], weights[3]), Weights1 = new(weights[4], weights[5], weights[6], weights[7]) };
+		}
+		return result;
+	}
 	static bool Finite(Vector3 v) => float.IsFinite(v.X) && float.IsFinite(v.Y) && float.IsFinite(v.Z);
 }
 
@@ -36,6 +63,8 @@ public static partial class ModernSkin8Policy {
 public struct ModernSkin8Vertex : IVertexType {
 	public Vector3 Position; public Vector3 Normal; public Vector2 TextureCoordinate;
 	public Vector4 Joints0; public Vector4 Joints1; public Vector4 Weights0; public Vector4 Weights1;
+	/// <summary>Bytes per packed vertex.</summary>
+	public const int Stride = 96;
 	VertexDeclaration IVertexType.VertexDeclaration => Declaration;
 	public static readonly VertexDeclaration Declaration = new(
 		new VertexElement(0, VertexElementFormat.Vector3, VertexElementUsage.Position, 0),

@@ -273,12 +273,12 @@ public class MonsterAttackIndicatorSystem : IDisposable
         switch (packet.Type)
         {
             // Any other type is ignored.
-            case MsgMonsterAttackIndicator.IndicatorType.StartIndicator:
+            case MsgMonsterAttackIndicator.IndicatorType.Start:
                 StartIndicator(packet);
                 break;
             // Both the hit landing and a cancel end the warning at once, together with its sparks.
-            case MsgMonsterAttackIndicator.IndicatorType.ExecuteAttack:
-            case MsgMonsterAttackIndicator.IndicatorType.CancelIndicator:
+            case MsgMonsterAttackIndicator.IndicatorType.Execute:
+            case MsgMonsterAttackIndicator.IndicatorType.Cancel:
                 RemoveIndicator(packet.MonsterUID);
                 break;
         }

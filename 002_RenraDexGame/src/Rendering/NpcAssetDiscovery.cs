@@ -57,7 +57,7 @@ internal sealed class NpcAssetDiscovery : IDisposable
 
                     return ContentFile.DirectoryExists(Path.Combine(_contentRoot,
                         "models", "simulated", "npcs", meshId.ToString()))
-                        ? NpcAssetRoute.SimulatedMdx : NpcAssetRoute.Model;
+                        ? NpcAssetRoute.Simulated : NpcAssetRoute.Model;
                 }
                 catch (OperationCanceledException) { return NpcAssetRoute.Model; }
                 catch (Exception exception)

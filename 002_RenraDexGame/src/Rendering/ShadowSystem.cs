@@ -101,8 +101,8 @@ public class ShadowSystem
             FogEnabled = false
         };
         _modernSkin8 = new ModernSkin8Effect(graphicsDevice, _shadowEffect);
-        _hairGpu = new RenraDex.Game.Rendering.Hair.HairGpuEffect(graphicsDevice, _shadowEffect, gammaSRGB: null);
-        _cacheGpu = new CacheGpuEffect(graphicsDevice, _shadowEffect, gammaSRGB: null);
+        _hairGpu = new RenraDex.Game.Rendering.Hair.HairGpuEffect(graphicsDevice, _shadowEffect, alpha: null);
+        _cacheGpu = new CacheGpuEffect(graphicsDevice, _shadowEffect, alpha: null);
         // Stencil configuration for overlap suppression.
         // Stencil test = Equal against ref 0: a pixel already marked by an earlier shadow
         //   is skipped for all subsequent shadows.

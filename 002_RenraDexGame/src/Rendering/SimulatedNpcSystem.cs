@@ -540,9 +540,9 @@ namespace RenraDex.Game.Rendering
             // isn't loading yet.
             var idleKey = new ClipKey(meshId, bbDir, AnimClip.Idle);
             var idleClip = GetClip(idleKey);
-            // Request idle only when it is unknown or Unallocated; states already loading or
+            // Request idle only when it is unknown or Unloaded; states already loading or
             // resident are left to the streamer.
-            if (idleClip is null || idleClip.State == BillboardClipStreamer.ClipState.Unallocated)
+            if (idleClip is null || idleClip.State == BillboardClipStreamer.ClipState.Unloaded)
                 EnsureClipLoading(idleKey);
 
             // Idle residency gates everything below: with no idle atlas there is no frame size for
@@ -594,7 +594,7 @@ namespace RenraDex.Game.Rendering
                 // The salute load is requested only on hover, so salute atlases stream in for NPCs
                 // the cursor actually reaches.
                 var saluteClip = GetClip(saluteKey);
-                if (saluteClip is null || saluteClip.State == BillboardClipStreamer.ClipState.Unallocated)
+                if (saluteClip is null || saluteClip.State == BillboardClipStreamer.ClipState.Unloaded)
                     EnsureClipLoading(saluteKey);
             }
             var saluteAtlas = GetClip(saluteKey);

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using RenraDex.Core;
 using RenraDex.Core.Models.C3;
-using RenraDex.Game.Managers;
 using RenraDex.Game.Rendering.ModernAssets;
 
 namespace RenraDex.Game.Rendering;

@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using RenraDex.Game.UI;
-using RenraDex.Game.Rendering.DataSources;
 
 namespace RenraDex.Game.Rendering
 {

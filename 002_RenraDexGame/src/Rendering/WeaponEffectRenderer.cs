@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using RenraDex.Game.Core;
 using RenraDex.Game.Rendering;
 
 namespace RenraDex.Game.Rendering

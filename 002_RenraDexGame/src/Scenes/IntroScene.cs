@@ -508,7 +508,7 @@ namespace RenraDex.Game.Scenes
         private double _pollNowSec;
 
         // FPS detection (pauses updates while the device is rendering at low FPS)
-        private LowFpsDetector _fpsDetector = new LowFpsDetector(samples: 5, thresholdMs: 15, minUpdateHz: 28f, label: "Intro");
+        private LowFpsDetector _fpsDetector = new LowFpsDetector(sampleFrames: 5, fpsThreshold: 28f, sceneName: "Intro");
 
         /// <summary>
         /// This moves to fade-out only if neither a fade-out nor the transition has already

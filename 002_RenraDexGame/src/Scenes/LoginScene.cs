@@ -5,6 +5,8 @@ using Microsoft.Xna.Framework.Input;
 using RenraDex.Core;
 using RenraDex.Core.Content;
 using RenraDex.Core.Network.Connection;
+using RenraDex.Core.Network.Handlers;
+using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Content;
 using RenraDex.Game.Rendering;
@@ -15,9 +17,10 @@ namespace RenraDex.Game.Scenes;
 /// The login screen: the username/password form over the login background. Its art is prepared
 /// off the game thread and uploaded in bounded steps, so the disclaimer and intro scenes can
 /// preload it. A login scene made without a server sends the player to server select first;
-/// server select makes the one that connects.
+/// server select makes the one that connects. Signing in goes account server, Forward, game server
+/// and MsgLogin; NEW_ROLE opens character creation, ANSWER_OK and the hero open the world.
 /// </summary>
-public class LoginScene : Scene
+public partial class LoginScene : Scene
 {
     private readonly string? _serverIp;
     private readonly int _accountPort;
@@ -36,6 +39,10 @@ public class LoginScene : Scene
     private KeyboardState _previousKeys;
     private MouseState _previousMouse;
     private bool _textInputHooked;
+    private PacketRouter? _router;
+    private uint _accountId;
+    private MsgHeroInfo? _hero;
+    private Texture2D? _barTop, _barBottom;
 
     /// <summary>A login scene for the server chosen later in server select.</summary>
     public LoginScene(Game1 game) : base(game) { }
@@ -168,6 +175,13 @@ public class LoginScene : Scene
         ProcessAsyncLoadingExternal(4);
         if (PreloadMode || _serverIp == null) return;
         BGMManager.Instance.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
+        if (_hero != null && _network != null)
+        {
+            EnterWorld();
+            return;
+        }
+        if (_network is { IsConnected: false })
+            FailSignIn("The game server closed the connection.");
         _network?.ProcessPackets();
 
         var keys = Keyboard.GetState();
@@ -203,20 +217,90 @@ public class LoginScene : Scene
             return;
         }
         _status = "";
-        _network = new NetworkManager();
-        LogFile.Write($"[LoginScene] Connecting to account server {_serverIp}:{_accountPort}");
-        _connectTask = _network.ConnectAsync(_serverIp!, _accountPort).ContinueWith(task =>
-        {
-            if (task.IsFaulted)
-            {
-                LogFile.Error("[LoginScene] Account server unreachable: " + task.Exception?.GetBaseException().Message);
-                _status = "Could not reach the account server.";
-                _network.Dispose();
-                _network = null;
-                _connectTask = null;
-            }
-        });
+        _connectTask = Task.Run(() => SignInAsync(_username, _password));
     }
+
+    /// <summary>
+    /// The account server checks the password and forwards to the game server; after the key
+    /// exchange MsgLogin carries the forwarded key. A refusal shows the Forward's message.
+    /// </summary>
+    private async Task SignInAsync(string username, string password)
+    {
+        LogFile.Write($"[LoginScene] Signing in on account server {_serverIp}:{_accountPort}");
+        using var account = new AccountServerClient(_serverIp!, _accountPort);
+        if (!await account.LoginAsync(username, password, "PrivoNex"))
+        {
+            FailSignIn(account.ForwardResponse?.GetErrorMessage() ?? "Could not reach the account server.");
+            return;
+        }
+        var forward = account.ForwardResponse!;
+        ReconnectionState.StoreCredentials(username, password, _serverIp!, _accountPort, forward.Port, "");
+        _accountId = forward.StateOrType;
+
+        var network = new NetworkManager();
+        var client = new GameClient();
+        _router = new PacketRouter(client);
+        client.OnLoginResponse += OnLoginResponse;
+        // The packets after the hero wait in the queue for the world scene.
+        client.OnHeroInfo += hero => { _hero = hero; network.DeferRemainingPackets(); };
+        network.OnPacketReceived += RoutePacket;
+        var handshake = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        network.OnHandshakeComplete += () => handshake.TrySetResult(true);
+        network.OnDisconnected += () => handshake.TrySetResult(false);
+        bool connected;
+        try
+        {
+            LogFile.Write($"[LoginScene] Forwarded to game server {forward.IP}:{forward.Port}");
+            await network.ConnectAsync(forward.IP, forward.Port);
+            connected = await handshake.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+        catch (Exception ex)
+        {
+            LogFile.Error("[LoginScene] Game server unreachable: " + ex.Message);
+            connected = false;
+        }
+        if (!connected)
+        {
+            network.Dispose();
+            FailSignIn("Could not reach the game server.");
+            return;
+        }
+        network.SendRaw(new MsgLogin { Key = forward.Identifier, AccountHash = forward.StateOrType }.ToBytes());
+        _network = network;
+    }
+
+    private void RoutePacket(PacketReader reader) => _router?.Route((GamePackets)reader.PacketType, reader.Buffer);
+
+    private void OnLoginResponse(bool success, string message)
+    {
+        if (!success)
+        {
+            FailSignIn(message);
+            return;
+        }
+        if (message != "NEW_ROLE" || _network == null) return;
+        LogFile.Write("[LoginScene] New account: character creation");
+        _barTop ??= CreateBar(false);
+        _barBottom ??= CreateBar(true);
+        Game.SceneManager.PushScene(new NewBornVideoScene(Game, _network, _barTop, _barBottom, _accountId));
+    }
+
+    /// <summary>Shows the refusal on the form and lets the player try again.</summary>
+    private void FailSignIn(string message)
+    {
+        LogFile.Write("[LoginScene] Sign-in failed: " + message);
+        _status = message;
+        _network?.Dispose();
+        _network = null;
+        _hero = null;
+        _connectTask = null;
+    }
+
+    private Texture2D CreateBar(bool bottom) =>
+        Upload(LoginCurtainArt.StripWidth, LoginCurtainArt.Height, LoginCurtainArt.CreatePixels(bottom));
+
+    /// <summary>Hands the connection, the hero and the curtain textures to the world scene (LoginScene.World.cs).</summary>
+    partial void EnterWorld();
 
     public override void Draw(GameTime gameTime, SpriteBatch spriteBatch)
     {
@@ -258,6 +342,8 @@ public class LoginScene : Scene
         _button?.Dispose();
         _pressedButton?.Dispose();
         _background?.Dispose();
+        _barTop?.Dispose();
+        _barBottom?.Dispose();
         base.Dispose();
     }
 }

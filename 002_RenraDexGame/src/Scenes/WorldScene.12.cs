@@ -363,9 +363,9 @@ namespace RenraDex.Game.Scenes
                 {
                     foreach (var campfireData in _campfireNpcIds.Values)
                     {
-                        if (campfireData.NpcType == 0)
+                        if (campfireData.status == 0)
                         {
-                            var entityWorldPos = _mapRenderer.EntityToWorld(campfireData.WorldX, campfireData.WorldY);
+                            var entityWorldPos = _mapRenderer.EntityToWorld(campfireData.x, campfireData.y);
                             var screenPos = _mapRenderer.WorldToScreenNative(entityWorldPos);
                             _weatherSystem.RegisterGlowHole(screenPos, 3f, 1f);
                         }
@@ -434,10 +434,10 @@ namespace RenraDex.Game.Scenes
                 {
                     foreach (var campfireData in _campfireNpcIds.Values)
                     {
-                        if (campfireData.NpcType == 0)
+                        if (campfireData.status == 0)
                         {
                             var entityWorldPos = _mapRenderer.EntityToWorld(
-                                campfireData.WorldX, campfireData.WorldY);
+                                campfireData.x, campfireData.y);
                             var screenPos = _mapRenderer.WorldToScreenNative(entityWorldPos);
                             _weatherSystem.DrawLightSourceGlow(spriteBatch, screenPos,
                                 new Color(255, 150, 50), 3f);

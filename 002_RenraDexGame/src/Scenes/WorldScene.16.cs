@@ -477,7 +477,7 @@ namespace RenraDex.Game.Scenes
             foreach (var item in _sceneItems)
             {
                 var type = item.type;
-                var idx = item.idx;
+                var idx = item.index;
                 string sectionName = type switch
                 {
                     SceneItemType.Entity => "RenderPlayer",

@@ -38,7 +38,7 @@ public partial class WorldScene : Scene
             Class = 10
         });
         localState.SetLocalPlayerPosition(432, 260, 61002);
-        var scene = new WorldScene(game, new NetworkManager(independentPalace: true), localState, prepareViewer: false)
+        var scene = new WorldScene(game, new NetworkManager(localOnly: true), localState, qualarexOffline: false)
         {
             _independentPalaceLocal = true,
             _pendingServerTeleport = (61002, 432, 260)
@@ -69,7 +69,7 @@ public partial class WorldScene : Scene
         // revision, so the snapshot is read in the state that exchange sets up.
         _modernAppearanceRequested = true;
         HandleModernAppearanceCapabilities(new PacketReader(ModernAppearanceProtocol.EncodeCapabilities(
-            new ModernAppearanceCapabilities(true, ticket, _modernPlayers.Registry.CatalogRevision), prototypeAccepted: true)));
+            new ModernAppearanceCapabilities(true, ticket, _modernPlayers.Registry.CatalogRevision), server: true)));
         var snapshot = new ModernAppearanceSnapshot(
             ticket, local.UID, 1, 1, _modernPlayers.Registry.CatalogRevision,
             local.Body, local.Hair, 0, body.AssetId, body.Revision, body.Profile,

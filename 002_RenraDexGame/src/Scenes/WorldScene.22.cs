@@ -135,7 +135,7 @@ namespace RenraDex.Game.Scenes
             uint mesh,
             string name,
             RenraDex.Game.AI.ShopFlavorService.ShopArchetype archetype,
-            RenraDex.Core.Models.Items.ShopDefinition def)
+            RenraDex.Core.Models.Items.ShopDefinition def = null)
         {
             if (_chatBubbleDisplay == null) return;
 
@@ -228,7 +228,7 @@ namespace RenraDex.Game.Scenes
                 _qualarexDefaultSecond.MapID = controlledPlayer.MapID;
                 _qualarexAnimationResolved = _characterModelManager?.IsLiveQualarex3DReady ?? false;
 
-                if (_qualarexClothStage == ClothProbeStage.Prepare)
+                if (_qualarexClothStage == ClothProbeStage.Waiting)
                 {
                     // The probe gives up if the world and model aren't ready within 60 seconds of
                     // starting.

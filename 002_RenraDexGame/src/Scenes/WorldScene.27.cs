@@ -130,7 +130,7 @@ namespace RenraDex.Game.Scenes
             (_npcAssetDiscovery?.PendingCount ?? 0) > 0 ||
             _earlyNpcMeshList?.Count > 0;
 
-        private void QueueNpcAssetDiscovery(int meshId, int direction)
+        private void QueueNpcAssetDiscovery(int meshId, int direction = -1)
         {
             // The discovery object is created on first use, so HasPendingNpcAssetDiscovery reports
             // 0 until something is queued.

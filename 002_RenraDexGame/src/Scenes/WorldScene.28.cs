@@ -16,7 +16,6 @@ using RenraDex.Game.Rendering;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Audio.TTS;
 using RenraDex.Game.UI;
-using Spine; // Required for Spine animation
 using FontStashSharp;
 
 using RenraDex.Game.AI;

@@ -16,6 +16,7 @@ using RenraDex.Game.Maps;
 using RenraDex.Core.Movement;
 using RenraDex.Core.Models.Skills;
 using RenraDex.Core.Models.Items;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
 using RenraDex.Game.AI;
 
 namespace RenraDex.Game.Scenes
@@ -201,7 +202,7 @@ namespace RenraDex.Game.Scenes
                         // Remove campfire cover if a campfire NPC is removed
                         if (_campfireNpcIds.TryGetValue(action.Identity, out var _campInfo))
                         {
-                            var _campKey = (_campInfo.X, _campInfo.Y);
+                            var _campKey = (_campInfo.x, _campInfo.y);
                             if (_campfireCoverIds.TryGetValue(_campKey, out int _campCoverId))
                             {
                                 _composedCoverSystem?.RemoveCover(_campCoverId);
@@ -209,8 +210,8 @@ namespace RenraDex.Game.Scenes
                             }
                             for (int dy = -1; dy <= 1; dy++)
                                 for (int dx = -1; dx <= 1; dx++)
-                                    _worldState!.ClearEntityOccupancy(_campInfo.X + dx, _campInfo.Y + dy);
-                            _minimap?.RemoveCampfireMarker(_campInfo.X, _campInfo.Y);
+                                    _worldState!.ClearEntityOccupancy(_campInfo.x + dx, _campInfo.y + dy);
+                            _minimap?.RemoveCampfireMarker(_campInfo.x, _campInfo.y);
                             _campfireNpcIds.Remove(action.Identity);
                             DebugConsole.Instance.Log($"[Campfire] Removed campfire NPC UID={action.Identity}");
                         }

@@ -1,5 +1,6 @@
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
+using CharacterClass = RenraDex.Core.Models.Entities.CharacterClass;
 using RenraDex.Core.Models.Skills;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;

@@ -169,7 +169,7 @@ public partial class WorldScene : Scene
                         // A newly learned 10309 while chain bolt is active forces the chain bolt
                         // selection to be rebuilt.
                         if (wasBowSkillAware && _worldState?.LocalPlayer?.IsChainBoltActive == true)
-                            UpdateChainBoltSelection(localXpListFull: false, force: true);
+                            UpdateChainBoltSelection(wasActive: false, isActive: true);
                         DebugConsole.Instance.Log($"Spell learned/synced: ID={spellInfo.SpellId} Level={spellInfo.Level} Exp={spellInfo.Experience}");
                     }
                     else
@@ -493,7 +493,7 @@ public partial class WorldScene : Scene
                 else if (target.Damage > 0 && target.IsHit)
                 {
                     // Damage is reported before hit points are lowered below.
-                    OnDamageReceived(anim.CasterUID, target.UID, target.Damage);
+                    OnDamageReceived(anim.CasterUID, target.UID, target.Damage, MsgAttack.AttackEffect.Normal);
 
                     if (effectResource != null && _effectManager != null
                         && !missTargetUids.Contains(target.UID))

@@ -33,7 +33,7 @@ namespace RenraDex.Game.Scenes
             "04_Automatic_340x480",
         };
 
-        private static readonly (string Name, float RateScale)[] MotionStages =
+        private static readonly (string Name, float Duration)[] MotionStages =
         {
             ("Walk", 8f), ("Run", 7f), ("AttackLateSteps", 4f), ("Resume", 5f),
             ("Stop", 2f), ("JumpThenRun", 3f), ("TeleportReset", 2f),

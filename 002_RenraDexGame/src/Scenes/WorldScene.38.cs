@@ -8,6 +8,7 @@ using RenraDex.Core;
 using RenraDex.Core.Content;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Content;
 using RenraDex.Game.Rendering;

@@ -32,7 +32,7 @@ namespace RenraDex.Game.Scenes
 
         private int _motionStage = -1;
         private readonly List<object> _motionTrace = new List<object>();
-        private readonly Dictionary<uint, (Npc npc, ushort mesh)> _companionNpcObserved = new Dictionary<uint, (Npc, ushort)>();
+        private readonly Dictionary<uint, (Npc Npc, ushort Mesh)> _companionNpcObserved = new Dictionary<uint, (Npc, ushort)>();
         private readonly HashSet<uint> _companionNpcSeen = new HashSet<uint>();
         /// <summary>
         /// Empty until set, so no families are treated as cached before a measurement run starts.
@@ -103,7 +103,7 @@ namespace RenraDex.Game.Scenes
         private int _woodcuttingOverlayIndex = -1;
         private readonly HashSet<int> _cutStaticOverlays = new HashSet<int>();
         private readonly HashSet<int> _cutAnimatedOverlays = new HashSet<int>();
-        private readonly Dictionary<uint, (int npcType, int mapX, int mapY)> _campfireNpcIds = new Dictionary<uint, (int npcType, int mapX, int mapY)>();
+        private readonly Dictionary<uint, (int x, int y, int status)> _campfireNpcIds = new Dictionary<uint, (int x, int y, int status)>();
         private readonly Dictionary<(int worldX, int worldY), int> _campfireCoverIds = new Dictionary<(int worldX, int worldY), int>();
         /// <summary>World (tile) positions of campfires that have an active NPC.</summary>
         private readonly List<(int worldX, int worldY)> _campfireLabelPositions = new List<(int worldX, int worldY)>();

@@ -1,10 +1,73 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.Json;
+using RenraDex.Game.Rendering;
+using RenraDex.Core.Modern;
+using RenraDex.Core.Network.Packets;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
 
 namespace RenraDex.Game.Scenes;
 
 public partial class WorldScene
 {
+    /// <summary>Wire ids of the packets the world scene handles, as switch labels.</summary>
+    private static class PacketType
+    {
+        public const ushort MSG_APPEARANCE_CAPABILITIES = ModernAppearanceProtocol.CapabilitiesPacketId;
+        public const ushort MSG_APPEARANCE_SNAPSHOT = ModernAppearanceProtocol.SnapshotPacketId;
+        public const ushort MSG_USER_SPAWN = MsgSpawnPlayer.PacketId;
+        public const ushort MSG_MOVE = MsgWalk.PacketId;
+        public const ushort MSG_TALK = MsgMessage.PacketId;
+        public const ushort MSG_USER_ATTRIB = MsgHeroInfo.PacketId;
+        public const ushort MSG_ACTION = MsgAction.PacketId;
+        public const ushort MSG_ATTACK = MsgAttack.PacketId;
+        public const ushort MSG_ITEM_INFO = MsgItem.PacketId;
+        public const ushort MSG_ITEM_USAGE = MsgItemUsage.PacketId;
+        public const ushort MSG_NPC_INFO = MsgNpcInfo.PacketId;
+        public const ushort MSG_NPC_MESH_LIST = MsgNpcMeshList.PacketId;
+        public const ushort MSG_SOB_NPC_INFO = MsgSobNpcInfo.PacketId;
+        public const ushort MSG_NPC_DIALOG = MsgNpcDialog.PacketId;
+        public const ushort MSG_UPDATE = MsgUpdate.PacketId;
+        public const ushort MSG_ADDATTRIB = MsgAllot.PacketId;
+        public const ushort MSG_FLOOR_ITEM = MsgFloorItem.PacketId;
+        public const ushort MSG_WAREHOUSE = MsgWarehouse.PacketId;
+        public const ushort MSG_MAGIC_INFO = MsgMagicInfo.PacketId;
+        public const ushort MSG_MAGIC_EFFECT = MsgSpellAnimation.PacketId;
+        public const ushort MSG_MONSTER_ATTACK_INDICATOR = MsgMonsterAttackIndicator.PacketId;
+        public const ushort MSG_DAY_CYCLE_INFO = MsgDayCycleInfo.PacketId;
+        public const ushort MSG_MONSTER_LOCATE_RESPONSE = MsgMonsterLocate.ResponsePacketId;
+        public const ushort MSG_CHAT_TOKEN = MsgChatToken.PacketId;
+        public const ushort MSG_MATERIAL_LOG = (ushort)GamePackets.MaterialLog;
+        public const ushort MSG_OFFLINE_REWARDS_OFFER = (ushort)GamePackets.OfflineRewardsOffer;
+        public const ushort MSG_DAILY_REWARDS_OFFER = (ushort)GamePackets.DailyRewardsOffer;
+        public const ushort MSG_STREAK_LEADERBOARD_RESPONSE = (ushort)GamePackets.StreakLeaderboardResponse;
+        public const ushort MSG_ACHIEVEMENTS_RESPONSE = (ushort)GamePackets.AchievementsResponse;
+        public const ushort MSG_QUESTS_RESPONSE = (ushort)GamePackets.QuestsResponse;
+        public const ushort MSG_RECIPE_CATALOG_RESPONSE = (ushort)GamePackets.RecipeCatalogResponse;
+        public const ushort MSG_MONSTER_VOICE = (ushort)GamePackets.MonsterVoice;
+        public const ushort MSG_STRING_PACKET = MsgString.PacketId;
+        public const ushort MSG_SERVER_INFO = (ushort)GamePackets.MsgServerInfo;
+        public const ushort MSG_BATTLE_SKILL = (ushort)GamePackets.MsgWeaponSkill;
+        public const ushort MSG_CIVILIAN_ACTION_RESPONSE = MsgCivilianAction.PacketId;
+        public const ushort MSG_VOICE_DATA = MsgVoiceData.PacketId;
+        public const ushort MSG_TRADE = MsgTrade.PacketId;
+        public const ushort MSG_ITEM_VIEW = MsgItemView.PacketId;
+        public const ushort MSG_MAP_UPLOAD_ACK = MsgMapUpload.PacketId;
+        public const ushort MSG_ITEM_LOCK = (ushort)GamePackets.ItemLock;
+    }
+
+    /// <summary>Chat modes of the lines the world scene shows as banners or bubbles, by wire value.</summary>
+    private enum ChatMode : ushort
+    {
+        Talk = 2000,
+        Normal = 2001,
+        Trade = 2003,
+        Yell = 2004,
+        CenterTopMessage = 2011,
+        CenterBroadcast = 2017,
+        Dialog = 2101
+    }
+
     /// <summary>Option bytes of an NPC interaction request that end a step of the talk.</summary>
     private static class NpcInteractStep
     {
@@ -16,6 +79,52 @@ public partial class WorldScene
     private enum CompanionLoadState
     {
         NotRequested
+    }
+
+    /// <summary>Reads a numeric JSON property; false when it is missing or not a number.</summary>
+    private static bool TryGetDoubleProperty(JsonElement element, string name, out double value)
+    {
+        value = 0;
+        return element.TryGetProperty(name, out JsonElement property) &&
+               property.ValueKind == JsonValueKind.Number && property.TryGetDouble(out value);
+    }
+
+    // Picks from the weapon and appearance browsers change the local player's look.
+    private void OnWeaponBrowserPick(int itemId, bool isRightHand) =>
+        SyncEquipmentToLocalPlayer(isRightHand ? EquipmentSlot.RightHand : EquipmentSlot.LeftHand, (uint)itemId, 0);
+
+    private void OnAppearanceArmorPick(int itemId, ushort color) =>
+        SyncEquipmentToLocalPlayer(EquipmentSlot.Armor, (uint)itemId, color);
+
+    private void OnAppearanceHelmetPick(int itemId, ushort color) =>
+        SyncEquipmentToLocalPlayer(EquipmentSlot.Headgear, (uint)itemId, color);
+
+    private void OnAppearanceBodyTypePick(int bodyType)
+    {
+        // The model is updated first and the player Body second, so a missing model manager
+        // still lets the Body change go through.
+        _characterModelManager?.GetOrCreateCharacter(_worldState.LocalPlayer)?.SetDebugBodyType(bodyType);
+        _worldState.LocalPlayer.Body = (uint)bodyType;
+    }
+
+    private void OnAppearanceHairPick(ushort hairId)
+    {
+        // Hair is written before the refresh, because UpdateFromPlayer reads it from the player.
+        _worldState.LocalPlayer.Hair = hairId;
+        _characterModelManager?.GetOrCreateCharacter(_worldState.LocalPlayer)?.UpdateFromPlayer(_worldState.LocalPlayer);
+    }
+
+    private void ApplyBoneWeightVizToBoneOwners(bool on)
+    {
+        SkinnedModelRenderer.BoneWeightVisualizationMode = on;
+        // Synced to the browser's bone, so turning it on shows that bone right away.
+        SkinnedModelRenderer.HighlightedBoneIndex = _boneBrowserWindow.CurrentBoneIndex;
+    }
+
+    private void ApplySkeletonOverlayToBoneOwners(bool on)
+    {
+        ManagedCharacter.DrawSkeletonInSamePass = on;
+        ManagedCharacter.DrawSkeletonForUID = !on || _worldState.LocalPlayer == null ? 0u : _worldState.LocalPlayer.UID;
     }
 
     private sealed partial class mv

@@ -217,7 +217,7 @@ namespace RenraDex.Game.Scenes
         private CivilianChatterSystem _civilianChatterSystem;
 
         private Rendering.WeatherSystem _weatherSystem;
-        private WeatherZone _currentWeatherZone = WeatherZone.None;
+        private WeatherZone _currentWeatherZone = null;
         private Rendering.CityIntroEffect _cityIntroEffect;
         private Rendering.ComposedCoverSystem _composedCoverSystem;
 
@@ -300,7 +300,7 @@ namespace RenraDex.Game.Scenes
         private uint _hoveredMonsterUid;
 
         // Monster mesh screenshot state machine
-        private MonsterScreenshotState _monsterScreenshotState = MonsterScreenshotState.Off;
+        private MonsterScreenshotState _monsterScreenshotState = MonsterScreenshotState.Idle;
         private List<int> _monsterMeshIds = null;
         private int _monsterScreenshotIndex = 0;
         private int _monsterScreenshotWaitFrames = 0;
@@ -315,7 +315,7 @@ namespace RenraDex.Game.Scenes
         // NPC mesh screenshot state machine (same pattern as Monster)
         private Rendering.NpcAssetDiscovery _npcAssetDiscovery;
 
-        private NpcScreenshotState _npcScreenshotState = NpcScreenshotState.Off;
+        private NpcScreenshotState _npcScreenshotState = NpcScreenshotState.Idle;
         private List<int> _npcMeshIds = null;
         private int _npcScreenshotIndex = 0;
         private int _npcScreenshotWaitFrames = 0;

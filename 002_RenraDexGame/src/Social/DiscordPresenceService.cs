@@ -201,44 +201,44 @@ public class DiscordPresenceService : IDisposable
     }
 
     /// <summary>
-    /// Advanced, Elite and Supreme tiers collapse to one base name; any class not listed shows its
+    /// The base, Master and Star tiers collapse to one base name; any class not listed shows its
     /// enum name.
     /// </summary>
     private static string GetClassName(CharacterClass charClass) => charClass switch
     {
-        CharacterClass.TrojanAdvanced or
-        CharacterClass.TrojanElite or
-        CharacterClass.TrojanSupreme => "Trojan",
+        CharacterClass.Trojan or
+        CharacterClass.TrojanMaster or
+        CharacterClass.TrojanStar => "Trojan",
 
-        CharacterClass.WarriorAdvanced or
-        CharacterClass.WarriorElite or
-        CharacterClass.WarriorSupreme => "Warrior",
+        CharacterClass.Warrior or
+        CharacterClass.WarriorMaster or
+        CharacterClass.WarriorStar => "Warrior",
 
-        CharacterClass.ArcherAdvanced or
-        CharacterClass.ArcherElite or
-        CharacterClass.ArcherSupreme => "Archer",
+        CharacterClass.Archer or
+        CharacterClass.ArcherMaster or
+        CharacterClass.ArcherStar => "Archer",
 
-        CharacterClass.NinjaAdvanced or
-        CharacterClass.NinjaElite or
-        CharacterClass.NinjaSupreme => "Ninja",
+        CharacterClass.Ninja or
+        CharacterClass.NinjaMaster or
+        CharacterClass.NinjaStar => "Ninja",
 
-        CharacterClass.MonkAdvanced or
-        CharacterClass.MonkElite or
-        CharacterClass.MonkSupreme => "Monk",
+        CharacterClass.Monk or
+        CharacterClass.MonkMaster or
+        CharacterClass.MonkStar => "Monk",
 
-        CharacterClass.PirateAdvanced or
-        CharacterClass.PirateElite or
-        CharacterClass.PirateSupreme => "Pirate",
+        CharacterClass.Pirate or
+        CharacterClass.PirateMaster or
+        CharacterClass.PirateStar => "Pirate",
 
         CharacterClass.Taoist => "Taoist",
 
-        CharacterClass.FireTaoistAdvanced or
-        CharacterClass.FireTaoistElite or
-        CharacterClass.FireTaoistSupreme => "Fire Taoist",
+        CharacterClass.FireTaoist or
+        CharacterClass.FireTaoistMaster or
+        CharacterClass.FireTaoistStar => "Fire Taoist",
 
-        CharacterClass.WaterTaoistAdvanced or
-        CharacterClass.WaterTaoistElite or
-        CharacterClass.WaterTaoistSupreme => "Water Taoist",
+        CharacterClass.WaterTaoist or
+        CharacterClass.WaterTaoistMaster or
+        CharacterClass.WaterTaoistStar => "Water Taoist",
 
         _ => charClass.ToString()
     };

@@ -117,6 +117,12 @@ namespace RenraDex.Game.UI
 
         public bool IsVisible => _isVisible;
 
+        /// <summary>Opening shows a fresh report (no screenshot); closing hides it.</summary>
+        public bool Visible { get => _isVisible; set { if (value && !_isVisible) Show(); else if (!value) Hide(); } }
+
+        /// <summary>Gives the title field the keyboard focus, so typing goes to the report.</summary>
+        public void BringToFront() => _titleFocused = true;
+
         /// <summary>Optional PNG bytes (e.g. from a screen render target). When
         /// non-null, a small thumbnail preview + "Include screenshot" checkbox
         /// appears; the user can untick to skip uploading the image.</summary>

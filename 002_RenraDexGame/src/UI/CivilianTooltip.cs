@@ -1,4 +1,3 @@
-using RenraDex.Core.Constants;
 using RenraDex.Core.Models.Entities;
 using FontStashSharp;
 using Microsoft.Xna.Framework;

@@ -601,7 +601,7 @@ namespace RenraDex.Game.UI
                 // During compose, dim the stone slot as the stream of light leaves it.
                 float dimT = Math.Clamp(_animTime / 0.40f, 0f, 1f);
                 byte dim = (byte)(255 * dimT * 0.55f);
-                sb.Draw(pixel, stoneRect, new Color(0, 0, 0, dim));
+                sb.Draw(pixel, stoneRect, new Color(0, 0, 0, (int)dim));
             }
 
             // Streak during compose, marquee arrow otherwise.
@@ -698,12 +698,12 @@ namespace RenraDex.Game.UI
 
             // Soft outer halo around the channel.
             var accent = _theme.Palette.Gold;
-            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 5, color: new Color(accent.R, accent.G, accent.B, 18));
-            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 3, color: new Color(accent.R, accent.G, accent.B, 35));
-            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 2, color: new Color(accent.R, accent.G, accent.B, 70));
+            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 5, color: new Color((int)accent.R, accent.G, accent.B, 18));
+            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 3, color: new Color((int)accent.R, accent.G, accent.B, 35));
+            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 2, color: new Color((int)accent.R, accent.G, accent.B, 70));
 
             // Solid core line.
-            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 1, color: new Color(accent.R, accent.G, accent.B, 220));
+            DrawCapsule(sb, pixel, tailX, tipX, centerY, radius: 1, color: new Color((int)accent.R, accent.G, accent.B, 220));
 
             // Bright center shimmer.
             sb.Draw(pixel, new Rectangle(tailX + 1, centerY, span - 2, 1), new Color(255, 225, 160, 200));
@@ -742,7 +742,7 @@ namespace RenraDex.Game.UI
             // Triangular gold arrowhead beside the left slot.
             int headSize = 8;
             DrawFilledCircle(sb, pixel, tailX - headSize + 1, centerY, 7,
-                new Color(accent.R, accent.G, accent.B, 45));
+                new Color((int)accent.R, accent.G, accent.B, 45));
             for (int i = 0; i < headSize; i++)
             {
                 // The columns narrow from 16 px at the back to 2 px at the point, forming a

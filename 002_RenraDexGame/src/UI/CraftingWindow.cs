@@ -236,6 +236,21 @@ public class CraftingWindow : IUiSurface
         LogFile.Write($"[CraftingWindow] Opened for NPC ID: {npcId}, UID: {npcUid}");
     }
 
+    /// <summary>Opens the window with no NPC, as the inventory's craft button does.</summary>
+    public void Show() => Open(0);
+
+    /// <summary>The bag and equipped items the craft button hands over with the window.</summary>
+    public IReadOnlyList<GameItem> AvailableItems { get; private set; } = Array.Empty<GameItem>();
+
+    /// <summary>Sets <see cref="AvailableItems"/>.</summary>
+    public void SetInventoryItems(IEnumerable<GameItem> items) => AvailableItems = items.ToList();
+
+    /// <summary>The player the window crafts for.</summary>
+    public RenraDex.Core.Models.Entities.Player? CurrentPlayer { get; private set; }
+
+    /// <summary>Sets <see cref="CurrentPlayer"/>.</summary>
+    public void SetCurrentPlayer(RenraDex.Core.Models.Entities.Player player) => CurrentPlayer = player;
+
     /// <summary>
     /// Close the crafting window.
     /// </summary>

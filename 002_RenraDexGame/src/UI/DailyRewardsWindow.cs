@@ -78,6 +78,16 @@ public class DailyRewardsWindow : IUiSurface
         _isVisible = false;
     }
 
+    /// <summary>Shows or hides the window with the offer it holds.</summary>
+    public bool Visible { get => _isVisible; set => _isVisible = value; }
+
+    /// <summary>Asks the server for the current offer; its reply arrives through <see cref="Show"/>.</summary>
+    public void RequestData()
+    {
+        try { _networkManager.SendRaw(MsgDailyRewards.BuildQuery()); }
+        catch (Exception ex) { LogFile.Error("[DailyRewards] Query send failed: " + ex.Message); }
+    }
+
     public void Update(GameTime gameTime)
     {
         // With no offer there is nothing to show, so hover and click tracking stop.

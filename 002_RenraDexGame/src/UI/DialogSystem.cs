@@ -868,7 +868,7 @@ namespace RenraDex.Game.UI
             long session = System.Threading.Volatile.Read(ref _dialogSessionId);
             try
             {
-                await _serverTTSService!.SpeakAsync(text, npcMesh, animate: true, continueCheck: () => _isVisible && System.Threading.Volatile.Read(ref _dialogSessionId) == session);
+                await _serverTTSService!.SpeakAsync(text, npcMesh, isRelevant: () => _isVisible && System.Threading.Volatile.Read(ref _dialogSessionId) == session);
             }
             catch (Exception ex)
             {
@@ -1228,7 +1228,7 @@ namespace RenraDex.Game.UI
             try
             {
                 // Send message and get response (no hints)
-                string response = await _chatService!.SendMessageAsync(userMessage, includeHint: false);
+                string response = await _chatService!.SendMessageAsync(userMessage);
 
                 // Only the first 50 characters are logged.
                 LogFile.Write($"[LLM] Response received: {(response != null ? response.Substring(0, Math.Min(50, response.Length)) : "NULL")}");
@@ -2068,7 +2068,7 @@ namespace RenraDex.Game.UI
             string name = string.IsNullOrEmpty(_npcName) ? "NPC" : _npcName;
             byte a = alpha;
 
-            Microsoft.Xna.Framework.Color goldColor = new Microsoft.Xna.Framework.Color(220, 180, 100, a);
+            Microsoft.Xna.Framework.Color goldColor = new Microsoft.Xna.Framework.Color(220, 180, 100, (int)a);
             Microsoft.Xna.Framework.Color shadowColor = new Microsoft.Xna.Framework.Color(40, 30, 20, (int)(alpha * 0.5f));
 
             // Shadow
@@ -2127,7 +2127,7 @@ namespace RenraDex.Game.UI
 
                 default:
                     // Default golden name with shadow
-                    Microsoft.Xna.Framework.Color goldColorDefault = new Microsoft.Xna.Framework.Color(220, 180, 100, a);
+                    Microsoft.Xna.Framework.Color goldColorDefault = new Microsoft.Xna.Framework.Color(220, 180, 100, (int)a);
                     Microsoft.Xna.Framework.Color shadowColorDefault = new Microsoft.Xna.Framework.Color(40, 30, 20, (int)(alpha * 0.5f));
                     font.DrawText(spriteBatch, name, position + new Vector2(2, 2), shadowColorDefault);
                     font.DrawText(spriteBatch, name, position, goldColorDefault);
@@ -2370,14 +2370,14 @@ namespace RenraDex.Game.UI
             Microsoft.Xna.Framework.Color normalColor, highlightColor, shadowColor;
             if (_companionChatMode)
             {
-                normalColor = new Microsoft.Xna.Framework.Color(255, 255, 255, alpha);      // White text
-                highlightColor = new Microsoft.Xna.Framework.Color(220, 240, 255, alpha);   // Light blue highlight
+                normalColor = new Microsoft.Xna.Framework.Color(255, 255, 255, (int)alpha);      // White text
+                highlightColor = new Microsoft.Xna.Framework.Color(220, 240, 255, (int)alpha);   // Light blue highlight
                 shadowColor = new Microsoft.Xna.Framework.Color(0, 0, 0, (int)(alpha * 0.8f)); // Black shadow
             }
             else
             {
-                normalColor = new Microsoft.Xna.Framework.Color(230, 195, 120, alpha);      // Warm cream/beige
-                highlightColor = new Microsoft.Xna.Framework.Color(255, 220, 100, alpha);   // Golden highlight
+                normalColor = new Microsoft.Xna.Framework.Color(230, 195, 120, (int)alpha);      // Warm cream/beige
+                highlightColor = new Microsoft.Xna.Framework.Color(255, 220, 100, (int)alpha);   // Golden highlight
                 shadowColor = new Microsoft.Xna.Framework.Color(40, 30, 20, (int)(alpha * 0.5f));
             }
 
@@ -2423,7 +2423,7 @@ namespace RenraDex.Game.UI
                 {
                     if (_companionChatMode)
                     {
-                        Microsoft.Xna.Framework.Color lineColor = line.StartsWith("[You]:") ? new Microsoft.Xna.Framework.Color(160, 220, 255, alpha) : normalColor;
+                        Microsoft.Xna.Framework.Color lineColor = line.StartsWith("[You]:") ? new Microsoft.Xna.Framework.Color(160, 220, 255, (int)alpha) : normalColor;
                         DrawTextWithHighlights(spriteBatch, font, line, new Vector2(area.X - 1, y), shadowColor, shadowColor);
                         DrawTextWithHighlights(spriteBatch, font, line, new Vector2(area.X + 1, y), shadowColor, shadowColor);
                         DrawTextWithHighlights(spriteBatch, font, line, new Vector2(area.X, y - 1), shadowColor, shadowColor);
@@ -2452,7 +2452,7 @@ namespace RenraDex.Game.UI
                     // Blinking cursor
                     if ((int)(_effectTime * 4) % 2 == 0)
                     {
-                        Microsoft.Xna.Framework.Color cursorColor = new Microsoft.Xna.Framework.Color(255, 220, 150, alpha);
+                        Microsoft.Xna.Framework.Color cursorColor = new Microsoft.Xna.Framework.Color(255, 220, 150, (int)alpha);
                         DrawFilledRect(spriteBatch, new Rectangle((int)cursorX + 2, lastLineY + 2, 2, 24), cursorColor);
                     }
                 }
@@ -2534,7 +2534,7 @@ namespace RenraDex.Game.UI
                 if (_optionBackgroundTexture != null && !_optionBackgroundTexture.IsDisposed)
                 {
                     // Tint it slightly when hovered
-                    Microsoft.Xna.Framework.Color tintColor = hovering ? new Microsoft.Xna.Framework.Color(255, 255, 255, optAlpha) : new Microsoft.Xna.Framework.Color(220, 220, 220, optAlpha);
+                    Microsoft.Xna.Framework.Color tintColor = hovering ? new Microsoft.Xna.Framework.Color(255, 255, 255, (int)optAlpha) : new Microsoft.Xna.Framework.Color(220, 220, 220, (int)optAlpha);
                     spriteBatch.Draw(_optionBackgroundTexture, animRect, tintColor);
                 }
                 else
@@ -2545,7 +2545,7 @@ namespace RenraDex.Game.UI
                 }
 
                 // Use bright gold text for title fonts
-                Microsoft.Xna.Framework.Color activeColor = hovering ? new Microsoft.Xna.Framework.Color(255, 215, 80, optAlpha) : new Microsoft.Xna.Framework.Color(200, 170, 50, optAlpha);
+                Microsoft.Xna.Framework.Color activeColor = hovering ? new Microsoft.Xna.Framework.Color(255, 215, 80, (int)optAlpha) : new Microsoft.Xna.Framework.Color(200, 170, 50, (int)optAlpha);
 
                 string text = opt.Text;
                 var textSize = font.MeasureString(text);
@@ -2570,8 +2570,8 @@ namespace RenraDex.Game.UI
             int y = area.Y;
 
             // Split colors: normal portion + golden highlighted portion
-            Microsoft.Xna.Framework.Color normalColor = new Microsoft.Xna.Framework.Color(230, 195, 120, alpha);
-            Microsoft.Xna.Framework.Color highlightColor = new Microsoft.Xna.Framework.Color(255, 220, 100, alpha);  // Golden highlight
+            Microsoft.Xna.Framework.Color normalColor = new Microsoft.Xna.Framework.Color(230, 195, 120, (int)alpha);
+            Microsoft.Xna.Framework.Color highlightColor = new Microsoft.Xna.Framework.Color(255, 220, 100, (int)alpha);  // Golden highlight
             Microsoft.Xna.Framework.Color shadowColor = new Microsoft.Xna.Framework.Color(40, 30, 20, (int)(alpha * 0.5f));
 
             foreach (var line in _textLines)
@@ -2738,8 +2738,8 @@ namespace RenraDex.Game.UI
             byte a = alpha;
 
             // Background
-            DrawFilledRect(spriteBatch, area, new Microsoft.Xna.Framework.Color(50, 45, 40, a));
-            DrawRectOutline(spriteBatch, area, new Microsoft.Xna.Framework.Color(180, 150, 80, a), 2);
+            DrawFilledRect(spriteBatch, area, new Microsoft.Xna.Framework.Color(50, 45, 40, (int)a));
+            DrawRectOutline(spriteBatch, area, new Microsoft.Xna.Framework.Color(180, 150, 80, (int)a), 2);
 
             // Text with cursor
             string displayText = _inputText;
@@ -2750,14 +2750,14 @@ namespace RenraDex.Game.UI
 
             font.DrawText(spriteBatch, displayText,
                 new Vector2(area.X + 10, area.Y + 8),
-                new Microsoft.Xna.Framework.Color(230, 230, 230, a));
+                new Microsoft.Xna.Framework.Color(230, 230, 230, (int)a));
 
             // Placeholder
             if (_inputText.Length == 0)
             {
                 font.DrawText(spriteBatch, "Type your response...",
                     new Vector2(area.X + 10, area.Y + 8),
-                    new Microsoft.Xna.Framework.Color(120, 120, 120, a));
+                    new Microsoft.Xna.Framework.Color(120, 120, 120, (int)a));
             }
         }
 
@@ -2778,11 +2778,11 @@ namespace RenraDex.Game.UI
             byte a = alpha;
 
             // Background circle
-            Microsoft.Xna.Framework.Color bgCol = hovering ? new Microsoft.Xna.Framework.Color(180, 60, 60, a) : new Microsoft.Xna.Framework.Color(120, 50, 50, a);
+            Microsoft.Xna.Framework.Color bgCol = hovering ? new Microsoft.Xna.Framework.Color(180, 60, 60, (int)a) : new Microsoft.Xna.Framework.Color(120, 50, 50, (int)a);
             DrawFilledCircle(spriteBatch, rect.X + rect.Width / 2, rect.Y + rect.Height / 2, rect.Width / 2, bgCol);
 
             // Draw X shape
-            Microsoft.Xna.Framework.Color lineColor = new Microsoft.Xna.Framework.Color(255, 255, 255, a);
+            Microsoft.Xna.Framework.Color lineColor = new Microsoft.Xna.Framework.Color(255, 255, 255, (int)a);
             int padding = 10;
             int thickness = 3;
 

@@ -5,6 +5,7 @@ using RenraDex.Core.Models.Items;
 using RenraDex.Core.Models.Skills;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Rendering;
+using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
 using FontStashSharp;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -17,6 +17,8 @@ public class InspectEquipWindow : IUiSurface
 {
     private const int WindowWidth = 280;
     private const int WindowHeight = 420;
+    /// <summary>Screen-to-UI scale of the HUD windows: they draw at 1:1, so screen points divide by 1.</summary>
+    public const int UI_SCALE = 1;
     private const int SlotSize = 56;
     private const int SlotPadding = 8;
     private const int TitleBarHeight = 28;

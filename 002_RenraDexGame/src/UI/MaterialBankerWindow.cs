@@ -899,13 +899,13 @@ namespace RenraDex.Game.UI
                 bool isHovered = _hoveredItemIndex == i;
 
                 var rowBg = isHovered
-                    ? new Color(_theme.Palette.Parchment.R, _theme.Palette.Parchment.G, _theme.Palette.Parchment.B, 220)
+                    ? new Color((int)_theme.Palette.Parchment.R, _theme.Palette.Parchment.G, _theme.Palette.Parchment.B, 220)
                     : (i % 2 == 0
-                        ? new Color(_theme.Palette.ParchmentDark.R, _theme.Palette.ParchmentDark.G, _theme.Palette.ParchmentDark.B, 200)
-                        : new Color(_theme.Palette.Parchment.R, _theme.Palette.Parchment.G, _theme.Palette.Parchment.B, 150));
+                        ? new Color((int)_theme.Palette.ParchmentDark.R, _theme.Palette.ParchmentDark.G, _theme.Palette.ParchmentDark.B, 200)
+                        : new Color((int)_theme.Palette.Parchment.R, _theme.Palette.Parchment.G, _theme.Palette.Parchment.B, 150));
                 spriteBatch.Draw(pixel, new Rectangle(wx + 2, y, ContentWidth - 14, ItemRowHeight), rowBg);
 
-                var rowBorder = new Color(_theme.Palette.GoldDeep.R, _theme.Palette.GoldDeep.G, _theme.Palette.GoldDeep.B, 80);
+                var rowBorder = new Color((int)_theme.Palette.GoldDeep.R, _theme.Palette.GoldDeep.G, _theme.Palette.GoldDeep.B, 80);
                 spriteBatch.Draw(pixel, new Rectangle(wx + 8, y + ItemRowHeight - 1, ContentWidth - 26, 1), rowBorder);
 
                 int iconX = wx + 8;

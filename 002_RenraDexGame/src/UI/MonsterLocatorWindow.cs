@@ -75,10 +75,10 @@ namespace RenraDex.Game.UI
         public bool ConsumedClick => _consumedClick;
 
         // ───────────────────────────────────────────────────────────────────────────
-        public MonsterLocatorWindow(Func<IReadOnlyList<string>> getNames, Action<string> sendQuery, Theme theme)
+        public MonsterLocatorWindow(Func<IReadOnlyList<string>> getMonsterNames, Action<string> sendLocateQuery, Theme theme)
         {
-            _getNames = getNames;
-            _sendQuery = sendQuery;
+            _getNames = getMonsterNames;
+            _sendQuery = sendLocateQuery;
             _theme = theme;
         }
 

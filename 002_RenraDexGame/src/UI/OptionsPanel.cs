@@ -5,9 +5,6 @@ using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Network;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Audio;
-using RenraDex.Game.Network;
-using RenraDex.Game.Core;
-using RenraDex.Game.Tq.Config;
 
 namespace RenraDex.Game.UI
 {

@@ -32,6 +32,9 @@ public class ProceduralPanelInspector : IUiSurface
         return _isVisible && Bounds.Contains(mx, my);
     }
 
+    /// <summary>The input blocker's name for <see cref="IsMouseOver"/>.</summary>
+    public bool IsMouseOverPanel(int mx, int my) => IsMouseOver(mx, my);
+
     public Rectangle Bounds => new Rectangle((int)_position.X, (int)_position.Y, WindowWidth, WindowHeight);
 
     public ProceduralPanelInspector(Theme theme)

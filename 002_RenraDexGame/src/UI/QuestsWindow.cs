@@ -84,6 +84,16 @@ namespace RenraDex.Game.UI
 
         public void Hide() => _isVisible = false;
 
+        /// <summary>Shows or hides the window on its current tab.</summary>
+        public bool Visible { get => _isVisible; set => _isVisible = value; }
+
+        /// <summary>Switches to the achievements tab and asks the server for fresh achievements.</summary>
+        public void RequestAchievements()
+        {
+            _activeTab = Tab.Achievements;
+            _achievementsView.OpenAndRequest();
+        }
+
         /// <summary>Called when MSG_QUESTS arrives.</summary>
         public void ApplyQuestsResponse(MsgQuests.Response response) => _questsView.ApplyResponse(response);
 

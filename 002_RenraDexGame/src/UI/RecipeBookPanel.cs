@@ -51,6 +51,8 @@ namespace RenraDex.Game.UI
         private bool _closeHovered;
         private bool _craftHovered;
         private bool _trackHovered;
+        // The recipe the last TRACK click asked for, and the one the panel shows as tracked.
+        private uint _lastTrackRequest, _trackedRecipeId;
 
         /// <summary>Client-side filter: show only recipes whose ingredients are all in the inventory.
         ///  Uses the loaded recipe cache — recipes that haven't reached the client yet stay hidden under
@@ -93,6 +95,13 @@ namespace RenraDex.Game.UI
         public void Show() => _isVisible = true;
         public void Hide() => _isVisible = false;
         public void Toggle() => _isVisible = !_isVisible;
+
+        /// <summary>
+        /// Called after a TRACK click was handled: tracking the tracked recipe again turns it off,
+        /// any other recipe becomes the tracked one, and its button then reads UNTRACK.
+        /// </summary>
+        public void RefreshTrackIndicator() =>
+            _trackedRecipeId = _trackedRecipeId == _lastTrackRequest ? 0 : _lastTrackRequest;
 
         /// <summary>
         /// Uses half-open bounds: the right and bottom edges at +480 and +680 fall outside.
@@ -228,6 +237,7 @@ namespace RenraDex.Game.UI
                     }
                     else if (_trackHovered)
                     {
+                        _lastTrackRequest = selected.Value.Id;
                         try { OnTrack?.Invoke(selected.Value); }
                         catch (Exception ex) { LogFile.Error("[RecipeBook] OnTrack threw: " + ex.Message); }
                     }
@@ -433,7 +443,7 @@ namespace RenraDex.Game.UI
             if (selected2.HasValue)
             {
                 DrawActionButton(sb, pixel, fonts, GetActionButtonRect(0), "CRAFT", _craftHovered, true);
-                DrawActionButton(sb, pixel, fonts, GetActionButtonRect(1), "TRACK", _trackHovered, true);
+                DrawActionButton(sb, pixel, fonts, GetActionButtonRect(1), selected2.Value.Id == _trackedRecipeId ? "UNTRACK" : "TRACK", _trackHovered, true);
             }
         }
 
@@ -574,7 +584,7 @@ namespace RenraDex.Game.UI
             // The icon is picked by comparing the label, so renaming "CRAFT" changes the icon.
             ProceduralUI.DrawIconButton(sb, pixel, rect, _theme.Palette, state,
                 label == "CRAFT" ? UiIcon.CraftBuild : UiIcon.Quest,
-                label, fonts, labelFontSize: 16);
+                label, fonts, fontSize: 16);
         }
 
         // ---- Lazy pagination plumbing --------------------------------------------------------------------------------

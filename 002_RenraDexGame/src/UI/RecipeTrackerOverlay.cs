@@ -78,6 +78,15 @@ namespace RenraDex.Game.UI
             _tracked = null;
         }
 
+        /// <summary>The scene's name for <see cref="Track"/>.</summary>
+        public void SetRecipe(MsgRecipeCatalog.Recipe recipe) => Track(recipe);
+
+        /// <summary>The overlay shows while a recipe is tracked; closing it stops tracking.</summary>
+        public void SetOpen(bool open)
+        {
+            if (!open) Clear();
+        }
+
         public bool IsMouseOver(int mx, int my)
         {
             if (!IsActive) return false;

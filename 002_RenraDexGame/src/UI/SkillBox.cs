@@ -1,5 +1,4 @@
 using RenraDex.Core;
-using RenraDex.Core.Game;
 using RenraDex.Core.Models.Skills;
 using FontStashSharp;
 using Microsoft.Xna.Framework;
@@ -513,7 +512,7 @@ namespace RenraDex.Game.UI
         private sealed record NodeView(SkillTreeNode Node, Rectangle Bounds, int Branch);
 
         private static void Line(SpriteBatch sb, Texture2D pixel, Vector2 a, Vector2 b, Color color, int thickness = 1)
-        { var d = b - a; sb.Draw(pixel, a, null, color, MathF.Atan2(d.Y, d.X), new(0, .5f), new(d.Length(), thickness), SpriteEffects.None, 0); }
+        { var d = b - a; sb.Draw(pixel, a, null, color, MathF.Atan2(d.Y, d.X), new(0, .5f), new Vector2(d.Length(), thickness), SpriteEffects.None, 0); }
         private static void Arc(SpriteBatch sb, Texture2D pixel, Vector2 center, float rx, float ry, float start, float end, Color color, int thickness = 1)
         {
             Vector2 PointAt(float a) => center + new Vector2(MathF.Cos(MathHelper.ToRadians(a)) * rx, MathF.Sin(MathHelper.ToRadians(a)) * ry);

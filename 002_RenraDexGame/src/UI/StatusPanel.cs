@@ -3,15 +3,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Network;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Network;
-using RenraDex.Core.Constants;
 using RenraDex.Game.MapEditor;
-using RenraDex.Game.Scenes.Models;
-using RenraDex.Game.Rendering.DMaps;
-using RenraDex.Game.Rendering.DataSources;
-using RenraDex.Game.Tq.Config;
 using RenraDex.Game.Audio;
-using RenraDex.Game.World.Entities;
 
 namespace RenraDex.Game.UI
 {

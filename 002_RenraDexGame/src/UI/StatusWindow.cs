@@ -12,6 +12,7 @@ using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Rendering;
 using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
+using WeaponCategory = RenraDex.Core.Models.Skills.WeaponCategory;
 using CharacterClass = RenraDex.Core.Models.Entities.CharacterClass;
 
 namespace RenraDex.Game.UI;
@@ -196,6 +197,9 @@ public class StatusWindow : IUiSurface
         // same manager runs it twice per change.
         _skillManager.OnSelectedSpellChanged += OnSkillManagerSelectionChanged;
     }
+
+    /// <summary>Marks the spell of this id (0 for none) as the selected one in the skills tab.</summary>
+    public void SetSelectedSpell(ushort spellId) => _selectedSpellId = spellId;
 
     /// <summary>
     /// Syncs _selectedSpellId when SkillManager fires OnSelectedSpellChanged (e.g. cleared on death).

@@ -88,6 +88,12 @@ namespace RenraDex.Game.UI
 
         public void Hide() => _isVisible = false;
 
+        /// <summary>Shows or hides the window with the ranks it holds.</summary>
+        public bool Visible { get => _isVisible; set => _isVisible = value; }
+
+        /// <summary>Asks the server for fresh ranks, as <see cref="OpenAndRequest"/>.</summary>
+        public void RequestLeaderboard() => OpenAndRequest();
+
         public void Update(GameTime gameTime)
         {
             if (!_isVisible) return;

@@ -2,7 +2,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Input;
 namespace RenraDex.Game.UI;
 
 /// <summary>

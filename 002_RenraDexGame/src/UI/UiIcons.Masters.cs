@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
+using Color = Microsoft.Xna.Framework.Color;
 
 namespace RenraDex.Game.UI;
 

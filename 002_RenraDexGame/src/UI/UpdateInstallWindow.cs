@@ -66,6 +66,9 @@ public sealed class UpdateInstallWindow : Form
     {
         try
         {
+#if !NETFRAMEWORK
+            return RunHost(baseDir, install: true);
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             using UpdateInstallWindow window = new(baseDir);
@@ -96,6 +99,10 @@ public sealed class UpdateInstallWindow : Form
     {
         try
         {
+#if !NETFRAMEWORK
+            RunHost(AppContext.BaseDirectory, install: false);
+            return;
+#endif
             Application.EnableVisualStyles();
             using UpdateInstallWindow window = new(AppContext.BaseDirectory, startInstall: false);
             window.ShowFailed();
@@ -106,6 +113,35 @@ public sealed class UpdateInstallWindow : Form
             LogFile.Error("[UpdateInstallWindow] Could not show the failure message: " + error);
         }
     }
+
+#if !NETFRAMEWORK
+    /// <summary>
+    /// Windows Forms runs here only built for net48 under Mono: the window runs in
+    /// tools/UpdateInstallHost, and the install runs in this process, its progress and result
+    /// written to the window's input. The window's log lines come back on its error output.
+    /// </summary>
+    private static Outcome RunHost(string baseDir, bool install)
+    {
+        var start = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "UpdateInstallHost.exe"), baseDir, Environment.ProcessPath ?? "", install ? "install" : "failure" })
+            start.ArgumentList.Add(arg);
+        using Process window = Process.Start(start)!;
+        window.ErrorDataReceived += (_, e) => { if (e.Data != null) LogFile.Write(e.Data); };
+        window.BeginErrorReadLine();
+        if (install)
+        {
+            // A window that ended early stops the progress lines, not the install.
+            bool applied = UpdateApplier.ApplyStagedUpdate(baseDir, new Sink(p => { try { window.StandardInput.WriteLine($"{(int)p.Phase} {p.BytesDone} {p.BytesTotal} {p.ItemsDone} {p.ItemsTotal}"); } catch (IOException) { } }));
+            s_apply = Task.FromResult(applied);
+            try { window.StandardInput.WriteLine($"{applied} {UpdateApplier.LastApplyFailed}"); } catch (IOException) { }
+        }
+        window.StandardInput.Close();
+        string[] output = window.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        window.WaitForExit();
+        // The host relaunches the game itself; without an outcome Run falls back to s_apply.
+        return Enum.Parse<Outcome>(output[^1].Trim());
+    }
+#endif
 
     private UpdateInstallWindow(string baseDir, bool startInstall = true)
     {

@@ -12,6 +12,7 @@ public enum SkillStatusFlag
     DefensiveStance = 126,
     MagicDefender  = 128,
     // Names the status icons use for the same statuses.
+    Starter = ChainBolt, Shield = AzureShield, Blocking = ShieldBlock, Poison = PoisonStar, Defensive = DefensiveStance,
     Superman = AzureShield, SpeedDash = ShieldBlock, Oblivion = DefensiveStance, AdvanceDeath = MagicDefender, AdvanceOath = PoisonStar,
     /// <summary>Frozen has no attach-status id the client knows yet, so 0 (never sent) keeps its icon hidden.</summary>
     Frozen = 0,

@@ -60,5 +60,10 @@ public enum StatusFlags : ulong
 
     // Names the status icons use for the same bits.
     Flashing = FlashingName, Cloaked = Invisible, XPList = XpFull, MagicShield = Shield, OrangeName = Stigma, Pray = Cyclone,
+    Flying = Fly, XpSkillFlag = XpFull,
+    // Game-side names for two of the unnamed bits (attack-speed Lightning status, a pose flag).
+    Lightning = 1UL << 12, Flag2 = 1UL << 3,
+    // Names the world scene's aura and dance rules use (bits from TriggerStatusEffects' masks).
+    SuperXp = Superman, SuperCyclone = FatalStrike, PowerfulAura = Stigma, HaloPrefix = Blue, ToxicFog = Poisoned,
     EarthAura = Dodge, HeavenAura = Fly, HeavensBlessing = HeavenBlessing, BlackSpotColdBlood = ShurikenVortex, BlackSpotTeam = FatalStrike,
 }

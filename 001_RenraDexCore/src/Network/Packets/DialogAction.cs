@@ -16,4 +16,5 @@ public enum DialogAction : byte
     /// close signal to match.
     /// </summary>
     Finish    = 100, // the server's "close the dialog" signal
+    Text = Dialog
 }

@@ -254,4 +254,5 @@ public enum MonsterLocateStatus : byte
     NotOnMap = 3,
     /// <summary>Unknown id, or not a monster.</summary>
     NotAMonster = 4,
+    Found = Present, NearbyHint = 5, SameMapOutOfRange = 6, NotVisible = 7
 }

@@ -589,5 +589,6 @@ public class MsgAction
         MakeFire = 451,             // Ignite fire consuming wood+water
         LeapWindup = 452,           // Penitentiary: wood-sprite leap telegraph
         LeapLand = 453,             // Penitentiary: wood-sprite leap landing
+        ConfirmStance = ChangeStance, StudyAllSpells = ConfirmSpells, StudySpell = UpdateSpell, OpenBooth = StartVendor, MonsterLeapTo = LeapWindup, MonsterLeapToAtk = LeapLand
     }
 }

@@ -53,6 +53,7 @@ namespace RenraDex.Core.Network.Packets
         public enum AttackEffect : uint
         {
             None = 0,
+            Normal = None,
             Block = 1,
             Penetration = 2,
             CriticalStrike = 4,
@@ -64,7 +65,8 @@ namespace RenraDex.Core.Network.Packets
             ResistFire = 128,
             ResistEarth = 256,
             AddStudyPoint = 512,
-            LuckyStrike = 1024
+            LuckyStrike = 1024,
+            Critical = CriticalStrike, Dodge = Block, Blunt = 2048
         }
 
         public int TimeStamp { get; set; }

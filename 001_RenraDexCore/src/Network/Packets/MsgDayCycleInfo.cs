@@ -11,7 +11,9 @@ namespace RenraDex.Core.Network.Packets
             Sunrise = 0,
             Day = 1,
             Dusk = 2,
-            Night = 3
+            Evening = Dusk,
+            Night = 3,
+            Sunset = Dusk
         }
 
         public TimeOfDay CurrentTimeOfDay { get; set; }

@@ -111,6 +111,7 @@ public class MsgItem
         AddItemReturned = 8,
         ChatItem = 9,
         Auction = 12,
+        New = AddItem, TradePartner = Trade, Equip = View
     }
 
     public enum GemType : byte

@@ -9,7 +9,8 @@ public class MsgItemLock
     {
         RequestLock   = 0,
         RequestUnlock = 1,
-        UnlockDate    = 2
+        UnlockDate    = 2,
+        LockNow = RequestLock, LockWithTime = UnlockDate, ReLock = 3
     }
 
     public struct LockAck

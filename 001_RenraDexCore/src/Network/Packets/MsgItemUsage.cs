@@ -289,6 +289,7 @@ public class MsgItemUsage
         /// Sits far outside the 1 to 56 range of the other actions.
         /// </summary>
         Craft = 1028,
+        Sell = SellItem, GetSilverInWarehouse = ShowWarehouseMoney, DepositSilver = DepositWarehouse, WithdrawSilver = WarehouseWithdraw, EquipAlone = 44
     }
 
     /// <summary>

@@ -45,5 +45,6 @@ public class MsgMagicInfo
         Add = 1,            // New spell learned
         Remove = 2,
         Update = 3,         // Spell level up/update
+        Learn = Add, Forget = Remove, Sync = Update, LearnAccepted = 4
     }
 }

@@ -114,6 +114,7 @@ public class MsgMessage
         BroadcastMessage = 2500, // System broadcast
         Monster = 2600,          // Monster message
         GM = Talk,               // GM "!" commands travel as talk lines
+        Party = Team,            // party lines travel as team chat
     }
     
     public enum MsgColor : uint

@@ -23,7 +23,8 @@ public class MsgString
         GuildAllies = 21,
         GuildEnemies = 22,
         WhisperDetails = 26,
-        ServerName = 61
+        ServerName = 61,
+        OnJump = LocationEffect, EffectToOwner = Effect, Music = Sound
     }
     
     public uint UID { get; set; }

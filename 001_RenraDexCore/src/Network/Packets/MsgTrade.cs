@@ -22,7 +22,8 @@ namespace RenraDex.Core.Network.Packets
             RequestCompleteTrade = 10,
             RemoveItem = 11,
             DisplayConquerPoints = 12,
-            RequestAddConquerPointsToTrade = 13
+            RequestAddConquerPointsToTrade = 13,
+            Request = RequestNewTrade, OpenWindow = ShowTradeWindow, Close = CloseTradeWindow, SilverReceived = DisplayMoney, ConquerPointsReceived = DisplayConquerPoints, ConfirmPartner = RequestCompleteTrade
         }
         
         public uint DwParam { get; set; }

@@ -78,7 +78,8 @@ namespace RenraDex.Core.Network.Packets
             SoulShackle = 54,
             Fatigue = 55,               // Craft equipment fatigue value
             DefensiveStance = 56,       // Skill defensive stance marker
-            ExpRequired = 57            // Required experience for next level-up
+            ExpRequired = 57,            // Required experience for next level-up
+            Profession = Class, FirstReborn = FirstRebornClass, SecondReborn = SecondRebornClass, Silver = Money, WarehouseMoney = WHMoney, AttributePoints = Attributes, Defense = Defence, MagicDefense = MagicDefence, MeshUpdate = Mesh, SkillStatusMetadata = AzureShield, GhostPlusMetadata = DefensiveStance, StatusDuration = 32
         }
 
         /// <summary>

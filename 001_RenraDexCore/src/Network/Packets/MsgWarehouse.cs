@@ -50,7 +50,8 @@ namespace RenraDex.Core.Network.Packets
             InventorySashDepositItem = 0x2801,
 
             /// <summary>Withdraw item from inventory-sash chest</summary>
-            InventorySashWithdrawItem = 0x2802
+            InventorySashWithdrawItem = 0x2802,
+            ActionShowItems = Show
         }
 
         /// <summary>

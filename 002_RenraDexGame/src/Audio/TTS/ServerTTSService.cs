@@ -26,7 +26,8 @@ public class ServerTTSService : IDisposable
     /// Requests are posted here as JSON carrying actor and text; the reply must carry a url field
     /// or the line is dropped.
     /// </summary>
-    private const string TTS_SERVER_URL = "https://voice-service.example/tts";
+    private static readonly string TTS_SERVER_URL =
+        Environment.GetEnvironmentVariable("FORGE_TTS_URL") ?? "https://voice-service.example/tts";
     private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
     // NPC mesh → actor name mapping

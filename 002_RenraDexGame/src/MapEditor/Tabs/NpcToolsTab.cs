@@ -1050,7 +1050,7 @@ public class NpcToolsTab : IEditorTab, IDisposable
     /// </summary>
     private void SendNpcEditPacket(uint uid, ushort x, ushort y, byte action)
     {
-        var writer = new PacketWriter(GamePackets.NpcInformation);
+        var writer = new PacketWriter(GamePackets.MsgNpcInfo);
         writer.Write(uid);
         writer.Write(x);
         writer.Write(y);
@@ -1065,7 +1065,7 @@ public class NpcToolsTab : IEditorTab, IDisposable
     /// </summary>
     private void SendAddNpcPacket(ushort meshId, bool isSobNpc)
     {
-        var writer = new PacketWriter(GamePackets.NpcInformation);
+        var writer = new PacketWriter(GamePackets.MsgNpcInfo);
         writer.Write((uint)(isSobNpc ? 1 : 0));
         writer.Write(meshId);
         writer.Write((ushort)2);

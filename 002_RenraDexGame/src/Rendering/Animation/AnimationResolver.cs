@@ -94,7 +94,7 @@ public class AnimationResolver
         // path.
         if (!_glbCache.TryGetValue(path, out var loaded))
         {
-            loaded = _gltfLoader.Load(path, loadAnimations: true, loadTextures: false);
+            loaded = _gltfLoader.Load(path, skipLodGeneration: true, cpuOnly: true);
             _glbCache[path] = loaded;
         }
 

@@ -20,6 +20,14 @@ internal static class ClothPoseTransport
         return currentTarget + Vector3.Transform(local, currentRotation);
     }
 
+    /// <summary>The rotation of a skin matrix, with its scale removed.</summary>
+    public static Quaternion ExtractRotation(Matrix skin)
+    {
+        if (!skin.Decompose(out _, out Quaternion rotation, out _) || !float.IsFinite(rotation.LengthSquared()) || rotation.LengthSquared() < 1e-12f)
+            throw new InvalidDataException("Degenerate cloth anchor skin matrix.");
+        return Quaternion.Normalize(rotation);
+    }
+
     /// <summary>A weighted quaternion average, aligned to its dominant skeletal influence.</summary>
     public static Quaternion BlendRotation(
         ClothAnchorInfluence[] anchors,

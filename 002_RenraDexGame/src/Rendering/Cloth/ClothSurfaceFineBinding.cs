@@ -221,6 +221,11 @@ internal static class ClothSurfaceInitialization
 {
     internal const int MarginSteps = 8;
 
+    /// <summary>A bind-pose plan that always exists, since the contact margin must grow in first.</summary>
+    internal static ClothBindPoseInitialization.Plan Prepare(ClothProxyDefinition definition, ClothCapsuleDefinition[] capsuleDefinitions,
+        ReadOnlySpan<Vector3> targets, ReadOnlySpan<ClothCapsule> capsules, Matrix world)
+        => ClothBindPoseInitialization.Prepare(definition, capsuleDefinitions, targets, capsules, world, true);
+
     internal static ClothArticulatedPosePath CreatePath(SkeletonAnimator animator)
     {
         if (!animator.UseInverseBindPose) throw new InvalidDataException("Surface cloth requires canonical inverse-bind skinning.");

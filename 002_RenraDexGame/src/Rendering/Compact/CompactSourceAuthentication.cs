@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using RenraDex.Game.Rendering;
-using RenraDex.Game.Rendering.Models;
 
 // Runtime binding between a parsed compact dependency view and the exact runtime bytes parsed as its
 // primitive sources.  These receipts identify the emitted source path/size/SHA-256.

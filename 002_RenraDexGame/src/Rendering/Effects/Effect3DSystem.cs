@@ -889,27 +889,25 @@ public partial class Effect3DSystem : IDisposable
                     // Alpha at 0.999 or above is treated as fully opaque.
                     if (alphaMul >= 0.999f)
                     {
-                        // Fast path: full alpha, default tint — leave modulateTexture at its false default.
+                        // Fast path: full alpha, default tint.
                         _renderer.DrawModel(
                             model, finalWorld, layer.Texture,
-                            emissive: false, tint: null, transparent: true,
-                            heavyChrome: null, alphaMultiplier: 1f);
+                            colorTint: null, allowAlphaBlend: true, alpha: 1f);
                     }
                     else if (model.RenderProperties.Additive)
                     {
                         // Additive layers brighten the scene, so a darker tint is an honest fade.
                         _renderer.DrawModel(
                             model, finalWorld, layer.Texture,
-                            emissive: false, tint: new Color(alphaMul, alphaMul, alphaMul), transparent: true,
-                            heavyChrome: null, alphaMultiplier: 1f);
+                            colorTint: new Color(alphaMul, alphaMul, alphaMul), allowAlphaBlend: true, alpha: 1f);
                     }
                     else
                     {
                         // Translucent layers keep a white tint and fade via alpha.
                         _renderer.DrawModel(
                             model, finalWorld, layer.Texture,
-                            emissive: false, tint: null, transparent: true,
-                            heavyChrome: null, alphaMultiplier: alphaMul, modulateTexture: true);
+                            colorTint: null, allowAlphaBlend: true, alpha: alphaMul,
+                            depthWrite: false, legacyStraightAlphaOpacity: true);
                     }
                 }
                 finally
@@ -1185,7 +1183,7 @@ public partial class Effect3DSystem : IDisposable
             float half = size * k * 0.5f;
             if (ps.Ptc3 != null)
             {
-                DrawParticleQuad(fx, new Color(255, 255, 255, opacity),
+                DrawParticleQuad(fx, new Color((byte)255, (byte)255, (byte)255, opacity),
                     center - camRight * half + camUp * half, center + camRight * half + camUp * half,
                     center - camRight * half - camUp * half, center + camRight * half - camUp * half,
                     uv0, uv1, uv2, uv3);

@@ -280,7 +280,7 @@ public class EffectManager : IDisposable
         if (_modernSystem.HasRenderableEffect(effectName))
         {
             _modernSystem.SpawnEntityEffect(effectName, entityUID,
-                requireModern: true);
+                allowDeferredFallback: true);
             return;
         }
 
@@ -719,7 +719,7 @@ public class EffectManager : IDisposable
 
         if (_modernSystem.HasRenderableEffect(effectName))
         {
-            _modernSystem.SpawnEntityEffect(effectName, entityUID, requireModern: false);
+            _modernSystem.SpawnEntityEffect(effectName, entityUID, allowDeferredFallback: false);
             return;
         }
 
@@ -748,7 +748,7 @@ public class EffectManager : IDisposable
 
         // If the legacy spawn fails, nothing is tracked and false is returned, so the caller can
         // tell that no impact callback will ever fire.
-        int effectId = _legacy3DSystem.SpawnAtWorldPixels(effectName, startWX, startWY, isProjectile: true);
+        int effectId = _legacy3DSystem.SpawnAtWorldPixels(effectName, startWX, startWY, projectileOwnsLifetime: true);
         if (effectId < 0)
             return false;
 
@@ -1088,7 +1088,7 @@ public class EffectManager : IDisposable
                     : BuildMeshProjectileWorld(
                         proj.CurrentX, proj.CurrentY, proj.Rotation, modelScale);
 
-            renderer.DrawModel(proj.Model, world, proj.Texture, useModelTexture: true);
+            renderer.DrawModel(proj.Model, world, proj.Texture);
         }
     }
 

@@ -104,7 +104,7 @@ public class EffectShaderManager : IDisposable
                 value = Math.Clamp(value, 0f, 1f);
                 // Truncates, so 1.0 maps to 255 and 0.999 to 254.
                 byte bv = (byte)(value * 255);
-                noise1Data[y * size + x] = new Color(bv, bv, bv, 255);
+                noise1Data[y * size + x] = new Color(bv, bv, bv, (byte)255);
             }
         }
         
@@ -136,7 +136,7 @@ public class EffectShaderManager : IDisposable
                 
                 value = Math.Clamp(value, 0f, 1f);
                 byte bv = (byte)(value * 255);
-                noise2Data[y * size + x] = new Color(bv, bv, bv, 255);
+                noise2Data[y * size + x] = new Color(bv, bv, bv, (byte)255);
             }
         }
         

@@ -50,7 +50,7 @@ internal sealed class EffectStartupContentReader:IEffectStartupReader {
     /// A packed directory counts as existing when the provider lists any file under it.
     /// </summary>
     public bool DirectoryExists(string path)=>WithReader(()=>Directory.Exists(path)||_provider?.EnumerateFiles(Relative(path)+"/*").Any()==true);
-    public string[] GetDirectories(string path)=>WithReader(()=>{
+    public string[] GetDirectories(string path)=>WithReader<string[]>(()=>{
         var result=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         if(Directory.Exists(path))foreach(var directory in Directory.GetDirectories(path))result.Add(directory);
@@ -69,7 +69,7 @@ internal sealed class EffectStartupContentReader:IEffectStartupReader {
         return [.. result];
     });
     public bool Exists(string path)=>WithReader(()=>File.Exists(path)||_provider?.Exists(Relative(path))==true);
-    public string[] GetTmeFiles(string path)=>WithReader(()=>{
+    public string[] GetTmeFiles(string path)=>WithReader<string[]>(()=>{
         var result=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         if(Directory.Exists(path))foreach(var file in Directory.GetFiles(path,"*.TME"))result.Add(file);

@@ -2948,8 +2948,11 @@ namespace RenraDex.Game.Rendering.Effects
             CancellationToken token)
         {
             var info = Image.Identify(bytes);
-            ReservePixels(owner, info.Width, info.Height, Math.Max(1, info.FrameMetadataCollection.Count));
+            // The header gives no frame count here, so the first frame is reserved before the
+            // decode and the rest once the frames are known.
+            ReservePixels(owner, info.Width, info.Height);
             using var animation = Image.Load<Rgba32>(bytes);
+            if (animation.Frames.Count > 1) ReservePixels(owner, info.Width, info.Height, animation.Frames.Count - 1);
             owner.Frames = new List<PreparedTextureData>();
             owner.FrameDelays = new List<float>();
             bool isGif = path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase);

@@ -16,6 +16,8 @@ internal struct HairGpuVertex : IVertexType
     public Vector4 GuideIndices, GuideBlend;
     public float FreedomDerivative;
     public Vector4 SpatialGradient;
+    /// <summary>Bytes per packed vertex.</summary>
+    public const int Stride = 148;
     /// <summary>
     /// Extra elements start at byte 96, where the skin vertex's elements are assumed to end. The
     /// packed vertex is 96 + 16 + 16 + 4 + 16 = 148 bytes with Pack = 4.

@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 
 namespace RenraDex.Game.Rendering.Hair;
 
-public sealed class HairMotionInstance {
+public sealed partial class HairMotionInstance {
     private static readonly ConditionalWeakTable<LoadedModel, Asset> Assets = new();
     private static readonly ConditionalWeakTable<LoadedMesh, Asset> ExplicitAssets = new();
     private readonly HairGpuFrame _gpuFrame;

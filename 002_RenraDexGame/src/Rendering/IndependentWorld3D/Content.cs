@@ -315,7 +315,7 @@ internal sealed class IndependentPalaceMeasuredEnvironment : IDisposable
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (_texture is not null) throw new InvalidOperationException("Daylight environment is already uploading or ready.");
-        _texture = new Texture2D(device, Width, Height, mipMap: true, SurfaceFormat.HalfVector4);
+        _texture = new Texture2D(device, Width, Height, mipmap: true, SurfaceFormat.HalfVector4);
         bool completed = false;
         try
         {

@@ -79,7 +79,7 @@ internal sealed class IndependentPalaceImportedAsset:IDisposable
         byte[]? manifestBytes;IndependentPalaceImportedAssetManifest? manifest;
         using(IndependentPalacePreparationDiagnostics.Measure("manifest.read"))
             manifestBytes=IndependentPalaceImportedAssetManifest.Read(provider,Path.ChangeExtension(path,".asset.json"),
-                cancellation:cancellation);
+                256*1024,optional:true,cancellation:cancellation);
         cancellation.ThrowIfCancellationRequested();
         using(IndependentPalacePreparationDiagnostics.Measure("manifest.parse"))
             manifest=manifestBytes==null?null:IndependentPalaceImportedAssetManifest.Parse(manifestBytes,path,hash);

@@ -5,6 +5,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using Color = Microsoft.Xna.Framework.Color;
+using Rectangle = Microsoft.Xna.Framework.Rectangle;
 
 namespace RenraDex.Game.Rendering.IndependentWorld3D;
 
@@ -23,6 +24,9 @@ internal sealed record IndependentPalacePreparedTexture(
         SurfaceFormat Format,
         int Levels,
         long Bytes);
+
+    /// <summary>A texture already resident elsewhere: its description without a payload.</summary>
+    internal IndependentPalacePreparedTexture(string? key, Info description) : this(key, description, []) { }
 
     internal static IndependentPalacePreparedTexture Constant(Color color) =>
         new(
@@ -59,7 +63,7 @@ internal sealed record IndependentPalacePreparedTexture(
         float alphaCutoff = 0)
     {
         cancellation.ThrowIfCancellationRequested();
-        ImageInfo metadata;
+        IImageInfo metadata;
         using (IndependentPalacePreparationDiagnostics.Measure("image.identify"))
             metadata = Image.Identify(stream);
         // The size is checked from the header before the full decode, so oversized images are

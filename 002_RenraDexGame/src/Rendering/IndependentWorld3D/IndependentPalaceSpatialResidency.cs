@@ -131,5 +131,5 @@ internal static class IndependentPalaceStaticVisibility
     /// Pads each side by 0.001 so boxes lying exactly on a frustum plane are not culled by
     /// rounding.
     /// </summary>
-    internal static bool Intersects(Microsoft.Xna.Framework.BoundingBox bounds, Microsoft.Xna.Framework.BoundingFrustum frustum) { var margin = new Microsoft.Xna.Framework.Vector3(NumericalMargin); return frustum.Intersects(new(bounds.Min - margin, bounds.Max + margin)); }
+    internal static bool Intersects(Microsoft.Xna.Framework.BoundingBox bounds, Microsoft.Xna.Framework.BoundingFrustum frustum) { var margin = new Microsoft.Xna.Framework.Vector3(NumericalMargin); return frustum.Intersects(new Microsoft.Xna.Framework.BoundingBox(bounds.Min - margin, bounds.Max + margin)); }
 }

@@ -58,10 +58,9 @@ internal sealed class IndependentPalaceTexturePool : IDisposable
     }
 
     /// <summary>The description of every pooled texture, for workers that skip resident keys.</summary>
-    public IEnumerable<KeyValuePair<string, IndependentPalacePreparedTexture.Info>> Snapshot()
-        => _entries.Select(pair => new KeyValuePair<string, IndependentPalacePreparedTexture.Info>(pair.Key,
-            new(pair.Value.Texture.Width, pair.Value.Texture.Height, pair.Value.Texture.Format,
-                pair.Value.Texture.LevelCount, pair.Value.Bytes))).ToList();
+    public Dictionary<string, IndependentPalacePreparedTexture.Info> Snapshot()
+        => _entries.ToDictionary(pair => pair.Key, pair => new IndependentPalacePreparedTexture.Info(pair.Value.Texture.Width,
+            pair.Value.Texture.Height, pair.Value.Texture.Format, pair.Value.Texture.LevelCount, pair.Value.Bytes), StringComparer.Ordinal);
 
     /// <summary>Bytes of a texture and its mip chain in its surface format.</summary>
     public static long Size(Texture2D texture)

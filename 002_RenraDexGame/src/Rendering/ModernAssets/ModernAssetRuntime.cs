@@ -169,7 +169,7 @@ public static class ModernAssetRuntime
         if (companion is not null)
         {
             LiveCompanionProfile profile = LiveCompanionProfile.ForMesh(companion.MeshId);
-            profile.ValidateStructure(model, companion, validateBounds: false);
+            profile.ValidateStructure(model, companion, requireReady: false);
             LiveCompanionProfile.BindPackage(model, companion);
         }
     }

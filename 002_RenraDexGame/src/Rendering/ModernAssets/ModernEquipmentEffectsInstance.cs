@@ -167,7 +167,7 @@ public sealed class ModernEquipmentEffectsInstance : IDisposable
             // trail of 32 samples gives 31 quads and 186 vertices.
             for (int i=1;i<Count;i++)
             {
-                Sample older=Samples[i-1], newer=Samples[i]; var c0=Tint(older.Age), c1=Tint(newer.Age);
+                Sample older=Samples[i-1], newer=Samples[i]; Color c0=Tint(older.Age), c1=Tint(newer.Age);
                 var v=Geometry.Vertices; int o=Geometry.VertexCount;
                 v[o]=new(older.Base,c0); v[o+1]=new(older.Tip,c0); v[o+2]=new(newer.Tip,c1);
                 v[o+3]=new(older.Base,c0); v[o+4]=new(newer.Tip,c1); v[o+5]=new(newer.Base,c1); Geometry.VertexCount+=6;

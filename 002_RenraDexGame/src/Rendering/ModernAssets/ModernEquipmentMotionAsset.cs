@@ -66,7 +66,7 @@ public sealed class ModernEquipmentMotionAsset
         {
             ModernAssetFile[] distinct=files.ToArray();
             Validate(distinct);
-            (string Key,ModernAssetFile File)[] pending=distinct.Select(file=>(Key(file),file)).DistinctBy(entry=>entry.Key,StringComparer.OrdinalIgnoreCase).Where(entry=>!_snapshots.ContainsKey(entry.Key)).ToArray();
+            (string Key,ModernAssetFile File)[] pending=distinct.Select(file=>(Key:Key(file),File:file)).DistinctBy(entry=>entry.Key,StringComparer.OrdinalIgnoreCase).Where(entry=>!_snapshots.ContainsKey(entry.Key)).ToArray();
             if(pending.Length==0)return;
             byte[][] results=new byte[pending.Length][];
             // Starts at -1 so the first Interlocked.Increment hands out index 0; each worker

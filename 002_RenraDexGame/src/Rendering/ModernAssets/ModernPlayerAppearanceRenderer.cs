@@ -612,9 +612,9 @@ public sealed class ModernPlayerAppearanceRenderer : IDisposable
             if (bodyOpacity < .999f)
             {
                 renderer.DrawSkinnedModel(body.Model, world, animator,
-                    opacity: bodyOpacity,
-                    includedMeshes: selection.SkinnedMeshes.ToList(),
-                    isTransparent: true);
+                    alpha: bodyOpacity,
+                    meshOverride: selection.SkinnedMeshes.ToList(),
+                    modernDepthOnly: true);
                 foreach (var group in selection.RigidGroups)
                     if (ModernBowAmmunitionPresentation.ShouldDraw(group.PackageAssetId, group.PackageRevision,
                         actor.VisibleAppearance, actor.VisibleResolution, _catalog.Catalog,
@@ -622,8 +622,8 @@ public sealed class ModernPlayerAppearanceRenderer : IDisposable
                         renderer.DrawModernRigidMeshes(group.Meshes, EquipmentWorld(group),
                             actor.SurfaceMotion.RigidFrames, bodyOpacity, true);
             }
-            renderer.DrawSkinnedModel(body.Model, world, animator, opacity: bodyOpacity, includedMeshes: selection.SkinnedMeshes.ToList(),
-                isTransparent: false);
+            renderer.DrawSkinnedModel(body.Model, world, animator, alpha: bodyOpacity, meshOverride: selection.SkinnedMeshes.ToList(),
+                modernDepthOnly: false);
             uint leftHandWeapon = 0;
             // A slot 4 item whose id divided by 1000 is 500 counts as the left-hand weapon; with
             // several matches, the last one wins.
@@ -780,7 +780,7 @@ public sealed class ModernPlayerAppearanceRenderer : IDisposable
         if (calibrating)
             animator.AnimationSpeed *= GaitCalibration!.AnimationMultiplier(player.Body, action, diagonal);
         var previousTime = animator.AnimationTime;
-        animator.Update(_delta, looping: false);
+        animator.Update(_delta);
         if (calibrating
             && GaitCalibration!.Advance(player.Body, action, animator.CurrentAnimation, previousTime,
                 _delta * animator.AnimationSpeed, animator.AnimationTime, animator.AnimationSpeed)

@@ -197,7 +197,7 @@ public sealed class ModernPlayerBootstrapPresentation : IDisposable
             _drawing = true;
             try
             {
-                using var geometry = renderer.BeginSharedModernPoseSelected(profile.Body, view.Meshes, animator);
+                using var geometry = renderer.BeginSharedModernPoseSelected(profile.Body, view.Meshes, animator, null);
                 if (shadows is { Enabled: true } && PerformanceSettings.EnableShadows)
                 {
                     shadows.BeginShadowPass(renderer.View, renderer.Projection, false);

@@ -1,0 +1,123 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using RenraDex.Core.Models.Items;
+using RenraDex.Core.Models.Skills;
+using RenraDex.Game.UI;
+using Xunit;
+
+namespace RenraDex.Tests.Game;
+
+public class UiTests
+{
+    private static void Press(AmountInputDialog dialog, Keys key)
+    {
+        dialog.Update(new GameTime(), new MouseState(), new KeyboardState(key));
+        dialog.Update(new GameTime(), new MouseState(), new KeyboardState());
+    }
+
+    [Fact]
+    public void AmountInputSkipsLeadingZeroAndDigitsOverTheMaximum()
+    {
+        var dialog = new AmountInputDialog();
+        long? confirmed = null;
+        dialog.Show("Drop", "How many?", 500, amount => confirmed = amount);
+        foreach (var key in new[] { Keys.D0, Keys.D5, Keys.NumPad0, Keys.D0, Keys.D0 })
+            Press(dialog, key);
+        Press(dialog, Keys.Enter);
+        Assert.Equal(500, confirmed);
+        Assert.False(dialog.IsVisible);
+
+        dialog.Show("Drop", "How many?", 500, amount => confirmed = amount);
+        Press(dialog, Keys.D7);
+        Press(dialog, Keys.Back);
+        Press(dialog, Keys.Enter);
+        Assert.Equal(0, confirmed);
+    }
+
+    [Fact]
+    public void HotkeySlotHoldsASkillOrAnItemWithAUid()
+    {
+        var skill = HotkeySlotContent.FromSkill(new LearnedSpell());
+        Assert.True(skill.IsSkill);
+        Assert.False(skill.IsItem);
+        Assert.True(HotkeySlotContent.FromItem(7, 1000000, default).IsItem);
+        var empty = HotkeySlotContent.FromItem(0, 1000000, default);
+        Assert.False(empty.IsItem || empty.IsSkill);
+        Assert.False(HotkeySlotContent.FromSkill(null).IsSkill);
+    }
+
+    [Fact]
+    public void FrameHistogramSummarisesFiniteSamples()
+    {
+        var histogram = new FrameDurationHistogram();
+        for (int i = 0; i < 10; i++) histogram.Add(10);
+        histogram.Add(40);
+        histogram.Add(double.NaN);
+        histogram.Add(-1);
+        var summary = histogram.Read();
+        Assert.Equal(11, summary.Count);
+        Assert.Equal(140 / 11.0, summary.MeanMs, 6);
+        Assert.Equal(10, summary.P50UpperMs);
+        Assert.Equal(40, summary.P99UpperMs);
+        Assert.Equal((1, 1, 0), (summary.Over16Ms, summary.Over33Ms, summary.Over50Ms));
+
+        // Past one second a sample lands in the overflow bucket, whose percentile is the true max.
+        histogram.Add(2500);
+        Assert.Equal(2500, histogram.Read().P99UpperMs);
+        histogram.Reset();
+        Assert.Equal(default, histogram.Read());
+    }
+
+    [Fact]
+    public void GmCatalogFiltersSelectsAndPages()
+    {
+        var state = new GmCatalogState();
+        state.SetEntries(new[]
+        {
+            new GmMenuEntry(3, "blade", "Weapons", 10, 9, ""),
+            new GmMenuEntry(1, "Bow", "Weapons", 5, 3, ""),
+            new GmMenuEntry(2, "Armor", "Armor", 1, 7, ""),
+        });
+        Assert.Equal(new uint[] { 2, 3, 1 }, state.Entries.Select(e => e.Id));
+
+        state.SetFilter(category: "Weapons", quality: 0);
+        Assert.Equal(1u, Assert.Single(state.Filtered).Id);
+        state.SetFilter(prefix: "b");
+        state.Select(3);
+        Assert.Equal(3u, state.Selected.Id);
+        state.SetFilter(prefix: "bo");
+        Assert.Null(state.Selected);
+
+        state.SetFilter();
+        state.Page = 9;
+        Assert.Equal(1u, Assert.Single(state.PageEntries(2)).Id);
+        Assert.Equal(1, state.Page);
+
+        Assert.Equal("!item 410001 12 0 0 0 0 1 0", GmMenuCommands.Item(410001, 12, 0, 0, 0, 0, 1, 0));
+        Assert.Throws<ArgumentException>(() => GmMenuCommands.Item(410001, 13, 0, 0, 0, 0, 1, 0));
+        Assert.True(GmMenuCommands.CanOpen(0, "Hero[GM]"));
+        Assert.False(GmMenuCommands.CanOpen(1, "Hero"));
+    }
+
+    private static MouseState Mouse(int x, int y, bool down) =>
+        new(x, y, 0, down ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released,
+            ButtonState.Released, ButtonState.Released, ButtonState.Released);
+
+    [Fact]
+    public void ClickNeedsPressAndReleaseOnTheRegionWithoutDragging()
+    {
+        var bounds = new Rectangle(0, 0, 100, 100);
+        var gesture = new UiClickGesture();
+        Assert.False(gesture.Update(Mouse(10, 10, true), bounds));
+        Assert.True(gesture.Update(Mouse(13, 12, false), bounds));
+
+        // A press that starts outside never latches, even when released inside.
+        Assert.False(gesture.Update(Mouse(150, 10, true), bounds));
+        Assert.False(gesture.Update(Mouse(10, 10, false), bounds));
+
+        // Moving more than 4 px cancels the click, even back at the origin.
+        Assert.False(gesture.Update(Mouse(10, 10, true), bounds));
+        Assert.False(gesture.Update(Mouse(20, 10, true), bounds));
+        Assert.False(gesture.Update(Mouse(10, 10, false), bounds));
+    }
+}

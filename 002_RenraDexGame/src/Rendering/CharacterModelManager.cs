@@ -651,6 +651,7 @@ public partial class CharacterModelManager : IDisposable
             _animResolver = new AnimationResolver(
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content"),
                 _resourceManager.GltfLoader);
+            BuildHairRemap();
             IsInitialized = true;
             _useFallbackRendering = false;
         }
@@ -675,6 +676,7 @@ public partial class CharacterModelManager : IDisposable
             _animResolver = new AnimationResolver(
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content"),
                 _resourceManager.GltfLoader);
+            BuildHairRemap();
             IsInitialized = true;
             _useFallbackRendering = false;
         }

@@ -87,7 +87,7 @@ public sealed class CompactCompanionAsset : IDisposable
                     }
                     RenderBindings.Add(new(view, mesh.MeshIndex, map));
                 }
-                if (seen.Any(value => !value) || !Enumerable.SequenceEqual(mesh.Indices, reconstructed))
+                if (seen.Any(value => !value) || !mesh.Indices.SequenceEqual(reconstructed.ToArray()))
                     throw new InvalidDataException("Compact views must reconstruct every original vertex and triangle in order.");
 
                 int[] map2to1 = [.. mesh.SourceMap];

@@ -1906,6 +1906,11 @@ public class ModelResourceManager : IDisposable
     /// </summary>
     public C3ModelLoader C3Loader => _c3ModelLoader;
 
+    /// <summary>Bone browser overrides (0 = none): range-weapon bone, hair bone and hair marker bone.</summary>
+    public int RangeWeaponBone { get; set; }
+    public int HairBone { get; set; }
+    public int HairMarker { get; set; }
+
     /// <summary>
     /// Resolves a mesh ID to an existing .c3 file path, trying all known conventions.
     /// Returns null if no file is found or a modern model exists.

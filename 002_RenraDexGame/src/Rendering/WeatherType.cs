@@ -17,6 +17,9 @@ namespace RenraDex.Game.Rendering
         Sunset,
         Sunrise,
         Cloudy,
-        Night
+        Night,
+        /// <summary>Light map tints read from the server's map colour: day and sunrise.</summary>
+        TimeTintDay,
+        TimeTintSunrise
     }
 }

@@ -718,7 +718,7 @@ public partial class WorldScene : Scene
         _vendorConfirmDialog?.Show(
             "Do you want to set up a vendor booth here?",
             "Vendor Booth",
-            onYes: () =>
+            onConfirm: () =>
             {
                 // The Yes click would otherwise also act as a click-to-move on release, sending
                 // the player somewhere else.

@@ -332,7 +332,7 @@ namespace RenraDex.Game.Scenes
                         _curtainDragon, 
                         new Vector2(dragonX, dragonY), 
                         timeSeconds,
-                        alphaMask: null);
+                        rasterizerState: null);
                 }
                 else
                 {

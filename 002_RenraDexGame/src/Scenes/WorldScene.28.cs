@@ -309,7 +309,7 @@ public partial class WorldScene : Scene
                     _tradeConfirmDialog?.Show(
                         $"{fromName} wants to trade with you.\nAccept?",
                         "Trade Request",
-                        onYes: () =>
+                        onConfirm: () =>
                         {
                             // Accepting replies with a trade request back to the requester. The
                             // partner UID is recorded here, before the server confirms with
@@ -319,9 +319,9 @@ public partial class WorldScene : Scene
                             // Close.
                             _tradePartnerUID = fromUID;
                         },
-                        onNo: () => DebugConsole.Instance.Log($"Trade: Declined request from {fromName}"),
-                        yesText: "Accept",
-                        noText: "Decline"
+                        onCancel: () => DebugConsole.Instance.Log($"Trade: Declined request from {fromName}"),
+                        yesLabel: "Accept",
+                        noLabel: "Decline"
                     );
                     break;
                 }

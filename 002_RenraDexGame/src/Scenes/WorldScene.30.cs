@@ -181,7 +181,7 @@ public partial class WorldScene : Scene
                         // Play full hit sequence using the actual attacker and target positions
                         if (capturedAttackType == MsgAttack.AttackType.Kill && capturedDamage > 0)
                         {
-                            _combatEffectSystem?.SpawnHitEffect(impactTarget.VisualX, impactTarget.VisualY, capturedDamage, false);
+                            _combatEffectSystem?.SpawnHitEffect(impactTarget.VisualX, impactTarget.VisualY, capturedWeapon);
                             _combatEffectSystem?.SpawnWeaponSlashEffect(impactTarget.VisualX, impactTarget.VisualY,
                                 capturedAttackerVX, capturedAttackerVY, capturedWeapon);
                             DebugConsole.Instance.LogPacket($"[Arrow] Hit at ({impactTarget.VisualX:F1},{impactTarget.VisualY:F1}) from attacker ({capturedAttackerVX:F1},{capturedAttackerVY:F1})");
@@ -191,8 +191,8 @@ public partial class WorldScene : Scene
                         impactTarget.HitTimer = CycloneAttackCooldownTime;
                         impactTarget.NotifyCompanionHurt(
                             capturedDamage,
-                            isRangedAttack: true,
-                            isSecondaryEffect: false,
+                            isHit: true,
+                            isHeal: false,
                             attackType: capturedEffect == MsgAttack.AttackEffect.Blunt
                                 ? MsgAttack.AttackType.Attack
                                 : capturedAttackType);
@@ -232,9 +232,7 @@ public partial class WorldScene : Scene
                             ApplyArrowImpact,
                             weaponModel,
                             weaponTexture,
-                            attacker,
-                            mirrorForReturn: true,
-                            returnToAttacker: true))
+                            attacker))
                     {
                         ApplyArrowImpact();
                     }

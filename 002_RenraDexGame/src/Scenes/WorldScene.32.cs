@@ -329,9 +329,9 @@ public partial class WorldScene : Scene
                             tg.Key,
                             targetEntity.X,
                             targetEntity.Y,
-                            onHit: null,
-                            onHitFx: trackedTraceHitEffect,
-                            targetEffectDelay: spellLevelData.TargetDelayMs);
+                            hitSound: null,
+                            onImpact: trackedTraceHitEffect,
+                            minimumImpactDelayMs: spellLevelData.TargetDelayMs);
                     }
 
                     // Marks the monster so the later per-target loop does not spawn a second hit
@@ -365,7 +365,7 @@ public partial class WorldScene : Scene
                             0,
                             anim.X,
                             anim.Y,
-                            targetEffectDelay: spellLevelData.TargetDelayMs))
+                            minimumImpactDelayMs: spellLevelData.TargetDelayMs))
                     {
                         if (effectResource != null)
                             _effectManager.PlayTargetEffect(effectResource, anim.X, anim.Y, spellLevelData.TargetDelayMs);
@@ -440,7 +440,7 @@ public partial class WorldScene : Scene
                 else if (anim.X != 0 || anim.Y != 0)
                     LiveCompanionFacing.FaceTarget(casterMonkEffect, anim.X, anim.Y);
             }
-            casterMonkEffect?.NotifyCompanionAttack(type: null, simulatedHeal: isHealSpell);
+            casterMonkEffect?.NotifyCompanionAttack(attackType: null, isHeal: isHealSpell);
 
             // These sets make sure the hurt notice, hit spark and impact effect run at most once
             // per UID when a target repeats.
@@ -598,11 +598,10 @@ public partial class WorldScene : Scene
                 int bowType = player.LeftWeapon / 1000 == 1050 ? (int)player.LeftWeapon : 1050000;
                 (arrowModel, arrowTexture) = _characterModelManager.ResourceManager.LoadEquipment(
                     bowType,
-                    isLeftHand: true);
+                    isWeapon: true);
             }
 
-            // With allowFallbackArrow false the flight may refuse to start; then the impact runs
-            // at once below.
+            // When the flight cannot start, the impact runs at once below.
             if (_effectManager.PlayFlyingArrow(
                     player.RightWeapon,
                     player.X,
@@ -613,9 +612,7 @@ public partial class WorldScene : Scene
                     () => OnScatterImpact(targetUID, recipient, recipientLife, casterUID),
                     arrowModel,
                     arrowTexture,
-                    player,
-                    impactRunOnMiss: false,
-                    allowFallbackArrow: false))
+                    player))
                 return;
         }
 
@@ -664,7 +661,7 @@ public partial class WorldScene : Scene
                     {
                         LogFile.Write($"[Sound] Playing sound: {soundPath}");
                         // Full volume, centred, played once.
-                        SoundManager.Instance.PlaySound(soundPath, 1.0f, 0f, 0f, loop: false);
+                        SoundManager.Instance.PlaySound(soundPath, 1.0f, 0f, 0f);
                     }
                     break;
                 default:

@@ -99,7 +99,7 @@ namespace RenraDex.Game.Scenes
                 _inventoryWindow.OnItemShiftClicked += OnInventoryItemShiftClicked;
                 
                 // Wire up floating message callback for warehouse view messages
-                _inventoryWindow.OnFloatingMessage += (text) => ShowFloatingText(_networkManager?.LocalPlayer?.UID ?? 0, text);
+                _inventoryWindow.OnFloatingMessage += (text) => ShowFloatingText(_worldState?.LocalPlayer?.UID ?? 0, text);
                 
                 // Wire up UI elements callback to prevent item selling when clicking on UI
                 _inventoryWindow.IsPositionOverAnyUI = IsPositionOverAnyUI;
@@ -142,11 +142,11 @@ namespace RenraDex.Game.Scenes
                     // skipping the send.
                     byte[] packet = MsgCrafting.Create(
                         CraftingAction.Craft,
-                        recipe.RecipeId,
-                        recipe.ResultItemType,
+                        recipe.Id,
+                        recipe.ResultItemId,
                         0,
-                        _networkManager.LocalPlayer?.UID ?? 0,
-                        recipe.Level);
+                        _worldState.LocalPlayer?.UID ?? 0,
+                        recipe.ResultItemPlus);
                     _networkManager.SendRaw(packet);
                 };
                 _recipeBookPanel.OnTrack += recipe =>
@@ -154,22 +154,22 @@ namespace RenraDex.Game.Scenes
                     // Tracking the recipe that is already tracked turns tracking off; any other
                     // recipe replaces it. Either way the change is also sent to NudgenetClient
                     // with a matching clear flag.
-                    if (recipe.RecipeId == _recipeTrackerRecipeId)
+                    if (recipe.Id == _recipeTrackerRecipeId)
                     {
                         _recipeTrackerRecipeId = 0;
                         _recipeTrackerOverlay?.Clear();
                         NudgenetClient.Instance.SendAsync(
-                            new { cmd = "track-recipe", recipeId = (int)recipe.RecipeId, clear = true });
+                            new { cmd = "track-recipe", recipeId = (int)recipe.Id, clear = true });
                     }
                     else
                     {
-                        _recipeTrackerRecipeId = recipe.RecipeId;
+                        _recipeTrackerRecipeId = recipe.Id;
                         // Reset so the tracker's periodic work treats the new recipe as never
                         // having ticked.
                         _recipeTrackerLastTickMs = 0;
                         _recipeTrackerOverlay?.SetRecipe(recipe);
                         NudgenetClient.Instance.SendAsync(
-                            new { cmd = "track-recipe", recipeId = (int)recipe.RecipeId, clear = false });
+                            new { cmd = "track-recipe", recipeId = (int)recipe.Id, clear = false });
                     }
                     _recipeBookPanel.RefreshTrackIndicator();
                     // Because of the || true, the overlay is always opened whatever the tracked id
@@ -178,14 +178,14 @@ namespace RenraDex.Game.Scenes
                 };
                 _recipeBookPanel.OnPageRequest += (category, startPosition) =>
                 {
-                    byte[] packet = MsgRecipeCatalog.CreatePageRequest(category, startPosition);
+                    byte[] packet = MsgRecipeCatalog.BuildQuery(category, startPosition);
                     _networkManager.SendRaw(packet);
                 };
                 DebugConsole.Instance.Log("Recipe book panel initialized");
 
                 // Bank item counts for the recipe catalog come from the bank manager.
                 Content.RecipeCatalogCache.BankCountProvider = (typeId) =>
-                    _bankManager?.RequiredItems.TryGetValue(typeId, out var c) == true ? c : 0;
+                    _materialBankerWindow?.GetCachedQuantity(typeId) ?? 0;
             }
 
             if (_recipeTrackerOverlay != null)
@@ -193,7 +193,7 @@ namespace RenraDex.Game.Scenes
                 UIInputBlocker.RegisterMouseOverCheck(_recipeTrackerOverlay.IsMouseOver);
                 _recipeTrackerOverlay.OnLocateRequest += recipeId =>
                 {
-                    byte[] packet = MsgRecipeCatalog.CreateLocateRequest(recipeId);
+                    byte[] packet = MsgMonsterLocate.CreateItemQuery(recipeId);
                     _networkManager.SendRaw(packet);
                 };
                 DebugConsole.Instance.Log("Recipe tracker overlay initialized");
@@ -267,7 +267,7 @@ namespace RenraDex.Game.Scenes
             });
 
             // Register UI input blocker for mesh viewer window
-            UIInputBlocker.RegisterMouseOverCheck((mx, my) => _meshViewerWindow.IsMouseOver(mx, my));
+            UIInputBlocker.RegisterMouseOverCheck((mx, my) => IsMouseOverMeshViewer(mx, my));
 
             // === Item Forge Log window ===
             _forgeLogWindow = new RenraDex.Game.UI.ItemForgeLogWindow();
@@ -283,7 +283,7 @@ namespace RenraDex.Game.Scenes
             _inspectEquipWindow.OnSlotRightClicked += (item) =>
             {
                 if (item == null) return;
-                _meshViewerWindow.LoadItemMesh(item, 0, _characterModelManager?.DebugLogger);
+                OpenMeshViewerForItem(item);
             };
 
             // Wire up craft button from inventory window to crafting window
@@ -291,7 +291,7 @@ namespace RenraDex.Game.Scenes
             {
                 _inventoryWindow.OnCraftButtonClicked += () =>
                 {
-                    var localPlayer = _networkManager?.LocalPlayer;
+                    var localPlayer = _worldState?.LocalPlayer;
                     if (localPlayer != null)
                     {
                         // Initialize is called again on every craft click, before the crafting
@@ -464,7 +464,7 @@ namespace RenraDex.Game.Scenes
             // Register face picker window if present
             if (_facePickerWindow != null)
             {
-                UIInputBlocker.RegisterMouseOverCheck((mx, my) => _facePickerWindow.IsMouseOver(mx, my));
+                UIInputBlocker.RegisterMouseOverCheck((mx, my) => _facePickerWindow.IsMouseOver());
             }
 
             yield return 0;

@@ -319,7 +319,7 @@ namespace RenraDex.Game.Scenes
             _questsWindow.OnClaimAnimation += FireClaimAnimation;
             _questsWindow.OnDailyRewardsRequested += () => { _dailyRewardsWindow.Visible = true; _dailyRewardsWindow.RequestData(); };
             _lockWindow = new LockWindow(networkManager,
-                uid => _inventory.GetItemByUid(uid), game.Theme);
+                uid => _inventory.GetItem(uid), game.Theme);
             _composeWindow = new ComposeWindow(_inventory, networkManager, game.Theme);
             _tradeWindow = new TradeWindow(_inventory, networkManager, game.Theme);
             _warehouseWindow = new WarehouseWindow(networkManager, game.Theme);
@@ -363,10 +363,10 @@ namespace RenraDex.Game.Scenes
 
             _companionContextMenu = new CompanionContextMenu(networkManager);
             _companionContextMenu.OnStatusRequested = OpenCompanionStatus;
-            // The null-conditional calls make chat requests do nothing while the companion system
-            // is absent; the AI variant then reports false.
-            _companionContextMenu.OnChatRequested = (uid, mesh) => _companionSystem?.BeginChat(uid, mesh);
-            _companionContextMenu.OnAIChatRequested = (uid, mesh, prompt) => _companionSystem?.SendAIChat(uid, mesh, prompt) == true;
+            // The companion talk handler (mv) takes every chat request; the plain chat only marks
+            // the companion as the NPC that the server's dialog replies go to.
+            _companionContextMenu.OnChatRequested = (uid, mesh) => { _currentNpcUID = uid; _currentNpcMesh = (ushort)mesh; };
+            _companionContextMenu.OnAIChatRequested = (uid, mesh, prompt) => new mv { eii = this }.eiu(uid, mesh, prompt);
         }
 
         private static string GetCompanionRejectionLine(uint mesh)

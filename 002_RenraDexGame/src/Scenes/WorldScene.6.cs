@@ -178,7 +178,7 @@ public partial class WorldScene : Scene
         string? reply;
         try
         {
-            reply = await _worldChatService!.SendMessageAsync(message, isGamepadCompanion: true);
+            reply = await _worldChatService!.SendMessageAsync(message, terseReply: true);
         }
         finally
         {

@@ -179,9 +179,9 @@ namespace RenraDex.Game.Scenes
                         // Read at call time, so the position reflects the player's current
                         // location; each value falls back to 0 when no local player is present.
                         _gmCommandWindow.PositionProvider = () => (
+                            (int)(_worldState.LocalPlayer?.MapID ?? 0),
                             _worldState.LocalPlayer?.SpriteX ?? 0,
-                            _worldState.LocalPlayer?.SpriteY ?? 0,
-                            _worldState.LocalPlayer?.MapID ?? 0);
+                            _worldState.LocalPlayer?.SpriteY ?? 0);
                         // Resolve item icons by item id
                         _gmCommandWindow.ItemIconProvider = (uint id) => _inventoryWindow?.IconLoader?.GetIcon(id) as Texture2D;
                         // Resolve spell icons by spell id

@@ -230,7 +230,7 @@ namespace RenraDex.Game.Scenes
 
                 // The alternate server's own game port is passed; same-server attempts leave it to
                 // the manager's default.
-                return await manager.AttemptReconnectAsync(gamePort: best.GameServerPort, ct: ct);
+                return await manager.AttemptReconnectAsync(overrideGamePort: best.GameServerPort, ct: ct);
             }
             catch (OperationCanceledException)
             {

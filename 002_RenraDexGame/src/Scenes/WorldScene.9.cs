@@ -1280,13 +1280,13 @@ namespace RenraDex.Game.Scenes
                     _composedCoverSystem,
                     // NPC screenshot mode: the map editor's "View NPCs" button forwards here.
                     // Cycles via UpdateNpcScreenshotMode (driven once per frame from the main update).
-                    onStartNpcScreenshotMode: () => StartNpcScreenshotMode(),
+                    startNpcScreenshotMode: () => StartNpcScreenshotMode(),
                     // Monster screenshot mode: same idea.
-                    onStartMonsterScreenshotMode: () => StartMonsterScreenshotMode(),
+                    startMonsterScreenshotMode: () => StartMonsterScreenshotMode(),
                     worldState: _worldState,
                     networkManager: _networkManager,
-                    npcNameResolver: meshId => _characterModelManager?.GetNpcNameByLookface(meshId),
-                    toggleSpawnsHide: () => _gmCommandWindow?.Toggle()
+                    meshNameResolver: meshId => _characterModelManager?.GetNpcNameByLookface(meshId),
+                    toggleGmCommands: () => _gmCommandWindow?.Toggle()
                 );
                 _mapEditorModule.Initialize();
                 LogFile.Write("[WorldScene] MapEditorModule initialized (lazy)");

@@ -301,7 +301,7 @@ namespace RenraDex.Game.Scenes
                         {
                             _measuredLoadClock.Stop();
                             _measuredFirstRegionLogged = true;
-                            LogFile.Write(FormattableString.Invariant(
+                            LogFile.Write(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                                 $"[MeasuredMap] Ready in {_measuredLoadClock.Elapsed.TotalSeconds:F1}s; scene={_measuredMap.SceneSha256}; " +
                                 $"assets={_measuredMap.AssetCount}, placements={_measuredMap.PlacementCount}, geometry={_measuredMap.GeometryBytes}, textures={_measuredMap.TextureBytes}; spatial={_measuredMap.IsStreaming}."));
                         }

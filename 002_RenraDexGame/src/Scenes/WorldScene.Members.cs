@@ -1,6 +1,12 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Text.Json;
+using Microsoft.Xna.Framework;
+using RenraDex.Core;
+using RenraDex.Core.Models.Entities;
+using RenraDex.Core.Models.Items;
+using RenraDex.Game.Audio;
+using RenraDex.Game.Content;
 using RenraDex.Game.Rendering;
 using RenraDex.Core.Modern;
 using RenraDex.Core.Network.Packets;
@@ -125,6 +131,101 @@ public partial class WorldScene
     {
         ManagedCharacter.DrawSkeletonInSamePass = on;
         ManagedCharacter.DrawSkeletonForUID = !on || _worldState.LocalPlayer == null ? 0u : _worldState.LocalPlayer.UID;
+    }
+
+    /// <summary>Routes the window's text input to whichever handler holds typing focus; none until one takes it.</summary>
+    private static class TypingFocus
+    {
+        /// <summary>The handler that receives typed text, or null when nothing has focus.</summary>
+        public static Action<TextInputEventArgs>? Holder;
+
+        public static void Receive(TextInputEventArgs e) => Holder?.Invoke(e);
+    }
+
+    /// <summary>Bone value the bone browser sends to reset the hair bone and marker overrides.</summary>
+    private static class GunHudHairMod
+    {
+        public const int UseDialogOffset = int.MinValue;
+    }
+
+    /// <summary>A panel the world keeps clicks from passing through while the mouse is over it.</summary>
+    private interface IMouseOverPanel
+    {
+        bool IsMouseOver(int x, int y);
+    }
+
+    /// <summary>A floating text's screen box: left edge, width, baseline and how far it has floated.</summary>
+    private sealed record FloatingText(float ScreenX, float Width, float ScreenY, float FloatOffset);
+
+    /// <summary>A floating text that is fading out, raised by its stacking offset.</summary>
+    private sealed record FloatingTextFade(FloatingText Floating, int VerticalOffset);
+
+    /// <summary>A row of click buttons under a floating text; Length is the label's character count.</summary>
+    private sealed record FloatingClickAction(int TextX, int TextY, List<(string Label, float Length)> Buttons);
+
+    // Floating texts and click actions the UI blocker tests; the world adds none yet.
+    private readonly List<FloatingTextFade> _floatingTextFadeOut = new();
+    private readonly List<FloatingClickAction> _floatingClickActions = new();
+
+    // No performance overlay is built in yet; the click blocker tests it once one is set.
+    private IMouseOverPanel? _perfOverlay;
+
+    // The recipe the tracker follows (0 = none) and when the tracker last ticked.
+    private uint _recipeTrackerRecipeId;
+    private long _recipeTrackerLastTickMs;
+
+    /// <summary>Reads a config file from the packed content; Content is null when the package lacks it.</summary>
+    private static readonly Func<string, string, (string? Content, string Path)> _file =
+        (relativePath, contentRoot) => (GameContentManager.ReadText(relativePath), Path.Combine(contentRoot, relativePath));
+
+    /// <summary>Shows a short message for an entity; the world shows it as a system chat line.</summary>
+    private void ShowFloatingText(uint uid, string text) => _chatManager.AddSystemMessage(text);
+
+    /// <summary>The report's character field: the local player's name, empty when not logged in.</summary>
+    private string GetSceneDevelopmentSnapshot() => _worldState?.LocalPlayer?.Name ?? "";
+
+    /// <summary>The magnifier button toggles inspect mode.</summary>
+    private void OnMagnifierServerConfirmed()
+    {
+        if (_inspectMode) ExitInspectMode();
+        else EnterInspectMode();
+    }
+
+    /// <summary>Opens the mesh viewer on the first model part of an item's weapon or armor entry.</summary>
+    private void OpenMeshViewerForItem(GameItem item)
+    {
+        var config = _characterModelManager?.ResourceManager?.ConfigManager;
+        int itemId = (int)item.ItemID;
+        if (config == null ||
+            !(config.WeaponConfig.Equipment.TryGetValue(itemId, out var equipment) ||
+              config.ArmorConfig.Equipment.TryGetValue(itemId, out equipment)) ||
+            equipment.Parts.Count == 0)
+            return;
+        _showMeshViewer = true;
+        InitializeMeshViewer();
+        _meshViewerPreviewMeshId = equipment.Parts[0].MeshId;
+    }
+
+    /// <summary>
+    /// A scatter arrow landed: the target shows the hit unless it left, was replaced under its
+    /// UID, died or came back to life while the arrow flew.
+    /// </summary>
+    private void OnScatterImpact(uint targetUID, Entity? recipient, int? recipientLife, uint casterUID)
+    {
+        if (recipient is not Player target || !ReferenceEquals(_worldState?.GetEntity(targetUID), recipient) ||
+            target.IsDead || target.CombatLifeRevision != recipientLife)
+            return;
+        target.IsBeingHit = true;
+        target.HitTimer = CycloneAttackCooldownTime;
+        target.NotifyCompanionHurt(attackType: MsgAttack.AttackType.Archer);
+        if (target.IsMonster)
+        {
+            _effectManager?.Play("hit_impact", target.UID);
+            if (target.Mesh > 0) SoundManager.Instance.PlayMonsterHit(target.Mesh);
+        }
+        else
+            SoundManager.Instance.PlayHit(target);
+        LogFile.Write($"[Scatter] Arrow from {casterUID} hit {targetUID}");
     }
 
     private sealed partial class mv

@@ -11,9 +11,9 @@ public static class UpdateService
     /// <summary>Set RENRADEX_SKIP_UPDATES=1 to start without checking for updates.</summary>
     public static readonly bool SKIP_UPDATES = Environment.GetEnvironmentVariable("RENRADEX_SKIP_UPDATES") == "1";
 
-    /// <summary>The update feed's base address; RENRADEX_UPDATE_URL points it elsewhere.</summary>
+    /// <summary>The update feed's base address; FORGE_UPDATE_URL points it elsewhere.</summary>
     public static readonly string FeedBase =
-        (Environment.GetEnvironmentVariable("RENRADEX_UPDATE_URL")?.TrimEnd('/') ?? "https://cdn.example/updates") + "/";
+        (Environment.GetEnvironmentVariable("FORGE_UPDATE_URL")?.TrimEnd('/') ?? "https://cdn.example/updates") + "/";
 
     private static readonly HttpClient _httpClient = UpdateHttpClient.Create(TimeSpan.FromSeconds(30));
 

@@ -111,4 +111,21 @@ public class RenderingTests
         Assert.Equal(RenraDex.Core.Models.Entities.ConquerAngle.North, RenraDex.Core.Models.Entities.DirectionHelper.FromArrowKeys(true, false, false, true));
         Assert.Null(RenraDex.Core.Models.Entities.DirectionHelper.FromArrowKeys(true, true, false, false));
     }
+
+    [Fact]
+    public void Skin8Pack_DropsInvalidInfluences_RenormalisesWeights_AndRejectsUnskinnedVertex()
+    {
+        static LoadedMesh Mesh(params VertexSkinInfluences[] influences) => new()
+        {
+            IsModern = true, UseFullSkinning = true, FullSkinInfluences = influences,
+            SourceVertices = influences.Select(_ => new VertexPositionNormalTextureSkinned { Normal = Microsoft.Xna.Framework.Vector3.Up }).ToArray(),
+        };
+        // Joint 9 is outside a 4-bone skeleton and a negative weight is dropped; 0.5 and 1.5 become 0.25 and 0.75.
+        var mixed = new VertexSkinInfluences(new(1, 9, 2, 3), new(0.5f, 4f, 1.5f, -1f), Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero);
+        var packed = Assert.Single(ModernSkin8Policy.Pack(Mesh(mixed), 4));
+        Assert.Equal(new Microsoft.Xna.Framework.Vector4(1, 0, 2, 0), packed.Joints0);
+        Assert.Equal(new Microsoft.Xna.Framework.Vector4(0.25f, 0, 0.75f, 0), packed.Weights0);
+        var none = new VertexSkinInfluences(Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero);
+        Assert.Throws<ArgumentException>(() => ModernSkin8Policy.Pack(Mesh(none), 4));
+    }
 }

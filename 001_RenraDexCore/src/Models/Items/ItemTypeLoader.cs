@@ -205,6 +205,34 @@ public static class ItemTypeLoader
     }
 
     /// <summary>
+    /// Marks the table loaded after the item list step, even when no list was found, so code
+    /// waiting on IsLoaded goes on (with an empty table).
+    /// </summary>
+    public static void EnsureLoaded() => _loaded = true;
+
+    /// <summary>
+    /// Adds the rows of ItemType.dat (the same row format) to the table, without clearing the
+    /// rows the item list loaded; a repeated ItemID replaces the earlier row.
+    /// </summary>
+    public static int LoadItemTypeDataFromContent(string content, string sourceName)
+    {
+        int added = 0;
+        foreach (var line in content.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (line.StartsWith("Amount=") || ParseLine(line) is not { } item) continue;
+            _itemTypes[item.ItemID] = item;
+            added++;
+        }
+        _loaded = true;
+        LogFile.Write($"[ItemTypeLoader] Added {added} item types from {sourceName}");
+        return added;
+    }
+
+    /// <summary>Adds ItemType.dat rows from a file; 0 when the file is missing.</summary>
+    public static int LoadItemTypeData(string filePath) =>
+        ContentFile.ReadAllText(filePath) is { } content ? LoadItemTypeDataFromContent(content, filePath) : 0;
+
+    /// <summary>
     /// Parse a single line from ItemType.txt
     /// </summary>
     private static ItemTypeData? ParseLine(string line)

@@ -160,7 +160,7 @@ namespace RenraDex.Core.Models.Skills
                 spell.CurrentExp = experience;
         }
 
-        public bool CanUseSelectedSpell(ushort currentMana)
+        public bool CanUseSelectedSpell(uint currentMana)
         {
             LearnedSpell spell = SelectedSpell;
             if (spell == null)

@@ -255,6 +255,8 @@ public class LearnedSpell
     public SpellData Data { get; set; } = null!;
     public uint CurrentExp { get; set; }
     public DateTime LastUsed { get; set; }
+    /// <summary>The spell type id (its data's ID) the status window selects by.</summary>
+    public ushort Type => Data.ID;
     
     /// <summary>
     /// Checks if spell is on cooldown

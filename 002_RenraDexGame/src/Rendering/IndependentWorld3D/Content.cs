@@ -9,7 +9,7 @@ namespace RenraDex.Game.Rendering.IndependentWorld3D;
 /// <summary>
 /// Opens only generated MapScenes/61002 content, from loose files or its mapscenes chunk.
 /// </summary>
-internal sealed class IndependentPalaceMeasuredContent : IBoundedContentProvider
+internal sealed class IndependentPalaceMeasuredContent : IBoundedContentProvider, IDisposable
 {
     /// <summary>
     /// Every caller's maxBytes is checked against this ceiling, so no single read may exceed 128

@@ -113,7 +113,11 @@ public class Game1 : Microsoft.Xna.Framework.Game
         SceneManager = new SceneManager(this);
         Window.ClientSizeChanged += (_, _) =>
             SceneManager.OnWindowResize(Window.ClientBounds.Width, Window.ClientBounds.Height);
-        SceneManager.PushScene(new BootScene(this));
+        // Program's preview switches start straight in the local world; otherwise the boot scene.
+        SceneManager.PushScene(IndependentPalaceOptions.Enabled ? WorldScene.CreateIndependentPalaceLocal(this)
+            : QualarexLocalPreviewOptions.MaleCompanionsProbe ? WorldScene.CreateMaleCompanionPreview(this)
+            : QualarexLocalPreviewOptions.Enabled ? WorldScene.CreateQualarexLocalPreview(this)
+            : new BootScene(this));
         LogFile.Write("[Game1] Content loaded, starting BootScene");
     }
 

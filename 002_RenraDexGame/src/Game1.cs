@@ -6,6 +6,7 @@ using RenraDex.Game.Audio;
 using RenraDex.Game.Content;
 using RenraDex.Game.Rendering;
 using RenraDex.Game.Scenes;
+using RenraDex.Game.Social;
 using RenraDex.Game.UI;
 
 namespace RenraDex.Game;
@@ -87,6 +88,9 @@ public class Game1 : Microsoft.Xna.Framework.Game
     {
         string contentRoot = Content.RootDirectory;
         GameContentManager.Initialize(contentRoot);
+        // ContentFile reads loose files first, then the chunks the content manager loaded.
+        RenraDex.Core.Content.ContentFile.Configure(GameContentManager.Provider, contentRoot);
+        DiscordPresenceService.Instance.Initialize();
         SoundManager.Instance.Initialize(contentRoot);
         BGMSystem.Instance.Initialize(contentRoot);
 
@@ -133,6 +137,7 @@ public class Game1 : Microsoft.Xna.Framework.Game
     protected override void Update(GameTime gameTime)
     {
         CursorManager?.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
+        DiscordPresenceService.Instance.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
         SceneManager.Update(gameTime);
         base.Update(gameTime);
     }
@@ -147,6 +152,7 @@ public class Game1 : Microsoft.Xna.Framework.Game
 
     protected override void UnloadContent()
     {
+        DiscordPresenceService.Instance.Dispose();
         SceneManager?.Dispose();
         CursorManager?.Dispose();
         Pixel?.Dispose();

@@ -90,15 +90,18 @@ public class SceneManager : IDisposable
         
         if (_pendingScene != null)
         {
+            // Taken first, so a change the new scene asks for while loading or entering stays
+            // pending for the next Update.
+            var scene = _pendingScene;
+            _pendingScene = null;
             // With a change, the popped scene already got OnExit, so this call reaches the scene
             // below it, which becomes hidden by the push.
             CurrentScene?.OnExit();
             // LoadContent runs before the push, so a scene that changes scenes while loading
             // queues that change for the next Update.
-            _pendingScene.LoadContent();
-            _sceneStack.Push(_pendingScene);
-            _pendingScene.OnEnter();
-            _pendingScene = null;
+            scene.LoadContent();
+            _sceneStack.Push(scene);
+            scene.OnEnter();
         }
     }
     

@@ -1,11 +1,12 @@
 namespace RenraDex.Core.Models.Items;
 
 /// <summary>
-/// Gem set in an item socket, numbered as MsgItem.GemType so a packet value casts straight across.
+/// Gem set in an item socket, numbered as MsgItem.GemType so a packet value casts straight across,
+/// but for None: an open socket without a gem (255), which the GM window labels apart from 0, no socket.
 /// </summary>
 public enum GemType : byte
 {
-    None = 0,
+    None = 255,
     NormalPhoenixGem = 1,
     RefinedPhoenixGem = 2,
     SuperPhoenixGem = 3,

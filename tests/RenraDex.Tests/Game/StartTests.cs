@@ -12,9 +12,10 @@ public class StartTests
     private sealed class Probe : Scene
     {
         public int Entered, Exited;
+        public Action OnEntered;
         public Probe() : base(null) { }
         public bool Loaded => IsLoaded;
-        public override void OnEnter() => Entered++;
+        public override void OnEnter() { Entered++; OnEntered?.Invoke(); }
         public override void OnExit() => Exited++;
         public override void Update(GameTime gameTime) { }
         public override void Draw(GameTime gameTime, SpriteBatch spriteBatch) { }
@@ -38,6 +39,15 @@ public class StartTests
         Assert.False(boot.Loaded);
         Assert.Equal(1, boot.Exited);
         Assert.Equal(1, next.Entered);
+
+        // A scene that moves on as it enters (the login scene with no server chosen) is replaced next.
+        var redirect = new Probe();
+        var target = new Probe();
+        redirect.OnEntered = () => manager.ChangeScene(target);
+        manager.ChangeScene(redirect);
+        manager.Update(new GameTime());
+        manager.Update(new GameTime());
+        Assert.Same(target, manager.CurrentScene);
     }
 
     [Fact]

@@ -139,8 +139,9 @@ public partial class WorldScene : Scene
         else if (!player.IsMonster && !player.IsCivilian)
         {
             // Normal player presentation is modern-only. Component models are reserved
-            // for their explicit content roles and never use male.cps as a fallback.
-            throw new ModernAssets.ModernPlayerPresentationException(
+            // for their explicit content roles and never use male.cps as a fallback. With no modern
+            // registry ever installed, admission was never required: the player stays a blank placeholder.
+            if (_modernRegistryExpected) throw new ModernAssets.ModernPlayerPresentationException(
                 "Modern character content is unavailable. Retry loading the character content.");
         }
         else

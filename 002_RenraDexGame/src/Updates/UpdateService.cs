@@ -29,7 +29,7 @@ public static class UpdateService
         }
         catch (Exception ex)
         {
-            LogFile.Error($"[UpdateService] Update check failed: {ex.GetType().Name}: {ex.Message}");
+            LogFile.Error($"[UpdateService] Update check failed: {ex.Message}");
             return new UpdateResult { Status = UpdateStatus.Error, ErrorMessage = ex.Message };
         }
     }

@@ -48,67 +48,67 @@ public partial class WorldScene : Scene
         _uiLayout.Track(_dayCycleClock);
         _uiLayout.Track(_materialLogOverlay);
         _uiLayout.Track(_magnifierButton);
-        _uiLayout.Track(_modernAnimBrowser, persistent: false);
-        _uiLayout.Track(_effectTesterUI, persistent: false);
-        _uiLayout.Track(_effectEditorUI, persistent: false);
-        _uiLayout.Track(_gmCommandWindow, persistent: false);
+        _uiLayout.Track(_modernAnimBrowser, required: false);
+        _uiLayout.Track(_effectTesterUI, required: false);
+        _uiLayout.Track(_effectEditorUI, required: false);
+        _uiLayout.Track(_gmCommandWindow, required: false);
         // The chat settings surface is null whenever the bottom HUD is null; it is passed on as an
         // optional surface.
-        _uiLayout.Track(_bottomHud?.ChatSettingsSurface, persistent: false);
+        _uiLayout.Track(_bottomHud?.ChatSettingsSurface, required: false);
         _uiLayout.Track(
             _weatherSurface ??= new UiSurfaceBinding(
                 () => _showWeatherPanel,
                 () => new Rectangle(_weatherPanelX, _weatherPanelY, 180, 544),
                 delta => { _weatherPanelX += delta.X; _weatherPanelY += delta.Y; }),
-            persistent: false);
+            required: false);
         _uiLayout.Track(
             _shadowSurface ??= new UiSurfaceBinding(
                 () => _showShadowPanel,
                 () => new Rectangle(_shadowPanelX, _shadowPanelY, ShadowPanelWidth, GetShadowPanelHeight()),
                 delta => { _shadowPanelX += delta.X; _shadowPanelY += delta.Y; }),
-            persistent: false);
+            required: false);
         _uiLayout.Track(
             _meshSurface ??= new UiSurfaceBinding(
                 () => _showMeshViewer,
                 () => new Rectangle(_meshViewerX, _meshViewerY, MeshViewerWidth, GetMeshViewerHeight()),
                 delta => { _meshViewerX += delta.X; _meshViewerY += delta.Y; }),
-            persistent: false);
-        _uiLayout.Track(_inventoryWindow, persistent: false);
-        _uiLayout.Track(_statusWindow, persistent: false);
-        _uiLayout.Track(_skillBox, persistent: false);
-        _uiLayout.Track(_craftingWindow, persistent: false);
-        _uiLayout.Track(_cookingWindow, persistent: false);
-        _uiLayout.Track(_composeWindow, persistent: false);
-        _uiLayout.Track(_shopWindow, persistent: false);
-        _uiLayout.Track(_warehouseWindow, persistent: false);
-        _uiLayout.Track(_materialBankerWindow, persistent: false);
-        _uiLayout.Track(_tradeWindow, persistent: false);
-        _uiLayout.Track(_vendorSetupWindow, persistent: false);
-        _uiLayout.Track(_vendorBrowseWindow, persistent: false);
-        _uiLayout.Track(_lockWindow, persistent: false);
-        _uiLayout.Track(_facePickerWindow, persistent: false);
-        _uiLayout.Track(_weaponBrowserWindow, persistent: false);
-        _uiLayout.Track(_appearanceBrowserWindow, persistent: false);
-        _uiLayout.Track(_boneBrowserWindow, persistent: false);
-        _uiLayout.Track(_inspectEquipWindow, persistent: false);
-        _uiLayout.Track(_forgeLogWindow, persistent: false);
-        _uiLayout.Track(_recipeBookPanel, persistent: false);
-        _uiLayout.Track(_optionsWindow, persistent: false);
-        _uiLayout.Track(_bugReportWindow, persistent: false);
-        _uiLayout.Track(_monsterLocatorWindow, persistent: false);
-        _uiLayout.Track(_offlineRewardsWindow, persistent: false);
-        _uiLayout.Track(_dailyRewardsWindow, persistent: false);
-        _uiLayout.Track(_streakLeaderboardWindow, persistent: false);
-        _uiLayout.Track(_questsWindow, persistent: false);
-        _uiLayout.Track(_proceduralInspector, persistent: false);
-        _uiLayout.Track(_dialogSystem, persistent: false);
-        _uiLayout.Track(_messageBoxUI, persistent: false);
-        _uiLayout.Track(_tradeConfirmDialog, persistent: false);
-        _uiLayout.Track(_vendorConfirmDialog, persistent: false);
-        _uiLayout.Track(_travelConfirmDialog, persistent: false);
-        _uiLayout.Track(_voiceChatConsentDialog, persistent: false);
-        _uiLayout.Track(_activeAmountDialog, persistent: false);
-        _uiLayout.Track(_silverChoiceDialog, persistent: false);
+            required: false);
+        _uiLayout.Track(_inventoryWindow, required: false);
+        _uiLayout.Track(_statusWindow, required: false);
+        _uiLayout.Track(_skillBox, required: false);
+        _uiLayout.Track(_craftingWindow, required: false);
+        _uiLayout.Track(_cookingWindow, required: false);
+        _uiLayout.Track(_composeWindow, required: false);
+        _uiLayout.Track(_shopWindow, required: false);
+        _uiLayout.Track(_warehouseWindow, required: false);
+        _uiLayout.Track(_materialBankerWindow, required: false);
+        _uiLayout.Track(_tradeWindow, required: false);
+        _uiLayout.Track(_vendorSetupWindow, required: false);
+        _uiLayout.Track(_vendorBrowseWindow, required: false);
+        _uiLayout.Track(_lockWindow, required: false);
+        _uiLayout.Track(_facePickerWindow, required: false);
+        _uiLayout.Track(_weaponBrowserWindow, required: false);
+        _uiLayout.Track(_appearanceBrowserWindow, required: false);
+        _uiLayout.Track(_boneBrowserWindow, required: false);
+        _uiLayout.Track(_inspectEquipWindow, required: false);
+        _uiLayout.Track(_forgeLogWindow, required: false);
+        _uiLayout.Track(_recipeBookPanel, required: false);
+        _uiLayout.Track(_optionsWindow, required: false);
+        _uiLayout.Track(_bugReportWindow, required: false);
+        _uiLayout.Track(_monsterLocatorWindow, required: false);
+        _uiLayout.Track(_offlineRewardsWindow, required: false);
+        _uiLayout.Track(_dailyRewardsWindow, required: false);
+        _uiLayout.Track(_streakLeaderboardWindow, required: false);
+        _uiLayout.Track(_questsWindow, required: false);
+        _uiLayout.Track(_proceduralInspector, required: false);
+        _uiLayout.Track(_dialogSystem, required: false);
+        _uiLayout.Track(_messageBoxUI, required: false);
+        _uiLayout.Track(_tradeConfirmDialog, required: false);
+        _uiLayout.Track(_vendorConfirmDialog, required: false);
+        _uiLayout.Track(_travelConfirmDialog, required: false);
+        _uiLayout.Track(_voiceChatConsentDialog, required: false);
+        _uiLayout.Track(_activeAmountDialog, required: false);
+        _uiLayout.Track(_silverChoiceDialog, required: false);
         // Arrange runs only after every surface has been tracked, and it is handed the title bar
         // height along with the viewport bounds.
         _uiLayout.Arrange(Game.GraphicsDevice.Viewport.Bounds, Game1.TitleBarHeight);

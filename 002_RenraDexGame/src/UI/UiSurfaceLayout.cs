@@ -70,10 +70,10 @@ public sealed class UiSurfaceLayout : IDisposable
     }
 
     /// <summary>Registers a window; registering the same window twice is harmless.</summary>
-    public void Track(IUiSurface surface, bool persistent = false)
+    public void Track(IUiSurface surface, bool required = false)
     {
         if (surface != null && !_entries.Any(e => e.Surface == surface))
-            _entries.Add(new Entry(surface, persistent));
+            _entries.Add(new Entry(surface, required));
     }
 
     /// <summary>

@@ -32,21 +32,8 @@ public sealed partial class GameServer : IDisposable
     /// <summary>Starts listening; returns the port (0 picks a free one).</summary>
     public int Start(IPAddress address, int port)
     {
-        _listener = new TcpListener(address, port);
-        _listener.Start();
-        _ = AcceptLoop(_listener);
+        _listener = TcpAcceptor.Start(address, port, client => Serve(new GameConnection(client)));
         return ((IPEndPoint)_listener.LocalEndpoint).Port;
-    }
-
-    private async Task AcceptLoop(TcpListener listener)
-    {
-        while (true)
-        {
-            TcpClient client;
-            try { client = await listener.AcceptTcpClientAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => Serve(new GameConnection(client)));
-        }
     }
 
     private async Task Serve(GameConnection connection)

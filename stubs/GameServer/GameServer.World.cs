@@ -48,7 +48,8 @@ public sealed partial class GameServer
                 Broadcast(connection, action.ToBytes(), sameMap: true);
                 break;
             default:
-                LogFile.Write($"[GameServer] Action {action.Action} from {character.Name} not handled by the stand-in");
+                if (!HandleNpcAction(connection, action) && !HandleCombatAction(connection, action) && !HandleGmAction(connection, action))
+                    LogFile.Write($"[GameServer] Action {action.Action} from {character.Name} not handled by the stand-in");
                 break;
         }
     }
@@ -76,6 +77,9 @@ public sealed partial class GameServer
             (MsgUpdate.DataType.MaxHitpoints, ServerPackets.MaxHitPoints(character)),
             (MsgUpdate.DataType.Level, character.Level)));
         connection.Send(ServerPackets.ChatToken(ChatTokens.Issue(StubStore.TokenSecret(_store.Folder), character.Uid, character.Name, TokenLife)));
+        EnterMapNpcs(connection, character);
+        EnterMapCombat(connection, character);
+        EnterMapGm(connection, character);
         _store.WritePlayerCount(Others(connection, false).Count() + 1);
     }
 
@@ -123,6 +127,8 @@ public sealed partial class GameServer
                 connection.Send(ServerPackets.Message(MsgMessage.ChatMode.Whisper, $"{message.To} is not online.", "SYSTEM", character.Name));
             return;
         }
+        if (HandleGmChat(connection, message))
+            return;
         Broadcast(connection, message.ToBytes(), sameMap: message.Mode == MsgMessage.ChatMode.Talk);
     }
 
@@ -205,7 +211,8 @@ public sealed partial class GameServer
                 break;
             }
             default:
-                LogFile.Write($"[GameServer] Item usage {usage.Action} not handled by the stand-in");
+                if (!HandleNpcItemUsage(connection, usage) && !HandleCombatItemUsage(connection, usage))
+                    LogFile.Write($"[GameServer] Item usage {usage.Action} not handled by the stand-in");
                 break;
         }
     }

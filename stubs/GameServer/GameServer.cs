@@ -75,7 +75,9 @@ public sealed partial class GameServer : IDisposable
                     connection.Send(ServerPackets.Tick(connection.Character.Uid));
                 break;
             default:
-                LogFile.Write($"[GameServer] Packet {(ushort)type} not handled by the stand-in");
+                if (!HandleNpcPacket(connection, type, packet) && !HandleCombatPacket(connection, type, packet) &&
+                    !HandleGmPacket(connection, type, packet))
+                    LogFile.Write($"[GameServer] Packet {(ushort)type} not handled by the stand-in");
                 break;
         }
     }

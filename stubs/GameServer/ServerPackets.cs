@@ -6,7 +6,7 @@ using RenraDex.Core.Network.Packets;
 namespace RenraDex.Stubs.GameServer;
 
 /// <summary>Builds the packets the game server stand-in sends.</summary>
-public static class ServerPackets
+public static partial class ServerPackets
 {
     /// <summary>A dialog-mode or other system message, as MessageHandler and the scenes read it.</summary>
     public static byte[] Message(MsgMessage.ChatMode mode, string text, string from = "SYSTEM", string to = "ALLUSERS", uint senderUid = 0) =>

@@ -18,7 +18,7 @@ public sealed class StubAccount
 }
 
 /// <summary>A character and where it stands.</summary>
-public sealed class StubCharacter
+public sealed partial class StubCharacter
 {
     public uint Uid { get; set; }
     public string Name { get; set; } = "";

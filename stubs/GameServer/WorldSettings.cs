@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace RenraDex.Stubs.GameServer;
 
 /// <summary>The stand-in world: spawn point, starting kit and NPCs.</summary>
-public sealed class WorldSettings
+public sealed partial class WorldSettings
 {
     /// <summary>Map and cell new characters start on (the game's own local world starts there too).</summary>
     public uint MapId { get; set; } = 1002;

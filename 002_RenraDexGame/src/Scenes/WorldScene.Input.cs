@@ -463,7 +463,7 @@ public partial class WorldScene
 
     private void SendNpcInteraction(uint npcUID, ushort mesh, byte option = 0, byte type = 0, byte action = 0, string input = "")
     {
-        var writer = new RenraDex.Core.Network.Packets.PacketWriter(2031);
+        var writer = new RenraDex.Core.Network.Packets.PacketWriter(RenraDex.Core.Network.Packets.GamePackets.MsgNpcReply);
         writer.Write(npcUID);
         writer.Write(mesh);
         writer.Write(option);

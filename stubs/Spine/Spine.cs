@@ -1,4 +1,4 @@
-// Stand-in for the Spine runtime (Spine, Spine.MonoGame), which no package registry serves.
+// Stand-in for the Spine runtime (namespace Spine), which no package registry serves.
 // It holds only the members RenraDex.Game.Rendering.SpineAnimationSystem calls: it reads the
 // atlas page list and the skeleton JSON's bone, slot and animation names, keeps track state,
 // and draws nothing. The game compiles these files into itself (<Compile Include> in its csproj).

@@ -183,7 +183,7 @@ namespace RenraDex.Game.Scenes
                 };
                 DebugConsole.Instance.Log("Recipe book panel initialized");
 
-                // Bank item counts for the recipe catalog come from the bank manager.
+                // Bank item counts for the recipe catalog are the material banker window's cached quantities.
                 Content.RecipeCatalogCache.BankCountProvider = (typeId) =>
                     _materialBankerWindow?.GetCachedQuantity(typeId) ?? 0;
             }

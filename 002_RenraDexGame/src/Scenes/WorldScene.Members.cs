@@ -142,7 +142,7 @@ public partial class WorldScene
         public static void Receive(TextInputEventArgs e) => Holder?.Invoke(e);
     }
 
-    /// <summary>Bone value the bone browser sends to reset the hair bone and marker overrides.</summary>
+    /// <summary>Bone value read as a reset of the hair bone and marker overrides; the bone browser sends bone indexes only, so it never sends it.</summary>
     private static class GunHudHairMod
     {
         public const int UseDialogOffset = int.MinValue;

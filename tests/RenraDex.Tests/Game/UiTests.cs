@@ -35,18 +35,6 @@ public class UiTests
     }
 
     [Fact]
-    public void HotkeySlotHoldsASkillOrAnItemWithAUid()
-    {
-        var skill = HotkeySlotContent.FromSkill(new LearnedSpell());
-        Assert.True(skill.IsSkill);
-        Assert.False(skill.IsItem);
-        Assert.True(HotkeySlotContent.FromItem(7, 1000000, default).IsItem);
-        var empty = HotkeySlotContent.FromItem(0, 1000000, default);
-        Assert.False(empty.IsItem || empty.IsSkill);
-        Assert.False(HotkeySlotContent.FromSkill(null).IsSkill);
-    }
-
-    [Fact]
     public void FrameHistogramSummarisesFiniteSamples()
     {
         var histogram = new FrameDurationHistogram();

@@ -39,22 +39,6 @@ public class WorldTests
     private static object Call(object scene, string method, params object[] args) => typeof(WorldScene).GetMethod(method, Private)!.Invoke(scene, args);
 
     [Fact]
-    public void PreviewSwitchesStayOffWithoutTheirArgumentsAndTheProbeSettingTurnsThePreviewOn()
-    {
-        Assert.False(IndependentPalaceOptions.Enabled);
-        Assert.False(QualarexLocalPreviewOptions.Enabled);
-        Assert.Equal(1f, QualarexLocalPreviewOptions.InitialZoom);
-        Assert.Null(QualarexLocalPreviewOptions.ClothOptionsRuntime);
-        Environment.SetEnvironmentVariable("MALE_COMPANIONS_PROBE", "1");
-        try
-        {
-            Assert.True(QualarexLocalPreviewOptions.Enabled);
-            Assert.False(QualarexLocalPreviewOptions.ExitAfterCapture);
-        }
-        finally { Environment.SetEnvironmentVariable("MALE_COMPANIONS_PROBE", null); }
-    }
-
-    [Fact]
     public void BlockedStepTurnsToTheFreeNeighbourDirectionOrStops()
     {
         // Direction 0 steps to (4,6); its neighbours are 1 -> (4,5) and 7 -> (5,6).

@@ -14,6 +14,6 @@ public enum SkillStatusFlag
     // Names the status icons use for the same statuses.
     Starter = ChainBolt, Shield = AzureShield, Blocking = ShieldBlock, Poison = PoisonStar, Defensive = DefensiveStance,
     Superman = AzureShield, SpeedDash = ShieldBlock, Oblivion = DefensiveStance, AdvanceDeath = MagicDefender, AdvanceOath = PoisonStar,
-    /// <summary>Frozen has no attach-status id the client knows yet, so 0 (never sent) keeps its icon hidden.</summary>
-    Frozen = 0,
+    /// <summary>Frozen's status bit, chosen here: no file fixes it, and no other flag uses 130.</summary>
+    Frozen = 130,
 }

@@ -1,0 +1,79 @@
+using System.Reflection;
+using Microsoft.AspNetCore.Builder;
+using RenraDex.Core.Network.Connection;
+using RenraDex.Core.Network.Packets;
+using RenraDex.Game.AI;
+using RenraDex.Game.Scenes;
+using RenraDex.Game.UI;
+using RenraDex.Stubs.HttpServices;
+using RenraDex.Tests.Stubs;
+
+namespace RenraDex.Tests.Game;
+
+/// <summary>The game's sign-in and its HTTP clients, run against the server stand-ins on this machine.</summary>
+public sealed class OnlineTests : IDisposable
+{
+    private readonly StandInServers _servers = new();
+    private readonly WebApplication _http;
+    private readonly string _url;
+
+    public OnlineTests()
+    {
+        _http = HttpServicesHost.StartAsync(new HttpServicesOptions
+        {
+            Port = 0, DataFolder = _servers.Data, AccountPort = _servers.AccountPort, GamePort = _servers.GamePort,
+        }).GetAwaiter().GetResult();
+        _url = _http.Urls.First();
+        foreach (var name in new[] { "FORGE_REPORTS_URL", "FORGE_FORGE_LOG_URL", "FORGE_CHAT_URL" })
+            Environment.SetEnvironmentVariable(name, _url);
+    }
+
+    [Fact]
+    public async Task SignInShowsTheRefusalAndANewAccountReachesTheWorld()
+    {
+        _servers.Store.SetAccount("tester", "secret1");
+        var login = new LoginScene(null, "127.0.0.1", _servers.AccountPort);
+        var signIn = typeof(LoginScene).GetMethod("SignInAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)signIn.Invoke(login, ["tester", "wrong"])!;
+        Assert.Equal("Invalid username or password", typeof(LoginScene).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(login));
+
+        using var session = await _servers.EnterWorldAsync("tester", "secret1", "Hero1");
+        var character = _servers.Store.Find("tester")!.Character!;
+        Assert.True(session.Client.IsLoggedIn);
+        Assert.Equal(("Hero1", character.MapId, character.X, character.Y),
+            (session.Client.PlayerName, session.Client.MapId, session.Client.X, session.Client.Y));
+    }
+
+    [Fact]
+    public async Task ServerListBugReportAndForgeLogReachTheGame()
+    {
+        var entry = Assert.Single(await ServerListFetcher.FetchAsync(_url));
+        Assert.Equal(("127.0.0.1", _servers.AccountPort, _servers.GamePort), (entry.ServerIp, entry.AccountServerPort, entry.GameServerPort));
+
+        var report = await BugReportSubmitter.SubmitAsync("Hero1", "Stuck", "Cannot walk past the bridge", [1, 2, 3]);
+        Assert.True(report.Success, report.Message);
+
+        using var session = await _servers.EnterWorldAsync("alpha", "pw1", "Alpha");
+        var item = MsgItem.Parse(await session.WaitFor(GamePackets.Item));
+        var history = await ForgeLogClient.FetchItemHistoryAsync(item.UID);
+        Assert.True(history.Success, history.Message);
+        Assert.Equal(("create", "Alpha"), (Assert.Single(history.Rows).ActionType, history.Rows[0].PlayerName));
+    }
+
+    [Fact]
+    public async Task CompanionChatAnswersWithTheGameServersToken()
+    {
+        using var session = await _servers.EnterWorldAsync("alpha", "pw1", "Alpha");
+        ChatTokenManager.SetToken(MsgChatToken.Parse(await session.WaitFor(GamePackets.ChatToken)).Token);
+        var chat = new CompanionChatService();
+        chat.OpenConversation("Alpha", "Qualarex");
+        Assert.Contains("where is the market", await chat.SendMessageAsync("where is the market"));
+        chat.CloseConversation();
+    }
+
+    public void Dispose()
+    {
+        _http.StopAsync().GetAwaiter().GetResult();
+        _servers.Dispose();
+    }
+}

@@ -13,7 +13,7 @@ namespace RenraDex.Game;
 
 /// <summary>
 /// The MonoGame host: creates the graphics device, loads the settings, content, theme and fonts,
-/// and runs the scenes through the SceneManager, starting with the boot scene.
+/// and runs the scenes through the SceneManager, starting with the disclaimer.
 /// </summary>
 public class Game1 : Microsoft.Xna.Framework.Game
 {
@@ -117,12 +117,12 @@ public class Game1 : Microsoft.Xna.Framework.Game
         SceneManager = new SceneManager(this);
         Window.ClientSizeChanged += (_, _) =>
             SceneManager.OnWindowResize(Window.ClientBounds.Width, Window.ClientBounds.Height);
-        // Program's preview switches start straight in the local world; otherwise the boot scene.
+        // Program's preview switches start straight in the local world; otherwise the disclaimer.
         SceneManager.PushScene(IndependentPalaceOptions.Enabled ? WorldScene.CreateIndependentPalaceLocal(this)
             : QualarexLocalPreviewOptions.MaleCompanionsProbe ? WorldScene.CreateMaleCompanionPreview(this)
             : QualarexLocalPreviewOptions.Enabled ? WorldScene.CreateQualarexLocalPreview(this)
-            : new BootScene(this));
-        LogFile.Write("[Game1] Content loaded, starting BootScene");
+            : new DisclaimerScene(this));
+        LogFile.Write("[Game1] Content loaded, starting DisclaimerScene");
     }
 
     private static FontSystem? LoadFont(string fileName)

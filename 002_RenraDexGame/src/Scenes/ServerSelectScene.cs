@@ -118,6 +118,8 @@ public class ServerSelectScene : Scene
             }
             catch (Exception ex)
             {
+                // As with an empty result, the old list goes, so Draw shows the error.
+                _servers = new();
                 _errorMessage = $"Failed to fetch servers: {ex.Message}";
                 _state = State.Error;
                 LogFile.Error($"[ServerSelectScene] {_errorMessage}");

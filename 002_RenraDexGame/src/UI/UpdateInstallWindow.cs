@@ -136,10 +136,13 @@ public sealed class UpdateInstallWindow : Form
             try { window.StandardInput.WriteLine($"{applied} {UpdateApplier.LastApplyFailed}"); } catch (IOException) { }
         }
         window.StandardInput.Close();
-        string[] output = window.StandardOutput.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
-        window.WaitForExit();
+        // The relaunched game inherits the host's output, whose end comes only when that game
+        // closes: the outcome line is read, and neither that end nor the host's exit awaited.
+        Outcome outcome = default;
+        string? line;
+        while ((line = window.StandardOutput.ReadLine()) != null && !Enum.TryParse(line.Trim(), out outcome)) { }
         // The host relaunches the game itself; without an outcome Run falls back to s_apply.
-        return Enum.Parse<Outcome>(output[^1].Trim());
+        return line != null ? outcome : throw new EndOfStreamException("The update window printed no outcome.");
     }
 #endif
 

@@ -55,9 +55,9 @@ public sealed partial class GameServer
     }
 
     /// <summary>SetLocation: places the character and sends it the map's NPCs, players, its items, stats and chat token.</summary>
-    private void EnterMap(GameConnection connection, StubCharacter character)
+    private void EnterMap(GameConnection connection, StubCharacter character, MsgAction.ActionType arrival = MsgAction.ActionType.SetLocation)
     {
-        connection.Send(Location(character, MsgAction.ActionType.SetLocation));
+        connection.Send(Location(character, arrival));
         connection.InWorld = true;
         if (character.MapId == _world.MapId)
         {
@@ -168,11 +168,11 @@ public sealed partial class GameServer
             case MsgItemUsage.UsageType.Ping:
                 connection.Send(Usage(0, 0, usage.Action));
                 break;
-            case MsgItemUsage.UsageType.ShowVendingList:
+            case MsgItemUsage.UsageType.ShowVendingList when _world.Npcs.Any(n => n.Uid == usage.ItemUID):
             {
-                var shop = _world.Npcs.FirstOrDefault(n => n.Uid == usage.ItemUID);
-                for (int i = 0; shop != null && i < shop.Goods.Count; i++)
-                    connection.Send(ServerPackets.ItemView(shop.Uid, shop.Goods[i], i));
+                var shop = _world.Npcs.First(n => n.Uid == usage.ItemUID);
+                for (int i = 0; i < shop.Goods.Count; i++)
+                    connection.Send(ServerPackets.ItemView(shop.Uid * 100 + (uint)i, shop.Uid, shop.Goods[i].Price, shop.Goods[i].ItemId));
                 break;
             }
             case MsgItemUsage.UsageType.BuyItem:
@@ -239,6 +239,8 @@ public sealed partial class GameServer
         if (!connection.InWorld || connection.Character == null)
             return;
         connection.InWorld = false;
+        LeaveCombat(connection);
+        LeaveNpcs(connection);
         Broadcast(connection, new MsgAction
         {
             ObjId = connection.Character.Uid, Action = MsgAction.ActionType.RemoveEntity, Timestamp = (uint)Environment.TickCount,

@@ -141,10 +141,11 @@ public sealed partial class GameServer : IDisposable
     }
 
     /// <summary>ANSWER_OK, then the character's MsgHeroInfo.</summary>
-    private static void SendCharacter(GameConnection connection)
+    private void SendCharacter(GameConnection connection)
     {
+        TagModerator(connection.Account!);
         connection.Send(ServerPackets.Message(MsgMessage.ChatMode.Dialog, "ANSWER_OK"));
-        connection.Send(ServerPackets.HeroInfo(connection.Character!));
+        connection.Send(ServerPackets.HeroInfo(connection.Character!, connection.Account!.Permission));
     }
 
     /// <summary>Adds a new item to the character's bag and logs it.</summary>

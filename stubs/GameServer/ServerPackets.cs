@@ -13,24 +13,24 @@ public static partial class ServerPackets
         new MsgMessage { Mode = mode, Color = MsgMessage.MsgColor.white, From = from, To = to, Message = text, MessageUID1 = senderUid }.ToBytes();
 
     /// <summary>The character's own record (MsgHeroInfo.Parse layout).</summary>
-    public static byte[] HeroInfo(StubCharacter c)
+    public static byte[] HeroInfo(StubCharacter c, byte permission = 0)
     {
         var w = new PacketWriter(MsgHeroInfo.PacketId);
         w.Write(c.Uid);
-        w.Write((uint)c.Body);
-        w.Write((ushort)0);             // hair
+        w.Write(c.Mesh);
+        w.Write(c.Hair);
         w.Write(c.Money);
         w.Write(0u);                    // conquer points
-        w.Write(0ul);                   // experience
+        w.Write(c.Experience);
         w.ZeroFill(20);
-        foreach (var stat in new ushort[] { 10, 10, 10, 10, 0 })
+        foreach (var stat in new[] { c.Strength, c.Agility, c.Vitality, c.Spirit, c.AttributePoints })
             w.Write(stat);              // strength, agility, vitality, spirit, attribute points
         w.Write(MaxHitPoints(c));
         w.Write(MaxMana(c));
         w.Write((ushort)0);             // PK points
         w.Write(c.Level);
         w.Write(c.Class);
-        w.Write((byte)0);               // permission
+        w.Write(permission);
         w.Write((byte)0);               // reborn
         w.Write(c.Class);               // first class
         w.Write(0u);                    // quiz points
@@ -54,12 +54,13 @@ public static partial class ServerPackets
     {
         uint Equipped(ushort position) => c.Items.FirstOrDefault(i => i.Position == position)?.ItemId ?? 0;
         var w = new PacketWriter(MsgSpawnPlayer.PacketId);
-        w.Write((uint)c.Body);
+        w.Write(c.Mesh);
         w.Write(c.Uid);
         w.Seek(30);
         foreach (ushort position in new ushort[] { 1, 9, 3, 5, 4, 12 })
             w.Write(Equipped(position)); // head, garment, armor, left weapon, right weapon, steed
-        w.Seek(64);
+        w.Seek(62);
+        w.Write(c.Hair);
         w.Write(c.X);
         w.Write(c.Y);
         w.Write(angle);
@@ -78,26 +79,26 @@ public static partial class ServerPackets
         w.Write(npc.X);
         w.Write(npc.Y);
         w.Write(npc.Mesh);
-        w.Write((ushort)0);             // type: vendor
+        w.Write(npc.Type);
         w.Write((ushort)0);             // sort
         w.Write((ushort)100);           // scale 1.0
-        w.Write((byte)0);               // direction
+        w.Write(npc.Direction);
         w.Write((byte)0);
         w.Write(new[] { npc.Name });
         return w.Finalize();
     }
 
     /// <summary>An NPC with hit points (MsgSobNpcInfo.Parse layout).</summary>
-    public static byte[] SobNpcInfo(NpcSettings npc)
+    public static byte[] SobNpcInfo(NpcSettings npc, int? hitPoints = null)
     {
         var w = new PacketWriter(MsgSobNpcInfo.PacketId);
         w.Write(npc.Uid);
         w.Write(npc.HitPoints);
-        w.Write(npc.HitPoints);
+        w.Write(hitPoints ?? npc.HitPoints);
         w.Write(npc.X);
         w.Write(npc.Y);
         w.Write(npc.Mesh);
-        w.Write((ushort)0);
+        w.Write(npc.Type);
         w.Write((ushort)0);
         w.Write((byte)0);
         w.Write((byte)0);
@@ -116,23 +117,25 @@ public static partial class ServerPackets
         w.Write((ushort)100);           // max durability
         w.Write((ushort)mode);
         w.Write(item.Position);
-        w.ZeroFill(24);                 // sockets, effect, plus, bless, bound, enchant, progress, lock, color
-        w.Write(0u);                    // plus progress
+        w.ZeroFill(8);                  // socket progress, sockets, effect
+        w.Write(item.Plus);
+        w.ZeroFill(15);                 // bless, bound, enchant, progress, lock, color
+        w.Write(item.PlusProgress);
         w.Write((byte)0);               // inscribed
         return w.Finalize();
     }
 
-    /// <summary>One good of a shop's list (MsgItemView.Parse layout).</summary>
-    public static byte[] ItemView(uint vendorUid, ShopGood good, int index)
+    /// <summary>One good of a shop's or booth's list (MsgItemView.Parse layout).</summary>
+    public static byte[] ItemView(uint itemUid, uint vendorUid, uint cost, uint itemId, MsgItemView.CostMode costType = MsgItemView.CostMode.Gold)
     {
         var w = new PacketWriter(MsgItemView.PacketId);
-        w.Write(vendorUid * 100 + (uint)index);
+        w.Write(itemUid);
         w.Write(vendorUid);
-        w.Write(good.Price);
-        w.Write(good.ItemId);
+        w.Write(cost);
+        w.Write(itemId);
         w.Write((ushort)100);
         w.Write((ushort)100);
-        w.Write((ushort)0);             // cost in silver
+        w.Write((ushort)costType);
         w.Write((ushort)0);
         w.ZeroFill(24);
         return w.Finalize();

@@ -15,6 +15,8 @@ public sealed class StubAccount
     /// <summary>Hex of the 16-byte block the client's password cryptographer makes from the password.</summary>
     public string PasswordBlock { get; set; } = "";
     public StubCharacter? Character { get; set; }
+    /// <summary>Sent in MsgHeroInfo; 2 or more makes a moderator (--moderator).</summary>
+    public byte Permission { get; set; }
 }
 
 /// <summary>A character and where it stands.</summary>
@@ -33,7 +35,7 @@ public sealed partial class StubCharacter
 }
 
 /// <summary>An item a character owns; Position 0 is the bag, 1..12 the equipment slots.</summary>
-public sealed class StubItem
+public sealed partial class StubItem
 {
     public uint Uid { get; set; }
     public uint ItemId { get; set; }
@@ -108,6 +110,13 @@ public sealed class StubStore
     {
         lock (_lock)
             return _accounts.Any(a => string.Equals(a.Character?.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Every account's character.</summary>
+    public List<StubCharacter> Characters()
+    {
+        lock (_lock)
+            return _accounts.Where(a => a.Character != null).Select(a => a.Character!).ToList();
     }
 
     /// <summary>Runs a change on the store under its lock and writes the file.</summary>

@@ -17,9 +17,41 @@ public sealed partial class WorldSettings
     public List<uint> StarterItems { get; set; } = [4009000, 4009001];
     /// <summary>Farthest a jump may go, in cells.</summary>
     public int MaxJump { get; set; } = 16;
+    /// <summary>
+    /// The map's NPCs, one of each kind the game has a window for (Type is the game's NpcType:
+    /// 1 shopkeeper, 2 task, 3 storage, 5 face, 6 forge, 16 booth flag). UID 10002 is the stylist
+    /// the game's appearance editor belongs to; mesh 250 is the beautician of its face picker.
+    /// </summary>
     public List<NpcSettings> Npcs { get; set; } =
     [
-        new() { Uid = 500001, Name = "Qualarex", Mesh = 50010, X = 434, Y = 374, Goods = [new() { ItemId = 4009000, Price = 20 }, new() { ItemId = 4009001, Price = 15 }] },
+        new()
+        {
+            Uid = 500001, Name = "Qualarex", Mesh = 50010, X = 434, Y = 374, Type = 1,
+            Goods = [Good(1000000, 20), Good(4009000, 10), Good(4009001, 5), Good(410002, 300), Good(130002, 250), Good(111002, 200), Good(730001, 100)],
+        },
+        new()
+        {
+            Uid = 500002, Name = "Guide", Mesh = 1080, X = 426, Y = 374, Type = 2,
+            Pages =
+            [
+                Page("Welcome, traveller. What would you know?", Option("Who are you?", 1), Option("Ask my name", 2), Option("Read the notice", 3), Option("Goodbye")),
+                Page("I guide newcomers. The folk here keep goods, forge, cook, bank materials and style hair.", Option("Back", 0), Option("Goodbye")),
+                new() { Text = "What is your name?", Input = 16, Options = [Option("Answer", 4)] },
+                new() { Text = "The market flag stands south of here: set up a booth there.", Box = true },
+                Page("Well met, {reply}.", Option("Goodbye")),
+            ],
+        },
+        new() { Uid = 500003, Name = "Warehouseman", Mesh = 1090, X = 430, Y = 382, Type = 3, Pages = [Page("I keep what you leave with me.", Option("Open my warehouse", open: "warehouse"), Option("Goodbye"))] },
+        new()
+        {
+            Uid = 500004, Name = "Blacksmith", Mesh = 1100, X = 422, Y = 378, Type = 6,
+            Pages = [Page("Bring gear and a +stone to compose, or materials to craft.", Option("Compose", open: "compose"), Option("Craft", open: "crafting"), Option("Goodbye"))],
+        },
+        new() { Uid = 500005, Name = "Cook", Mesh = 1110, X = 438, Y = 374, Type = 2, Pages = [Page("Put your ingredients in my pot.", Option("Cook", open: "cooking"), Option("Goodbye"))] },
+        new() { Uid = 500006, Name = "MaterialBanker", Mesh = 1120, X = 438, Y = 378, Type = 3, Pages = [Page("I bank materials and food by kind.", Option("Open the bank", open: "matbank"), Option("Goodbye"))] },
+        new() { Uid = 10002, Name = "Stylist", Mesh = 1130, X = 422, Y = 370, Type = 2, Pages = [Page("Shall I change your hairstyle?", Option("Yes", open: "salon"), Option("Goodbye"))] },
+        new() { Uid = 500007, Name = "Beautician", Mesh = 250, X = 430, Y = 370, Type = 5, Pages = [Page("Pick a new face from my book.", Option("Goodbye"))] },
+        new() { Uid = 500008, Name = "Market", Mesh = 1140, X = 432, Y = 386, Type = 16 },
     ];
     public List<NpcSettings> SobNpcs { get; set; } = [new() { Uid = 600001, Name = "PracticePost", Mesh = 1500, X = 438, Y = 382, HitPoints = 10000 }];
 
@@ -42,7 +74,12 @@ public sealed class NpcSettings
     public ushort X { get; set; }
     public ushort Y { get; set; }
     public int HitPoints { get; set; }
+    public byte Direction { get; set; }
+    /// <summary>The game's NpcType of the NPC (1 shopkeeper, 14 a player's booth, 16 a booth flag ...).</summary>
+    public ushort Type { get; set; }
     public List<ShopGood> Goods { get; set; } = [];
+    /// <summary>Its dialog; the first page answers a click.</summary>
+    public List<NpcPage> Pages { get; set; } = [];
 }
 
 /// <summary>An item type a shop NPC sells and its price in silver.</summary>

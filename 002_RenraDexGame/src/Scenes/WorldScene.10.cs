@@ -480,6 +480,8 @@ public partial class WorldScene : Scene
             _warehouseWindow.DepositItem(item);
             LogFile.Write($"[ShiftClick] Item {item.ItemID} (UID={item.UID}) deposited to WarehouseWindow");
         }
+        else if (_shopWindow != null && _shopWindow.IsVisible)
+            _shopWindow.SellPlayerItem(item.UID);
         else
         {
             LogFile.Write($"[ShiftClick] Item {item.ItemID} (UID={item.UID}) — no warehouse open, ignored");

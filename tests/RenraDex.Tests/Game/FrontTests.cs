@@ -7,6 +7,7 @@ using RenraDex.Tests.Stubs;
 namespace RenraDex.Tests.Game;
 
 /// <summary>The screens before sign-in.</summary>
+[Collection(StandInsCollection.Name)]
 public class FrontTests
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;

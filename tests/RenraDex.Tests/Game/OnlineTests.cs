@@ -11,6 +11,7 @@ using RenraDex.Tests.Stubs;
 namespace RenraDex.Tests.Game;
 
 /// <summary>The game's sign-in and its HTTP clients, run against the server stand-ins on this machine.</summary>
+[Collection(StandInsCollection.Name)]
 public sealed class OnlineTests : IDisposable
 {
     private readonly StandInServers _servers = new();

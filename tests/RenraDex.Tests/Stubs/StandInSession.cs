@@ -6,6 +6,16 @@ using RenraDex.Stubs.GameServer;
 
 namespace RenraDex.Tests.Stubs;
 
+/// <summary>
+/// Tests that start the stand-ins run one at a time: the game's login code and the account server
+/// stand-in share the protocol's one static random generator.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class StandInsCollection
+{
+    public const string Name = "Stand-ins";
+}
+
 /// <summary>The account and game server stand-ins, started in-process on free 127.0.0.1 ports with their own data folder.</summary>
 public sealed class StandInServers : IDisposable
 {

@@ -136,18 +136,36 @@ public class Game1 : Microsoft.Xna.Framework.Game
 
     protected override void Update(GameTime gameTime)
     {
+        // Frame diagnostics time each frame from here to the end of Draw, and the scene's part.
+        FrameDiagnostics.BeginFrame(IsActive, SceneManager.CurrentScene?.GetType().Name ?? "None");
+        FrameDiagnostics.BeginSection("UpdateWall");
         CursorManager?.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
         DiscordPresenceService.Instance.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
+        long sceneStart = System.Diagnostics.Stopwatch.GetTimestamp();
         SceneManager.Update(gameTime);
+        FrameDiagnostics.SetUpdateMs(System.Diagnostics.Stopwatch.GetElapsedTime(sceneStart).TotalMilliseconds);
         base.Update(gameTime);
+        FrameDiagnostics.EndSection("UpdateWall");
     }
 
     protected override void Draw(GameTime gameTime)
     {
+        FrameDiagnostics.BeginSection("DrawWall");
         GraphicsDevice.Clear(Color.Black);
+        long sceneStart = System.Diagnostics.Stopwatch.GetTimestamp();
         SceneManager.Draw(gameTime, SpriteBatch);
+        double sceneDrawMs = System.Diagnostics.Stopwatch.GetElapsedTime(sceneStart).TotalMilliseconds;
+        FrameDiagnostics.SetDrawMs(sceneDrawMs);
+        // The local preview's captures read the back buffer once the world is drawn.
+        if (QualarexLocalPreviewOptions.Enabled && SceneManager.CurrentScene is WorldScene world)
+            world.CaptureQualarexLocalPreviewFrame(gameTime, sceneDrawMs);
         SceneManager.DrawOverlay(gameTime, SpriteBatch);
+        SpriteBatch.Begin();
+        FrameDiagnostics.Draw(SpriteBatch, Pixel, FontSystem);
+        SpriteBatch.End();
         base.Draw(gameTime);
+        FrameDiagnostics.EndSection("DrawWall");
+        FrameDiagnostics.EndFrame(gameTime);
     }
 
     protected override void UnloadContent()

@@ -134,11 +134,18 @@ namespace RenraDex.Game.Audio
         public static List<(int Index, string Name)> GetAvailableMicrophones()
         {
             var devices = new List<(int, string)>();
-            var count = WaveInEvent.DeviceCount;
-            for (int i = 0; i < count; i++)
+            try
             {
-                var caps = WaveInEvent.GetCapabilities(i);
-                devices.Add((i, caps.ProductName));
+                var count = WaveInEvent.DeviceCount;
+                for (int i = 0; i < count; i++)
+                {
+                    var caps = WaveInEvent.GetCapabilities(i);
+                    devices.Add((i, caps.ProductName));
+                }
+            }
+            catch (Exception ex)
+            {
+                LogFile.Write("[VoiceChat] Mic list error: " + ex.Message);
             }
             return devices;
         }
@@ -146,7 +153,14 @@ namespace RenraDex.Game.Audio
         public void SetMicDevice(int deviceIndex)
         {
             // An out-of-range index is ignored and the current device stays selected.
-            if (deviceIndex >= 0 && deviceIndex < WaveInEvent.DeviceCount)
+            int deviceCount;
+            try { deviceCount = WaveInEvent.DeviceCount; }
+            catch (Exception ex)
+            {
+                LogFile.Write("[VoiceChat] Mic device error: " + ex.Message);
+                return;
+            }
+            if (deviceIndex >= 0 && deviceIndex < deviceCount)
             {
                 SelectedMicDevice = deviceIndex;
                 LogFile.Write($"[VoiceChat] Mic device set to {deviceIndex}: {WaveInEvent.GetCapabilities(deviceIndex).ProductName}");

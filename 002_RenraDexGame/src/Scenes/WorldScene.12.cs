@@ -501,6 +501,12 @@ namespace RenraDex.Game.Scenes
                     var bottomHudFont = Game.FontSystem.GetFont(10f);
                     _skillSlot.Draw(spriteBatch, Game.Pixel, bottomHudFont);
                     _skillBox.Draw(spriteBatch, Game.Pixel, Game.FontSystem);
+                    // The map editor and the GM command window are drawn after the HUD, so they stay
+                    // on top of every other overlay.
+                    if (_mapEditorModule != null && _mapEditorModule.IsVisible)
+                        _mapEditorModule.Draw(spriteBatch, Game.FontSystem);
+                    if (_gmCommandWindow?.IsVisible == true)
+                        _gmCommandWindow.Draw(spriteBatch, Game.FontSystem, Game.CinzelFontSystem);
                 }
                 DrawFpsOverlay(spriteBatch);
                 DrawPlayerStatusIcons(spriteBatch);

@@ -624,6 +624,7 @@ public partial class WorldScene : Scene
         {
             RenraDex.Game.UI.DebugConsole.Instance.Toggle();
         }
+        RenraDex.Game.UI.DebugConsole.Instance.Update(keyState);
 
         // Handle shadow panel toggle (Shift+F7)
         if (IsLocalPlayerModerator() &&

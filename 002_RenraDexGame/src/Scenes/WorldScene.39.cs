@@ -285,6 +285,10 @@ namespace RenraDex.Game.Scenes
                 if (item == null) return;
                 OpenMeshViewerForItem(item);
             };
+            // The world's openers: a right-clicked inspected item also opens its forge log, and the
+            // craft button below toggles the crafting window with its recipe book.
+            var openers = new ne { ejg = this };
+            _inspectEquipWindow.OnSlotRightClicked += openers.eju;
 
             // Wire up craft button from inventory window to crafting window
             if (_inventoryWindow != null && _craftingWindow != null)
@@ -301,7 +305,7 @@ namespace RenraDex.Game.Scenes
                         var allItems = _inventory.Items.Concat(_inventory.Equipment);
                         _craftingWindow.SetInventoryItems(allItems);
                         _craftingWindow.SetCurrentPlayer(localPlayer);
-                        _craftingWindow.Show();
+                        openers.ejv();
                     }
                 };
             }

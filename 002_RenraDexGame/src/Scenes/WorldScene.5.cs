@@ -263,6 +263,7 @@ namespace RenraDex.Game.Scenes
             _qualarexOffline = qualarexOffline;
             _networkManager = networkManager;
             _worldState = worldState;
+            Theme = game.Theme;
             _camera = new Camera(game.GraphicsDevice.Viewport, _isoOriginOffset);
             _inventory = worldState.Inventory;
             _chatManager = new ChatManager(networkManager);
@@ -273,9 +274,11 @@ namespace RenraDex.Game.Scenes
             _dialogSystem = new DialogSystem(networkManager);
 
             // Every text-input event from the game window is forwarded to whatever currently holds
-            // typing focus; the handler is attached once per scene construction and is never
-            // detached here.
-            game.Window.TextInput += (_, e) => TypingFocus.Receive(e);
+            // typing focus, this scene's open windows; the handler is attached once per window, so
+            // a later scene replaces the holder instead of adding a second delivery.
+            game.Window.TextInput -= TypingFocus.Receive;
+            game.Window.TextInput += TypingFocus.Receive;
+            TypingFocus.Holder = TypeIntoFocusedWindow;
 
             // Wire VoiceChatManager
             _voiceChatManager = new VoiceChatManager(networkManager, worldState);

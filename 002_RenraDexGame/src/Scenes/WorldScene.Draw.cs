@@ -415,6 +415,7 @@ namespace RenraDex.Game.Scenes
             }
             
             _damageDisplay.Draw(spriteBatch, pixel, Game.FontSystem, this);
+            DrawFloatingTexts(spriteBatch);
 
             var statusFont = Game.FontSystem.GetFont(18);
             _reviveButton.Draw(spriteBatch, pixel, uiFont, statusFont, null);
@@ -570,11 +571,6 @@ namespace RenraDex.Game.Scenes
                 _effectEditorUI.Draw(spriteBatch, Game.FontSystem);
             }
 
-            if (_mapEditorModule != null && _mapEditorModule.IsVisible)
-            {
-                _mapEditorModule.Draw(spriteBatch, Game.FontSystem);
-            }
-
             if (_activeAmountDialog != null && _activeAmountDialog.IsVisible)
             {
                 var screenW = Game.GraphicsDevice.Viewport.Width;
@@ -663,10 +659,6 @@ namespace RenraDex.Game.Scenes
             {
                 _companionContextMenu.Draw(spriteBatch, pixel, Game.FontSystem);
             }
-
-            // The GM command window is drawn last, so it stays on top of every other overlay.
-            if (_gmCommandWindow?.IsVisible == true)
-                _gmCommandWindow.Draw(spriteBatch, Game.FontSystem, Game.CinzelFontSystem);
         }
     }
 }

@@ -2,12 +2,14 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text.Json;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Content;
 using RenraDex.Game.Rendering;
+using RenraDex.Game.UI;
 using RenraDex.Core.Modern;
 using RenraDex.Core.Network.Packets;
 using EquipmentSlot = RenraDex.Core.Models.Items.EquipmentSlot;
@@ -136,10 +138,25 @@ public partial class WorldScene
     /// <summary>Routes the window's text input to whichever handler holds typing focus; none until one takes it.</summary>
     private static class TypingFocus
     {
-        /// <summary>The handler that receives typed text, or null when nothing has focus.</summary>
+        /// <summary>The handler that receives typed text, or null when nothing has focus: the latest world scene's.</summary>
         public static Action<TextInputEventArgs>? Holder;
 
-        public static void Receive(TextInputEventArgs e) => Holder?.Invoke(e);
+        public static void Receive(object? sender, TextInputEventArgs e) => Holder?.Invoke(e);
+    }
+
+    /// <summary>
+    /// Hands a typed character to the open window that takes text, the topmost first: the GM
+    /// window's prompt, the map editor, the monster locator, the NPC dialog's reply box, then the
+    /// companion status search. Each window's own OnTextInput keeps its own rules.
+    /// </summary>
+    private void TypeIntoFocusedWindow(TextInputEventArgs e)
+    {
+        char c = e.Character;
+        if (_gmCommandWindow?.AcceptsTextInput == true) _gmCommandWindow.OnTextInput(c);
+        else if (_mapEditorModule?.IsVisible == true) _mapEditorModule.OnTextInput(c);
+        else if (_monsterLocatorWindow?.IsVisible == true) _monsterLocatorWindow.OnTextInput(c);
+        else if (_dialogSystem.IsCapturingInput) _dialogSystem.OnTextInput(c);
+        else _companionStatus?.OnTextInput(c);
     }
 
     /// <summary>Bone value read as a reset of the hair bone and marker overrides; the bone browser sends bone indexes only, so it never sends it.</summary>
@@ -154,8 +171,17 @@ public partial class WorldScene
         bool IsMouseOver(int x, int y);
     }
 
-    /// <summary>A floating text's screen box: left edge, width, baseline and how far it has floated.</summary>
-    private sealed record FloatingText(float ScreenX, float Width, float ScreenY, float FloatOffset);
+    /// <summary>
+    /// A text over an entity, shown at ShownAtMs (Environment.TickCount64), and its screen box as
+    /// last drawn: left edge, width, baseline and how far it has floated.
+    /// </summary>
+    private sealed class FloatingText(uint uid, string text)
+    {
+        public readonly uint Uid = uid;
+        public readonly string Text = text;
+        public readonly long ShownAtMs = Environment.TickCount64;
+        public float ScreenX, Width, ScreenY, FloatOffset;
+    }
 
     /// <summary>A floating text that is fading out, raised by its stacking offset.</summary>
     private sealed record FloatingTextFade(FloatingText Floating, int VerticalOffset);
@@ -163,7 +189,11 @@ public partial class WorldScene
     /// <summary>A row of click buttons under a floating text; Length is the label's character count.</summary>
     private sealed record FloatingClickAction(int TextX, int TextY, List<(string Label, float Length)> Buttons);
 
-    // Floating texts and click actions the UI blocker tests; the world adds none yet.
+    /// <summary>How long a floating text rises and fades over its entity.</summary>
+    private const float FloatingTextSeconds = 2.5f;
+
+    // Floating texts that ShowFloatingText adds and DrawFloatingTexts draws and drops, and the
+    // click actions the UI blocker tests, which the world adds none of.
     private readonly List<FloatingTextFade> _floatingTextFadeOut = new();
     private readonly List<FloatingClickAction> _floatingClickActions = new();
 
@@ -178,8 +208,41 @@ public partial class WorldScene
     private static readonly Func<string, string, (string? Content, string Path)> _file =
         (relativePath, contentRoot) => (GameContentManager.ReadText(relativePath), Path.Combine(contentRoot, relativePath));
 
-    /// <summary>Shows a short message for an entity; the world shows it as a system chat line.</summary>
-    private void ShowFloatingText(uint uid, string text) => _chatManager.AddSystemMessage(text);
+    /// <summary>Shows a short message floating up over an entity, above the ones it already has.</summary>
+    private void ShowFloatingText(uint uid, string text) =>
+        _floatingTextFadeOut.Add(new FloatingTextFade(new FloatingText(uid, text),
+            _floatingTextFadeOut.Count(f => f.Floating.Uid == uid) * 22));
+
+    /// <summary>
+    /// Draws each floating text over its entity, 110 px over its feet as the damage numbers are,
+    /// rising and fading out, and keeps the box the UI blocker tests; a text whose time is up or
+    /// whose entity has left is dropped.
+    /// </summary>
+    private void DrawFloatingTexts(SpriteBatch spriteBatch)
+    {
+        var font = Game.FontSystem.GetFont(16);
+        for (int i = _floatingTextFadeOut.Count - 1; i >= 0; i--)
+        {
+            var (f, raised) = _floatingTextFadeOut[i];
+            float age = (Environment.TickCount64 - f.ShownAtMs) / 1000f;
+            var entity = _worldState.GetEntity(f.Uid);
+            if (age >= FloatingTextSeconds || entity == null)
+            {
+                _floatingTextFadeOut.RemoveAt(i);
+                continue;
+            }
+            var (x, y) = entity is Player p ? (p.VisualX, p.VisualY) : (entity.X, entity.Y);
+            Vector2 anchor = WorldToScreen(x, y) / PerformanceSettings.RenderScaleFloat;
+            f.Width = font.MeasureString(f.Text).X;
+            f.ScreenX = anchor.X - f.Width / 2;
+            f.ScreenY = anchor.Y - 110;
+            f.FloatOffset = -24 * age;
+            var at = new Vector2(f.ScreenX, f.ScreenY - 30 + f.FloatOffset - raised);
+            float alpha = 1f - age / FloatingTextSeconds;
+            font.DrawText(spriteBatch, f.Text, at + Vector2.One, Color.Black * alpha);
+            font.DrawText(spriteBatch, f.Text, at, Color.Gold * alpha);
+        }
+    }
 
     /// <summary>The report's character field: the local player's name, empty when not logged in.</summary>
     private string GetSceneDevelopmentSnapshot() => _worldState?.LocalPlayer?.Name ?? "";

@@ -71,11 +71,7 @@ public sealed partial class GameServer
                     if (character.HitPoints > 0)
                         return true;
                     character.HitPoints = ServerPackets.MaxHitPoints(character);
-                    SendMap(connection, new MsgAction
-                    {
-                        ObjId = character.Uid, Action = MsgAction.ActionType.Revive, X = character.X, Y = character.Y,
-                        Timestamp = (uint)Environment.TickCount,
-                    }.ToBytes());
+                    SendRevive(connection, character);
                     connection.Send(ServerPackets.Update(character.Uid, (MsgUpdate.DataType.Hitpoints, (ulong)character.HitPoints)));
                 }
                 return true;
@@ -155,7 +151,7 @@ public sealed partial class GameServer
     private void LeaveCombat(GameConnection connection)
     {
         var character = connection.Character!;
-        Broadcast(connection, Remove(CompanionUid(character)), sameMap: true);
+        Broadcast(connection, ServerPackets.RemoveEntity(CompanionUid(character)), sameMap: true);
         _store.Update(() => character.LastSeen = DateTimeOffset.UtcNow.ToUnixTimeSeconds());
     }
 
@@ -251,7 +247,7 @@ public sealed partial class GameServer
                 Monsters[Monsters.IndexOf(monster)] = fresh;
                 foreach (var other in _connections.Keys.Where(c => c.InWorld && c.Character?.MapId == _world.MapId))
                 {
-                    other.Send(Remove(monster.Uid));
+                    other.Send(ServerPackets.RemoveEntity(monster.Uid));
                     SendMonster(other, fresh);
                 }
             }
@@ -388,16 +384,11 @@ public sealed partial class GameServer
     }
 
     /// <summary>Sends to the connection and to the others on its map.</summary>
-    private void SendMap(GameConnection connection, byte[] packet)
+    /// <summary>The character standing up where it fell, shown to it and the players on its map.</summary>
+    private void SendRevive(GameConnection connection, StubCharacter character) => SendMap(connection, new MsgAction
     {
-        connection.Send(packet);
-        Broadcast(connection, packet, sameMap: true);
-    }
-
-    private static byte[] Remove(uint uid) => new MsgAction
-    {
-        ObjId = uid, Action = MsgAction.ActionType.RemoveEntity, Timestamp = (uint)Environment.TickCount,
-    }.ToBytes();
+        ObjId = character.Uid, Action = MsgAction.ActionType.Revive, X = character.X, Y = character.Y, Timestamp = (uint)Environment.TickCount,
+    }.ToBytes());
 
     private static int Distance(StubCharacter character, ushort x, ushort y) => Math.Max(Math.Abs(character.X - x), Math.Abs(character.Y - y));
 

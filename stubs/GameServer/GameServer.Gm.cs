@@ -100,9 +100,7 @@ public sealed partial class GameServer
         switch (words[0].ToLowerInvariant())
         {
             case "!rev" when character.HitPoints <= 0:
-                var revive = new MsgAction { ObjId = character.Uid, Action = MsgAction.ActionType.Revive, X = character.X, Y = character.Y, Timestamp = (uint)Environment.TickCount }.ToBytes();
-                connection.Send(revive);
-                Broadcast(connection, revive, sameMap: true);
+                SendRevive(connection, character);
                 goto case "!life";
             case "!life":
             case "!rev":
@@ -157,9 +155,7 @@ public sealed partial class GameServer
                 break;
             case "!body" when Bodies.Contains((ushort)Number(1)):
                 _store.Update(() => character.Body = (ushort)Number(1));
-                var body = ServerPackets.Update(character.Uid, (MsgUpdate.DataType.Mesh, character.Mesh));
-                connection.Send(body);
-                Broadcast(connection, body, sameMap: true);
+                SendMap(connection, ServerPackets.Update(character.Uid, (MsgUpdate.DataType.Mesh, character.Mesh)));
                 Reply(connection, $"Body changed to {character.Body}.");
                 break;
             case "!gmequip":
@@ -293,9 +289,7 @@ public sealed partial class GameServer
                 return;
         }
         _world.Save(_store.Folder);
-        var shown = action == 1 ? ServerPackets.RemoveEntity(npc.Uid) : sob ? ServerPackets.SobNpcInfo(npc) : ServerPackets.NpcInfo(npc);
-        connection.Send(shown);
-        Broadcast(connection, shown, sameMap: true);
+        SendMap(connection, action == 1 ? ServerPackets.RemoveEntity(npc.Uid) : sob ? ServerPackets.SobNpcInfo(npc) : ServerPackets.NpcInfo(npc));
         LogFile.Write($"[GameServer] NPC {npc.Uid} edit {action} by {character.Name}: mesh {npc.Mesh} at ({npc.X}, {npc.Y}) direction {npc.Direction}");
     }
 }

@@ -106,8 +106,7 @@ public sealed partial class GameServer
                         ObjId = character.Uid, DwParam = session.Booth.Uid, Action = MsgAction.ActionType.OpenBooth,
                         X = session.Booth.X, Y = session.Booth.Y, Timestamp = (uint)Environment.TickCount,
                     }.ToBytes());
-                    connection.Send(ServerPackets.SobNpcInfo(session.Booth));
-                    Broadcast(connection, ServerPackets.SobNpcInfo(session.Booth), sameMap: true);
+                    SendMap(connection, ServerPackets.SobNpcInfo(session.Booth));
                     LogFile.Write($"[GameServer] {character.Name} opened booth {session.Booth.Uid}");
                     return true;
                 case MsgAction.ActionType.StopVending:
@@ -269,12 +268,8 @@ public sealed partial class GameServer
         SendLook(connection, character, MsgUpdate.DataType.HairStyle, hair);
     }
 
-    private void SendLook(GameConnection connection, StubCharacter character, MsgUpdate.DataType type, ulong value)
-    {
-        var update = ServerPackets.Update(character.Uid, (type, value));
-        connection.Send(update);
-        Broadcast(connection, update, sameMap: true);
-    }
+    private void SendLook(GameConnection connection, StubCharacter character, MsgUpdate.DataType type, ulong value) =>
+        SendMap(connection, ServerPackets.Update(character.Uid, (type, value)));
 
     /// <summary>MsgWarehouse: the list, putting a bag item in and taking one out.</summary>
     private void HandleWarehouse(GameConnection connection, StubCharacter character, byte[] packet)
@@ -507,9 +502,7 @@ public sealed partial class GameServer
         var session = Session(connection);
         if (session.Booth == null)
             return;
-        var remove = new MsgAction { ObjId = session.Booth.Uid, Action = MsgAction.ActionType.RemoveEntity, Timestamp = (uint)Environment.TickCount }.ToBytes();
-        connection.Send(remove);
-        Broadcast(connection, remove, sameMap: true);
+        SendMap(connection, ServerPackets.RemoveEntity(session.Booth.Uid));
         (session.Booth, session.BoothItems) = (null, []);
     }
 }

@@ -233,6 +233,13 @@ public sealed partial class GameServer
             other.Send(packet);
     }
 
+    /// <summary>Sends the packet to the connection and to the players on its map.</summary>
+    private void SendMap(GameConnection connection, byte[] packet)
+    {
+        connection.Send(packet);
+        Broadcast(connection, packet, sameMap: true);
+    }
+
     /// <summary>A player leaving: the others drop it, and the server list's count goes down.</summary>
     private void Leave(GameConnection connection)
     {
@@ -241,10 +248,7 @@ public sealed partial class GameServer
         connection.InWorld = false;
         LeaveCombat(connection);
         LeaveNpcs(connection);
-        Broadcast(connection, new MsgAction
-        {
-            ObjId = connection.Character.Uid, Action = MsgAction.ActionType.RemoveEntity, Timestamp = (uint)Environment.TickCount,
-        }.ToBytes(), sameMap: true);
+        Broadcast(connection, ServerPackets.RemoveEntity(connection.Character.Uid), sameMap: true);
         _store.WritePlayerCount(_connections.Keys.Count(c => c.InWorld));
     }
 }

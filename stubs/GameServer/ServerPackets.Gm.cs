@@ -1,5 +1,5 @@
 // Stand-in for the game server's outgoing packets, GM part: the map upload's ack (MsgMapUpload.ParseAck
-// layout) and an entity leaving the client's view (MsgAction RemoveEntity).
+// layout).
 using RenraDex.Core.Network.Packets;
 
 namespace RenraDex.Stubs.GameServer;
@@ -17,6 +17,4 @@ public static partial class ServerPackets
     }
 
     /// <summary>A player or NPC that clients drop.</summary>
-    public static byte[] RemoveEntity(uint uid) =>
-        new MsgAction { ObjId = uid, Action = MsgAction.ActionType.RemoveEntity, Timestamp = (uint)Environment.TickCount }.ToBytes();
 }

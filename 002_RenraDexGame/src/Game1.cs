@@ -160,9 +160,12 @@ public class Game1 : Microsoft.Xna.Framework.Game
         if (QualarexLocalPreviewOptions.Enabled && SceneManager.CurrentScene is WorldScene world)
             world.CaptureQualarexLocalPreviewFrame(gameTime, sceneDrawMs);
         SceneManager.DrawOverlay(gameTime, SpriteBatch);
-        SpriteBatch.Begin();
-        FrameDiagnostics.Draw(SpriteBatch, Pixel, FontSystem);
-        SpriteBatch.End();
+        if (FrameDiagnostics.Enabled)
+        {
+            SpriteBatch.Begin();
+            FrameDiagnostics.Draw(SpriteBatch, Pixel, FontSystem);
+            SpriteBatch.End();
+        }
         base.Draw(gameTime);
         FrameDiagnostics.EndSection("DrawWall");
         FrameDiagnostics.EndFrame(gameTime);

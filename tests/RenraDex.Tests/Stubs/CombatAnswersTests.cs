@@ -21,15 +21,12 @@ public sealed class CombatAnswersTests : IDisposable
     private static bool IsHitPoints(byte[] packet, uint uid) =>
         MsgUpdate.Parse(packet) is { Count: 1 } update && update.UID == uid && update.Updates[0].Type == MsgUpdate.DataType.Hitpoints;
 
-    private static async Task<string> Notice(ClientSession session) =>
-        MsgMessage.Parse(await session.WaitFor(GamePackets.Message, p => MsgMessage.Parse(p).Mode == MsgMessage.ChatMode.TopLeftSystem)).Message;
-
     [Fact]
     public async Task HitsAreAnsweredWithDamageAndHitPointsUntilTheKillAndAPlayerDiesAndRevives()
     {
         var (session, hero, monster) = await EnterAsync("fighter");
         session.Net.SendRaw(MsgAttack.CreatePhysicalAttack(hero.Uid, monster.UID, hero.X, hero.Y));
-        Assert.Equal("Too far away.", await Notice(session));
+        Assert.Equal("Too far away.", await session.Notice());
 
         ushort x = (ushort)(monster.X + 1), y = monster.Y;
         session.Net.SendRaw(MsgAction.CreateJump(hero.Uid, x, y, 0).ToBytes());
@@ -77,7 +74,7 @@ public sealed class CombatAnswersTests : IDisposable
         Assert.Equal(10000 - 50, post.HitPoints);
 
         session.Net.SendRaw(MsgAttack.CreateMagicAttack(hero.Uid, 0, 430, 360, 7001, 0));
-        Assert.Equal("Nothing to hit there.", await Notice(session));
+        Assert.Equal("Nothing to hit there.", await session.Notice());
         await session.WaitFor(GamePackets.SpellUse, p => MsgSpellAnimation.Parse(p).TargetCount == 0);
     }
 
@@ -107,7 +104,7 @@ public sealed class CombatAnswersTests : IDisposable
         Assert.Equal(((byte)1, (byte)4), (log.ReadUInt8(), log.ReadUInt8()));
 
         session.Net.SendRaw(MsgFloorItem.CreatePickupPacket(onFloor.UID));
-        Assert.Equal("The item is gone.", await Notice(session));
+        Assert.Equal("The item is gone.", await session.Notice());
     }
 
     [Fact]
@@ -119,13 +116,13 @@ public sealed class CombatAnswersTests : IDisposable
         var locked = MsgItemLock.Parse(await session.WaitFor(GamePackets.ItemLock));
         Assert.Equal((wood.Uid, MsgItemLock.TypeLock.LockNow, (byte)1), (locked.UID, locked.Typ, locked.LockedMode));
         session.Net.SendRaw(MsgItemUsage.CreateDrop(wood.Uid, hero.X, hero.Y));
-        Assert.Equal("The item is locked.", await Notice(session));
+        Assert.Equal("The item is locked.", await session.Notice());
         session.Net.SendRaw(MsgItemLock.Build(wood.Uid, MsgItemLock.TypeLock.RequestUnlock));
         var unlocking = MsgItemLock.Parse(await session.WaitFor(GamePackets.ItemLock));
         Assert.Equal((MsgItemLock.TypeLock.UnlockDate, (byte)2), (unlocking.Typ, unlocking.LockedMode));
 
         session.Net.SendRaw(new MsgCraft(0, [wood.Uid]).ToBytes());
-        Assert.Equal("Nothing can be crafted from these.", await Notice(session));
+        Assert.Equal("Nothing can be crafted from these.", await session.Notice());
         session.Net.SendRaw(new MsgCraft(0, [wood.Uid, water.Uid]).ToBytes());
         Assert.Equal(1000000u, MsgItem.Parse(await session.WaitFor(GamePackets.Item, p => MsgItem.Parse(p).ItemID == 1000000)).ItemID);
         Assert.DoesNotContain(hero.Items, i => i.ItemId is 4009000 or 4009001);
@@ -162,7 +159,7 @@ public sealed class CombatAnswersTests : IDisposable
 
         hero.Kills = 1;
         session.Net.SendRaw(MsgAchievements.BuildClaim(2));
-        Assert.Equal("Nothing to claim there.", await Notice(session));
+        Assert.Equal("Nothing to claim there.", await session.Notice());
         await session.WaitFor(GamePackets.AchievementsResponse);
         session.Net.SendRaw(MsgAchievements.BuildClaim(1));
         var claimed = MsgAchievements.ParseResponse(await session.WaitFor(GamePackets.AchievementsResponse));

@@ -1,6 +1,9 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Models.Items;
 using RenraDex.Core.Network.Packets;
+using RenraDex.Game.Scenes;
 using RenraDex.Stubs.GameServer;
 
 namespace RenraDex.Tests.Stubs;
@@ -21,19 +24,13 @@ public sealed class NpcAnswersTests : IDisposable
         return (session, hero);
     }
 
-    /// <summary>An NPC click or the stylist's answer, in the layout of the game's SendNpcInteraction (2031).</summary>
+    /// <summary>An NPC click or the stylist's answer, sent by the game's own WorldScene.SendNpcInteraction (2031).</summary>
     private static void Interact(ClientSession session, uint npc, byte option = 0, string input = "")
     {
-        var w = new PacketWriter(GamePackets.MsgNpcReply);
-        w.Write(npc);
-        w.Write((ushort)0);
-        w.Write(option);
-        w.Write((byte)0);
-        w.Write((byte)0);
-        w.Write((byte)input.Length);
-        if (input.Length > 0)
-            w.Write(input, input.Length);
-        session.Net.Send(w);
+        var scene = (WorldScene)RuntimeHelpers.GetUninitializedObject(typeof(WorldScene));
+        typeof(WorldScene).GetField("_networkManager", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(scene, session.Net);
+        typeof(WorldScene).GetMethod("SendNpcInteraction", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(scene, [npc, (ushort)0, option, (byte)0, (byte)0, input]);
     }
 
     /// <summary>A pick in the dialog or a window's request, as DialogSystem and MaterialBankerWindow send it.</summary>
@@ -54,9 +51,6 @@ public sealed class NpcAnswersTests : IDisposable
     /// <summary>Waits for an attribute update to that value (a timeout when none comes).</summary>
     private static Task UpdatedTo(ClientSession session, MsgUpdate.DataType type, ulong value) =>
         session.WaitFor(GamePackets.Update, p => MsgUpdate.Parse(p).Updates.Any(u => u.Type == type && u.Value == value));
-
-    private static async Task<string> Notice(ClientSession session) =>
-        MsgMessage.Parse(await session.WaitFor(GamePackets.Message, p => MsgMessage.Parse(p).Mode == MsgMessage.ChatMode.TopLeftSystem)).Message;
 
     [Fact]
     public async Task AClickShowsTheFirstPageAnOptionLeadsOnTheTypedReplyComesBackAndANoticeIsAMessageBox()
@@ -102,7 +96,7 @@ public sealed class NpcAnswersTests : IDisposable
         await UpdatedTo(session, MsgUpdate.DataType.WarehouseMoney, 300);
         Assert.Equal((700u, 300u), (hero.Money, hero.WarehouseMoney));
         session.Net.SendRaw(MsgItemUsage.CreateWarehouseWithdraw(500));
-        Assert.Equal("Not enough silver.", await Notice(session));
+        Assert.Equal("Not enough silver.", await session.Notice());
     }
 
     [Fact]
@@ -143,7 +137,7 @@ public sealed class NpcAnswersTests : IDisposable
         }
         Assert.Equal(new[] { ((byte)0, 10u), ((byte)1, 0u) }, results);
         session.Net.SendRaw(MsgUpdateItem.CreatePlusCompose(blade, stones[0].UID));
-        Assert.Equal("These two can't be composed.", await Notice(session));
+        Assert.Equal("These two can't be composed.", await session.Notice());
     }
 
     [Fact]
@@ -206,7 +200,7 @@ public sealed class NpcAnswersTests : IDisposable
         await UpdatedTo(seller, MsgUpdate.DataType.Money, 1030);
         await UpdatedTo(buyer, MsgUpdate.DataType.Money, 970);
         buyer.Net.SendRaw(MsgItemUsage.CreateBuyVendingItem(logs, booth));
-        Assert.Equal("That item is no longer for sale.", await Notice(buyer));
+        Assert.Equal("That item is no longer for sale.", await buyer.Notice());
     }
 
     [Fact]
@@ -247,7 +241,7 @@ public sealed class NpcAnswersTests : IDisposable
         var worn = await Item(second, MsgItem.ItemMode.Equip, 4009000);
         Assert.Equal((alice.Uid, (ushort)4), (worn.UID, worn.Position));
         first.Net.SendRaw(MsgAction.CreateViewEquipment(alice.Uid, bob.Uid).ToBytes());
-        Assert.Equal("lookerHero wears nothing.", await Notice(first));
+        Assert.Equal("lookerHero wears nothing.", await first.Notice());
     }
 
     public void Dispose() => _servers.Dispose();

@@ -101,5 +101,9 @@ public sealed class ClientSession : IDisposable
         throw new TimeoutException("No packet " + type);
     }
 
+    /// <summary>Waits for the next SYSTEM notice (top left) and returns its text.</summary>
+    public async Task<string> Notice() =>
+        MsgMessage.Parse(await WaitFor(GamePackets.Message, p => MsgMessage.Parse(p).Mode == MsgMessage.ChatMode.TopLeftSystem)).Message;
+
     public void Dispose() => Net.Dispose();
 }

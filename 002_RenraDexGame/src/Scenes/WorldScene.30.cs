@@ -493,6 +493,10 @@ public partial class WorldScene : Scene
             // Items that are not inspection or open-trade partner items fall through to the
             // inventory.
             _inventory.ProcessItemPacket(item);
+            // A booth sale moves the item: gone from the seller's bag (Trade), into the buyer's
+            // (AddItem), so it leaves the booth's list on both sides.
+            if (item.Mode == MsgItem.ItemMode.Trade) _vendorSetupWindow?.RemoveItemFromSlot(item.UID);
+            else if (item.Mode == MsgItem.ItemMode.AddItem) _vendorBrowseWindow?.RemoveItem(item.UID);
             DebugConsole.Instance.LogPacket($"Item: UID={item.UID} ID={item.ItemID} Mode={item.Mode} Pos={item.Position}");
             
             // Cooking response is an Item packet with Mode=New (1). Only respond when cooking is locked.

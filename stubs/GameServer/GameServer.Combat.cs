@@ -1,11 +1,13 @@
 // Stand-in for the game server's answers to combat (MsgAttack 1022 against the map's monsters and
 // the PracticePost, the monster's counter-hits, deaths, respawns, revive), skills (MsgMagicInfo at
 // login, casts answered with MsgSpellAnimation), item use, drop and pick-up (MsgFloorItem), item
-// locks (MsgItemLock 2048), crafting (MsgCraft 1028) and attribute points (MsgAllot 1024).
+// locks (MsgItemLock 2048), crafting (MsgCraft 1028) and its recipe book (1179), attribute points
+// (MsgAllot 1024) and the monster locator (1163).
 // Companions are in GameServer.Companions.cs, the journal in GameServer.Journal.cs.
 using System.Numerics;
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
+using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Packets;
 
 namespace RenraDex.Stubs.GameServer;
@@ -45,6 +47,8 @@ public sealed partial class GameServer
                 case GamePackets.Attack: HandleAttack(connection, character, MsgAttack.Parse(packet)); return true;
                 case GamePackets.MsgAllot: HandleAllot(connection, character, packet); return true;
                 case GamePackets.Craft: return HandleCraft(connection, character, packet);
+                case GamePackets.RecipeCatalogQuery: HandleRecipeCatalog(connection, packet); return true;
+                case GamePackets.MonsterLocateQuery: HandleMonsterLocate(connection, character, packet); return true;
                 case GamePackets.FloorItem: HandlePickup(connection, character, BitConverter.ToUInt32(packet, 4)); return true;
                 case GamePackets.ItemLock: HandleItemLock(connection, character, BitConverter.ToUInt32(packet, 4), (MsgItemLock.TypeLock)packet[8]); return true;
                 case GamePackets.CivilianAction: return HandleCompanionPacket(connection, character, packet);
@@ -310,23 +314,38 @@ public sealed partial class GameServer
     }
 
     /// <summary>
-    /// MsgCraft: the ingredient items (by UID) against the world's recipes; a match uses them up
-    /// and gives the result. The recipe book's form of the packet (MsgCrafting, 18 bytes) is not answered.
+    /// MsgCraft: the ingredient items (by UID) against the world's recipes; the recipe book's
+    /// MsgCrafting (18 bytes) names the recipe by its catalog id and takes its ingredients from the
+    /// bag. A match uses them up and gives the result.
     /// </summary>
     private bool HandleCraft(GameConnection connection, StubCharacter character, byte[] packet)
     {
         int body = BitConverter.ToUInt16(packet, 0) - 4;
-        if (body % 4 != 0 || body < 12)
-            return false;
-        int count = BitConverter.ToUInt16(packet, 10);
-        var items = Enumerable.Range(0, Math.Min(count, (body - 8) / 4))
-            .Select(i => character.Items.FirstOrDefault(item => item.Uid == BitConverter.ToUInt32(packet, 12 + 4 * i) && item.Position == 0))
-            .ToList();
-        var types = items.Select(i => i?.ItemId ?? 0).Order().ToList();
-        var recipe = _world.Recipes.FirstOrDefault(r => r.Ingredients.Order().SequenceEqual(types));
-        if (recipe == null || items.Distinct().Count() != items.Count)
+        var bag = character.Items.Where(i => i.Position == 0).ToList();
+        RecipeSettings? recipe;
+        List<StubItem?> items;
+        if (body == 18 && packet[4] == (byte)CraftingAction.Craft)
         {
-            connection.Send(ServerPackets.Message(MsgMessage.ChatMode.TopLeftSystem, "Nothing can be crafted from these."));
+            recipe = _world.Recipes.ElementAtOrDefault((int)BitConverter.ToUInt32(packet, 5) - 1);
+            var wanted = recipe?.Ingredients ?? [];
+            // An ingredient named twice takes the second such item of the bag.
+            items = wanted.Select((type, n) => bag.Where(i => i.ItemId == type).ElementAtOrDefault(wanted.Take(n).Count(t => t == type))).ToList();
+        }
+        else if (body % 4 == 0 && body >= 12)
+        {
+            int count = BitConverter.ToUInt16(packet, 10);
+            items = Enumerable.Range(0, Math.Min(count, (body - 8) / 4))
+                .Select(i => bag.FirstOrDefault(item => item.Uid == BitConverter.ToUInt32(packet, 12 + 4 * i)))
+                .ToList();
+            var types = items.Select(i => i?.ItemId ?? 0).Order().ToList();
+            recipe = _world.Recipes.FirstOrDefault(r => r.Ingredients.Order().SequenceEqual(types));
+        }
+        else
+            return false;
+        if (recipe == null || items.Contains(null) || items.Distinct().Count() != items.Count)
+        {
+            connection.Send(ServerPackets.Message(MsgMessage.ChatMode.TopLeftSystem,
+                recipe == null ? "Nothing can be crafted from these." : "The ingredients are not all in the bag."));
             return true;
         }
         foreach (var item in items)
@@ -336,6 +355,61 @@ public sealed partial class GameServer
         SendMaterialLog(connection, character, recipe.Result);
         CheckQuests(connection, character);
         return true;
+    }
+
+    /// <summary>
+    /// RecipeCatalogQuery: one page of the world's recipes in the asked tab (All: every tab). A
+    /// recipe's id is its place in the list from 1; its tab and name come from the item it makes.
+    /// </summary>
+    private void HandleRecipeCatalog(GameConnection connection, byte[] packet)
+    {
+        var category = (MsgRecipeCatalog.Category)packet[4];
+        ushort page = BitConverter.ToUInt16(packet, 5);
+        int size = packet[7];
+        var recipes = _world.Recipes.Select((r, i) =>
+            {
+                ItemTypes.Value.TryGetValue(r.Result, out var made);
+                var ingredients = r.Ingredients.GroupBy(t => t).Select(g => new MsgRecipeCatalog.Ingredient(g.Key, (ushort)g.Count())).ToList();
+                return new MsgRecipeCatalog.Recipe((uint)(i + 1), RecipeTab(made.Kind), r.Result, 0, ingredients, made.Name ?? $"Item {r.Result}", "");
+            })
+            .Where(r => category == MsgRecipeCatalog.Category.All || r.Category == category)
+            .ToList();
+        connection.Send(ServerPackets.RecipeCatalog(category, page, recipes.Count, recipes.Skip(page * size).Take(size)));
+    }
+
+    /// <summary>The recipe book's tab for an item kind of Items.ini.</summary>
+    private static MsgRecipeCatalog.Category RecipeTab(string? kind) => kind switch
+    {
+        "Potion" => MsgRecipeCatalog.Category.CurativeItems,
+        "CookedFood" => MsgRecipeCatalog.Category.CookedFoods,
+        "Stone" => MsgRecipeCatalog.Category.PlusStones,
+        "Meteor" => MsgRecipeCatalog.Category.Meteors,
+        _ => MsgRecipeCatalog.Category.ComposedMaterials,
+    };
+
+    /// <summary>MsgMonsterLocate: where the nearest living monster of that name stands on the player's map.</summary>
+    private void HandleMonsterLocate(GameConnection connection, StubCharacter character, byte[] packet)
+    {
+        using var reader = new PacketReader(packet);
+        string name = reader.ReadString(64).Trim();
+        var named = Monsters.Where(m => m.Kind.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+        var nearest = named.Where(m => m.HitPoints > 0).MinBy(m => Distance(character, m.Kind.X, m.Kind.Y));
+        if (named.Count == 0)
+            connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.NotAMonster, 0, $"No monster is called {name}."));
+        else if (character.MapId != _world.MapId)
+            connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.NotOnMap, 0, $"No {named[0].Kind.Name} lives on this map."));
+        else if (nearest == null)
+            connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.SpawnsButAbsent, 0, $"Every {named[0].Kind.Name} here is down; it will be back."));
+        else
+        {
+            int dx = nearest.Kind.X - character.X, dy = nearest.Kind.Y - character.Y;
+            // The answer's way is the longer of the two; map north is falling Y, as in the core's Pathfinder.
+            byte way = (byte)(Math.Abs(dy) >= Math.Abs(dx) ? (dy < 0 ? 0 : 1) : (dx > 0 ? 2 : 3));
+            var angle = Pathfinder.GetDirection(character.X, character.Y, nearest.Kind.X, nearest.Kind.Y);
+            int steps = Distance(character, nearest.Kind.X, nearest.Kind.Y);
+            connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.Found, way, $"{nearest.Kind.Name} is at {nearest.Kind.X},{nearest.Kind.Y}, " +
+                $"{steps} step{(steps == 1 ? "" : "s")} {angle.ToString().ToLowerInvariant()}."));
+        }
     }
 
     /// <summary>MsgFloorItem from the client: picks the item up when it lies within reach.</summary>

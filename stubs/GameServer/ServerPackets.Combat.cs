@@ -1,7 +1,7 @@
 // Stand-in for the game server's combat, item and journal packets: each builder writes the layout
 // the client's reader for it expects (WorldScene's HandleAttack, HandleMagicInfo, HandleFloorItem,
-// HandleItemLock, HandleMaterialLog, HandleCivilianAction and the journal handlers, MsgSpawnPlayer,
-// MsgQuests and MsgAchievements).
+// HandleMonsterLocateResponse, HandleRecipeCatalogResponse, HandleItemLock, HandleMaterialLog,
+// HandleCivilianAction and the journal handlers, MsgSpawnPlayer, MsgQuests and MsgAchievements).
 using RenraDex.Core.Network.Packets;
 
 namespace RenraDex.Stubs.GameServer;
@@ -64,6 +64,43 @@ public static partial class ServerPackets
         w.Write(y);
         w.Write((ushort)0);             // color
         w.Write((byte)type);
+        return w.Finalize();
+    }
+
+    /// <summary>A locate answer (MsgMonsterLocate.Parse layout): the outcome, the way (0 north, 1 south, 2 east, 3 west) and the message.</summary>
+    public static byte[] MonsterLocate(MonsterLocateStatus status, byte direction, string message)
+    {
+        var w = new PacketWriter(MsgMonsterLocate.ResponsePacketId);
+        w.Write((byte)status);
+        w.Write(direction);
+        w.Write(message, 192);
+        return w.Finalize();
+    }
+
+    /// <summary>A page of the recipe book (MsgRecipeCatalog.ParseResponse layout) and the tab's total.</summary>
+    public static byte[] RecipeCatalog(MsgRecipeCatalog.Category category, ushort page, int total, IEnumerable<MsgRecipeCatalog.Recipe> recipes)
+    {
+        var w = new PacketWriter(GamePackets.RecipeCatalogResponse);
+        w.Write((byte)category);
+        w.Write(page);
+        w.Write((ushort)total);
+        var list = recipes.ToList();
+        w.Write((byte)list.Count);
+        foreach (var recipe in list)
+        {
+            w.Write(recipe.Id);
+            w.Write((byte)recipe.Category);
+            w.Write(recipe.ResultItemId);
+            w.Write(recipe.ResultItemPlus);
+            w.Write((byte)recipe.Ingredients.Count);
+            foreach (var ingredient in recipe.Ingredients)
+            {
+                w.Write(ingredient.ItemId);
+                w.Write(ingredient.Quantity);
+            }
+            w.WriteStringWithLength(recipe.Name);
+            w.WriteStringWithLength(recipe.Description);
+        }
         return w.Finalize();
     }
 

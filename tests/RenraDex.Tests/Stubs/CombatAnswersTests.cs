@@ -134,6 +134,38 @@ public sealed class CombatAnswersTests : IDisposable
     }
 
     [Fact]
+    public async Task TheLocatorFindsTheMonsterOnTheMapAndSaysSoForAnUnknownName()
+    {
+        var (session, _, monster) = await EnterAsync("hunter");
+        session.Net.SendRaw(MsgMonsterLocate.CreateQuery("wild boar"));
+        var found = MsgMonsterLocate.Parse(await session.WaitFor(GamePackets.MonsterLocateResponse));
+        Assert.Equal((MonsterLocateStatus.Found, $"Wild Boar is at {monster.X},{monster.Y}, 6 steps southwest."),
+            (found.Status, found.Message));
+        session.Net.SendRaw(MsgMonsterLocate.CreateQuery("Dragon"));
+        Assert.Equal(MonsterLocateStatus.NotAMonster, MsgMonsterLocate.Parse(await session.WaitFor(GamePackets.MonsterLocateResponse)).Status);
+    }
+
+    [Fact]
+    public async Task TheRecipeBookListsTheWorldsRecipesByTabAndCraftsFromOne()
+    {
+        var (session, hero, _) = await EnterAsync("reader");
+        session.Net.SendRaw(MsgRecipeCatalog.BuildQuery(MsgRecipeCatalog.Category.Cure, 0));
+        var cure = MsgRecipeCatalog.ParseResponse(await session.WaitFor(GamePackets.RecipeCatalogResponse));
+        var recipe = cure.Recipes.Single();
+        Assert.Equal((1, 1000000u, "Healing Potion"), (cure.TotalAvailable, recipe.ResultItemId, recipe.Name));
+        Assert.Equal([4009000u, 4009001u], recipe.Ingredients.Select(i => i.ItemId));
+        session.Net.SendRaw(MsgRecipeCatalog.BuildQuery(MsgRecipeCatalog.Category.Meteor, 0));
+        var meteor = MsgRecipeCatalog.ParseResponse(await session.WaitFor(GamePackets.RecipeCatalogResponse));
+        Assert.Equal((MsgRecipeCatalog.Category.Meteor, 0, 0), (meteor.Category, (int)meteor.TotalAvailable, meteor.Recipes.Count));
+
+        session.Net.SendRaw(MsgCrafting.Create(CraftingAction.Craft, recipe.Id, recipe.ResultItemId, 0, hero.Uid, 0));
+        Assert.Equal(1000000u, MsgItem.Parse(await session.WaitFor(GamePackets.Item, p => MsgItem.Parse(p).ItemID == 1000000)).ItemID);
+        Assert.DoesNotContain(hero.Items, i => i.ItemId is 4009000 or 4009001);
+        session.Net.SendRaw(MsgCrafting.Create(CraftingAction.Craft, recipe.Id, recipe.ResultItemId, 0, hero.Uid, 0));
+        await session.WaitFor(GamePackets.Message, p => MsgMessage.Parse(p).Message == "The ingredients are not all in the bag.");
+    }
+
+    [Fact]
     public async Task TheCompanionSpawnsWithItsMasterAndAnswersItsMenuAndStatusWindow()
     {
         var (session, hero, _) = await EnterAsync("owner");

@@ -29,7 +29,7 @@ public sealed partial class GameServer
         {
             character.OfflineGold += minutes * _world.OfflineGoldPerMinute * Multiplier(character);
             character.OfflineExperience += minutes * _world.OfflineExpPerMinute * Multiplier(character);
-            character.LastSeen = now;
+            character.LastSeen = 0;
         });
         // Offered on arrival after time away (a login), not again on each change of map.
         if (minutes > 0 && character.OfflineGold + character.OfflineExperience > 0)

@@ -30,7 +30,8 @@ public sealed partial class StubCharacter
     public uint MaxStreak { get; set; }
     /// <summary>Day number (DateOnly.DayNumber) of the last daily chest claim.</summary>
     public int LastDailyClaim { get; set; }
-    /// <summary>Unix seconds the character last left the world; 0 before the first time.</summary>
+    /// <summary>Unix seconds the character last left the world; 0 while it is in the world
+    /// (so only the first map entry after a login counts time away) and before the first time.</summary>
     public long LastSeen { get; set; }
     public uint OfflineGold { get; set; }
     public ulong OfflineExperience { get; set; }

@@ -131,6 +131,8 @@ namespace RenraDex.Game.Audio
         }
 
         // ==================== Microphone Device Management ====================
+        private static bool _micListErrorLogged;
+
         public static List<(int Index, string Name)> GetAvailableMicrophones()
         {
             var devices = new List<(int, string)>();
@@ -145,7 +147,9 @@ namespace RenraDex.Game.Audio
             }
             catch (Exception ex)
             {
-                LogFile.Write("[VoiceChat] Mic list error: " + ex.Message);
+                // Without winmm every call fails alike and the voice panel asks each frame: logged once.
+                if (!_micListErrorLogged) LogFile.Write("[VoiceChat] Mic list error: " + ex.Message);
+                _micListErrorLogged = true;
             }
             return devices;
         }

@@ -315,6 +315,8 @@ namespace RenraDex.Game.Scenes
             };
             _dailyRewardsWindow.OnAchievementsRequested += () =>
             {
+                // The chest closes, since the Journal it opens lies under it.
+                _dailyRewardsWindow.Hide();
                 _questsWindow.Visible = true;
                 _questsWindow.RequestAchievements();
             };

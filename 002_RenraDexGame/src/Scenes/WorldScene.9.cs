@@ -1143,7 +1143,9 @@ namespace RenraDex.Game.Scenes
             {
                 _offlineRewardsWindow?.Update(gameTime);
             }
-            if (!gameControlsAllowed)
+            // The leaderboard sits over the daily chest and both over the Journal, so a window
+            // under an open one takes no clicks.
+            if (!gameControlsAllowed && _streakLeaderboardWindow?.IsVisible != true)
             {
                 _dailyRewardsWindow?.Update(gameTime);
             }
@@ -1151,7 +1153,7 @@ namespace RenraDex.Game.Scenes
             {
                 _streakLeaderboardWindow?.Update(gameTime);
             }
-            if (!gameControlsAllowed)
+            if (!gameControlsAllowed && _dailyRewardsWindow?.IsVisible != true && _streakLeaderboardWindow?.IsVisible != true)
             {
                 _questsWindow?.Update(gameTime);
             }

@@ -266,6 +266,14 @@ namespace RenraDex.Game.Scenes
                 _offlineRewardsWindow.Draw(spriteBatch, pixel, Game.FontSystem, screenWidth, screenHeight);
             }
 
+            // The Journal goes under the daily chest and leaderboard it opens.
+            if (_questsWindow != null && _questsWindow.IsVisible)
+            {
+                var sw = Game.GraphicsDevice.Viewport.Width;
+                var sh = Game.GraphicsDevice.Viewport.Height;
+                _questsWindow.Draw(spriteBatch, pixel, Game.FontSystem, sw, sh);
+            }
+
             if (_dailyRewardsWindow != null && _dailyRewardsWindow.IsVisible)
             {
                 var sw = Game.GraphicsDevice.Viewport.Width;
@@ -278,13 +286,6 @@ namespace RenraDex.Game.Scenes
                 var sw = Game.GraphicsDevice.Viewport.Width;
                 var sh = Game.GraphicsDevice.Viewport.Height;
                 _streakLeaderboardWindow.Draw(spriteBatch, pixel, Game.FontSystem, sw, sh);
-            }
-
-            if (_questsWindow != null && _questsWindow.IsVisible)
-            {
-                var sw = Game.GraphicsDevice.Viewport.Width;
-                var sh = Game.GraphicsDevice.Viewport.Height;
-                _questsWindow.Draw(spriteBatch, pixel, Game.FontSystem, sw, sh);
             }
 
             if (_claimRewardOverlay != null && _claimRewardOverlay.IsActive)

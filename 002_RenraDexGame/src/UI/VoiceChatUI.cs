@@ -121,10 +121,13 @@ public class VoiceChatUI : IUiSurface {
 		Point mousePoint = new Point(mouseState.X, mouseState.Y);
 		bool clicked = mouseState.LeftButton == ButtonState.Pressed && this._prevMouse.LeftButton == ButtonState.Released;
 
+		// The gesture also sees presses while the panel is open (its icon rect is then empty), so
+		// the press on the panel's X does not arm the icon that reappears under it.
+		bool iconClicked = this._iconGesture.Update(mouseState, this._iconRect);
 		if (!this._expanded) {
 			// The collapsed icon expands through the click gesture helper rather than the raw
 			// press edge, and the panel always opens with the dropdown shut.
-			if (this._iconGesture.Update(mouseState, this._iconRect)) {
+			if (iconClicked) {
 				this._expanded = true;
 				this._dropdownOpen = false;
 				this.ConsumedClick = true;
@@ -189,9 +192,9 @@ public class VoiceChatUI : IUiSurface {
 		}
 
 		int minimapSize = 150;
-		// The panel is anchored to the left edge of a 150-pixel minimap held 10 pixels from the
-		// right side of the viewport, shifted by the drag offset.
-		int minimapLeft = viewportWidth - minimapSize - 10 + this._uiOffset.X;
+		// The panel is anchored left of a 150-pixel minimap held 10 pixels from the right side of
+		// the viewport and of the minimap's 78-pixel walk/run button, shifted by the drag offset.
+		int minimapLeft = viewportWidth - minimapSize - 10 - 78 + this._uiOffset.X;
 
 		if (!this._expanded) {
 			this.DrawMinimized(spriteBatch, pixel, fontSystem, minimapLeft);

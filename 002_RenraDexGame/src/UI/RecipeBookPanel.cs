@@ -626,9 +626,9 @@ namespace RenraDex.Game.UI
             int loaded = RecipeCatalogCache.LoadedCountContiguous(cat);
             int total  = RecipeCatalogCache.GetTotal(cat);
 
-            // Case 1: the category was just selected, we have zero pages, and the server's total count is 0.
+            // Case 1: the category was just selected and no page of it has come back yet.
             // Trigger a VERY FIRST request purely to learn the real total from the server response.
-            if (loaded == 0 && total == 0)
+            if (loaded == 0 && total == 0 && !RecipeCatalogCache.HasResponded(cat))
             {
                 // The page is marked before the handler runs, so it counts as requested even if
                 // the handler throws.

@@ -54,7 +54,8 @@ public partial class WorldScene : Scene
             // The bounds check comes first, so the minimap only handles input here for presses on
             // the GM button.
             if (gmBounds.Contains(mouseState.Position) &&
-                _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width))
+                _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width) &&
+                mouseState.LeftButton == ButtonState.Pressed)
             {
                 // The suppress flag stays set until the left button is released, so the same held
                 // press cannot turn into a walk on later frames.
@@ -177,8 +178,10 @@ public partial class WorldScene : Scene
             if (closed) return;
         }
 
-        // Suppress game input while typing in chat or dialog OR interacting with ANY UI panel
-        bool uiBlocking = _bottomHud.IsChatActive || _dialogSystem.IsCapturingInput;
+        // Suppress game input while typing in chat, the dialog's reply box or a window that takes
+        // the typed text (the monster locator, the map editor)
+        bool uiBlocking = _bottomHud.IsChatActive || _dialogSystem.IsCapturingInput
+            || _monsterLocatorWindow?.IsVisible == true || _mapEditorModule?.IsVisible == true;
 
         // Arrow keys set companion direction (debug mode only), WASD still moves player
         RenraDex.Core.Models.Entities.ConquerAngle? hunterArrowDir = null;
@@ -323,12 +326,12 @@ public partial class WorldScene : Scene
         }
 
         // Handle minimap tile clicks (before dragging inventory to ensure minimap works)
-        if (!_uiLayout.IsDragging && _minimap != null && _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width))
+        if (!_uiLayout.IsDragging && _minimap != null && _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width)
+            && mouseState.LeftButton == ButtonState.Pressed)
         {
-            // The minimap can consume a frame without a left press. The suppress flag is set only
-            // when the left button is actually down.
-            if (mouseState.LeftButton == ButtonState.Pressed)
-                _suppressClickToMoveUntilRelease = true;
+            // The minimap also reports a hover as handled. Only a held left button ends the frame,
+            // so keys still reach the world while the pointer rests over the minimap.
+            _suppressClickToMoveUntilRelease = true;
             return; // Minimap consumed the click
         }
 
@@ -451,7 +454,8 @@ public partial class WorldScene : Scene
         if (_inspectMode && !hotkeyHandled)
         {
             // In inspect mode, a right press leaves the mode, and a left press ends the frame
-            // whether or not a player was hit. Clicks therefore never walk while inspecting.
+            // whether or not a player was hit and holds click-to-move off until it is released.
+            // Clicks therefore never walk while inspecting.
             if (mouseState.RightButton == ButtonState.Pressed && _previousMouseState.RightButton == ButtonState.Released)
             {
                 ExitInspectMode();
@@ -470,6 +474,7 @@ public partial class WorldScene : Scene
                     LogFile.Write($"[Inspect] requested equipment of UID={inspectTarget.UID} ({inspectTarget.Name})");
                     ExitInspectMode();
                 }
+                _suppressClickToMoveUntilRelease = true;
                 return;
             }
         }

@@ -124,7 +124,8 @@ public class BottomHud : IUiSurface
     private readonly Color[] _chatTypeColors;
     private const string ChatConfigFileName = "chat_colors.json";
 
-    public bool IsChatActive => _chatActive;
+    /// <summary>True while the chat line or its "To:" field takes the typed text.</summary>
+    public bool IsChatActive => _chatActive || _chatTargetActive;
 
     public Func<string, string, bool> OnCompanionMessageSend { get; set; }
     public event Action<RenraDex.Core.Models.Skills.LearnedSpell> OnXpSkillActivated;

@@ -2,8 +2,14 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using RenraDex.Core.Maps;
+using RenraDex.Core.Models.Entities;
+using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
+using RenraDex.Game.Combat;
 using RenraDex.Game.Scenes;
 using RenraDex.Game.UI;
 using Xunit;
@@ -48,5 +54,40 @@ public class WorldInputTests
         dialog.ShowInput(8, 1);
         Type("ok!\b?");
         Assert.Equal("ok?", typeof(DialogSystem).GetField("_inputText", Private)!.GetValue(dialog));
+    }
+
+    [Fact]
+    public void TypedKeyDoesNotWalkWhileTheMonsterLocatorHoldsTheText()
+    {
+        var net = new NetworkManager(true);
+        var scene = Scene(net);
+        void Set(string field, object value) => typeof(WorldScene).GetField(field, Private)!.SetValue(scene, value);
+        var world = new WorldState();
+        world.SetLocalPlayer(new MsgHeroInfo { UID = 1, Name = "Tester", HitPoints = 100 });
+        world.SetLocalPlayerPosition(5, 5, 1002);
+        var layer = new WalkableLayer();
+        layer.Initialize(11, 11);
+        Set("_worldState", world);
+        Set("_movementController", new MovementController(layer));
+        Set("_combatManager", new CombatManager(world, null!, net));
+        // The pointer rests on a HUD panel, off the world; the HUD has no window behind it and no hotkey held.
+        var layout = new UiSurfaceLayout();
+        layout.Track(new UiSurfaceBinding(() => true, () => new Rectangle(0, 0, 100, 100), _ => { }));
+        Set("_uiLayout", layout);
+        var hud = (BottomHud)RuntimeHelpers.GetUninitializedObject(typeof(BottomHud));
+        hud.CancelHotkeyDrag();
+        Set("_bottomHud", hud);
+        Set("_skillBox", RuntimeHelpers.GetUninitializedObject(typeof(SkillBox)));
+        var locator = new MonsterLocatorWindow(() => new[] { "Wild Boar" }, _ => { }, new Theme { Palette = new(), Fonts = null! });
+        Set("_monsterLocatorWindow", locator);
+        void Press(Keys key) => Call(scene, "HandleInputSnapshot", new GameTime(), new KeyboardState(key),
+            new MouseState(50, 50, 0, 0, 0, 0, 0, 0), true, new Viewport(0, 0, 1280, 720), null!, false);
+
+        locator.Show(1280, 720);
+        Press(Keys.W);
+        Assert.Equal((5, 5), ((int)world.LocalPlayer.X, (int)world.LocalPlayer.Y));
+        locator.Hide();
+        Press(Keys.W);
+        Assert.NotEqual((5, 5), ((int)world.LocalPlayer.X, (int)world.LocalPlayer.Y));
     }
 }

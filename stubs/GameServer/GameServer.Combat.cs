@@ -368,9 +368,9 @@ public sealed partial class GameServer
         int size = packet[7];
         var recipes = _world.Recipes.Select((r, i) =>
             {
-                ItemTypes.Value.TryGetValue(r.Result, out var made);
+                var (name, kind) = ItemTypes.Value.GetValueOrDefault(r.Result, ($"Item {r.Result}", ""));
                 var ingredients = r.Ingredients.GroupBy(t => t).Select(g => new MsgRecipeCatalog.Ingredient(g.Key, (ushort)g.Count())).ToList();
-                return new MsgRecipeCatalog.Recipe((uint)(i + 1), RecipeTab(made.Kind), r.Result, 0, ingredients, made.Name ?? $"Item {r.Result}", "");
+                return new MsgRecipeCatalog.Recipe((uint)(i + 1), RecipeTab(kind), r.Result, 0, ingredients, name, "");
             })
             .Where(r => category == MsgRecipeCatalog.Category.All || r.Category == category)
             .ToList();
@@ -378,7 +378,7 @@ public sealed partial class GameServer
     }
 
     /// <summary>The recipe book's tab for an item kind of Items.ini.</summary>
-    private static MsgRecipeCatalog.Category RecipeTab(string? kind) => kind switch
+    private static MsgRecipeCatalog.Category RecipeTab(string kind) => kind switch
     {
         "Potion" => MsgRecipeCatalog.Category.CurativeItems,
         "CookedFood" => MsgRecipeCatalog.Category.CookedFoods,

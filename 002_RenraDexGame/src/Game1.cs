@@ -1,6 +1,7 @@
 using FontStashSharp;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using RenraDex.Core;
 using RenraDex.Game.Audio;
 using RenraDex.Game.Content;
@@ -25,6 +26,7 @@ public class Game1 : Microsoft.Xna.Framework.Game
 
     private readonly GraphicsDeviceManager _graphics;
     private int _targetFps;
+    private KeyboardState _previousKeyState;
 
     /// <summary>The running game, or null before it is constructed.</summary>
     public static Game1? Instance { get; private set; }
@@ -139,6 +141,15 @@ public class Game1 : Microsoft.Xna.Framework.Game
         // Frame diagnostics time each frame from here to the end of Draw, and the scene's part.
         FrameDiagnostics.BeginFrame(IsActive, SceneManager.CurrentScene?.GetType().Name ?? "None");
         FrameDiagnostics.BeginSection("UpdateWall");
+        // Shift+F3 shows and hides the frame diagnostics overlay on any scene.
+        KeyboardState keyState = Keyboard.GetState();
+        if ((keyState.IsKeyDown(Keys.LeftShift) || keyState.IsKeyDown(Keys.RightShift)) &&
+            keyState.IsKeyDown(Keys.F3) && !_previousKeyState.IsKeyDown(Keys.F3))
+        {
+            FrameDiagnostics.Enabled = !FrameDiagnostics.Enabled;
+            LogFile.Write($"[Game1] Frame diagnostics overlay {(FrameDiagnostics.Enabled ? "ON" : "OFF")} (Shift+F3)");
+        }
+        _previousKeyState = keyState;
         CursorManager?.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
         DiscordPresenceService.Instance.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
         long sceneStart = System.Diagnostics.Stopwatch.GetTimestamp();

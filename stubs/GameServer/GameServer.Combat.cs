@@ -175,7 +175,7 @@ public sealed partial class GameServer
             return;
         }
         var (target, x, y, spell, level) = magic ? DecodeMagic(attack) : (attack.OpponentUID, attack.X, attack.Y, (ushort)0, (ushort)0);
-        int power = 2 * character.Strength;
+        int power = character.Attack;
         if (magic)
         {
             var skill = _world.Skills.FirstOrDefault(s => s.Id == spell && s.Class == character.Class);
@@ -184,7 +184,7 @@ public sealed partial class GameServer
                 connection.Send(ServerPackets.Message(MsgMessage.ChatMode.TopLeftSystem, "You have not learned that skill."));
                 return;
             }
-            power = 2 * character.Spirit + skill.Power;
+            power = character.MagicAttack + skill.Power;
         }
         // A cast at a tile with no target takes whatever stands on or next to it.
         bool At(uint uid, ushort tx, ushort ty) => target == uid || (target == 0 && Math.Abs(tx - x) <= 1 && Math.Abs(ty - y) <= 1);
@@ -222,7 +222,7 @@ public sealed partial class GameServer
     /// <summary>The monster's answer to a hit; at zero the player dies and waits for revive.</summary>
     private void HitBack(GameConnection connection, StubCharacter character, LiveMonster monster)
     {
-        int damage = Math.Max(1, monster.Kind.Attack - character.Vitality);
+        int damage = Math.Max(1, monster.Kind.Attack - character.Defense);
         character.HitPoints = Math.Max(0, character.HitPoints - damage);
         SendMap(connection, ServerPackets.Attack(monster.Uid, character.Uid, monster.Kind.X, monster.Kind.Y, MsgAttack.AttackType.Physical, (uint)damage));
         connection.Send(ServerPackets.Update(character.Uid, (MsgUpdate.DataType.Hitpoints, (ulong)character.HitPoints)));
@@ -287,7 +287,7 @@ public sealed partial class GameServer
             connection.Send(ServerPackets.Message(MsgMessage.ChatMode.TopLeftSystem, "The item is not locked."));
     }
 
-    /// <summary>MsgAllot: spends attribute points, echoes the request and sends the new totals.</summary>
+    /// <summary>MsgAllot: spends attribute points, echoes the request and sends the new totals and combat values.</summary>
     private void HandleAllot(GameConnection connection, StubCharacter character, byte[] packet)
     {
         using var reader = new PacketReader(packet);
@@ -311,6 +311,7 @@ public sealed partial class GameServer
             (MsgUpdate.DataType.Strength, character.Strength), (MsgUpdate.DataType.Agility, character.Agility),
             (MsgUpdate.DataType.Vitality, character.Vitality), (MsgUpdate.DataType.Spirit, character.Spirit),
             (MsgUpdate.DataType.AttributePoints, character.AttributePoints)));
+        connection.Send(ServerPackets.Update(character.Uid, ServerPackets.CombatStats(character)));
     }
 
     /// <summary>

@@ -72,10 +72,10 @@ public sealed partial class GameServer
         foreach (var item in character.Items)
             connection.Send(ServerPackets.Item(item, MsgItem.ItemMode.AddItem));
         connection.Send(ServerPackets.Update(character.Uid,
-            (MsgUpdate.DataType.Money, character.Money),
+            [(MsgUpdate.DataType.Money, character.Money),
             (MsgUpdate.DataType.Hitpoints, ServerPackets.MaxHitPoints(character)),
             (MsgUpdate.DataType.MaxHitpoints, ServerPackets.MaxHitPoints(character)),
-            (MsgUpdate.DataType.Level, character.Level)));
+            (MsgUpdate.DataType.Level, character.Level), .. ServerPackets.CombatStats(character)]));
         connection.Send(ServerPackets.ChatToken(ChatTokens.Issue(StubStore.TokenSecret(_store.Folder), character.Uid, character.Name, TokenLife)));
         EnterMapNpcs(connection, character);
         EnterMapCombat(connection, character);

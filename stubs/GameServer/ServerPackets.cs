@@ -46,6 +46,11 @@ public static partial class ServerPackets
     /// <summary>Hit points grow with level.</summary>
     public static ushort MaxHitPoints(StubCharacter c) => (ushort)(100 + 10 * c.Level);
 
+    /// <summary>The attack and defence the combat reckons with, for the Status window; it reckons no magic defence.</summary>
+    public static (MsgUpdate.DataType, ulong)[] CombatStats(StubCharacter c) =>
+        [(MsgUpdate.DataType.MinAttack, (ulong)c.Attack), (MsgUpdate.DataType.MaxAttack, (ulong)c.Attack),
+         (MsgUpdate.DataType.MagicAttack, (ulong)c.MagicAttack), (MsgUpdate.DataType.Defense, (ulong)c.Defense)];
+
     /// <summary>Only the Taoist class (100) has mana.</summary>
     public static ushort MaxMana(StubCharacter c) => (ushort)(c.Class == 100 ? 50 + 5 * c.Level : 0);
 

@@ -12,6 +12,10 @@ public sealed partial class StubCharacter
     public ushort Agility { get; set; } = 10;
     public ushort Vitality { get; set; } = 10;
     public ushort Spirit { get; set; } = 10;
+    /// <summary>The power of a physical hit, and of a cast before its skill's power; a monster's hit loses the defence.</summary>
+    [JsonIgnore] public int Attack => 2 * Strength;
+    [JsonIgnore] public int MagicAttack => 2 * Spirit;
+    [JsonIgnore] public int Defense => Vitality;
     /// <summary>Points a new character has to spend in the Status window.</summary>
     public ushort AttributePoints { get; set; } = 5;
     public ulong Experience { get; set; }

@@ -49,6 +49,7 @@ public sealed partial class GameServer
                 case GamePackets.Craft: return HandleCraft(connection, character, packet);
                 case GamePackets.RecipeCatalogQuery: HandleRecipeCatalog(connection, packet); return true;
                 case GamePackets.MonsterLocateQuery: HandleMonsterLocate(connection, character, packet); return true;
+                case GamePackets.MonsterLocateByItemQuery: HandleItemLocate(connection, character, BitConverter.ToUInt32(packet, 4)); return true;
                 case GamePackets.FloorItem: HandlePickup(connection, character, BitConverter.ToUInt32(packet, 4)); return true;
                 case GamePackets.ItemLock: HandleItemLock(connection, character, BitConverter.ToUInt32(packet, 4), (MsgItemLock.TypeLock)packet[8]); return true;
                 case GamePackets.CivilianAction: return HandleCompanionPacket(connection, character, packet);
@@ -392,10 +393,20 @@ public sealed partial class GameServer
     {
         using var reader = new PacketReader(packet);
         string name = reader.ReadString(64).Trim();
-        var named = Monsters.Where(m => m.Kind.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList();
+        SendLocate(connection, character, Monsters.Where(m => m.Kind.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList(), $"No monster is called {name}.");
+    }
+
+    /// <summary>MsgMonsterLocate's item query (1181): the locator's answer for the monsters that drop the item.</summary>
+    private void HandleItemLocate(GameConnection connection, StubCharacter character, uint itemId) =>
+        SendLocate(connection, character, Monsters.Where(m => m.Kind.DropItem == itemId).ToList(),
+            $"No monster drops {ItemTypes.Value.GetValueOrDefault(itemId).Name ?? $"Item {itemId}"}.");
+
+    /// <summary>The locate answer: the nearest living one of these monsters on the player's map, else why there is none; none is the message when no monster matches.</summary>
+    private void SendLocate(GameConnection connection, StubCharacter character, List<LiveMonster> named, string none)
+    {
         var nearest = named.Where(m => m.HitPoints > 0).MinBy(m => Distance(character, m.Kind.X, m.Kind.Y));
         if (named.Count == 0)
-            connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.NotAMonster, 0, $"No monster is called {name}."));
+            connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.NotAMonster, 0, none));
         else if (character.MapId != _world.MapId)
             connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.NotOnMap, 0, $"No {named[0].Kind.Name} lives on this map."));
         else if (nearest == null)
@@ -405,7 +416,8 @@ public sealed partial class GameServer
             int dx = nearest.Kind.X - character.X, dy = nearest.Kind.Y - character.Y;
             // The answer's way is the longer of the two; map north is falling Y, as in the core's Pathfinder.
             byte way = (byte)(Math.Abs(dy) >= Math.Abs(dx) ? (dy < 0 ? 0 : 1) : (dx > 0 ? 2 : 3));
-            var angle = Pathfinder.GetDirection(character.X, character.Y, nearest.Kind.X, nearest.Kind.Y);
+            // The word is the nearest of eight ways to the offset's angle; ConquerAngle counts them clockwise from southwest.
+            var angle = (ConquerAngle)((int)Math.Round(Math.Atan2(dy, dx) / (Math.PI / 4)) + 5 & 7);
             int steps = Distance(character, nearest.Kind.X, nearest.Kind.Y);
             connection.Send(ServerPackets.MonsterLocate(MonsterLocateStatus.Found, way, $"{nearest.Kind.Name} is at {nearest.Kind.X},{nearest.Kind.Y}, " +
                 $"{steps} step{(steps == 1 ? "" : "s")} {angle.ToString().ToLowerInvariant()}."));

@@ -146,6 +146,18 @@ public sealed class CombatAnswersTests : IDisposable
     }
 
     [Fact]
+    public async Task TheItemLocateFindsTheMonsterThatDropsItAndSaysSoWhenNoneDoes()
+    {
+        var (session, _, monster) = await EnterAsync("tracker");
+        session.Net.SendRaw(MsgMonsterLocate.CreateItemQuery(4009010));
+        var found = MsgMonsterLocate.Parse(await session.WaitFor(GamePackets.MonsterLocateResponse));
+        Assert.Equal((MonsterLocateStatus.Found, $"Wild Boar is at {monster.X},{monster.Y}, 6 steps southwest."), (found.Status, found.Message));
+        session.Net.SendRaw(MsgMonsterLocate.CreateItemQuery(4009000));
+        var none = MsgMonsterLocate.Parse(await session.WaitFor(GamePackets.MonsterLocateResponse));
+        Assert.Equal((MonsterLocateStatus.NotAMonster, "No monster drops Wood Logs."), (none.Status, none.Message));
+    }
+
+    [Fact]
     public async Task TheRecipeBookListsTheWorldsRecipesByTabAndCraftsFromOne()
     {
         var (session, hero, _) = await EnterAsync("reader");

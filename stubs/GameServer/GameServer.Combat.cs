@@ -2,12 +2,11 @@
 // the PracticePost, the monster's counter-hits, deaths, respawns, revive), skills (MsgMagicInfo at
 // login, casts answered with MsgSpellAnimation), item use, drop and pick-up (MsgFloorItem), item
 // locks (MsgItemLock 2048), crafting (MsgCraft 1028) and its recipe book (1179), attribute points
-// (MsgAllot 1024) and the monster locator (1163).
+// (MsgAllot 1024), the monster locator (1163) and the recipe tracker's locate (1181).
 // Companions are in GameServer.Companions.cs, the journal in GameServer.Journal.cs.
 using System.Numerics;
 using RenraDex.Core;
 using RenraDex.Core.Models.Entities;
-using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Packets;
 
 namespace RenraDex.Stubs.GameServer;

@@ -18,7 +18,8 @@ public sealed partial class WorldSettings
     ];
     /// <summary>Item types that heal when used, and by how much.</summary>
     public List<PotionSettings> Potions { get; set; } = [new() { ItemId = 1000000, HitPoints = 70 }];
-    public List<RecipeSettings> Recipes { get; set; } = [new() { Ingredients = [4009000, 4009001], Result = 1000000 }];
+    public List<RecipeSettings> Recipes { get; set; } =
+        [new() { Ingredients = [4009000, 4009001], Result = 1000000 }, new() { Ingredients = [4009010, 4009010], Result = 111002 }];
     /// <summary>Items collected together; the material log counts them.</summary>
     public List<MaterialFamily> MaterialFamilies { get; set; } =
     [

@@ -325,8 +325,10 @@ public partial class WorldScene : Scene
             return; // Dialog consumed the click
         }
 
-        // Handle minimap tile clicks (before dragging inventory to ensure minimap works)
-        if (!_uiLayout.IsDragging && _minimap != null && _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width)
+        // Handle minimap tile clicks (before dragging inventory to ensure minimap works). The open
+        // Skills window can lie over the minimap, and a click on it belongs to that window.
+        if (!_uiLayout.IsDragging && _minimap != null && !_skillBox.IsMouseOver(mouseState.X, mouseState.Y)
+            && _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width)
             && mouseState.LeftButton == ButtonState.Pressed)
         {
             // The minimap also reports a hover as handled. Only a held left button ends the frame,

@@ -45,6 +45,7 @@ namespace RenraDex.Game.MapEditor
         private int _hoveredEntityX;
         private int _hoveredEntityY;
         private bool _hasHoveredPosition;
+        private bool _heldTypedText;
         #endregion
 
         #region Properties
@@ -54,6 +55,11 @@ namespace RenraDex.Game.MapEditor
         /// </summary>
         public bool IsVisible => _isVisible && _isEnabled;
         public bool IsEnabled => _isEnabled;
+        /// <summary>
+        /// Whether one of the panel's fields had focus at the end of the last update, so the Enter
+        /// that commits its text in this frame's text input is still counted.
+        /// </summary>
+        public bool HoldsTypedText => IsVisible && _heldTypedText;
         #endregion
 
         #region Constructor
@@ -241,6 +247,7 @@ namespace RenraDex.Game.MapEditor
                 HandleWorldClick(mouseState);
             }
 
+            _heldTypedText = _panel?.HoldsTypedText ?? false;
             _previousMouseState = mouseState;
         }
 

@@ -118,6 +118,9 @@ public class MapEditorPanel : IDisposable
     // Public properties
     public ToolType CurrentTool => _currentTool;
     public EditorTab ActiveTab => _activeTab;
+    /// <summary>Whether a field of the active tab (Sound ID, the mesh filter) has focus.</summary>
+    public bool HoldsTypedText => _tabs[(int)_activeTab] is SoundEditorTab { EditingSoundId: true }
+        or NpcToolsTab { FilterInputFocused: true };
 
     /// <summary>Whether the walkable overlay is currently shown.</summary>
     public bool WalkableShowOverlay

@@ -204,7 +204,8 @@ public partial class WorldScene : Scene
         // before the HUD update reads keys.
         _bottomHud.HideChat = blocked || (_bugReportWindow?.IsVisible ?? false)
             || _dialogSystem.IsVisible || (_gmCommandWindow?.AcceptsTextInput ?? false) ||
-            CompanionOrAppearanceOwnsInput;
+            CompanionOrAppearanceOwnsInput || _monsterLocatorWindow?.IsVisible == true
+            || _mapEditorModule?.HoldsTypedText == true;
         _bottomHud.Update(time, keys, mouse);
     }
 

@@ -10,6 +10,7 @@ using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Combat;
+using RenraDex.Game.MapEditor;
 using RenraDex.Game.Scenes;
 using RenraDex.Game.UI;
 using Xunit;
@@ -57,7 +58,7 @@ public class WorldInputTests
     }
 
     [Fact]
-    public void TypedKeyDoesNotWalkWhileTheMonsterLocatorHoldsTheText()
+    public void TypedKeyWalksOnlyWhileNoWindowHoldsTheText()
     {
         var net = new NetworkManager(true);
         var scene = Scene(net);
@@ -87,6 +88,12 @@ public class WorldInputTests
         Press(Keys.W);
         Assert.Equal((5, 5), ((int)world.LocalPlayer.X, (int)world.LocalPlayer.Y));
         locator.Hide();
+        // A GM opens the map editor and focuses none of its fields: keys still walk.
+        var editor = (MapEditorModule)RuntimeHelpers.GetUninitializedObject(typeof(MapEditorModule));
+        world.LocalPlayer.Name = "[GM]Tester";
+        editor.CanAccessEditor(world.LocalPlayer);
+        editor.Toggle();
+        Set("_mapEditorModule", editor);
         Press(Keys.W);
         Assert.NotEqual((5, 5), ((int)world.LocalPlayer.X, (int)world.LocalPlayer.Y));
     }

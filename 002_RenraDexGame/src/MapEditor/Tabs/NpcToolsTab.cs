@@ -71,6 +71,8 @@ public class NpcToolsTab : IEditorTab, IDisposable
     private int _selectedBrowserMeshId = -1;
     private string _meshFilterText = "";
     private bool _filterInputFocused;
+    /// <summary>Whether the mesh filter has focus and takes the typed keys.</summary>
+    public bool FilterInputFocused => _filterInputFocused;
     private KeyboardState _previousKeyState;
 
     // Mode toggle button

@@ -65,6 +65,8 @@ public class SoundEditorTab : IEditorTab, IDisposable
 
     // Click-to-edit: which region's Sound ID is currently being edited (-1 = new-region defaults).
     private int? _editingSoundIdFor;
+    /// <summary>Whether the Sound ID field has focus and takes the typed text.</summary>
+    public bool EditingSoundId => _editingSoundIdFor.HasValue;
     private float _caretBlinkTime;
 
     // Overlay

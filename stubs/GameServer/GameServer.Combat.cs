@@ -397,9 +397,11 @@ public sealed partial class GameServer
     }
 
     /// <summary>MsgMonsterLocate's item query (1181): the locator's answer for the monsters that drop the item.</summary>
-    private void HandleItemLocate(GameConnection connection, StubCharacter character, uint itemId) =>
-        SendLocate(connection, character, Monsters.Where(m => m.Kind.DropItem == itemId).ToList(),
-            $"No monster drops {ItemTypes.Value.GetValueOrDefault(itemId).Name ?? $"Item {itemId}"}.");
+    private void HandleItemLocate(GameConnection connection, StubCharacter character, uint itemId)
+    {
+        var (name, _) = ItemTypes.Value.GetValueOrDefault(itemId, ($"Item {itemId}", ""));
+        SendLocate(connection, character, Monsters.Where(m => m.Kind.DropItem == itemId).ToList(), $"No monster drops {name}.");
+    }
 
     /// <summary>The locate answer: the nearest living one of these monsters on the player's map, else why there is none; none is the message when no monster matches.</summary>
     private void SendLocate(GameConnection connection, StubCharacter character, List<LiveMonster> named, string none)

@@ -204,8 +204,7 @@ public partial class WorldScene : Scene
         // before the HUD update reads keys.
         _bottomHud.HideChat = blocked || (_bugReportWindow?.IsVisible ?? false)
             || _dialogSystem.IsVisible || (_gmCommandWindow?.AcceptsTextInput ?? false) ||
-            CompanionOrAppearanceOwnsInput || _monsterLocatorWindow?.IsVisible == true
-            || _mapEditorModule?.HoldsTypedText == true;
+            CompanionOrAppearanceOwnsInput || WindowHoldsTypedText;
         _bottomHud.Update(time, keys, mouse);
     }
 

@@ -181,7 +181,7 @@ public partial class WorldScene : Scene
         // Suppress game input while typing in chat, the dialog's reply box or a window that takes
         // the typed text (the monster locator, the map editor while one of its fields has focus)
         bool uiBlocking = _bottomHud.IsChatActive || _dialogSystem.IsCapturingInput
-            || _monsterLocatorWindow?.IsVisible == true || _mapEditorModule?.HoldsTypedText == true;
+            || WindowHoldsTypedText;
 
         // Arrow keys set companion direction (debug mode only), WASD still moves player
         RenraDex.Core.Models.Entities.ConquerAngle? hunterArrowDir = null;

@@ -149,6 +149,9 @@ public partial class WorldScene
     /// window's prompt, the map editor, the monster locator, the NPC dialog's reply box, then the
     /// companion status search. Each window's own OnTextInput keeps its own rules.
     /// </summary>
+    /// <summary>The monster locator while shown, or the map editor while one of its fields has focus: they hold the typed text.</summary>
+    private bool WindowHoldsTypedText => _monsterLocatorWindow?.IsVisible == true || _mapEditorModule?.HoldsTypedText == true;
+
     private void TypeIntoFocusedWindow(TextInputEventArgs e)
     {
         char c = e.Character;

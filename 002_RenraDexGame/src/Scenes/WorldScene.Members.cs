@@ -144,14 +144,14 @@ public partial class WorldScene
         public static void Receive(object? sender, TextInputEventArgs e) => Holder?.Invoke(e);
     }
 
+    /// <summary>The monster locator while shown, or the map editor while one of its fields has focus: they hold the typed text.</summary>
+    private bool WindowHoldsTypedText => _monsterLocatorWindow?.IsVisible == true || _mapEditorModule?.HoldsTypedText == true;
+
     /// <summary>
     /// Hands a typed character to the open window that takes text, the topmost first: the GM
     /// window's prompt, the map editor, the monster locator, the NPC dialog's reply box, then the
     /// companion status search. Each window's own OnTextInput keeps its own rules.
     /// </summary>
-    /// <summary>The monster locator while shown, or the map editor while one of its fields has focus: they hold the typed text.</summary>
-    private bool WindowHoldsTypedText => _monsterLocatorWindow?.IsVisible == true || _mapEditorModule?.HoldsTypedText == true;
-
     private void TypeIntoFocusedWindow(TextInputEventArgs e)
     {
         char c = e.Character;

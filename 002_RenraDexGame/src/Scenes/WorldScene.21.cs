@@ -326,8 +326,8 @@ public partial class WorldScene : Scene
         }
 
         // Handle minimap tile clicks (before dragging inventory to ensure minimap works). The open
-        // Skills window can lie over the minimap, and a click on it belongs to that window.
-        if (!_uiLayout.IsDragging && _minimap != null && !_skillBox.IsMouseOver(mouseState.X, mouseState.Y)
+        // Skills window draws over the travel confirmation, so the minimap takes no click while open.
+        if (!_uiLayout.IsDragging && _minimap != null && !_skillBox.IsVisible
             && _minimap.HandleInput(mouseState, _previousMouseState, viewport.Width)
             && mouseState.LeftButton == ButtonState.Pressed)
         {

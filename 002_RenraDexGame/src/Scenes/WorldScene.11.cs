@@ -59,13 +59,15 @@ public partial class WorldScene : Scene
 
     private void UpdateQuitVendingButton()
     {
+        var mouse = Mouse.GetState();
         if (!_isVending)
         {
             _quitVendingHovered = false;
+            // The press that quit vending stays off the Survival button under it until released.
+            _quitVendingPressHeld &= mouse.LeftButton == ButtonState.Pressed;
             return;
         }
 
-        var mouse = Mouse.GetState();
         var rect = GetQuitVendingRect();
         // Right and bottom edges are exclusive, matching Rectangle.Contains.
         _quitVendingHovered = mouse.X >= rect.X && mouse.X < rect.Right &&
@@ -76,6 +78,7 @@ public partial class WorldScene : Scene
             _previousMouseState.LeftButton == ButtonState.Released && _quitVendingHovered)
         {
             QuitVending();
+            _quitVendingPressHeld = true;
         }
     }
 

@@ -420,7 +420,7 @@ namespace RenraDex.Game.Scenes
             }
 
             // Update UI elements (SurvivalUI blood bars and GameLogWindow)
-            if (_survivalUI != null && !_isVending && fullLoopInput && !GmUiOwnsInput && !CompanionOrAppearanceOwnsInput)
+            if (_survivalUI != null && !_isVending && !_quitVendingPressHeld && fullLoopInput && !GmUiOwnsInput && !CompanionOrAppearanceOwnsInput)
             {
                 int vpWidth = this.Game.GraphicsDevice.Viewport.Width;
                 int vpHeight = this.Game.GraphicsDevice.Viewport.Height;

@@ -594,6 +594,7 @@ namespace RenraDex.Game.Scenes
         private bool _vendorWalkStarted = false;               // True once player has moved away from NPC (>2 tiles)
         private ConfirmationDialog _vendorConfirmDialog;       // "Close vendor/stall?" confirmation dialog
         private bool _quitVendingHovered = false;              // Hover state for the inline X quit button
+        private bool _quitVendingPressHeld = false;            // True until the press that quit vending is released
 
         private long _warehouseSilverBalance = 0;  // Silver balance shown in warehouse window
 

@@ -471,7 +471,6 @@ public sealed partial class GameServer
         SendMap(connection, ServerPackets.FloorItem(drop.Uid, itemId, x, y, FloorItemDropType.Add));
     }
 
-    /// <summary>Sends to the connection and to the others on its map.</summary>
     /// <summary>The character standing up where it fell, shown to it and the players on its map.</summary>
     private void SendRevive(GameConnection connection, StubCharacter character) => SendMap(connection, new MsgAction
     {

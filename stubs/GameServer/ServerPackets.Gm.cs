@@ -15,6 +15,4 @@ public static partial class ServerPackets
         w.Write((byte)result);
         return w.Finalize();
     }
-
-    /// <summary>A player or NPC that clients drop.</summary>
 }

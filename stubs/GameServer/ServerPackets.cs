@@ -160,11 +160,11 @@ public static partial class ServerPackets
         return w.Finalize();
     }
 
-    /// <summary>The server's keep-alive answer (MsgTick.Parse layout).</summary>
     /// <summary>An entity leaving the client's view (MsgAction RemoveEntity).</summary>
     public static byte[] RemoveEntity(uint uid) =>
         new MsgAction { ObjId = uid, Action = MsgAction.ActionType.RemoveEntity, Timestamp = (uint)Environment.TickCount }.ToBytes();
 
+    /// <summary>The server's keep-alive answer (MsgTick.Parse layout).</summary>
     public static byte[] Tick(uint uid) => new MsgTick { Time = Environment.TickCount, UID = uid }.ToBytes();
 
     /// <summary>The companion-chat token (MsgChatToken.Parse reads a 256-byte field).</summary>

@@ -292,12 +292,12 @@ public static class ContentFile
             var relativePath = ToRelativePath(path);
             if (relativePath != null)
             {
-                // Strip trailing slash for pattern
-                var dir = relativePath.TrimEnd('/');
+                // The directory's prefix for the pattern; the content root itself has none.
+                var dir = relativePath.Length == 0 ? "" : relativePath.TrimEnd('/') + "/";
                 // AllDirectories becomes a "**" segment in the pattern given to the provider.
                 var providerPattern = searchOption == System.IO.SearchOption.AllDirectories
-                    ? dir + "/**/" + searchPattern
-                    : dir + "/" + searchPattern;
+                    ? dir + "**/" + searchPattern
+                    : dir + searchPattern;
 
                 foreach (var providerFile in _provider.EnumerateFiles(providerPattern))
                 {
@@ -331,7 +331,7 @@ public static class ContentFile
             var relativePath = ToRelativePath(path);
             if (relativePath != null)
             {
-                var basePrefix = relativePath.TrimEnd('/') + "/";
+                var basePrefix = relativePath.Length == 0 ? "" : relativePath.TrimEnd('/') + "/";
 
                 // Find provider files under this directory, extract unique immediate subdirectory names
                 foreach (var file in _provider.EnumerateFiles(basePrefix + "*"))
@@ -392,7 +392,7 @@ public static class ContentFile
             return false;
 
         // Check if any files exist under this path prefix
-        var prefix = relativePath.TrimEnd('/') + "/";
+        var prefix = relativePath.Length == 0 ? "" : relativePath.TrimEnd('/') + "/";
 
         foreach (var file in _provider.EnumerateFiles(prefix + "*"))
             return true;
@@ -453,6 +453,9 @@ public static class ContentFile
             return null;
 
         var full = Path.GetFullPath(path);
+        // The root given without its trailing separator maps to the root itself.
+        if ((full + Path.DirectorySeparatorChar).Equals(_contentRoot, StringComparison.OrdinalIgnoreCase))
+            full = _contentRoot;
         
         // If path starts with content root, return relative portion
         if (full.StartsWith(_contentRoot, StringComparison.OrdinalIgnoreCase))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 
@@ -113,15 +114,15 @@ public class EffectIniParser
             {
                 currentEffect.LoopInterval = loopInterval;
             }
-            else if (key == "OffsetX" && float.TryParse(value, out float ox))
+            else if (key == "OffsetX" && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float ox))
             {
                 currentEffect.Offset = new Vector3(ox, currentEffect.Offset.Y, currentEffect.Offset.Z);
             }
-            else if (key == "OffsetY" && float.TryParse(value, out float oy))
+            else if (key == "OffsetY" && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float oy))
             {
                 currentEffect.Offset = new Vector3(currentEffect.Offset.X, oy, currentEffect.Offset.Z);
             }
-            else if (key == "OffsetZ" && float.TryParse(value, out float oz))
+            else if (key == "OffsetZ" && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float oz))
             {
                 currentEffect.Offset = new Vector3(currentEffect.Offset.X, currentEffect.Offset.Y, oz);
             }

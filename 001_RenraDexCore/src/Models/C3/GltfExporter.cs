@@ -191,6 +191,12 @@ public class GltfExporter
                 });
                 accessorIndex++;
                 bufferViewOffset += indexSize;
+                // Pad to a 4-byte boundary so the following float data stays aligned.
+                if (indexSize % 4 != 0)
+                {
+                    binWriter.Write((ushort)0);
+                    bufferViewOffset += 2;
+                }
 
                 // Skinning data (if skeleton exists)
                 if (model.HasSkeleton)
@@ -393,11 +399,47 @@ public class GltfExporter
                     joints.Add(rootNodeIndex + i);
                 }
 
+                // Inverse bind matrices (column-major): each undoes its bone's translation.
+                int ibmSize = model.Skeleton.Bones.Count * 16 * 4;
+                foreach (var bone in model.Skeleton.Bones)
+                {
+                    float[] m =
+                    {
+                        1f, 0f, 0f, 0f,
+                        0f, 1f, 0f, 0f,
+                        0f, 0f, 1f, 0f,
+                        -bone.Position.X, -bone.Position.Y, -bone.Position.Z, 1f
+                    };
+                    foreach (float f in m)
+                    {
+                        binWriter.Write(f);
+                    }
+                }
+
+                bufferViews.Add(new JsonObject
+                {
+                    ["buffer"] = 0,
+                    ["byteOffset"] = bufferViewOffset,
+                    ["byteLength"] = ibmSize
+                });
+
+                accessors.Add(new JsonObject
+                {
+                    ["bufferView"] = bufferViews.Count - 1,
+                    ["byteOffset"] = 0,
+                    ["componentType"] = 5126, // FLOAT
+                    ["count"] = model.Skeleton.Bones.Count,
+                    ["type"] = "MAT4"
+                });
+                accessorIndex++;
+                bufferViewOffset += ibmSize;
+
                 root["skins"] = new JsonArray
                 {
                     new JsonObject
                     {
                         ["name"] = "Armature",
+                        ["inverseBindMatrices"] = accessors.Count - 1,
                         ["joints"] = joints,
                         ["skeleton"] = rootNodeIndex
                     }

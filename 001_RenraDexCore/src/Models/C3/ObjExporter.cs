@@ -50,6 +50,7 @@ namespace RenraDex.Core.Models.C3
                 // are shifted by the number of vertices written before it.
                 int vertexOffset = 0;
                 int uvOffset = 0;
+                int normalOffset = 0;
 
                 foreach (var mesh in model.Meshes)
                 {
@@ -79,7 +80,7 @@ namespace RenraDex.Core.Models.C3
                     if (mesh.Subtype == 32)
                     {
                         // Normals are written per vertex only for subtype 32, so the normal index
-                        // matches the vertex index as well.
+                        // follows its own offset.
                         foreach (var vertex in mesh.Vertices)
                         {
                             writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"vn {vertex.Normal.X:F6} {vertex.Normal.Y:F6} {vertex.Normal.Z:F6}"));
@@ -112,12 +113,12 @@ namespace RenraDex.Core.Models.C3
                         int vt2 = face.V2 + 1 + uvOffset;
                         int vt3 = face.V3 + 1 + uvOffset;
 
-                        // The normal index reuses v1/v2/v3, which only holds because normals are
-                        // written one per vertex in vertex order.
+                        // The normal index has its own offset, because only subtype-32 meshes
+                        // write normals, one per vertex in vertex order.
                         if (mesh.Subtype == 32)
                         {
                             // with normals
-                            writer.WriteLine($"f {v1}/{vt1}/{v1} {v2}/{vt2}/{v2} {v3}/{vt3}/{v3}");
+                            writer.WriteLine($"f {v1}/{vt1}/{face.V1 + 1 + normalOffset} {v2}/{vt2}/{face.V2 + 1 + normalOffset} {v3}/{vt3}/{face.V3 + 1 + normalOffset}");
                         }
                         else
                         {
@@ -129,10 +130,12 @@ namespace RenraDex.Core.Models.C3
                     // always emitted in equal numbers.
                     writer.WriteLine();
 
-                    // The offset is also advanced for subtype-32 meshes, even though it tracks
-                    // vertices and not normals.
                     vertexOffset += mesh.Vertices.Count;
                     uvOffset += mesh.Vertices.Count;
+                    if (mesh.Subtype == 32)
+                    {
+                        normalOffset += mesh.Vertices.Count;
+                    }
                 }
 
                 // Write material file

@@ -254,10 +254,9 @@ public static class ItemTypeLoader
             item.Name = parts[idx++];
             
             // [2] Profession (read as integer)
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var profRaw))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var profRaw))
             {
                 item.RequiredProfession = profRaw;
-                idx++;
             }
             
             // [3] Unknown (skip)
@@ -267,45 +266,39 @@ public static class ItemTypeLoader
             }
             
             // [4] RequiredLevel
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var reqLevel))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var reqLevel))
             {
                 item.RequiredLevel = reqLevel;
-                idx++;
             }
             
             // [5] RequiredSex
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var reqSex))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var reqSex))
             {
                 item.RequiredSex = reqSex;
-                idx++;
             }
             
             // [6] RequiredStrength
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var reqStr))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var reqStr))
             {
                 item.RequiredStrength = reqStr;
-                idx++;
             }
             
             // [7] RequiredAgility
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var reqAgi))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var reqAgi))
             {
                 item.RequiredAgility = reqAgi;
-                idx++;
             }
             
             // [8] RequiredVitality
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var reqVit))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var reqVit))
             {
                 item.RequiredVitality = reqVit;
-                idx++;
             }
             
             // [9] RequiredSpirit
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var reqSpi))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var reqSpi))
             {
                 item.RequiredSpirit = reqSpi;
-                idx++;
             }
             
             // [10] Unknown
@@ -321,10 +314,9 @@ public static class ItemTypeLoader
             }
             
             // [12] Price
-            if (idx < parts.Length && uint.TryParse(parts[idx], out var price))
+            if (idx < parts.Length && uint.TryParse(parts[idx++], out var price))
             {
                 item.Price = price;
-                idx++;
             }
             
             // [13] Unknown
@@ -334,19 +326,17 @@ public static class ItemTypeLoader
             }
             
             // [14] PhysicalAttackMin
-            if (idx < parts.Length && int.TryParse(parts[idx], out var physAtkMin))
+            if (idx < parts.Length && int.TryParse(parts[idx++], out var physAtkMin))
             {
                 item.PhysicalAttackMin = physAtkMin;
-                idx++;
             }
             
             // [15] PhysicalAttackMax (also used as PhysicalDefense)
-            if (idx < parts.Length && int.TryParse(parts[idx], out var physAtkMax))
+            if (idx < parts.Length && int.TryParse(parts[idx++], out var physAtkMax))
             {
                 item.PhysicalAttackMax = physAtkMax;
                 // PhysicalDefense always mirrors this column; no separate defence column is read.
                 item.PhysicalDefense = physAtkMax;
-                idx++;
             }
             
             // [16] Unknown
@@ -356,10 +346,9 @@ public static class ItemTypeLoader
             }
             
             // [17] Dodge
-            if (idx < parts.Length && int.TryParse(parts[idx], out var dodge))
+            if (idx < parts.Length && int.TryParse(parts[idx++], out var dodge))
             {
                 item.Dodge = dodge;
-                idx++;
             }
             
             // [18] Unknown
@@ -369,24 +358,21 @@ public static class ItemTypeLoader
             }
             
             // [19] HP (bonus)
-            if (idx < parts.Length && int.TryParse(parts[idx], out var hp))
+            if (idx < parts.Length && int.TryParse(parts[idx++], out var hp))
             {
                 item.HP = hp;
-                idx++;
             }
             
             // [20] MP (bonus)
-            if (idx < parts.Length && int.TryParse(parts[idx], out var mp))
+            if (idx < parts.Length && int.TryParse(parts[idx++], out var mp))
             {
                 item.MP = mp;
-                idx++;
             }
 
             // [21] Durability (max)
-            if (idx < parts.Length && ushort.TryParse(parts[idx], out var maxDura))
+            if (idx < parts.Length && ushort.TryParse(parts[idx++], out var maxDura))
             {
                 item.MaxDurability = maxDura;
-                idx++;
             }
             
             // Work backwards from the end:

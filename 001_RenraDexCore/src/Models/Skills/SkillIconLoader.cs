@@ -106,6 +106,8 @@ namespace RenraDex.Core.Models.Skills
         public void Initialize(string aniFilePath, string contentRoot, Func<string, object> textureLoader)
         {
             _asyncRequests.Clear();
+            _mappings.Clear();
+            _iconCache.Clear();
             _asyncGeneration++;
             _contentRoot = contentRoot;
             _textureLoader = textureLoader;
@@ -121,6 +123,8 @@ namespace RenraDex.Core.Models.Skills
         public void InitializeFromContent(string aniContent, string contentRoot, Func<string, object> textureLoader)
         {
             _asyncRequests.Clear();
+            _mappings.Clear();
+            _iconCache.Clear();
             _asyncGeneration++;
             _contentRoot = contentRoot;
             _textureLoader = textureLoader;

@@ -67,7 +67,8 @@ public class NetworkManager : IDisposable
     private volatile OutboundRoute _outboundRoute;
     private Socket? _socket;
     /// <summary>
-    /// Count of valid bytes at the start of _packetBuffer; only the network thread changes it.
+    /// Count of valid bytes at the start of _packetBuffer; only the network thread changes it,
+    /// apart from the reset when a new connection starts.
     /// </summary>
     private int _packetBufferOffset;
     /// <summary>
@@ -239,6 +240,7 @@ public class NetworkManager : IDisposable
             // Clears leftovers from an earlier connection so the handshake tail match starts from
             // fresh bytes.
             _handshakeBuffer.Clear();
+            _packetBufferOffset = 0;
 
             // Start network receive thread
             _networkThread = new Thread(NetworkLoop)

@@ -64,6 +64,7 @@ public class MsgItemView
         if (pos + 4 <= data.Length)
         {
             msg.CostType = (CostMode)BitConverter.ToUInt16(data, pos); pos += 2;
+            msg.IsViewEquip = msg.CostType == CostMode.ViewEquip;
             msg.Position = BitConverter.ToUInt16(data, pos); pos += 2;
         }
         

@@ -22,9 +22,9 @@ namespace RenraDex.Core.Network.Packets
         {
             var packet = new MsgSpellAnimation();
 
-            // A buffer under 24 bytes returns an empty packet with zero target count instead of
+            // A buffer under 20 bytes returns an empty packet with zero target count instead of
             // throwing.
-            if (buffer.Length < 24) return packet; // Below fixed header
+            if (buffer.Length < 20) return packet; // Below fixed header
 
             using var reader = new BinaryReader(new MemoryStream(buffer));
             // Header.

@@ -78,7 +78,7 @@ namespace RenraDex.Core.Network.Packets
         {
             // The check is >=, so the last byte of the buffer is never written. Writes that would
             // reach it are dropped silently.
-            if (_position + 1 >= MaxSize) return;
+            if (_position + 1 >= _buffer.Length) return;
             _buffer[_position++] = value;
         }
 
@@ -89,7 +89,7 @@ namespace RenraDex.Core.Network.Packets
 
         public void Write(ushort value)
         {
-            if (_position + 2 >= MaxSize) return;
+            if (_position + 2 >= _buffer.Length) return;
             _buffer[_position++] = (byte)(value & 0xFF);
             _buffer[_position++] = (byte)((value >> 8) & 0xFF);
         }
@@ -101,7 +101,7 @@ namespace RenraDex.Core.Network.Packets
 
         public void Write(uint value)
         {
-            if (_position + 4 >= MaxSize) return;
+            if (_position + 4 >= _buffer.Length) return;
             _buffer[_position++] = (byte)(value & 0xFF);
             _buffer[_position++] = (byte)((value >> 8) & 0xFF);
             _buffer[_position++] = (byte)((value >> 16) & 0xFF);
@@ -115,7 +115,7 @@ namespace RenraDex.Core.Network.Packets
 
         public void Write(ulong value)
         {
-            if (_position + 8 >= MaxSize) return;
+            if (_position + 8 >= _buffer.Length) return;
             _buffer[_position++] = (byte)(value & 0xFF);
             _buffer[_position++] = (byte)((value >> 8) & 0xFF);
             _buffer[_position++] = (byte)((value >> 16) & 0xFF);
@@ -195,7 +195,7 @@ namespace RenraDex.Core.Network.Packets
         public void ZeroFill(int amount)
         {
             // When the fill would overflow, nothing is written at all, not even a partial fill.
-            if (_position + amount >= MaxSize) return;
+            if (_position + amount >= _buffer.Length) return;
             for (int i = 0; i < amount; i++)
             {
                 _buffer[_position++] = 0;

@@ -141,6 +141,7 @@ public class CompanionChatService
     {
         if (!_loaded) return null;
 
+        var conversation = _messages;
         _messages.Add(new ChatMessage { Role = "user", Content = userMessage });
 
         var gameContext = GameContextProvider?.Invoke() ?? string.Empty;
@@ -156,6 +157,10 @@ public class CompanionChatService
             userMessage,
             terseReply,
         });
+
+        // The conversation was closed or replaced while the request was pending; leave it untouched.
+        if (!_loaded || !ReferenceEquals(conversation, _messages))
+            return null;
 
         if (root == null)
         {
@@ -287,6 +292,7 @@ public class CompanionChatService
             ? new List<ChatMessage>()
             : BuildHistoryPayload();
 
+        var conversation = _messages;
         var (root, error, elapsedMs) = await PostChatAsync("/companion-dialog", new
         {
             companionName = _currentCompanion,
@@ -294,6 +300,10 @@ public class CompanionChatService
             history,
             userMessage = isOpening ? string.Empty : playerInput!,
         });
+
+        // The conversation was closed or replaced while the request was pending; leave it untouched.
+        if (!_loaded || !ReferenceEquals(conversation, _messages))
+            return null;
 
         if (root == null)
         {

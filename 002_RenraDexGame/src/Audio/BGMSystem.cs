@@ -422,7 +422,7 @@ namespace RenraDex.Game.Audio
                 string newTrack = GetTrackVariantForCurrentTime(_currentTrackBaseName);
                 // Uses PlayTrack and not PlayTrackWithVariant, so _currentTrackBaseName keeps the
                 // day name and a later flip can map back from it.
-                PlayTrack(newTrack, loop: true);
+                PlayTrack(newTrack, loop: !_isPlayingDefaultTrack);
             }
         }
 
@@ -440,14 +440,17 @@ namespace RenraDex.Game.Audio
             BGMManager.Instance.Update(deltaTime);
 
             // Check if intro finished and we need to start the loop
-            if (_isPlayingIntro && !BGMManager.Instance.IsBusy && !string.IsNullOrEmpty(_pendingLoopTrack))
+            if (_isPlayingIntro && !BGMManager.Instance.IsBusy)
             {
                 _isPlayingIntro = false;
-                LogFile.Write($"[BGMSystem] Intro finished, starting loop: {_pendingLoopTrack}");
-                // The loop goes through variant selection, so an intro that began by day can lead
-                // into the night loop.
-                PlayTrackWithVariant(_pendingLoopTrack, true);
-                _pendingLoopTrack = "";
+                if (!string.IsNullOrEmpty(_pendingLoopTrack))
+                {
+                    LogFile.Write($"[BGMSystem] Intro finished, starting loop: {_pendingLoopTrack}");
+                    // The loop goes through variant selection, so an intro that began by day can lead
+                    // into the night loop.
+                    PlayTrackWithVariant(_pendingLoopTrack, true);
+                    _pendingLoopTrack = "";
+                }
             }
 
             // Don't switch map BGM while playing login music
@@ -463,6 +466,8 @@ namespace RenraDex.Game.Audio
                 _currentArea = null;
                 _isPlayingDefaultTrack = false;
                 _currentDefaultTrack = "";
+                _isPlayingIntro = false;
+                _pendingLoopTrack = "";
                 // Stop current playback immediately when changing maps (no fade)
                 BGMManager.Instance.StopImmediate();
             }
@@ -488,6 +493,8 @@ namespace RenraDex.Game.Audio
             {
                 var previousArea = _currentArea;
                 _currentArea = foundArea;
+                _isPlayingIntro = false;
+                _pendingLoopTrack = "";
 
                 // An area with neither an intro nor a loop leaves whatever was playing running.
                 if (foundArea != null)

@@ -897,9 +897,8 @@ namespace RenraDex.Game.Audio
         {
             // Random death sound (1-35)
             int variant = _random.Next(1, 36);
-            // Variants 10–35 format the same way with D2 or D3, so every value gives a three-digit
-            // name.
-            string filename = variant < 10 ? $"faint{variant:D3}.wav" : $"faint{variant:D2}.wav";
+            // Death sounds: faint001.wav through faint035.wav
+            string filename = $"faint{variant:D3}.wav";
             PlaySound(filename, 0.7f);
         }
         #endregion
@@ -2172,8 +2171,9 @@ namespace RenraDex.Game.Audio
             }
             else
             {
-                foreach (var instance in _loopingSounds.Values)
-                    instance.Resume();
+                foreach (var kvp in _loopingSounds)
+                    if (kvp.Key != "music" || !_isMusicMuted)
+                        kvp.Value.Resume();
             }
         }
 

@@ -235,7 +235,7 @@ public class CombatManager
         }
 
         // Validate range for targeted spells
-        if (spell.Data.RequiresTarget && _targetUID != 0)
+        if ((spell.Data.RequiresTarget || spell.Data.IsGroundTarget) && _targetUID != 0)
         {
             var targetPlayer = _worldState.GetPlayer(_targetUID);
             if (targetPlayer != null)
@@ -253,12 +253,31 @@ public class CombatManager
                 _targetX = targetPlayer.X;
                 _targetY = targetPlayer.Y;
             }
+            else
+            {
+                var npcEntity = _worldState.GetEntity(_targetUID);
+                if (npcEntity != null)
+                {
+                    int dx = Math.Abs(localPlayer.X - npcEntity.X);
+                    int dy = Math.Abs(localPlayer.Y - npcEntity.Y);
+                    int distance = Math.Max(dx, dy); // Chebyshev distance
+                    
+                    if (distance > spell.Data.Range)
+                    {
+                        LogFile.Write($"[CombatManager] Target out of range for {spell.Data.Name} (distance: {distance}, range: {spell.Data.Range})");
+                        return false;
+                    }
+                    
+                    _targetX = (ushort)npcEntity.X;
+                    _targetY = (ushort)npcEntity.Y;
+                }
+            }
         }
         
         // Determine target
         uint targetUID = spell.Data.RequiresTarget ? _targetUID : localPlayer.UID;
-        // Ground spells aim at the cached tile of the last player target. This may be stale, or
-        // left at 0,0 if no player was ever targeted.
+        // Ground spells aim at the cached tile of the current target, refreshed above when it is
+        // found. It may be stale, or 0,0, if the target could not be found.
         ushort targetX = spell.Data.IsGroundTarget ? _targetX : localPlayer.X;
         ushort targetY = spell.Data.IsGroundTarget ? _targetY : localPlayer.Y;
         

@@ -69,6 +69,7 @@ namespace RenraDex.Game.Combat
                 return false;
             }
             _waiting.Remove(uid);
+            _active.Remove(pending);
             // Unlinking both sides stops the impact from completing a death that the caller now
             // owns through apply.
             if (pending.FollowingResult is { } impact) impact.Death = null;

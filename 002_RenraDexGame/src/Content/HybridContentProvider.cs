@@ -357,6 +357,10 @@ public class HybridContentProvider : IBoundedContentProvider
                     throw new InvalidDataException("Ambiguous or escaped chunk namespace.");
             }
         }
+        // Loose files are added after the chunks so a loose copy of a chunk entry merges with it
+        // instead of counting as a duplicate; retired folders are skipped as in exact reads.
+        foreach (var file in _looseFiles.EnumerateFiles(prefix + "**"))
+            result.Add(file);
         return result.ToArray();
     }
 

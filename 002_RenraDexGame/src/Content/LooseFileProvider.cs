@@ -80,6 +80,11 @@ public class LooseFileProvider : IContentProvider
             filePattern = pattern;
         }
 
+        var recursiveIndex = dirPattern.IndexOf("**", StringComparison.Ordinal);
+        // The walk starts at the folder before the first "**"; its trailing "/" is dropped so "/**"
+        // (the content root itself) stays under _rootPath.
+        if (recursiveIndex >= 0) dirPattern = dirPattern.Substring(0, recursiveIndex).TrimEnd('/');
+
         var absoluteDir = Path.Combine(_rootPath, dirPattern);
         if (!Directory.Exists(absoluteDir)) yield break;
 

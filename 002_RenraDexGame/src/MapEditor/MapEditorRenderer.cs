@@ -170,7 +170,7 @@ public class MapEditorRenderer : IDisposable
                     if (alpha > 0)
                     {
                         floorColor = new Color(floorColor.R, floorColor.G, floorColor.B, alpha);
-                        DrawIsometricTile(spriteBatch, mapRenderer, ex, ey, floorColor);
+                        DrawIsometricTile(spriteBatch, mapRenderer, ex, ey, floorColor, true);
                     }
                 }
             }
@@ -193,8 +193,8 @@ public class MapEditorRenderer : IDisposable
                     
                     // Draw walkability markers at tile center
                     var worldPos = EntityToWorldPixels(ex, ey);
-                    // Markers use native mapping regardless of how the floor overlay was drawn, so
-                    // the two calls agree only when native and windowed transforms coincide.
+                    // Markers use native mapping, the same as the floor overlay, so the two stay
+                    // aligned on their tiles.
                     var screen = mapRenderer.WorldToScreenNative(worldPos);
                     
                     if (wc.NoAccess)

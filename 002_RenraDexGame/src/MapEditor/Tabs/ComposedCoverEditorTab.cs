@@ -254,9 +254,9 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		{
 			_hoveredCoverInfo = null;
 		}
-		// Releasing the button ends a move in progress. A move started by a click can therefore
-		// also be ended by the release of that same click.
-		if (_isMovingCover && flag3)
+		// Switching away from the Move tool ends a move in progress, so a move picked by one click
+		// waits for the second click on the target tile.
+		if (_isMovingCover && tool != ToolType.Move)
 		{
 			_isMovingCover = false;
 		}

@@ -183,12 +183,17 @@ namespace RenraDex.Game.MapEditor.Tabs
                 _selectedCoversetIndex = 0;
                 LoadCoversForCurrentCoverset();
             }
-            else if (_selectedCoversetIndex >= _coversetIds.Count)
+            else if (_selectedCoversetIndex >= GetCurrentCoversetCount())
             {
-                // This index is validated against the map's coverset count even in All mode, where
-                // it actually indexes the global list.
-                _selectedCoversetIndex = _coversetIds.Count > 0 ? 0 : -1;
+                // This index is validated against the list of the current browse mode.
+                _selectedCoversetIndex = GetCurrentCoversetCount() > 0 ? 0 : -1;
                 LoadCoversForCurrentCoverset();
+            }
+            else
+            {
+                int keptCover = _selectedCoverIndex, keptScroll = _scrollOffset;
+                LoadCoversForCurrentCoverset();
+                if (keptCover >= 0 && keptCover < _coverNames.Count) { _selectedCoverIndex = keptCover; _scrollOffset = keptScroll; }
             }
         }
 

@@ -143,6 +143,10 @@ public class SoundEditorTab : IEditorTab, IDisposable
         if (_listRect.Contains(mousePoint))
         {
             int relY = mousePoint.Y - _listRect.Y;
+            int wheel = mouseState.ScrollWheelValue - _previousMouseState.ScrollWheelValue;
+            int maxOffset = Math.Max(0, (_mapLoader.CurrentMap?.Sounds.Regions.Count ?? 0) - _listRect.Height / ItemHeight);
+            if (wheel != 0) _scrollOffset -= Math.Sign(wheel);
+            _scrollOffset = Math.Clamp(_scrollOffset, 0, maxOffset);
             // Row under the cursor, counting scrolled-off rows. Example: offset 3, cursor 50px
             // below the list top gives 3 + 50/24 = 5.
             int rowIdx = (_scrollOffset + relY / ItemHeight);

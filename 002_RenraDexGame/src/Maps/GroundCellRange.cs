@@ -10,7 +10,7 @@ public readonly record struct GroundCellRange(int Left, int Top, int Right, int 
     /// zero width or height never does.
     /// </summary>
     public bool Intersects(int x, int y, int width, int height) =>
-        x < Right && x + width > Left && y < Bottom && y + height > Top;
+        width > 0 && height > 0 && x < Right && x + width > Left && y < Bottom && y + height > Top;
 
     /// <summary>
     /// May produce an inverted range when there is no overlap; check IsEmpty.

@@ -1085,6 +1085,11 @@ public class MapLoader : IDisposable
             // Fall back to single-page texture if no page metadata was used.
             if (!hasMetadata)
             {
+                _coversetData.TryAdd(coverset.Id, new CoversetData
+                {
+                    Definition = coverset,
+                    CoverLookup = coverset.Covers.ToDictionary(c => c.Name, c => c)
+                });
                 var capturedAssetName = texturePath;
                 var capturedPageList = pages;
                 var capturedCoversetId = coverset.Id;

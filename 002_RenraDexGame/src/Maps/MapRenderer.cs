@@ -378,9 +378,9 @@ namespace RenraDex.Game.Maps
         {
             float minZoom = GetMinZoom();
             float maxZoom = GetMaxZoom();
-            // Math.Clamp throws if min exceeds max, which can happen with a very small viewport
-            // against a large map.
-            return System.Math.Clamp(zoom, minZoom, maxZoom);
+            // Math.Clamp throws if min exceeds max, so the lower bound is capped at the maximum
+            // when the computed minimum zoom is above the maximum.
+            return System.Math.Clamp(zoom, Math.Min(minZoom, maxZoom), maxZoom);
         }
         
         private int _lastLoggedMapId = -1;
@@ -756,6 +756,8 @@ namespace RenraDex.Game.Maps
         /// </summary>
         public void InvalidatePrecomputedTiles()
         {
+            _cachedTilesets = null;
+            _cachedTilesetsMapId = -1;
             _precomputedTiles = null;
             _precomputedTilesMapId = -1;
         }
@@ -1910,8 +1912,9 @@ namespace RenraDex.Game.Maps
 
         private void DrawAnimatedOverlays(MapData map)
         {
-            // This relies on DrawOverlays having filled the sorted list. A map with no static
-            // overlays returns there first, so its animated overlays are skipped here.
+            // The sorted list is built here as well, so a map with no static overlays still
+            // draws its animated overlays.
+            EnsureOverlaysSorted(map);
             if (map.AnimatedOverlays.Items.Count == 0 || _sortedAnimatedOverlays == null)
                 return;
 

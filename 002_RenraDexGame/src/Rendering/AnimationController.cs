@@ -39,6 +39,7 @@ namespace RenraDex.Game.Rendering
             if (immediate)
             {
                 _currentState = stateName;
+                _nextState = "";
                 _animator.SetAnimation(_animations[stateName]);
             }
             else

@@ -276,6 +276,7 @@ public sealed class BillboardClipStreamer : IDisposable
         upload.VramBytes = upload.PendingPayload.Length;
         upload.PendingPayload = null;
         upload.State = ClipState.Resident;
+        Touch(upload);
         _residentVramBytes += upload.VramBytes;
         
         DecrementPending();

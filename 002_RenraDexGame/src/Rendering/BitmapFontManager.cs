@@ -241,6 +241,8 @@ public class BitmapFont : IDisposable
         if (texture == null)
         {
             var texFullPath = Path.Combine(fntDir, texturePath);
+            if (!Path.IsPathRooted(texFullPath) && GameContentManager.IsInitialized)
+                texFullPath = Path.Combine(GameContentManager.ContentRoot, texFullPath);
             using var fs = RenraDex.Core.Content.ContentFile.OpenRead(texFullPath);
             texture = Texture2D.FromStream(graphicsDevice, fs);
         }

@@ -194,12 +194,12 @@ namespace RenraDex.Game.Rendering
                     else
                     {
                         // A non-looping animation holds its last frame while the crossfade to Idle
-                        // runs. SetAnimation keeps restarting that crossfade on each frame that
-                        // stays here, so the switch to Idle relies on this branch stopping before
-                        // the crossfade completes.
+                        // runs. The crossfade is started once and is not restarted while it is
+                        // already heading to Idle.
                         _animationTime = anim.Duration;
                         // Transition to idle after non-looping animation
-                        if (_currentAnimation != AnimationType.Idle)
+                        if (_currentAnimation != AnimationType.Idle &&
+                            !(_isTransitioning && _nextAnimation == AnimationType.Idle))
                         {
                             SetAnimation(AnimationType.Idle);
                         }

@@ -616,10 +616,6 @@ namespace RenraDex.Game.Rendering
                         // passed.
                         if (!result.OwnsPrivateModernModel)
                             _resourceManager.RegisterNpcModelCache(result.LookfaceId, data.Model);
-                        // When LODs still need GPU work, the model is queued for Phase 2 of
-                        // FinalizeCompletedLoads.
-                        if (data.Model.NeedsGpuFinalization)
-                            _pendingLodFinalization.Enqueue(data.Model);
                     }
                     else
                     {
@@ -657,6 +653,11 @@ namespace RenraDex.Game.Rendering
                         result.OwnsPrivateModernModel = false;
                         data.IsLiveQualarex = true;
                     }
+
+                    // When LODs still need GPU work, the model is queued for Phase 2 of
+                    // FinalizeCompletedLoads.
+                    if (result.ParsedModernModel != null && data.Model.NeedsGpuFinalization)
+                        _pendingLodFinalization.Enqueue(data.Model);
 
                     data.LoadState = NpcLoadState.Ready;
 

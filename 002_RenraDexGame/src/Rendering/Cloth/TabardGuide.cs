@@ -421,8 +421,8 @@ internal sealed class TabardGuide
                 // Moves only the owner's translation to a weighted mix of the pivot as placed by
                 // owner, left and right bones; the owner's rotation is kept.
                 owner.Translation =
-                    Vector3.Transform(_pivot, owner) * weights.X +
-                    Vector3.Transform(_pivot, leftBone) * weights.Y +
+                    Vector3.Transform(_pivot, owner) * weights.Y +
+                    Vector3.Transform(_pivot, leftBone) * weights.X +
                     Vector3.Transform(_pivot, rightBone) * weights.Z;
                 return delta * owner;
             }

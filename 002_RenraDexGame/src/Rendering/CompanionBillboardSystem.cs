@@ -269,7 +269,10 @@ public sealed class CompanionBillboardSystem : IDisposable
             s.JumpPlayerProgress = 0f;
             s.JumpHeightOffsetTiles = 0f;
             if (s.Current == CompanionAnim.Jump)
+            {
+                s.Finished = true;
                 SetState(uid, CompanionAnim.Idle);
+            }
         }
     }
 

@@ -27,6 +27,7 @@ namespace RenraDex.Game.Rendering
 
         // Day/Night variant system
         private TimeOfDay _currentTimeOfDay = TimeOfDay.Day;
+        private TimeOfDay _previousTimeOfDay = TimeOfDay.Day;
 
         private const float TileWidth = 64f;
         private const float TileHeight = 32f;
@@ -77,6 +78,7 @@ namespace RenraDex.Game.Rendering
             if (_currentTimeOfDay != timeOfDay)
             {
                 var _prevTimeOfDay = _currentTimeOfDay;
+                _previousTimeOfDay = _prevTimeOfDay;
                 _currentTimeOfDay = timeOfDay;
                 LogFile.Write($"[ComposedCoverSystem] Time of day changed from {_prevTimeOfDay} to: {timeOfDay}");
 
@@ -97,9 +99,8 @@ namespace RenraDex.Game.Rendering
             int updatedCount = 0;
             foreach (var cover in _activeCovers)
             {
-                // The old variant is taken from a fixed table based on the new time (see
-                // GetPreviousTimeOfDay), not from the value that was replaced.
-                var oldConfig = GetConfigForTimeOfDay(cover, GetPreviousTimeOfDay());
+                // The old variant is taken from the time value that was replaced.
+                var oldConfig = GetConfigForTimeOfDay(cover, _previousTimeOfDay);
                 var newConfig = GetCurrentConfig(cover);
 
                 // Configs are class instances compared by reference. A cover with a single
@@ -581,12 +582,13 @@ namespace RenraDex.Game.Rendering
             // Apply config offset with instance offset and instance scale
             // Instance offsets are raw pixels
             var offsetPixels = config.Offset.ToVector2();
-            float worldX = offsetPixels.X + cover.InstanceOffsetX;
+            float worldX = offsetPixels.X;
             float worldY = offsetPixels.Y + cover.InstanceOffsetY;
 
             // Apply flip horizontally
             if (cover.FlipHorizontal)
                 worldX = -worldX;
+            worldX += cover.InstanceOffsetX;
 
             var screenPos = worldPixelToScreen(new Vector2(cover.WorldPixelX, cover.WorldPixelY));
 
@@ -666,8 +668,8 @@ namespace RenraDex.Game.Rendering
                             // Use pixel offset directly - apply cover's scale and flip
                             float offsetX = effect.Offset.X;
                             // Here the effect offset is mirrored and scaled before the instance
-                            // offset is added. The drawing path instead mirrors the sum, so the
-                            // two differ when InstanceOffsetX is not zero.
+                            // offset is added. The drawing path likewise leaves the instance
+                            // offset unmirrored.
                             if (cover.FlipHorizontal)
                                 offsetX = -offsetX;
 
@@ -884,12 +886,13 @@ namespace RenraDex.Game.Rendering
                 // Apply config offset with instance offset and instance scale
                 // Instance offsets are raw pixels
                 var offsetPixels = config.Offset.ToVector2();
-                float worldX = offsetPixels.X + cover.InstanceOffsetX;
+                float worldX = offsetPixels.X;
                 float worldY = offsetPixels.Y + cover.InstanceOffsetY;
 
                 // Apply flip horizontally
                 if (cover.FlipHorizontal)
                     worldX = -worldX;
+                worldX += cover.InstanceOffsetX;
 
                 var screenPos = worldPixelToScreen(new Vector2(cover.WorldPixelX, cover.WorldPixelY));
 

@@ -288,19 +288,21 @@ public class DustParticleSystem
                 
                 byte[] data = reader.ReadBytes((int)(width * height * bytesPerPixel));
                 
-                // For 24-bit BGR, convert to 32-bit BGRA
+                // For 24-bit pixels, convert to 32-bit RGBA
                 if (bytesPerPixel == 3)
                 {
                     var rgbaData = new byte[width * height * 4];
                     int srcIdx = 0;
                     int dstIdx = 0;
-                    // Bytes stay in B,G,R order and alpha becomes opaque, matching the 32-bit
-                    // branch, which uploads BGRA unchanged.
+                    // Bytes are reordered to R,G,B as the red mask says (0xFF means red comes
+                    // first, otherwise blue does) and alpha becomes opaque, matching the R,G,B,A
+                    // layout of the Color surface.
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
                     while (srcIdx < data.Length)
                     {
-                        rgbaData[dstIdx] = data[srcIdx];     // B
+                        rgbaData[dstIdx] = data[srcIdx + rOff]; // R
                         rgbaData[dstIdx + 1] = data[srcIdx + 1]; // G
-                        rgbaData[dstIdx + 2] = data[srcIdx + 2]; // R
+                        rgbaData[dstIdx + 2] = data[srcIdx + 2 - rOff]; // B
                         rgbaData[dstIdx + 3] = 255;          // A
                         srcIdx += 3;
                         dstIdx += 4;
@@ -309,6 +311,16 @@ public class DustParticleSystem
                 }
                 else
                 {
+                    // 32-bit data stored as B,G,R,A is reordered to R,G,B,A for the Color surface
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                    {
+                        for (int i = 0; i + 3 < data.Length; i += 4)
+                        {
+                            byte b = data[i];
+                            data[i] = data[i + 2];
+                            data[i + 2] = b;
+                        }
+                    }
                     texture.SetData(data);
                 }
             }

@@ -2980,7 +2980,11 @@ namespace RenraDex.Game.Rendering.Effects
                     // is drawn. No clear is needed after the last frame.
                     if (i < animation.Frames.Count - 1 &&
                         animation.Frames[i].Metadata.GetFormatMetadata(SixLabors.ImageSharp.Formats.Gif.GifFormat.Instance).DisposalMethod == SixLabors.ImageSharp.Formats.Gif.GifDisposalMethod.RestoreToBackground)
-                        composite.Mutate(ctx => ctx.BackgroundColor(SixLabors.ImageSharp.Color.Transparent));
+                    {
+                        for (int y = 0; y < composite.Height; y++)
+                            for (int x = 0; x < composite.Width; x++)
+                                composite[x, y] = default;
+                    }
                 }
                 owner.Frames.Add(new PreparedTextureData { Width = animation.Width, Height = animation.Height,
                     Data = data, Format = SurfaceFormat.Color, UseMipmaps = false });

@@ -781,7 +781,7 @@ namespace RenraDex.Game.Rendering.Effects
                     // Continuous bursting
                     emitter.BurstTimer += deltaTime;
                     if (emitter.BurstTimer >= emitterConfig.BurstInterval || 
-                        (emitter.ElapsedTime <  deltaTime))
+                        (emitter.ElapsedTime <= deltaTime))
                     {
                         emitter.BurstTimer = 0f;
                         for (int i = 0; i < emitterConfig.BurstCount && emitter.ActiveCount < emitterConfig.MaxParticles; i++)

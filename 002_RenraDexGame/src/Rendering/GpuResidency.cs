@@ -339,6 +339,7 @@ public sealed class CompanionGpuCacheScheduler : IDisposable
             // resident bank or for the already-published model wrapper.
             if (plan.HasReservation)
             {
+                active.KeepFallback = true;
                 active.Retiring = true;
                 active.State = "Retiring";
             }

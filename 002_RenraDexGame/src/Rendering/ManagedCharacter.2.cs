@@ -131,7 +131,7 @@ public partial class ManagedCharacter : IDisposable
                 // The current body model is the render model.
                 // Animation model is loaded separately below for skeleton/bone data.
                 animModel = _resourceManager.LoadModelById(bodyMeshId);
-                if (animModel?.Meshes != null && animModel.Meshes.Count > 0)
+                if (!usedGhostTransform && animModel?.Meshes != null && animModel.Meshes.Count > 0)
                 {
                     _nudeBodyModel = animModel;
                 }

@@ -222,10 +222,10 @@ namespace RenraDex.Game.Rendering
                         // Map mesh style number back to texture style number when the mesh fell back
                         string meshFileName = System.IO.Path.GetFileNameWithoutExtension(hairPath);
                         int meshStyleNum = -1;
-                        // The last three digits of the mesh file name give the style it actually
+                        // The last two digits of the mesh file name give the style it actually
                         // resolved to. A non-numeric tail makes TryParse set meshStyleNum to 0.
                         if (meshFileName.Length >= 3)
-                            int.TryParse(meshFileName.Substring(meshFileName.Length - 3), out meshStyleNum);
+                            int.TryParse(meshFileName.Substring(meshFileName.Length - 2), out meshStyleNum);
 
                         int originalStyleId = _hairId % 100;
                         // A different style means one of the fallback lookups chose the mesh. The

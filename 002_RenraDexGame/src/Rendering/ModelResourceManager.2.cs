@@ -1895,9 +1895,9 @@ public class ModelResourceManager : IDisposable
         string npcDir = Path.Combine(_contentBasePath, "models", "modern", "characters", "npcs", lookfaceId.ToString());
         string modelFull = Path.Combine(npcDir, "model_Full.glb");
         string modelDefault = Path.Combine(npcDir, "model.glb");
-        // The cache key follows the same rule as TryLoadModernNpcModel. The full-detail path is
-        // used when that file exists.
-        string cacheKey = ContentFile.Exists(modelFull) ? "modern:" + modelFull : "modern:" + modelDefault;
+        // The cache key follows the same rule as TryLoadModernNpcModel. The model.glb path is
+        // used even when the full-detail file exists.
+        string cacheKey = "modern:" + modelDefault;
         _modelCache[cacheKey] = model;
     }
     

@@ -162,6 +162,8 @@ public sealed class ModernEquipmentMotionAsset
                 // model bytes.
                 string geometryPath=physicsPath[..^".clothphysics.json".Length]+".glb";
                 string clothDirectory=Path.GetDirectoryName(geometryPath)!;
+                if(string.Equals(geometryPath,Path.Combine(clothDirectory,"cloth.glb"),StringComparison.OrdinalIgnoreCase))
+                    throw Bad("Equipment physics filename collides with its cloth geometry.");
                 // Cloth geometry must be "cloth.glb" in the physics file's directory, and the
                 // binding file must sit in the same directory.
                 if(Path.GetFullPath(Path.Combine(directory,lod.Geometry.Path))!=Path.Combine(clothDirectory,"cloth.glb")||

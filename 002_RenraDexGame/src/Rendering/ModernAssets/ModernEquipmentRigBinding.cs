@@ -90,7 +90,8 @@ public static class ModernEquipmentRigBinding
     {
         // Checks both directions: the inverted inverse must match bind, and bind times inverse
         // must be identity.
-        if (!Near(bind, Matrix.Invert(inverse))) return false;
+        var expected = Elements(bind); var inverted = Elements(Matrix.Invert(inverse));
+        for (int i = 0; i < expected.Length; i++) if (!float.IsFinite(expected[i]) || !float.IsFinite(inverted[i]) || MathF.Abs(expected[i] - inverted[i]) > MatrixTolerance * MathF.Max(1f, MathF.Abs(expected[i]))) return false;
         var a = Elements(bind); var b = Elements(inverse);
         for (int row = 0; row < 4; row++) for (int column = 0; column < 4; column++)
         {

@@ -254,11 +254,14 @@ public class QualityEffectLoader
                     
                     // Each 3 source bytes become 4, with alpha forced to 255. For example, a 2x2
                     // image reads 12 bytes and writes 16.
+                    // The red mask gives the byte order: 0xFF means red comes first, otherwise blue does.
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
+                    int bOff = 2 - rOff;
                     while (srcIdx < ddsData.Length)
                     {
-                        rgbaData[dstIdx] = ddsData[srcIdx];         // R
+                        rgbaData[dstIdx] = ddsData[srcIdx + rOff];  // R
                         rgbaData[dstIdx + 1] = ddsData[srcIdx + 1]; // G
-                        rgbaData[dstIdx + 2] = ddsData[srcIdx + 2]; // B
+                        rgbaData[dstIdx + 2] = ddsData[srcIdx + bOff]; // B
                         rgbaData[dstIdx + 3] = 255;                 // A (fully opaque)
                         srcIdx += 3;
                         dstIdx += 4;

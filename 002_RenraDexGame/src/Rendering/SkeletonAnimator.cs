@@ -654,8 +654,8 @@ namespace RenraDex.Game.Rendering
             for (int i = 0; i < Math.Min(48, _currentAnimation.BoneAnimations.Count); i++)
             {
                 var boneAnim = _currentAnimation.BoneAnimations[i];
-                // Negative track indices are not excluded here and would throw on lookup.
-                if (boneAnim.BoneIndex < _skeleton.Bones.Count)
+                // Track indices outside the skeleton are skipped.
+                if (boneAnim.BoneIndex >= 0 && boneAnim.BoneIndex < _skeleton.Bones.Count)
                 {
                     var bone = _skeleton.Bones[boneAnim.BoneIndex];
                     var bindPos = bone.BindPose.Translation;

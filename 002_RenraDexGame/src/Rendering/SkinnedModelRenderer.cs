@@ -606,6 +606,7 @@ public class SkinnedModelRenderer : IDisposable
             farPlane);
         // View × projection order matches the row-vector convention that MonoGame matrices use.
         _frustum.Matrix = _view * _projection;
+        _cameraPositionDirty = true;
     }
 
     public void SetOrthographicCamera(Vector3 position, Vector3 target, float width, float height, float nearPlane = 0.1f, float farPlane = 2000f)
@@ -613,6 +614,7 @@ public class SkinnedModelRenderer : IDisposable
         _view = Matrix.CreateLookAt(position, target, Vector3.Up);
         _projection = Matrix.CreateOrthographic(width, height, nearPlane, farPlane);
         _frustum.Matrix = _view * _projection;
+        _cameraPositionDirty = true;
     }
 
     /// <summary>

@@ -225,6 +225,15 @@ namespace RenraDex.Game.Rendering
                     wisp.Update(deltaTime, _animationTime);
                 }
             }
+
+            // Ghosts past the window are dropped here too, so a weapon that stopped drawing
+            // leaves no history to redraw or report as a light.
+            foreach (var (key, history) in _wispHistory)
+            {
+                while (history.Count > 0 && _animationTime - history.Peek().Time > GhostingDurationSeconds)
+                    history.Dequeue();
+                if (history.Count == 0) { _wispHistory.Remove(key); _lastCaptureTime.Remove(key); }
+            }
             
             // Update particles
             for (int i = _particles.Count - 1; i >= 0; i--)
@@ -1124,8 +1133,8 @@ namespace RenraDex.Game.Rendering
             if (_spriteBatch == null || _glowTexture == null || _graphicsDevice == null)
                 return;
             
-            // History is only pruned inside DrawWeaponGlow, so a weapon that has stopped drawing
-            // keeps re-emitting its last snapshots here with ever-lower alpha.
+            // Update drops snapshots older than the ghosting window, so a weapon that has stopped
+            // drawing fades out here within it.
             foreach (var kvp in _wispHistory)
             {
                 var history = kvp.Value;

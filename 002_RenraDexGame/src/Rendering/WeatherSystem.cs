@@ -1527,7 +1527,8 @@ public class WeatherSystem : IDisposable
                 // nothing for them.
                 if (sounds.Count > 0)
                 {
-                    _weatherSounds[weather] = sounds;
+                    lock (_weatherSounds)
+                        _weatherSounds[weather] = sounds;
                     LogFile.Write($"[WeatherSystem] Loaded {sounds.Count} sounds for {weather}");
                 }
             }
@@ -1667,7 +1668,11 @@ public class WeatherSystem : IDisposable
             return;
 
         // Play new sound for current weather
-        if (_weatherSounds.TryGetValue(_targetWeather, out var sounds) && sounds.Count > 0)
+        List<SoundEffect> sounds;
+        bool found;
+        lock (_weatherSounds)
+            found = _weatherSounds.TryGetValue(_targetWeather, out sounds);
+        if (found && sounds.Count > 0)
         {
             var sound = sounds[_random.Next(sounds.Count)];
             _currentSound?.Stop();
@@ -1805,8 +1810,12 @@ public class WeatherSystem : IDisposable
     /// </summary>
     private void StartWeatherSound(WeatherType weather)
     {
-        if (!_weatherSounds.TryGetValue(weather, out var sounds) || sounds.Count == 0)
-            return;
+        List<SoundEffect> sounds;
+        lock (_weatherSounds)
+        {
+            if (!_weatherSounds.TryGetValue(weather, out sounds) || sounds.Count == 0)
+                return;
+        }
 
         var sound = sounds[_random.Next(sounds.Count)];
         var instance = sound.CreateInstance();
@@ -2995,10 +3004,13 @@ public class WeatherSystem : IDisposable
 
     private void DrawOverlay(SpriteBatch spriteBatch)
     {
-        // This path returns before clearing _glowHolePositions. While the overlay alpha is 0 or
-        // the device is missing, registered holes stay until a later overlay draw or
-        // ClearGlowHoles.
-        if (_currentOverlayColor.A <= 0 || _pixelTexture == null || _graphicsDevice == null) return;
+        // This path clears _glowHolePositions before returning, so holes registered while the
+        // overlay alpha is 0 or the device is missing do not carry over to later frames.
+        if (_currentOverlayColor.A <= 0 || _pixelTexture == null || _graphicsDevice == null)
+        {
+            _glowHolePositions.Clear();
+            return;
+        }
 
         // Calculate actual color with TintStrength applied.
         // Higher TintStrength = stronger darkening, more blue tint

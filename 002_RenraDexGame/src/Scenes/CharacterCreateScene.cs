@@ -413,11 +413,11 @@ public class CharacterCreateScene : Scene
     /// </summary>
     private void UpdateNameAndBody(KeyboardState ks, MouseState ms, Point mousePos, float dt)
     {
-        // Letter keys still type into the name, so pressing G both adds a 'g' and flips the
-        // gender.
+        // Letter keys type into the name, so G only flips the gender while the name field is not
+        // focused.
         HandleNameInput(ks);
 
-        if (IsKeyPressed(Keys.G, ks))
+        if (!_nameFieldFocused && IsKeyPressed(Keys.G, ks))
         {
             _isMale = !_isMale;
             // Changing gender resets the body to index 0, because each gender has its own pair of

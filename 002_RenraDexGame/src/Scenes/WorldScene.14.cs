@@ -67,9 +67,9 @@ public partial class WorldScene : Scene
 
                 Viewport viewport = Game.GraphicsDevice.Viewport;
                 // Keeps the whole 340x260 panel on screen. If the viewport is smaller than the
-                // panel, the upper bound falls below 0 and Math.Clamp throws.
-                _inventoryX = Math.Clamp(_inventoryX, 0, viewport.Width - invWidth);
-                _inventoryY = Math.Clamp(_inventoryY, 0, viewport.Height - invHeight);
+                // panel, the panel is held at the top-left edge.
+                _inventoryX = Math.Clamp(_inventoryX, 0, Math.Max(0, viewport.Width - invWidth));
+                _inventoryY = Math.Clamp(_inventoryY, 0, Math.Max(0, viewport.Height - invHeight));
             }
         }
         else

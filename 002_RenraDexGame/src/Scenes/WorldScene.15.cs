@@ -281,6 +281,10 @@ public partial class WorldScene : Scene
     /// </summary>
     private void UpdateMaterialBankProximity()
     {
+        // Work queued from background continuations runs here, on the game thread.
+        while (_survivalGameThreadActions.TryDequeue(out var queuedAction))
+            queuedAction();
+
         bool nowAvailable = false;
         if (_worldState?.LocalPlayer != null)
         {
@@ -378,6 +382,8 @@ public partial class WorldScene : Scene
         }
     }
 
+    private readonly ConcurrentQueue<Action> _survivalGameThreadActions = new();
+
     /// <summary>
     /// Waits briefly after a withdraw, then retries auto-filling the crafting window
     /// from the recipe and tells the player if that still fails.
@@ -386,15 +392,18 @@ public partial class WorldScene : Scene
     {
         // The 600 ms wait gives the withdraws time to land in the inventory before the retry.
         await Task.Delay(600);
-        // The crafting window may have been closed during the wait, and in that case nothing is
-        // retried.
-        if (_craftingWindow == null || !_craftingWindow.IsVisible)
-            return;
-        bool placed = _craftingWindow.AutoFillFromRecipe(recipe, _inventory);
-        if (!placed)
+        _survivalGameThreadActions.Enqueue(() =>
         {
-            _screenNotification?.Show($"Couldn't auto-fill '{recipe.Name}' after withdraw. Open the Material Banker and check.");
-        }
+            // The crafting window may have been closed during the wait, and in that case nothing is
+            // retried.
+            if (_craftingWindow == null || !_craftingWindow.IsVisible)
+                return;
+            bool placed = _craftingWindow.AutoFillFromRecipe(recipe, _inventory);
+            if (!placed)
+            {
+                _screenNotification?.Show($"Couldn't auto-fill '{recipe.Name}' after withdraw. Open the Material Banker and check.");
+            }
+        });
     }
 
     private void UpdateCivilianHover()

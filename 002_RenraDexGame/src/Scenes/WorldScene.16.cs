@@ -658,6 +658,7 @@ namespace RenraDex.Game.Scenes
                     {
                         // SobNpc - end simulated NPC batch before entering 3D
                         var sobNpc = _sobNpcRenderList[idx];
+                        if (_billboardBatchOpen && _billboardSpriteBatch != null) { _billboardSpriteBatch.End(); _billboardBatchOpen = false; }
                         // The SobNpc path does not begin the character batch when
                         // characterBatchBegun is false. It relies on the Begin call inside this
                         // block, or on a batch left open by the preceding code.

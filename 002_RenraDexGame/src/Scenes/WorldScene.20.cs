@@ -137,9 +137,9 @@ public partial class WorldScene : Scene
     }
 
     /// <summary>
-    /// Returns false only when a modal dialog owns input and no native window is visible, so
-    /// gameplay input is skipped that frame. While a native window is visible, or a pointer press
-    /// cancelled earlier is still held, it cancels drags but still returns true.
+    /// Returns false when the window is inactive or a native window is visible, or when a drag is
+    /// cancelled or a cancelled press is still held with no modal dialog open, so that frame's input
+    /// is masked. An open modal keeps true so it gets the input; gameplay blocks itself under it.
     /// </summary>
     private bool PrepareUiInput(bool active, KeyboardState keys, MouseState mouse)
     {

@@ -840,9 +840,9 @@ public partial class WorldScene : Scene
 
             if (keyState.IsKeyDown(Keys.Left) && !_previousKeyState.IsKeyDown(Keys.Left))
             {
-                // Adding the count before the modulo keeps the index from going negative when
-                // stepping back. For example, with 25 files, index 3 with Left gives 2, and with
-                // Up gives (3 - 10 + 25) % 25 = 18.
+                // Adding the count keeps the index from going negative when stepping back; Up takes
+                // the remainder first, as 10 can exceed the count. For example, with 25 files,
+                // index 3 with Left gives 2, with Up 18; with 4 files, index 1 with Up gives 3.
                 _currentAnimationIndex = (_currentAnimationIndex - 1 + _animationFiles.Count) % _animationFiles.Count;
                 animChanged = true;
             }
@@ -853,7 +853,7 @@ public partial class WorldScene : Scene
             }
             if (keyState.IsKeyDown(Keys.Up) && !_previousKeyState.IsKeyDown(Keys.Up))
             {
-                _currentAnimationIndex = (_currentAnimationIndex - 10 + _animationFiles.Count) % _animationFiles.Count;
+                _currentAnimationIndex = ((_currentAnimationIndex - 10) % _animationFiles.Count + _animationFiles.Count) % _animationFiles.Count;
                 animChanged = true;
             }
             if (keyState.IsKeyDown(Keys.Down) && !_previousKeyState.IsKeyDown(Keys.Down))

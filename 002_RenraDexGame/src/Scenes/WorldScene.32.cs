@@ -760,12 +760,13 @@ public partial class WorldScene : Scene
         
         // Only a time-of-day weather may be replaced by the tint
         var currentWeather = _weatherSystem.CurrentWeather;
-        // The TimeTint values are not in this list, so once one is set later tints are ignored
-        // until the weather becomes a time-of-day type again.
+        // The TimeTint values count as time-of-day here, so later tints still replace them.
         bool isTimeOfDayWeather = currentWeather is WeatherType.None
             or WeatherType.Sunrise
             or WeatherType.Sunset
-            or WeatherType.Night;
+            or WeatherType.Night
+            or WeatherType.TimeTintSunrise
+            or WeatherType.TimeTintDay;
         
         // Only update weather if:
         // 1. Current weather is None or a time-of-day type

@@ -291,9 +291,9 @@ public partial class WorldScene : Scene
         int buttonWidth = panelWidth - (panelPadding * 2);
 
         // This count decides where the sliders sit for hit testing. The draw path uses
-        // TotalLoadingStages instead, and the two must agree for clicks to land on the drawn
+        // TotalLoadingStages as well, and the two must agree for clicks to land on the drawn
         // sliders.
-        int weatherButtonCount = 11;
+        int weatherButtonCount = TotalLoadingStages;
         int slidersStartY = contentStartY + weatherButtonCount * buttonHeight + 10;
         int sliderWidth = buttonWidth;
 

@@ -371,18 +371,18 @@ namespace RenraDex.Game.Scenes
 			{
 				if (arg.StartsWith("--qualarex-test-ab=", StringComparison.OrdinalIgnoreCase))
 				{
-					// 14 is the length of "--qualarex-test-ab=". Values other than baseline or v2 are
+					// 19 is the length of "--qualarex-test-ab=". Values other than baseline or v2 are
 					// ignored.
-					string candidate = arg[14..].ToLowerInvariant();
+					string candidate = arg[19..].ToLowerInvariant();
 					if (candidate is "baseline" or "v2")
 						split = candidate;
 				}
 				else if (arg.StartsWith("--qualarex-test-pose-time=", StringComparison.OrdinalIgnoreCase))
 				{
 					requested = true;
-					// 21 is the length of "--qualarex-test-pose-time=". An invalid value still marks
+					// 26 is the length of "--qualarex-test-pose-time=". An invalid value still marks
 					// the pose as requested but keeps 0.25 s.
-					if (float.TryParse(arg[21..], System.Globalization.NumberStyles.Float,
+					if (float.TryParse(arg[26..], System.Globalization.NumberStyles.Float,
 							System.Globalization.CultureInfo.InvariantCulture, out float value)
 						&& float.IsFinite(value) && value is >= 0f and <= 60f)
 						seconds = value;

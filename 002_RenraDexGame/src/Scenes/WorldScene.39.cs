@@ -255,10 +255,10 @@ namespace RenraDex.Game.Scenes
                     var height = 16;
                     for (int bi = 0; bi < action.Buttons.Count; bi++)
                     {
-                        var labelW = (int)System.Math.Ceiling(action.Buttons[bi].Length * 8);
+                        var labelW = (int)System.Math.Ceiling(action.Buttons[bi].Length * 8.0);
                         var x = action.TextX;
                         for (int prev = 0; prev < bi; prev++)
-                            x += (int)System.Math.Ceiling(action.Buttons[prev].Length * 8) + 1;
+                            x += (int)System.Math.Ceiling(action.Buttons[prev].Length * 8.0) + 1;
                         if (mx >= x && mx < x + labelW && my >= y && my < y + height)
                             return true;
                     }

@@ -234,7 +234,7 @@ namespace RenraDex.Game.Scenes
                     // The opening decision uses the same admission check as the post-teleport
                     // gate. The load-request flag becomes true after 0.5 s, and the 15 s timeout
                     // opens the curtain even if loading never reports complete.
-                    bool hasLoadRequest = !_npcPreloadRequested || _npcPreloadTimeout >= 0.5f;
+                    bool hasLoadRequest = _npcPreloadRequested || _npcPreloadTimeout >= 0.5f;
                     bool fullyLoaded = IsWorldFullyLoaded;
                     bool timedOut = _npcPreloadTimeout >= 15f;
                     if (ModernWorldAdmission.CanOpen(

@@ -22,7 +22,13 @@ namespace RenraDex.Game.Scenes
                 {
                     try
                     {
-                        using (FileStream file = File.OpenRead(Path.Combine(_root, relativePath)))
+                        string rootPath = Normalize(_root);
+                        string fullPath = Normalize(Path.Combine(_root, relativePath));
+                        if (!fullPath.StartsWith(rootPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                        {
+                            return null;
+                        }
+                        using (FileStream file = File.OpenRead(fullPath))
                         {
                             return CopyBounded(file, token);
                         }

@@ -48,7 +48,7 @@ internal sealed class SurfaceMotionAsset
             // a fresh SHA-256 of the model file.
             string source;var manifest=model.ModernManifest;if(manifest!=null)source=manifest.Model.Sha256;else{using var sourceStream=ContentFile.OpenRead(path)??throw new InvalidDataException("Missing motion source.");source=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(sourceStream));}Attach(model,bytes,source);
         }
-        catch(Exception ex)when(ex is IOException or JsonException or ArgumentException or OverflowException or InvalidOperationException or FormatException or KeyNotFoundException){LogFile.Write("[SECONDARY-MOTION] Optional binding rejected: "+ex.Message);}
+        catch(Exception ex)when(ex is IOException or InvalidDataException or JsonException or ArgumentException or OverflowException or InvalidOperationException or FormatException or KeyNotFoundException){LogFile.Write("[SECONDARY-MOTION] Optional binding rejected: "+ex.Message);}
     }
     internal static void Attach(LoadedModel model,ReadOnlySpan<byte> bytes,string sourceHash)
     {

@@ -270,14 +270,6 @@ namespace RenraDex.Game.UI
                 int previousFrame = _currentFrame;
                 _currentFrame++;
 
-                // Free texture memory for played frames
-                if (DisposePlayedFrames && previousFrame < _frames.Count
-                    && _frames[previousFrame].Texture != null)
-                {
-                    _frames[previousFrame].Texture.Dispose();
-                    _frames[previousFrame].Texture = null;
-                }
-
                 if (_currentFrame >= _frames.Count)
                 {
                     // If decoding is still in progress, pause at the last known frame
@@ -306,6 +298,14 @@ namespace RenraDex.Game.UI
                         OnAnimationComplete?.Invoke();
                         break;
                     }
+                }
+
+                // Free texture memory for played frames
+                if (DisposePlayedFrames && previousFrame < _frames.Count
+                    && _frames[previousFrame].Texture != null)
+                {
+                    _frames[previousFrame].Texture.Dispose();
+                    _frames[previousFrame].Texture = null;
                 }
 
                 currentFrameData = _frames[_currentFrame];

@@ -995,10 +995,12 @@ public class BottomHud : IUiSurface
         // matching the drawn ring.
         _isMouseOverXpBar = dist >= XpRingRadius - XpRingThickness && dist <= XpRingRadius;
 
+        var xpRingToggled = false;
         if (_xpStarActive && _isMouseOverXpBar && mouseState.LeftButton == ButtonState.Pressed
             && _previousMouseState.LeftButton == ButtonState.Released && _xpSkillOptions.Count > 0)
         {
             _xpSkillPopupVisible = !_xpSkillPopupVisible;
+            xpRingToggled = true;
         }
 
         // This auto-opens the popup only in the first 0.1 seconds of the 0.5-second flash set when
@@ -1040,7 +1042,7 @@ public class BottomHud : IUiSurface
             else
             {
                 _xpSkillHovered = -1;
-                if (_isMouseOverXpBar && mouseState.LeftButton == ButtonState.Pressed
+                if (!xpRingToggled && _isMouseOverXpBar && mouseState.LeftButton == ButtonState.Pressed
                     && _previousMouseState.LeftButton == ButtonState.Released)
                 {
                     _xpSkillPopupVisible = false;

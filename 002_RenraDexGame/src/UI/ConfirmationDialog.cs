@@ -61,6 +61,7 @@ public class ConfirmationDialog : IUiSurface
         _noLabel = noLabel;
         _isVisible = true;
         _fadeAlpha = 0f;
+        _previousKeyState = Keyboard.GetState();
     }
 
     /// <summary>

@@ -1221,6 +1221,7 @@ namespace RenraDex.Game.UI
         private async Task HandleChatResponseAsync(string userMessage)
         {
             LogFile.Write($"[LLM] Sending message: {userMessage}");
+            long session = System.Threading.Volatile.Read(ref _dialogSessionId);
 
             // This message is shown if the request throws. A null response is shown with its own
             // message below.
@@ -1250,6 +1251,12 @@ namespace RenraDex.Game.UI
             catch (Exception ex)
             {
                 LogFile.Write($"[LLM] HandleChatResponseAsync error: {ex}");
+            }
+
+            // The reply is dropped if the chat was closed or another dialog opened meanwhile.
+            if (!_companionChatMode || !_isVisible || System.Threading.Volatile.Read(ref _dialogSessionId) != session)
+            {
+                return;
             }
 
             // Display response with typewriter effect (no icon)

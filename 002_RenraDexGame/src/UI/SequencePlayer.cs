@@ -137,6 +137,17 @@ public class SequencePlayer : IDisposable
     /// </summary>
     public void Play()
     {
+        if (_decoderThread != null)
+        {
+            // Stop the previous decoder and reset the handoff state before starting again.
+            _stopping = true;
+            _decoderThread.Join();
+            while (_frameQueue.TryDequeue(out var stale)) _framePool.Enqueue(stale);
+            while (_framesAvailable.Wait(0)) { }
+            while (_queueSpace.Wait(0)) { }
+            _queueSpace.Release(MaxQueuedFrames);
+        }
+        _stopping = false;
         IsPlaying = true;
         IsFinished = false;
         _elapsedMs = 0;

@@ -217,10 +217,11 @@ public sealed class UiSurfaceLayout : IDisposable
             // or its size changed; otherwise it stays wherever the player dragged it.
             if (!slot.Persistent && (!slot.WasVisible || reset || slot.Size != bounds.Size))
             {
-                // Windows placed here are not added to the obstacle list, so later windows only
-                // avoid the persistent ones.
+                // Windows placed here are added to the obstacle list, so later windows avoid
+                // them as well as the persistent ones.
                 Rectangle place = Place(bounds, area, _obstacles);
                 surface.UiMove(place.Location - bounds.Location);
+                _obstacles.Add(surface.UiBounds);
             }
 
             slot.WasVisible = true;

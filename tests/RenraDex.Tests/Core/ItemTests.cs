@@ -44,6 +44,25 @@ public class ItemTests
     }
 
     [Fact]
+    public void ItemTypeRowWithUnreadableColumnKeepsLaterColumnsInPlace()
+    {
+        try
+        {
+            // Profession "-1" is no ushort; the columns after it must still land in their fields.
+            ItemTypeLoader.LoadItemTypeDataFromContent(
+                "410016 Blade -1 0 15 0 0 0 0 0 0 0 50 0 20 30 0 0 0 0 0 2000 Weapon Nice~blade 0", "test");
+            var blade = ItemTypeLoader.GetItemType(410016)!;
+            Assert.Equal((ushort)15, blade.RequiredLevel);
+            Assert.Equal(30, blade.PhysicalAttackMax);
+            Assert.Equal((ushort)2000, blade.MaxDurability);
+        }
+        finally
+        {
+            ItemTypeLoader.Clear();
+        }
+    }
+
+    [Fact]
     public void ItemPacketsFillBagAndEquipmentByModeAndPosition()
     {
         var inventory = new Inventory();

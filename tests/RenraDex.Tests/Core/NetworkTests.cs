@@ -16,6 +16,15 @@ public class NetworkTests
     }
 
     [Fact]
+    public void SpellAnimationWithNoTargetsKeepsItsHeader()
+    {
+        // The 20-byte header alone (no targets, seal cut off) is a whole packet.
+        var bytes = MsgSpellAnimation.Create(1000042, 1000, 3, 50, 60, [])[..20];
+        var anim = MsgSpellAnimation.Parse(bytes);
+        Assert.Equal((1000042u, (ushort)1000, (ushort)3, (ushort)50, (ushort)60), (anim.CasterUID, anim.SpellID, anim.SpellLevel, anim.X, anim.Y));
+    }
+
+    [Fact]
     public void KeyExchangeKeysBothEndsOfTheGameCipher()
     {
         byte[] clientIv = [1, 2, 3, 4, 5, 6, 7, 8], serverIv = [9, 8, 7, 6, 5, 4, 3, 2];

@@ -128,4 +128,26 @@ public class RenderingTests
         var none = new VertexSkinInfluences(Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero, Microsoft.Xna.Framework.Vector4.Zero);
         Assert.Throws<ArgumentException>(() => ModernSkin8Policy.Pack(Mesh(none), 4));
     }
+
+    [Fact]
+    public void AnimationController_ImmediateStateDuringFade_IsNotOverriddenWhenFadeEnds()
+    {
+        var controller = new AnimationController(new SkeletonAnimator(new LoadedSkeleton()));
+        foreach (var name in new[] { "idle", "walk", "run" })
+            controller.RegisterAnimation(name, new LoadedAnimation { Name = name, Duration = 1f });
+        controller.SetState("walk");
+        controller.SetState("run", immediate: true);
+        controller.Update(new Microsoft.Xna.Framework.GameTime(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(0.5)));
+        Assert.Equal("run", controller.CurrentState);
+    }
+
+    [Fact]
+    public void CompanionBillboard_PlayerJumpEnd_ReturnsCompanionToIdle()
+    {
+        using var companions = new CompanionBillboardSystem();
+        companions.SyncJumpFromPlayer(7, true, 0.5f, 1f);
+        Assert.Equal(CompanionAnim.Jump, companions.GetExplicitAction(7));
+        companions.SyncJumpFromPlayer(7, false, 0f, 0f);
+        Assert.Null(companions.GetExplicitAction(7));
+    }
 }

@@ -3174,9 +3174,13 @@ public class WeatherSystem : IDisposable
         _currentSound?.Stop();
         _currentSound?.Dispose();
         _currentSound = null;
-        foreach (var list in _weatherSounds.Values)
-            foreach (var s in list) s.Dispose();
-        _weatherSounds.Clear();
+        // The background sound loader may still be storing lists.
+        lock (_weatherSounds)
+        {
+            foreach (var list in _weatherSounds.Values)
+                foreach (var s in list) s.Dispose();
+            _weatherSounds.Clear();
+        }
         ClearParticles();
     }
 

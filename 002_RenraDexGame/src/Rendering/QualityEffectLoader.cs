@@ -271,7 +271,11 @@ public class QualityEffectLoader
                 }
                 else
                 {
-                    // Use data as-is
+                    // A red mask of 0xFF0000 stores 32-bit pixels as B,G,R,A; swap to the
+                    // Color surface's R,G,B,A.
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                        for (int i = 0; i + 3 < ddsData.Length; i += 4)
+                            (ddsData[i], ddsData[i + 2]) = (ddsData[i + 2], ddsData[i]);
                     texture.SetData(ddsData);
                 }
             }

@@ -1080,20 +1080,25 @@ public class WeatherSystem : IDisposable
                 // Expand 24-bit pixels to 32-bit with opaque alpha
                 if (bytesPerPixel == 3)
                 {
-                    // The three bytes are copied in file order and alpha is set to 255. The
-                    // channel order in the file is not changed.
+                    // Alpha is set to 255. The red mask gives the byte order: 0xFF means red
+                    // comes first, otherwise blue does.
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
                     byte[] rgbaData = new byte[width * height * 4];
                     for (int i = 0, j = 0; i < imageData.Length; i += 3, j += 4)
                     {
-                        rgbaData[j] = imageData[i];
+                        rgbaData[j] = imageData[i + rOff];
                         rgbaData[j + 1] = imageData[i + 1];
-                        rgbaData[j + 2] = imageData[i + 2];
+                        rgbaData[j + 2] = imageData[i + 2 - rOff];
                         rgbaData[j + 3] = 255;
                     }
                     texture.SetData(rgbaData);
                 }
                 else
                 {
+                    // A red mask of 0xFF0000 stores 32-bit pixels as B,G,R,A; swap to R,G,B,A.
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                        for (int i = 0; i + 3 < imageData.Length; i += 4)
+                            (imageData[i], imageData[i + 2]) = (imageData[i + 2], imageData[i]);
                     texture.SetData(imageData);
                 }
             }
@@ -1211,18 +1216,22 @@ public class WeatherSystem : IDisposable
                 // Expand 24-bit pixels to 32-bit with opaque alpha
                 if (bytesPerPixel == 3)
                 {
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
                     byte[] rgbaData = new byte[width * height * 4];
                     for (int i = 0, j = 0; i < imageData.Length; i += 3, j += 4)
                     {
-                        rgbaData[j] = imageData[i];
+                        rgbaData[j] = imageData[i + rOff];
                         rgbaData[j + 1] = imageData[i + 1];
-                        rgbaData[j + 2] = imageData[i + 2];
+                        rgbaData[j + 2] = imageData[i + 2 - rOff];
                         rgbaData[j + 3] = 255;
                     }
                     texture.SetData(rgbaData);
                 }
                 else
                 {
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                        for (int i = 0; i + 3 < imageData.Length; i += 4)
+                            (imageData[i], imageData[i + 2]) = (imageData[i + 2], imageData[i]);
                     texture.SetData(imageData);
                 }
             }

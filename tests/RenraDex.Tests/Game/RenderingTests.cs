@@ -150,4 +150,22 @@ public class RenderingTests
         companions.SyncJumpFromPlayer(7, false, 0f, 0f);
         Assert.Null(companions.GetExplicitAction(7));
     }
+
+    [Fact]
+    public void EquipmentRig_AcceptsFarBindWhoseFloatInverseRoundsPastAbsoluteTolerance()
+    {
+        // A joint far from the origin: re-inverting its float inverse-bind misses the bind
+        // translation by more than 1e-5 through float rounding alone.
+        var bone = new LoadedBone
+        {
+            Index = 0, Name = "root",
+            LocalPosition = new Microsoft.Xna.Framework.Vector3(1234.567f, -876.543f, 345.678f),
+            LocalRotation = Microsoft.Xna.Framework.Quaternion.Normalize(new Microsoft.Xna.Framework.Quaternion(0.3f, 0.5f, 0.1f, 0.8f)),
+        };
+        bone.BindPose = RenraDex.Game.Rendering.ModernAssets.ModernEquipmentRigBinding.Local(bone);
+        bone.InverseBindPose = Microsoft.Xna.Framework.Matrix.Invert(bone.BindPose);
+        var skeleton = new LoadedSkeleton();
+        skeleton.Bones.Add(bone);
+        Assert.Single(RenraDex.Game.Rendering.ModernAssets.ModernEquipmentRigBinding.ValidateSkeleton(skeleton));
+    }
 }

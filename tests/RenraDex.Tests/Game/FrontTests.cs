@@ -1,4 +1,6 @@
 using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Game.Scenes;
 using RenraDex.Stubs.HttpServices;
@@ -31,5 +33,21 @@ public class FrontTests
         // Draw shows the error for the Error state with an empty list.
         Assert.Equal("Error", typeof(ServerSelectScene).GetField("_state", Private)!.GetValue(scene)!.ToString());
         Assert.Empty((List<ServerEntry>)typeof(ServerSelectScene).GetField("_servers", Private)!.GetValue(scene)!);
+    }
+
+    [Fact]
+    public void TypingAGIntoTheNameKeepsTheChosenGenderAndBody()
+    {
+        var scene = new CharacterCreateScene(null, null, null, null, 1u);
+        void Set(string field, object value) => typeof(CharacterCreateScene).GetField(field, Private)!.SetValue(scene, value);
+        T Get<T>(string field) => (T)typeof(CharacterCreateScene).GetField(field, Private)!.GetValue(scene)!;
+        // Female with the second body chosen, then "g" typed into the focused name field.
+        Set("_isMale", false);
+        Set("_selectedBodyIndex", 1);
+        typeof(CharacterCreateScene).GetMethod("UpdateNameAndBody", Private)!.Invoke(scene,
+            new object[] { new KeyboardState(Keys.G), default(MouseState), new Point(-1, -1), 0f });
+        Assert.Equal("g", Get<string>("_characterName"));
+        Assert.False(Get<bool>("_isMale"));
+        Assert.Equal(1, Get<int>("_selectedBodyIndex"));
     }
 }

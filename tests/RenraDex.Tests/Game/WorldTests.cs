@@ -6,6 +6,7 @@ using RenraDex.Core.Movement;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game;
+using RenraDex.Game.Rendering;
 using RenraDex.Game.Scenes;
 using Xunit;
 
@@ -80,5 +81,17 @@ public class WorldTests
         Call(scene, "CheckPendingFloorItemPickup");
         Assert.Equal(0u, Get<uint>(scene, "_pendingPickupItemUID"));
         Assert.False(Get<bool>(scene, "_isPickingUpItem"));
+    }
+
+    [Fact]
+    public void AServerNightTintReplacesAnEarlierLightTint()
+    {
+        var scene = Scene(out _);
+        var weather = new WeatherSystem();
+        // A light tint (brightness 220-249) set earlier, then the server's night colour.
+        weather.SetWeather(WeatherType.TimeTintDay, instant: true);
+        Set(scene, "_weatherSystem", weather);
+        Call(scene, "HandleSetMapColor", 0xB5B5B5u);
+        Assert.True(weather.IsNightWeather);
     }
 }

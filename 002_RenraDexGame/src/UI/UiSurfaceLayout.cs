@@ -249,6 +249,8 @@ public sealed class UiSurfaceLayout : IDisposable
         area.Y += _titleHeight + SiteMargin;
         area.Height = Math.Max(1, area.Height - _titleHeight - 2 * SiteMargin);
         surface.UiMove(Place(bounds, area, _obstacles).Location - bounds.Location);
+        // Like the windows Arrange places, this one is an obstacle for those measured after it.
+        _obstacles.Add(surface.UiBounds);
         slot.WasVisible = true;
         slot.Size = bounds.Size;
     }

@@ -108,4 +108,21 @@ public class UiTests
         Assert.False(gesture.Update(Mouse(20, 10, true), bounds));
         Assert.False(gesture.Update(Mouse(10, 10, false), bounds));
     }
+
+    [Fact]
+    public void LayoutPlacesWindowsOpenedTogetherApart()
+    {
+        var layout = new UiSurfaceLayout();
+        var at = new[] { new Rectangle(500, 200, 300, 200), new Rectangle(500, 200, 300, 200), new Rectangle(500, 200, 300, 200) };
+        for (int i = 0; i < at.Length; i++)
+        {
+            int n = i;
+            layout.Track(new UiSurfaceBinding(() => true, () => at[n], d => at[n].Offset(d)));
+        }
+        layout.Arrange(new Rectangle(0, 0, 1280, 720), 0);
+        for (int i = 0; i < at.Length; i++)
+            for (int j = i + 1; j < at.Length; j++)
+                Assert.False(at[i].Intersects(at[j]), $"windows {i} and {j} overlap");
+        layout.Dispose();
+    }
 }

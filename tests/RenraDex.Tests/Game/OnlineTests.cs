@@ -70,6 +70,18 @@ public sealed class OnlineTests : IDisposable
         chat.OpenConversation("Alpha", "Qualarex");
         Assert.Contains("where is the market", await chat.SendMessageAsync("where is the market"));
         chat.CloseConversation();
+
+        // A reply that comes after the player closed the chat and opened another is dropped.
+        // (Checked here: the chat service keeps the first FORGE_CHAT_URL it reads.)
+        var dialog = new DialogSystem(null!);
+        dialog.OpenCompanionChat(0, "Qualarex", "Alpha");
+        var reply = (Task)typeof(DialogSystem).GetMethod("HandleChatResponseAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(dialog, ["where is the market"])!;
+        dialog.Close();
+        dialog.OpenCompanionChat(0, "Ying", "Alpha");
+        await reply;
+        Assert.Empty((List<string>)typeof(DialogSystem).GetField("_textLines", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!);
+        dialog.Close();
     }
 
     public void Dispose()

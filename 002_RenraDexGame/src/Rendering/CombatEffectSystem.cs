@@ -317,11 +317,13 @@ public class CombatEffectSystem
                 {
                     byte[] rgbaData = new byte[width * height * 4];
                     int srcIdx = 0, dstIdx = 0;
+                    // The red mask gives the byte order: 0xFF means red comes first, otherwise blue does.
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
                     while (srcIdx < data.Length)
                     {
-                        rgbaData[dstIdx] = data[srcIdx];     // R
+                        rgbaData[dstIdx] = data[srcIdx + rOff]; // R
                         rgbaData[dstIdx + 1] = data[srcIdx + 1]; // G
-                        rgbaData[dstIdx + 2] = data[srcIdx + 2]; // B
+                        rgbaData[dstIdx + 2] = data[srcIdx + 2 - rOff]; // B
                         rgbaData[dstIdx + 3] = 255;             // A (fully opaque)
                         srcIdx += 3;
                         dstIdx += 4;
@@ -330,6 +332,10 @@ public class CombatEffectSystem
                 }
                 else
                 {
+                    // A red mask of 0xFF0000 stores 32-bit pixels as B,G,R,A; swap to R,G,B,A.
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                        for (int i = 0; i + 3 < data.Length; i += 4)
+                            (data[i], data[i + 2]) = (data[i + 2], data[i]);
                     texture.SetData(data);
                 }
             }

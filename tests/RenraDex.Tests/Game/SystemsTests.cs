@@ -133,4 +133,35 @@ public class SystemsTests : IDisposable
         Assert.Equal((1, 1), (linked, unlinked));
         Assert.Equal(0, queue.Count);
     }
+
+    [Fact]
+    public void DeathQueue_DeathTakenByACapturedImpact_WaitsForThatImpact()
+    {
+        var queue = new DeferredCombatDeathQueue();
+        var victim = new object();
+        int applied = 0;
+
+        queue.Enqueue(7, victim, 1, () => applied++);
+        var impact = queue.CaptureImpact(7, victim, 1, deathFollowsResult: false);
+        queue.Update(2f);
+        Assert.Equal(0, applied);
+
+        impact();
+        Assert.Equal(1, applied);
+    }
+
+    [Fact]
+    public void ContentProviders_ListLooseFilesUnderAFolder_AndByRecursivePattern()
+    {
+        WriteChunk("ui.chunk", ("a.txt", "from chunk"));
+        Directory.CreateDirectory(Path.Combine(_root, "ui", "sub"));
+        File.WriteAllText(Path.Combine(_root, "ui", "sub", "c.txt"), "loose only");
+
+        Assert.Equal(new[] { "ui/sub/c.txt" }, new LooseFileProvider(_root).EnumerateFiles("**/c.txt").ToArray());
+
+        var hybrid = new HybridContentProvider(_root);
+        hybrid.LoadChunksFromDirectory(Path.Combine(_root, "chunks"));
+        Assert.Equal(new[] { "ui/a.txt", "ui/sub/c.txt" }, hybrid.EnumerateFilesUnder("ui").Order().ToArray());
+        hybrid.Dispose();
+    }
 }

@@ -1794,8 +1794,8 @@ public class ModelResourceManager : IDisposable
         string cacheKey = "modern:" + modelPath;
         if (_modelCache.TryGetValue(cacheKey, out var cached))
         {
-            // The texture is also extracted on every cache hit here.
-            var cachedTexture = _gltfModelLoader.ExtractTextureFromFile(modelPath);
+            // The texture is also extracted on every cache hit here, but not off the main thread (cpuOnly).
+            var cachedTexture = cpuOnly ? null : _gltfModelLoader.ExtractTextureFromFile(modelPath);
             return (cached, cachedTexture);
         }
 

@@ -1794,8 +1794,8 @@ public class ModelResourceManager : IDisposable
         string cacheKey = "modern:" + modelPath;
         if (_modelCache.TryGetValue(cacheKey, out var cached))
         {
-            // The texture is also extracted on every cache hit here.
-            var cachedTexture = _gltfModelLoader.ExtractTextureFromFile(modelPath);
+            // The texture is also extracted on every cache hit here, but not off the main thread (cpuOnly).
+            var cachedTexture = cpuOnly ? null : _gltfModelLoader.ExtractTextureFromFile(modelPath);
             return (cached, cachedTexture);
         }
 
@@ -1895,9 +1895,9 @@ public class ModelResourceManager : IDisposable
         string npcDir = Path.Combine(_contentBasePath, "models", "modern", "characters", "npcs", lookfaceId.ToString());
         string modelFull = Path.Combine(npcDir, "model_Full.glb");
         string modelDefault = Path.Combine(npcDir, "model.glb");
-        // The cache key follows the same rule as TryLoadModernNpcModel. The full-detail path is
-        // used when that file exists.
-        string cacheKey = ContentFile.Exists(modelFull) ? "modern:" + modelFull : "modern:" + modelDefault;
+        // The cache key follows the same rule as TryLoadModernNpcModel. The model.glb path is
+        // used even when the full-detail file exists.
+        string cacheKey = "modern:" + modelDefault;
         _modelCache[cacheKey] = model;
     }
     

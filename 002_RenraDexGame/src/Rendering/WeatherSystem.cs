@@ -1080,20 +1080,25 @@ public class WeatherSystem : IDisposable
                 // Expand 24-bit pixels to 32-bit with opaque alpha
                 if (bytesPerPixel == 3)
                 {
-                    // The three bytes are copied in file order and alpha is set to 255. The
-                    // channel order in the file is not changed.
+                    // Alpha is set to 255. The red mask gives the byte order: 0xFF means red
+                    // comes first, otherwise blue does.
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
                     byte[] rgbaData = new byte[width * height * 4];
                     for (int i = 0, j = 0; i < imageData.Length; i += 3, j += 4)
                     {
-                        rgbaData[j] = imageData[i];
+                        rgbaData[j] = imageData[i + rOff];
                         rgbaData[j + 1] = imageData[i + 1];
-                        rgbaData[j + 2] = imageData[i + 2];
+                        rgbaData[j + 2] = imageData[i + 2 - rOff];
                         rgbaData[j + 3] = 255;
                     }
                     texture.SetData(rgbaData);
                 }
                 else
                 {
+                    // A red mask of 0xFF0000 stores 32-bit pixels as B,G,R,A; swap to R,G,B,A.
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                        for (int i = 0; i + 3 < imageData.Length; i += 4)
+                            (imageData[i], imageData[i + 2]) = (imageData[i + 2], imageData[i]);
                     texture.SetData(imageData);
                 }
             }
@@ -1211,18 +1216,22 @@ public class WeatherSystem : IDisposable
                 // Expand 24-bit pixels to 32-bit with opaque alpha
                 if (bytesPerPixel == 3)
                 {
+                    int rOff = rBitMask == 0xFF ? 0 : 2;
                     byte[] rgbaData = new byte[width * height * 4];
                     for (int i = 0, j = 0; i < imageData.Length; i += 3, j += 4)
                     {
-                        rgbaData[j] = imageData[i];
+                        rgbaData[j] = imageData[i + rOff];
                         rgbaData[j + 1] = imageData[i + 1];
-                        rgbaData[j + 2] = imageData[i + 2];
+                        rgbaData[j + 2] = imageData[i + 2 - rOff];
                         rgbaData[j + 3] = 255;
                     }
                     texture.SetData(rgbaData);
                 }
                 else
                 {
+                    if (bytesPerPixel == 4 && rBitMask == 0x00FF0000)
+                        for (int i = 0; i + 3 < imageData.Length; i += 4)
+                            (imageData[i], imageData[i + 2]) = (imageData[i + 2], imageData[i]);
                     texture.SetData(imageData);
                 }
             }
@@ -1527,7 +1536,8 @@ public class WeatherSystem : IDisposable
                 // nothing for them.
                 if (sounds.Count > 0)
                 {
-                    _weatherSounds[weather] = sounds;
+                    lock (_weatherSounds)
+                        _weatherSounds[weather] = sounds;
                     LogFile.Write($"[WeatherSystem] Loaded {sounds.Count} sounds for {weather}");
                 }
             }
@@ -1667,7 +1677,11 @@ public class WeatherSystem : IDisposable
             return;
 
         // Play new sound for current weather
-        if (_weatherSounds.TryGetValue(_targetWeather, out var sounds) && sounds.Count > 0)
+        List<SoundEffect> sounds;
+        bool found;
+        lock (_weatherSounds)
+            found = _weatherSounds.TryGetValue(_targetWeather, out sounds);
+        if (found && sounds.Count > 0)
         {
             var sound = sounds[_random.Next(sounds.Count)];
             _currentSound?.Stop();
@@ -1805,8 +1819,12 @@ public class WeatherSystem : IDisposable
     /// </summary>
     private void StartWeatherSound(WeatherType weather)
     {
-        if (!_weatherSounds.TryGetValue(weather, out var sounds) || sounds.Count == 0)
-            return;
+        List<SoundEffect> sounds;
+        lock (_weatherSounds)
+        {
+            if (!_weatherSounds.TryGetValue(weather, out sounds) || sounds.Count == 0)
+                return;
+        }
 
         var sound = sounds[_random.Next(sounds.Count)];
         var instance = sound.CreateInstance();
@@ -2995,10 +3013,13 @@ public class WeatherSystem : IDisposable
 
     private void DrawOverlay(SpriteBatch spriteBatch)
     {
-        // This path returns before clearing _glowHolePositions. While the overlay alpha is 0 or
-        // the device is missing, registered holes stay until a later overlay draw or
-        // ClearGlowHoles.
-        if (_currentOverlayColor.A <= 0 || _pixelTexture == null || _graphicsDevice == null) return;
+        // This path clears _glowHolePositions before returning, so holes registered while the
+        // overlay alpha is 0 or the device is missing do not carry over to later frames.
+        if (_currentOverlayColor.A <= 0 || _pixelTexture == null || _graphicsDevice == null)
+        {
+            _glowHolePositions.Clear();
+            return;
+        }
 
         // Calculate actual color with TintStrength applied.
         // Higher TintStrength = stronger darkening, more blue tint
@@ -3162,9 +3183,13 @@ public class WeatherSystem : IDisposable
         _currentSound?.Stop();
         _currentSound?.Dispose();
         _currentSound = null;
-        foreach (var list in _weatherSounds.Values)
-            foreach (var s in list) s.Dispose();
-        _weatherSounds.Clear();
+        // The background sound loader may still be storing lists.
+        lock (_weatherSounds)
+        {
+            foreach (var list in _weatherSounds.Values)
+                foreach (var s in list) s.Dispose();
+            _weatherSounds.Clear();
+        }
         ClearParticles();
     }
 

@@ -406,7 +406,7 @@ namespace RenraDex.Game.Rendering.Effects
         private readonly HashSet<string> _availableEffects = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
-        /// Modern effect folders that exist without a renderable effect.json, warned about once (issue #164)
+        /// Modern effect folders that exist without a renderable effect.json, warned about once
         /// </summary>
         private readonly HashSet<string> _warnedUnrenderable = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
@@ -590,7 +590,7 @@ namespace RenraDex.Game.Rendering.Effects
         /// Returns true only when the named effect exists, parsed successfully, AND has renderable
         /// content (sprite sheet, frames, particles, or composite layers). Used to gate the
         /// migration cutover so a sparse/drifted effect.json falls back to legacy rendering
-        /// instead of silently playing nothing (issue #164).
+        /// instead of silently playing nothing.
         /// </summary>
         public bool HasRenderableEffect(string effectName)
         {

@@ -21,14 +21,14 @@ namespace RenraDex.Game.Scenes;
 
 public partial class WorldScene : Scene
 {
-    private sealed partial class mv
+    private sealed partial class CompanionTalkHandler
     {
         /// <summary>
         /// Handles talking to a companion player. Always returns true, so the click counts as
         /// handled on every path, including when a rejection line or a "gathering thoughts"
         /// placeholder is all that is shown.
         /// </summary>
-        internal bool eiu(uint uid, uint mesh, string name)
+        internal bool TalkToCompanion(uint uid, uint mesh, string name)
         {
             uint localUid;
             RenraDex.Core.Models.Entities.Player existing;
@@ -36,9 +36,9 @@ public partial class WorldScene : Scene
             // With no world or no local player this falls back to 0, and 0 is also the value that
             // marks a companion as having no master. The ownership checks below depend on that
             // overlap.
-            System.Nullable<uint> localUidValue = eii._worldState?.LocalPlayer?.UID;
+            System.Nullable<uint> localUidValue = scene._worldState?.LocalPlayer?.UID;
             localUid = localUidValue.GetValueOrDefault();
-            RenraDex.Core.Models.Entities.WorldState worldState = eii._worldState;
+            RenraDex.Core.Models.Entities.WorldState worldState = scene._worldState;
             RenraDex.Core.Models.Entities.Player found;
             if ((object)worldState == null)
             {
@@ -56,14 +56,14 @@ public partial class WorldScene : Scene
             // passes through to the AI dialog here.
             if ((object)existing != null && existing.IsCompanion && existing.CivilianMasterUID != 0 && existing.CivilianMasterUID != localUid)
             {
-                eii._dialogSystem.AddText(WorldScene.GetCompanionRejectionLine(mesh));
-                eii._dialogSystem.SetAvatar((ushort)mesh);
-                eii._dialogSystem.SetNpcName(name);
+                scene._dialogSystem.AddText(WorldScene.GetCompanionRejectionLine(mesh));
+                scene._dialogSystem.SetAvatar((ushort)mesh);
+                scene._dialogSystem.SetNpcName(name);
                 // The current NPC uid and mesh are set before Show, so later dialog replies go to
                 // this companion rather than to the previous NPC.
-                eii._currentNpcUID = uid;
-                eii._currentNpcMesh = (ushort)mesh;
-                eii._dialogSystem.Show(uid);
+                scene._currentNpcUID = uid;
+                scene._currentNpcMesh = (ushort)mesh;
+                scene._dialogSystem.Show(uid);
                 return true;
             }
 
@@ -72,7 +72,7 @@ public partial class WorldScene : Scene
             // also matches when no local player is present.
             if (existing?.CompanionHasPendingAdvice == true && existing.CivilianMasterUID == localUid)
             {
-                eii.RequestCompanionAdvice(existing, 0);
+                scene.RequestCompanionAdvice(existing, 0);
                 return true;
             }
 
@@ -80,17 +80,17 @@ public partial class WorldScene : Scene
             // NPC uid and mesh untouched, so they still point at whatever NPC was set before.
             if (!ChatTokenManager.HasToken)
             {
-                eii._dialogSystem.AddText("Give me a moment... I'm gathering my thoughts.");
-                eii._dialogSystem.SetAvatar((ushort)mesh);
-                eii._dialogSystem.SetNpcName(name);
-                eii._dialogSystem.Show(uid);
+                scene._dialogSystem.AddText("Give me a moment... I'm gathering my thoughts.");
+                scene._dialogSystem.SetAvatar((ushort)mesh);
+                scene._dialogSystem.SetNpcName(name);
+                scene._dialogSystem.Show(uid);
                 return true;
             }
 
-            playerName = eii._worldState?.LocalPlayer?.Name ?? "Player";
-            eii._currentNpcUID = uid;
-            eii._currentNpcMesh = (ushort)mesh;
-            RenraDex.Core.Models.Entities.WorldState currentWorldState = eii._worldState;
+            playerName = scene._worldState?.LocalPlayer?.Name ?? "Player";
+            scene._currentNpcUID = uid;
+            scene._currentNpcMesh = (ushort)mesh;
+            RenraDex.Core.Models.Entities.WorldState currentWorldState = scene._worldState;
             RenraDex.Core.Models.Entities.Player foundCompanion;
             if ((object)currentWorldState == null)
             {
@@ -108,28 +108,28 @@ public partial class WorldScene : Scene
             Player companion = foundCompanion;
             // Actions go through only when the companion was found. If the companion left the
             // world, the AI reply still shows, but it has no effect on the companion.
-            eii._dialogSystem.OpenCompanionAIDialog(mesh, name, playerName, eii.BuildGameContext, delegate(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
+            scene._dialogSystem.OpenCompanionAIDialog(mesh, name, playerName, scene.BuildGameContext, delegate(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
             {
                 if ((object)companion != null)
                 {
-                    eii.ApplyCompanionActions(companion, actions);
+                    scene.ApplyCompanionActions(companion, actions);
                 }
             });
             return true;
         }
     }
 
-    private sealed class mw
+    private sealed class CompanionTalkState
     {
         public uint uid;
         public RenraDex.Core.Models.Entities.Player companion;
-        public WorldScene.mv eiv;
-        internal bool eiw(RenraDex.Core.Models.Entities.Player p)
+        public WorldScene.CompanionTalkHandler handler;
+        internal bool MatchesExistingUid(RenraDex.Core.Models.Entities.Player p)
         {
             return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
         }
 
-        internal bool eix(RenraDex.Core.Models.Entities.Player p)
+        internal bool MatchesCompanionUid(RenraDex.Core.Models.Entities.Player p)
         {
             return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
         }
@@ -137,21 +137,21 @@ public partial class WorldScene : Scene
         /// <summary>
         /// This is the same action callback in closure form. A null companion makes it do nothing.
         /// </summary>
-        internal void eiy(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
+        internal void ApplyActions(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
         {
             if ((object)companion != null)
             {
-                eiv.eii.ApplyCompanionActions(companion, actions);
+                handler.scene.ApplyCompanionActions(companion, actions);
             }
         }
     }
 
-    private sealed class mz
+    private sealed class NamedCompanionChat
     {
         public string targetName;
-        public WorldScene eiz;
+        public WorldScene scene;
         public RenraDex.Core.Models.Entities.Player companion;
-        internal bool eja(RenraDex.Core.Models.Entities.Player p)
+        internal bool MatchesTargetName(RenraDex.Core.Models.Entities.Player p)
         {
             // The match ignores case and only considers companions. A companion with a null name
             // never matches, and if two companions share a name, FirstOrDefault-style callers get
@@ -159,16 +159,16 @@ public partial class WorldScene : Scene
             return p.IsCompanion && ((RenraDex.Core.Models.Entities.Entity)p).Name != null && ((RenraDex.Core.Models.Entities.Entity)p).Name.Equals(targetName, System.StringComparison.OrdinalIgnoreCase);
         }
 
-        internal void ejb(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
+        internal void ApplyActions(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
         {
-            eiz.ApplyCompanionActions(companion, actions);
+            scene.ApplyCompanionActions(companion, actions);
         }
     }
 
-    private sealed class ne
+    private sealed class UiStageCallbacks
     {
         public string itemContentRoot;
-        public WorldScene ejg;
+        public WorldScene scene;
         public RenraDex.Game.Rendering.TextureLoader textureLoader;
         public System.Func<string, Microsoft.Xna.Framework.Graphics.Texture2D> iconTextureLoader;
         /// <summary>
@@ -176,7 +176,7 @@ public partial class WorldScene : Scene
         /// under itemContentRoot is the fallback. If neither source exists, nothing is loaded and
         /// nothing is logged.
         /// </summary>
-        internal void ejh(object state)
+        internal void LoadItemData(object state)
         {
             string itemTypeText = GameContentManager.ReadText("config/itemtype.ini");
             string itemAddText;
@@ -219,61 +219,61 @@ public partial class WorldScene : Scene
             }
         }
 
-        internal void eji(string msg)
+        internal void AddSystemMessage(string msg)
         {
-            ejg._chatManager.AddSystemMessage(msg);
+            scene._chatManager.AddSystemMessage(msg);
         }
 
         /// <summary>
         /// If the window is hidden, it is opened and centred before auto-fill runs, so the recipe
         /// always fills a visible window.
         /// </summary>
-        internal void ejj(MsgRecipeCatalog.Recipe recipe)
+        internal void AutoFillRecipe(MsgRecipeCatalog.Recipe recipe)
         {
             System.Collections.Generic.List<System.ValueTuple<uint, uint>> withdraws;
-            if (ejg._craftingWindow != null && !ejg._craftingWindow.IsVisible)
+            if (scene._craftingWindow != null && !scene._craftingWindow.IsVisible)
             {
-                ejg._craftingWindow.Open(0u, 0u);
-                int viewportWidth = ejg.Game.GraphicsDevice.Viewport.Width;
-                int viewportHeight = ejg.Game.GraphicsDevice.Viewport.Height;
-                ejg._craftingWindow.CenterOnScreen(viewportWidth, viewportHeight);
+                scene._craftingWindow.Open(0u, 0u);
+                int viewportWidth = scene.Game.GraphicsDevice.Viewport.Width;
+                int viewportHeight = scene.Game.GraphicsDevice.Viewport.Height;
+                scene._craftingWindow.CenterOnScreen(viewportWidth, viewportHeight);
             }
 
-            if (ejg._craftingWindow != null)
+            if (scene._craftingWindow != null)
             {
-                if (!ejg._craftingWindow.AutoFillFromRecipe(recipe, ejg._inventory))
+                if (!scene._craftingWindow.AutoFillFromRecipe(recipe, scene._inventory))
                 {
                     // When the inventory lacks ingredients, the bank fills the gap. An empty or
                     // null plan means the bank cannot cover it either.
-                    withdraws = RecipeCatalogCache.PlanBankWithdraws(ejg._inventory, recipe);
+                    withdraws = RecipeCatalogCache.PlanBankWithdraws(scene._inventory, recipe);
                     if (withdraws != null && withdraws.Count > 0)
                     {
-                        ejg.SendBankWithdraws(withdraws);
-                        ejg._screenNotification?.Show($"Withdrawing {withdraws.Count} ingredient(s) from the bank…");
+                        scene.SendBankWithdraws(withdraws);
+                        scene._screenNotification?.Show($"Withdrawing {withdraws.Count} ingredient(s) from the bank…");
                         // The retry has a delay because the withdrawn items arrive only after the
                         // server replies. Filling right away would fail again.
-                        ejg.RetryAutoFillAfterDelayAsync(recipe);
+                        scene.RetryAutoFillAfterDelayAsync(recipe);
                     }
                     else
                     {
-                        ejg._screenNotification?.Show("You don't have all the ingredients for '" + recipe.Name + "'.");
+                        scene._screenNotification?.Show("You don't have all the ingredients for '" + recipe.Name + "'.");
                     }
                 }
             }
         }
 
-        internal void ejk(MsgRecipeCatalog.Recipe recipe)
+        internal void TrackRecipe(MsgRecipeCatalog.Recipe recipe)
         {
-            ejg._recipeTrackerOverlay?.Track(recipe);
+            scene._recipeTrackerOverlay?.Track(recipe);
         }
 
-        internal void ejl(MsgRecipeCatalog.Category category, ushort page)
+        internal void QueryRecipePage(MsgRecipeCatalog.Category category, ushort page)
         {
             try
             {
                 // Each page holds 8 recipes. A send failure is logged and swallowed, so the UI
                 // never sees the exception.
-                ejg._networkManager.SendRaw(MsgRecipeCatalog.BuildQuery(category, page, 8));
+                scene._networkManager.SendRaw(MsgRecipeCatalog.BuildQuery(category, page, 8));
                 LogFile.Write($"[WorldScene] Sent RecipeCatalogQuery category={category} page={page}");
             }
             catch (System.Exception ex)
@@ -282,18 +282,18 @@ public partial class WorldScene : Scene
             }
         }
 
-        internal int ejm(uint itemId)
+        internal int GetBankQuantity(uint itemId)
         {
             // Returns 0 when the banker window does not exist, so callers cannot tell it apart
             // from a real quantity of zero.
-            return (ejg._materialBankerWindow != null) ? ejg._materialBankerWindow.GetCachedQuantity(itemId) : 0;
+            return (scene._materialBankerWindow != null) ? scene._materialBankerWindow.GetCachedQuantity(itemId) : 0;
         }
 
-        internal void ejn(uint itemId)
+        internal void LocateMonstersByItem(uint itemId)
         {
             try
             {
-                ejg._networkManager.SendRaw(MsgMonsterLocate.CreateItemQuery(itemId));
+                scene._networkManager.SendRaw(MsgMonsterLocate.CreateItemQuery(itemId));
                 LogFile.Write($"[WorldScene] Sent MonsterLocateByItem itemId={itemId}");
             }
             catch (System.Exception ex)
@@ -302,125 +302,125 @@ public partial class WorldScene : Scene
             }
         }
 
-        internal bool ejo(int x, int y)
+        internal bool IsOverInspectWindow(int x, int y)
         {
-            return ejg._inspectEquipWindow?.IsMouseOver(x, y) ?? false;
+            return scene._inspectEquipWindow?.IsMouseOver(x, y) ?? false;
         }
 
-        internal bool ejp(int x, int y)
+        internal bool IsOverTradeConfirm(int x, int y)
         {
-            return ejg._tradeConfirmDialog?.IsMouseOver(x, y) ?? false;
+            return scene._tradeConfirmDialog?.IsMouseOver(x, y) ?? false;
         }
 
-        internal bool ejq(int x, int y)
+        internal bool IsOverVendorConfirm(int x, int y)
         {
-            return ejg._vendorConfirmDialog?.IsMouseOver(x, y) ?? false;
+            return scene._vendorConfirmDialog?.IsMouseOver(x, y) ?? false;
         }
 
-        internal bool ejr(int x, int y)
+        internal bool IsOverTravelConfirm(int x, int y)
         {
-            return ejg._travelConfirmDialog?.IsMouseOver(x, y) ?? false;
+            return scene._travelConfirmDialog?.IsMouseOver(x, y) ?? false;
         }
 
-        internal bool ejs(int x, int y)
+        internal bool IsOverVoiceChatConsent(int x, int y)
         {
-            return ejg._voiceChatConsentDialog?.IsMouseOver(x, y) ?? false;
+            return scene._voiceChatConsentDialog?.IsMouseOver(x, y) ?? false;
         }
 
-        internal bool ejt(int x, int y)
+        internal bool IsOverForgeLog(int x, int y)
         {
-            return ejg._forgeLogWindow?.IsMouseOver(x, y) ?? false;
+            return scene._forgeLogWindow?.IsMouseOver(x, y) ?? false;
         }
 
-        internal void eju(GameItem item)
+        internal void OpenForgeLog(GameItem item)
         {
-            ejg._forgeLogWindow.OpenFor(item.UID, item.ItemID);
+            scene._forgeLogWindow.OpenFor(item.UID, item.ItemID);
         }
 
-        internal void ejv()
+        internal void ToggleCraftingWindow()
         {
             // Works as a toggle: a visible window is closed, and the recipe panel is left as it
             // is.
-            if (ejg._craftingWindow.IsVisible)
+            if (scene._craftingWindow.IsVisible)
             {
-                ejg._craftingWindow.Close();
+                scene._craftingWindow.Close();
                 return;
             }
 
-            ejg._craftingWindow.Open(0u, 0u);
-            int viewportWidth = ejg.Game.GraphicsDevice.Viewport.Width;
-            int viewportHeight = ejg.Game.GraphicsDevice.Viewport.Height;
-            ejg._craftingWindow.CenterOnScreen(viewportWidth, viewportHeight);
-            if (ejg._recipeBookPanel != null)
+            scene._craftingWindow.Open(0u, 0u);
+            int viewportWidth = scene.Game.GraphicsDevice.Viewport.Width;
+            int viewportHeight = scene.Game.GraphicsDevice.Viewport.Height;
+            scene._craftingWindow.CenterOnScreen(viewportWidth, viewportHeight);
+            if (scene._recipeBookPanel != null)
             {
-                ejg._recipeBookPanel.Show();
+                scene._recipeBookPanel.Show();
                 // The panel sits to the right of the centred window, 280 + 16 px beyond the
                 // half-offset. With a viewport 1280 wide, the x offset is (1280 -
                 // MeshViewerPreviewSize)/2 + 296.
-                ejg._recipeBookPanel.Position = new Vector2(
+                scene._recipeBookPanel.Position = new Vector2(
                     (viewportWidth - MeshViewerPreviewSize) / 2f + 280f + 16f,
                     (viewportHeight - 680) / 2f);
             }
         }
 
-        internal void ejw()
+        internal void ToggleLockWindow()
         {
-            ejg._lockWindow.Toggle();
+            scene._lockWindow.Toggle();
         }
 
-        internal bool ejx(int x, int y)
+        internal bool IsOverFacePicker(int x, int y)
         {
             // The coordinates passed in are ignored. The window checks the mouse position itself.
-            return ejg._facePickerWindow.IsMouseOver();
+            return scene._facePickerWindow.IsMouseOver();
         }
 
-        internal void ejy(int itemId, bool isRightHand)
+        internal void PickWeapon(int itemId, bool isRightHand)
         {
             EquipmentSlot slot = isRightHand ? EquipmentSlot.RightHand : EquipmentSlot.LeftHand;
-            ejg.SyncEquipmentToLocalPlayer(slot, (uint)itemId, 0);
+            scene.SyncEquipmentToLocalPlayer(slot, (uint)itemId, 0);
         }
 
-        internal void ejz(int bodyType)
+        internal void PickBodyType(int bodyType)
         {
             // The model is updated first and the player Body second. A null model manager still
             // lets the Body change go through.
-            ManagedCharacter managedCharacter = ejg._characterModelManager?.GetOrCreateCharacter(ejg._worldState.LocalPlayer);
+            ManagedCharacter managedCharacter = scene._characterModelManager?.GetOrCreateCharacter(scene._worldState.LocalPlayer);
             if ((object)managedCharacter != null)
             {
                 managedCharacter.SetDebugBodyType(bodyType);
             }
 
-            ejg._worldState.LocalPlayer.Body = (uint)bodyType;
+            scene._worldState.LocalPlayer.Body = (uint)bodyType;
         }
 
-        internal void eka(int itemId, ushort color)
+        internal void PickArmor(int itemId, ushort color)
         {
-            ejg.SyncEquipmentToLocalPlayer(EquipmentSlot.Armor, (uint)itemId, color);
+            scene.SyncEquipmentToLocalPlayer(EquipmentSlot.Armor, (uint)itemId, color);
         }
 
-        internal void ekb(int itemId, ushort color)
+        internal void PickHelmet(int itemId, ushort color)
         {
-            ejg.SyncEquipmentToLocalPlayer(EquipmentSlot.Headgear, (uint)itemId, color);
+            scene.SyncEquipmentToLocalPlayer(EquipmentSlot.Headgear, (uint)itemId, color);
         }
 
-        internal void ekc(ushort hairId)
+        internal void PickHair(ushort hairId)
         {
             // Hair is written before the model refresh, because UpdateFromPlayer reads it from the
             // player.
-            ejg._worldState.LocalPlayer.Hair = hairId;
-            ManagedCharacter managedCharacter = ejg._characterModelManager?.GetOrCreateCharacter(ejg._worldState.LocalPlayer);
+            scene._worldState.LocalPlayer.Hair = hairId;
+            ManagedCharacter managedCharacter = scene._characterModelManager?.GetOrCreateCharacter(scene._worldState.LocalPlayer);
             if ((object)managedCharacter == null)
             {
                 return;
             }
 
-            managedCharacter.UpdateFromPlayer(ejg._worldState.LocalPlayer);
+            managedCharacter.UpdateFromPlayer(scene._worldState.LocalPlayer);
         }
 
-        internal void ekd(int boneIdx)
+        internal void SelectWeaponBone(int boneIdx)
         {
-            ejg._weaponBoneIndex = boneIdx;
-            ManagedCharacter managedCharacter = ejg._characterModelManager?.GetOrCreateCharacter(ejg._worldState.LocalPlayer);
+            scene._weaponBoneIndex = boneIdx;
+            ManagedCharacter managedCharacter = scene._characterModelManager?.GetOrCreateCharacter(scene._worldState.LocalPlayer);
             if ((object)managedCharacter != null)
             {
                 managedCharacter.SetRightHandBoneIndex(boneIdx);
@@ -431,58 +431,58 @@ public partial class WorldScene : Scene
             SkinnedModelRenderer.HighlightedBoneIndex = boneIdx;
         }
 
-        internal void eke(int boneIdx)
+        internal void SelectHairBone(int boneIdx)
         {
-            ejg._hairBoneIndex = boneIdx;
+            scene._hairBoneIndex = boneIdx;
             // A static override, so it affects hair on every ManagedCharacter.
             ManagedCharacter.HairBoneOverride = boneIdx;
             SkinnedModelRenderer.HighlightedBoneIndex = boneIdx;
         }
 
-        internal void ekf(bool on)
+        internal void SetBoneWeightView(bool on)
         {
             SkinnedModelRenderer.BoneWeightVisualizationMode = on;
             // The highlight is synced to the browser's current bone, so turning visualization on
             // shows that bone right away.
-            SkinnedModelRenderer.HighlightedBoneIndex = ejg._boneBrowserWindow.CurrentBoneIndex;
+            SkinnedModelRenderer.HighlightedBoneIndex = scene._boneBrowserWindow.CurrentBoneIndex;
         }
 
-        internal void ekg(bool on)
+        internal void SetSkeletonOverlay(bool on)
         {
             ManagedCharacter.DrawSkeletonInSamePass = on;
             // 0 means no skeleton is drawn for any uid. It is used when the overlay is off or
             // there is no local player.
-            ManagedCharacter.DrawSkeletonForUID = ((!on || (object)ejg._worldState.LocalPlayer == null) ? 0u : ejg._worldState.LocalPlayer.UID);
+            ManagedCharacter.DrawSkeletonForUID = ((!on || (object)scene._worldState.LocalPlayer == null) ? 0u : scene._worldState.LocalPlayer.UID);
         }
 
-        internal bool ekh(int mx, int my)
+        internal bool IsOverModernAnimBrowser(int mx, int my)
         {
-            return ejg._modernAnimBrowser != null && ejg._modernAnimBrowser.IsMouseOver(mx, my);
+            return scene._modernAnimBrowser != null && scene._modernAnimBrowser.IsMouseOver(mx, my);
         }
 
-        internal void eki()
+        internal void ToggleInspectMode()
         {
-            if (ejg._inspectMode)
+            if (scene._inspectMode)
             {
-                ejg.ExitInspectMode();
+                scene.ExitInspectMode();
             }
             else
             {
-                ejg.EnterInspectMode();
+                scene.EnterInspectMode();
             }
         }
 
-        internal bool ekj(int x, int y)
+        internal bool IsOverMagnifier(int x, int y)
         {
-            return ejg._magnifierButton?.IsMouseOver(x, y) ?? false;
+            return scene._magnifierButton?.IsMouseOver(x, y) ?? false;
         }
 
-        internal bool ekk(int mx, int my)
+        internal bool IsOverProceduralInspector(int mx, int my)
         {
-            return ejg._proceduralInspector.IsMouseOver(mx, my);
+            return scene._proceduralInspector.IsMouseOver(mx, my);
         }
 
-        internal Texture2D ekl(string path)
+        internal Texture2D LoadIconTexture(string path)
         {
             try
             {
@@ -504,44 +504,44 @@ public partial class WorldScene : Scene
             return null;
         }
 
-        internal object ekm(string path)
+        internal object LoadSkillIcon(string path)
         {
             return iconTextureLoader(path);
         }
 
-        internal object ekn(string path)
+        internal object LoadSkillIconFromFile(string path)
         {
             return iconTextureLoader(path);
         }
     }
 
-    private sealed class nh
+    private sealed class TargetUidMatch
     {
         public uint targetUID;
-        internal bool ekr(RenraDex.Core.Models.Entities.Player p)
+        internal bool MatchesTargetUid(RenraDex.Core.Models.Entities.Player p)
         {
             return ((RenraDex.Core.Models.Entities.Entity)p).UID == targetUID;
         }
     }
 
-    private sealed partial class oh : System.Collections.Generic.IEnumerable<System.Int32>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<System.Int32>, System.Collections.IEnumerator, System.IDisposable
+    private sealed partial class UiStageEnumerator : System.Collections.Generic.IEnumerable<System.Int32>, System.Collections.IEnumerable, System.Collections.Generic.IEnumerator<System.Int32>, System.Collections.IEnumerator, System.IDisposable
     {
-        private int emf;
-        private int emg;
-        private int emh;
-        public WorldScene emi;
-        private WorldScene.ne emj;
+        private int _state;
+        private int _current;
+        private int _initialThreadId;
+        public WorldScene scene;
+        private WorldScene.UiStageCallbacks _openers;
         private string emk;
         private string eml;
         private string emm;
         private string emn;
         [System.Diagnostics.DebuggerHidden]
-        public oh(int state)
+        public UiStageEnumerator(int state)
         {
-            emf = state;
+            _state = state;
             // Records the creating thread. GetEnumerator uses it to decide whether this instance
             // can be reused instead of cloned.
-            emh = System.Environment.CurrentManagedThreadId;
+            _initialThreadId = System.Environment.CurrentManagedThreadId;
         }
 
         [System.Diagnostics.DebuggerHidden]

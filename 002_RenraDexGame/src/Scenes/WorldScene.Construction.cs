@@ -368,10 +368,10 @@ namespace RenraDex.Game.Scenes
 
             _companionContextMenu = new CompanionContextMenu(networkManager);
             _companionContextMenu.OnStatusRequested = OpenCompanionStatus;
-            // The companion talk handler (mv) takes every chat request; the plain chat only marks
+            // The companion talk handler takes every chat request; the plain chat only marks
             // the companion as the NPC that the server's dialog replies go to.
             _companionContextMenu.OnChatRequested = (uid, mesh) => { _currentNpcUID = uid; _currentNpcMesh = (ushort)mesh; };
-            _companionContextMenu.OnAIChatRequested = (uid, mesh, prompt) => new mv { eii = this }.eiu(uid, mesh, prompt);
+            _companionContextMenu.OnAIChatRequested = (uid, mesh, prompt) => new CompanionTalkHandler { scene = this }.TalkToCompanion(uid, mesh, prompt);
         }
 
         private static string GetCompanionRejectionLine(uint mesh)

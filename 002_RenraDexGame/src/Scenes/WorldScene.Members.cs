@@ -294,36 +294,36 @@ public partial class WorldScene
         LogFile.Write($"[Scatter] Arrow from {casterUID} hit {targetUID}");
     }
 
-    private sealed partial class mv
+    private sealed partial class CompanionTalkHandler
     {
         /// <summary>The scene whose dialog, world state and companions the handler uses.</summary>
-        public WorldScene eii;
+        public WorldScene scene;
     }
 
     /// <summary>
     /// Enumerator over the UI setup steps: each step is one step of <see cref="LoadUiStages"/>,
     /// whose body it runs.
     /// </summary>
-    private sealed partial class oh
+    private sealed partial class UiStageEnumerator
     {
         private IEnumerator<int> _stages;
 
         /// <summary>The value of the last step run.</summary>
-        public int Current => emg;
+        public int Current => _current;
 
-        object IEnumerator.Current => emg;
+        object IEnumerator.Current => _current;
 
         /// <summary>Runs the next UI setup step; false once all steps have run.</summary>
         public bool MoveNext()
         {
-            _stages ??= emi.LoadUiStages().GetEnumerator();
+            _stages ??= scene.LoadUiStages().GetEnumerator();
             if (!_stages.MoveNext())
             {
-                emf = -1;
+                _state = -1;
                 return false;
             }
 
-            emg = _stages.Current;
+            _current = _stages.Current;
             return true;
         }
 
@@ -332,13 +332,13 @@ public partial class WorldScene
         /// <summary>This instance when unused on its own thread, else a fresh one.</summary>
         public IEnumerator<int> GetEnumerator()
         {
-            if (emf == -2 && emh == Environment.CurrentManagedThreadId)
+            if (_state == -2 && _initialThreadId == Environment.CurrentManagedThreadId)
             {
-                emf = 0;
+                _state = 0;
                 return this;
             }
 
-            return new oh(0) { emi = emi };
+            return new UiStageEnumerator(0) { scene = scene };
         }
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

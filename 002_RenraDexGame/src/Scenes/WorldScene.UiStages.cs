@@ -287,8 +287,8 @@ namespace RenraDex.Game.Scenes
             };
             // The world's openers: a right-clicked inspected item also opens its forge log, and the
             // craft button below toggles the crafting window with its recipe book.
-            var openers = new ne { ejg = this };
-            _inspectEquipWindow.OnSlotRightClicked += openers.eju;
+            var openers = new UiStageCallbacks { scene = this };
+            _inspectEquipWindow.OnSlotRightClicked += openers.OpenForgeLog;
 
             // Wire up craft button from inventory window to crafting window
             if (_inventoryWindow != null && _craftingWindow != null)
@@ -305,7 +305,7 @@ namespace RenraDex.Game.Scenes
                         var allItems = _inventory.Items.Concat(_inventory.Equipment);
                         _craftingWindow.SetInventoryItems(allItems);
                         _craftingWindow.SetCurrentPlayer(localPlayer);
-                        openers.ejv();
+                        openers.ToggleCraftingWindow();
                     }
                 };
             }

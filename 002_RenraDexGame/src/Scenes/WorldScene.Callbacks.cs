@@ -499,7 +499,7 @@ public partial class WorldScene : Scene
             var screenPoint = screenPosition.ToPoint();
             // Hotkey slots are tested before every window, so a drop onto a slot assigns the
             // hotkey and never reaches a window or the floor.
-            for (int i = 0; i < TotalLoadingStages; i++)
+            for (int i = 0; i < BottomHud.HotkeySlotCount; i++)
             {
                 if (_bottomHud.GetHotkeySlotBounds(i).Contains(screenPoint.X, screenPoint.Y))
                 {

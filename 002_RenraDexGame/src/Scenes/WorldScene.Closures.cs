@@ -355,10 +355,9 @@ public partial class WorldScene : Scene
             {
                 scene._recipeBookPanel.Show();
                 // The panel sits to the right of the centred window, 280 + 16 px beyond the
-                // half-offset. With a viewport 1280 wide, the x offset is (1280 -
-                // MeshViewerPreviewSize)/2 + 296.
+                // half-offset. With a viewport 1280 wide, the x offset is (1280 - 280)/2 + 296.
                 scene._recipeBookPanel.Position = new Vector2(
-                    (viewportWidth - MeshViewerPreviewSize) / 2f + 280f + 16f,
+                    (viewportWidth - 280) / 2f + 280f + 16f,
                     (viewportHeight - 680) / 2f);
             }
         }

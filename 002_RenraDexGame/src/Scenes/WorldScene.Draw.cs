@@ -153,9 +153,7 @@ namespace RenraDex.Game.Scenes
                             boneLabel = $"{i}";
                         }
 
-                        // The dot size is taken from TotalLoadingStages, so changing that constant
-                        // also resizes the tagged bone dots.
-                        int dotSize = TotalLoadingStages;
+                        int dotSize = 12;
                         // Subtracting half the size centres the square on the joint. For a size of
                         // 6, the dot spans x-3 to x+2.
                         int dotX = x - dotSize / 2, dotY = y - dotSize / 2;
@@ -393,8 +391,7 @@ namespace RenraDex.Game.Scenes
             RunPendingScreenshotCaptureIfAny();
 
             var help = "WASD: Move | Shift: Run | I: Inventory | Space: Attack | ~: Debug";
-            // The help line's distance from the bottom edge is taken from GridRadius.
-            var helpY = Game.GraphicsDevice.Viewport.Height - GridRadius;
+            var helpY = Game.GraphicsDevice.Viewport.Height - 30;
             spriteBatch.DrawString(uiFont, help, new Vector2(10, helpY), Color.Gray);
 
             _dialogSystem.Draw(spriteBatch, uiFont, Game.GraphicsDevice);
@@ -484,14 +481,12 @@ namespace RenraDex.Game.Scenes
                     // are used.
                     if (sourceDir.StartsWith("entity:"))
                     {
-                        // The green channel of this colour comes from ShadowPanelWidth, so
-                        // changing that constant shifts this colour too.
-                        sourceColor = new Color(100, ShadowPanelWidth, 255); // cyan for entity-specific Action
+                        sourceColor = new Color(100, 200, 255); // cyan for entity-specific Action
                         sourceLabel = $"entity:{System.IO.Path.GetFileName(sourceDir.Substring(7))}";
                     }
                     else if (sourceDir.StartsWith("generic:"))
                     {
-                        sourceColor = new Color(255, ShadowPanelWidth, 100); // orange for generic library
+                        sourceColor = new Color(255, 200, 100); // orange for generic library
                         var genPath = sourceDir.Substring(8);
                         // Backslashes are normalised to forward slashes before splitting, so only
                         // the last two path segments are shown. For example, "a\b\c\run" becomes

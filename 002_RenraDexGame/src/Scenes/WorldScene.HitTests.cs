@@ -35,9 +35,9 @@ public partial class WorldScene : Scene
         // After that the position is only changed by dragging.
         if (!_inventoryPositionInitialized)
         {
-            int groupMarginRight = MeshViewerItemHeight;
+            int groupMarginRight = 20;
             _inventoryX = Game.GraphicsDevice.Viewport.Width - invWidth - groupMarginRight;
-            _inventoryY = MeshViewerItemHeight;
+            _inventoryY = 20;
             _inventoryPositionInitialized = true;
         }
 
@@ -95,9 +95,9 @@ public partial class WorldScene : Scene
         }
         string fpsText = _cachedFpsText;
 
-        // Green at 55 FPS and above, amber down to GridRadius, red below that.
+        // Green at 55 FPS and above, amber down to 30, red below that.
         Color fpsColor = fps >= 55 ? new Color(100, 220, 100) :
-                         fps >= GridRadius ? new Color(220, ShadowPanelWidth, 80) :
+                         fps >= 30 ? new Color(220, 200, 80) :
                                      new Color(220,  80, 80);
 
         // Draws a shadow copy 1 px down-right at partial alpha before the coloured text, so it
@@ -112,7 +112,7 @@ public partial class WorldScene : Scene
         if (_networkManager != null && _networkManager.IsConnected && !string.IsNullOrEmpty(_worldState.ServerName))
         {
             string serverName = _worldState.ServerName;
-            Color serverColor = new Color(180, ShadowPanelWidth, 255);
+            Color serverColor = new Color(180, 200, 255);
             spriteBatch.DrawString(font, serverName, new Vector2(xOffset + 1, y + 1), new Color(0, 0, 0, 150));
             spriteBatch.DrawString(font, serverName, new Vector2(xOffset,     y),     serverColor);
             xOffset += font.MeasureString(serverName).X + 10;
@@ -128,9 +128,9 @@ public partial class WorldScene : Scene
             }
             string pingText = _cachedPingText;
 
-            // Green under 80 ms, amber under ShadowPanelWidth, red otherwise.
+            // Green under 80 ms, amber under 200, red otherwise.
             Color pingColor = ping < 80  ? new Color(100, 220, 100) :
-                              ping < ShadowPanelWidth ? new Color(220, ShadowPanelWidth, 80)  :
+                              ping < 200 ? new Color(220, 200, 80)  :
                                            new Color(220,  80, 80);
 
             spriteBatch.DrawString(font, pingText, new Vector2(xOffset + 1, y + 1), new Color(0, 0, 0, 150));
@@ -147,10 +147,10 @@ public partial class WorldScene : Scene
 
         var pal = Game.Theme?.Palette ?? new ThemePalette();
         ProceduralUI.DrawPanel(spriteBatch, pixel, new Rectangle(invX, invY, invWidth, invHeight), pal);
-        ProceduralUI.DrawCartouche(spriteBatch, pixel, new Rectangle(invX + 8, invY - 8, invWidth - MeshViewerVisibleItems, 32),
+        ProceduralUI.DrawCartouche(spriteBatch, pixel, new Rectangle(invX + 8, invY - 8, invWidth - 16, 32),
             pal, $"Inventory ({_inventory.ItemCount}/40)", font);
 
-        int startY = invY + GridRadius;
+        int startY = invY + 30;
 
         // Draws the 5x8 grid of 40 empty slots first, so item fills and badges go on top.
         for (int row = 0; row < 5; row++)
@@ -186,7 +186,7 @@ public partial class WorldScene : Scene
         }
 
         spriteBatch.DrawString(smallFont, "Press I or drag title to move",
-            new Vector2(invX + invWidth / 2 - 70, invY + invHeight - MeshViewerItemHeight), Color.Gray);
+            new Vector2(invX + invWidth / 2 - 70, invY + invHeight - 20), Color.Gray);
     }
 
     private Color GetQualityColor(ItemQuality quality)

@@ -211,7 +211,7 @@ namespace RenraDex.Game.Scenes
             _inspectEquipWindow.InitializeQualityEffects(Game.GraphicsDevice, Game.Content.RootDirectory);
             
             // Position inspect equipment window on the right side of the viewport
-            _inspectEquipWindow.SetPosition(new Vector2(Game.GraphicsDevice.Viewport.Width - MeshViewerPreviewSize - MeshViewerItemHeight, 120));
+            _inspectEquipWindow.SetPosition(new Vector2(Game.GraphicsDevice.Viewport.Width - 280 - 20, 120));
             
             // Register UI input blocker for inspect equipment window
             UIInputBlocker.RegisterMouseOverCheck((mx, my) => _inspectEquipWindow.IsMouseOver(mx, my));

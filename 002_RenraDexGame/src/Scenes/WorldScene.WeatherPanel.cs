@@ -237,7 +237,7 @@ public partial class WorldScene : Scene
 
         // This height has to match the one DrawWeatherPanel computes, or hovering and drawing will
         // cover different areas.
-        int panelHeight = 40 + (TotalLoadingStages * 32) + 80 + 10 + GridRadius; // header + buttons + sliders
+        int panelHeight = 40 + (12 * 32) + 80 + 10 + 30; // header + buttons + sliders
         return mouseX >= _weatherPanelX && mouseX <= _weatherPanelX + 180 &&
                mouseY >= _weatherPanelY && mouseY <= _weatherPanelY + panelHeight;
     }
@@ -291,15 +291,15 @@ public partial class WorldScene : Scene
         int buttonWidth = panelWidth - (panelPadding * 2);
 
         // This count decides where the sliders sit for hit testing. The draw path uses
-        // TotalLoadingStages as well, and the two must agree for clicks to land on the drawn
+        // the same count, and the two must agree for clicks to land on the drawn
         // sliders.
-        int weatherButtonCount = TotalLoadingStages;
+        int weatherButtonCount = 12;
         int slidersStartY = contentStartY + weatherButtonCount * buttonHeight + 10;
         int sliderWidth = buttonWidth;
 
-        int tintSliderY = slidersStartY + MeshViewerVisibleItems;
+        int tintSliderY = slidersStartY + 16;
         int sliderHeight = 8;
-        int haloSliderY = tintSliderY + sliderHeight + MeshViewerItemHeight + MeshViewerVisibleItems;
+        int haloSliderY = tintSliderY + sliderHeight + 20 + 16;
 
         // Handle slider clicks (continuous drag)
         if (mouseState.LeftButton == ButtonState.Pressed)
@@ -330,7 +330,7 @@ public partial class WorldScene : Scene
 
         // Skip Light Tints checkbox click
         int skipTintTextY = haloSliderY + sliderHeight + 15;
-        int skipTintBoxSize = MeshViewerVisibleItems;
+        int skipTintBoxSize = 16;
         // The checkbox and the weather buttons respond only on the press edge, so holding the
         // button does not toggle them once per frame.
         if (mouseState.LeftButton == ButtonState.Pressed &&
@@ -421,8 +421,8 @@ public partial class WorldScene : Scene
 
         // The number of buttons drawn here comes from the labels array, while this value only
         // positions the sliders and sizes the panel.
-        int weatherButtonCount = TotalLoadingStages;
-        int panelHeight = 40 + weatherButtonCount * buttonHeight + 80 + 10 + GridRadius;
+        int weatherButtonCount = 12;
+        int panelHeight = 40 + weatherButtonCount * buttonHeight + 80 + 10 + 30;
 
         var smallFont = Game.FontSystem.GetFont(10f);
         var normalFont = Game.FontSystem.GetFont(JumpMaxHeight);
@@ -456,11 +456,11 @@ public partial class WorldScene : Scene
         // The colours are indexed in step with labels, and each index needs an entry.
         Color[] bgColors = new[]
         {
-            new Color(80, 80, 80), new Color(70, 100, 140), new Color(ShadowPanelWidth, ShadowPanelWidth, 220),
+            new Color(80, 80, 80), new Color(70, 100, 140), new Color(200, 200, 220),
             new Color(100, 120, 100), new Color(100, 140, 60), new Color(160, 120, 80),
             new Color(60, 60, 100), new Color(50, 80, 120),
-            new Color(ShadowPanelWidth, 120, 60), new Color(ShadowPanelWidth, 150, 120), new Color(100, 100, 120),
-            new Color(GridRadius, 40, 80)
+            new Color(200, 120, 60), new Color(200, 150, 120), new Color(100, 100, 120),
+            new Color(30, 40, 80)
         };
 
         var mouseState = Mouse.GetState();
@@ -477,7 +477,7 @@ public partial class WorldScene : Scene
             // Adding 40 to a channel can go past 255. The int Color constructor clamps each
             // channel, so bright bases simply saturate.
             if (isActive) bgColor = new Color(bgColor.R + 40, bgColor.G + 40, bgColor.B + 40);
-            else if (isHovered) bgColor = new Color(bgColor.R + MeshViewerItemHeight, bgColor.G + MeshViewerItemHeight, bgColor.B + MeshViewerItemHeight);
+            else if (isHovered) bgColor = new Color(bgColor.R + 20, bgColor.G + 20, bgColor.B + 20);
 
             spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, itemY, buttonWidth, itemHeight), bgColor);
 
@@ -501,14 +501,14 @@ public partial class WorldScene : Scene
         // Tint strength label
         smallFont.DrawText(spriteBatch, $"Tint Strength: {(_weatherSystem?.TintStrength ?? 1f):F1}", new Vector2(contentX, tintSliderY), Color.White);
 
-        int tintSliderTrackY = tintSliderY + MeshViewerVisibleItems;
+        int tintSliderTrackY = tintSliderY + 16;
         int tintSliderTrackH = 8;
         spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, tintSliderTrackY, buttonWidth, tintSliderTrackH), new Color(60, 60, 70));
         // The fill is normalised by the same 10 and 2 maxima the input handler clamps to, so the
         // thumb sits where the last click was.
         float tintNorm = (_weatherSystem?.TintStrength ?? 1f) / 10f;
         int tintFillW = (int)(buttonWidth * tintNorm);
-        spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, tintSliderTrackY, tintFillW, tintSliderTrackH), new Color(100, 150, ShadowPanelWidth));
+        spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, tintSliderTrackY, tintFillW, tintSliderTrackH), new Color(100, 150, 200));
 
         // The thumb is centred on the end of the fill, so at zero it sticks 4 pixels out past the
         // left edge of the track.
@@ -519,15 +519,15 @@ public partial class WorldScene : Scene
         spriteBatch.Draw(Game.Pixel, new Rectangle(thumbPos, thumbTop, thumbSize, thumbH), Color.White);
 
         // Halo intensity label
-        int haloSliderY = tintSliderTrackY + tintSliderTrackH + MeshViewerItemHeight;
+        int haloSliderY = tintSliderTrackY + tintSliderTrackH + 20;
         smallFont.DrawText(spriteBatch, $"Halo Intensity: {(_weatherSystem?.HaloIntensity ?? 1f):F1}", new Vector2(contentX, haloSliderY), Color.White);
 
-        int haloSliderTrackY = haloSliderY + MeshViewerVisibleItems;
+        int haloSliderTrackY = haloSliderY + 16;
         int haloSliderTrackH = 8;
         spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, haloSliderTrackY, buttonWidth, haloSliderTrackH), new Color(60, 60, 70));
         float haloNorm = (_weatherSystem?.HaloIntensity ?? 1f) / 2f;
         int haloFillW = (int)(buttonWidth * haloNorm);
-        spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, haloSliderTrackY, haloFillW, haloSliderTrackH), new Color(ShadowPanelWidth, 150, 100));
+        spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, haloSliderTrackY, haloFillW, haloSliderTrackH), new Color(200, 150, 100));
 
         int haloThumbPos = contentX + haloFillW - 4;
         int haloThumbTop = haloSliderTrackY - 2;
@@ -535,7 +535,7 @@ public partial class WorldScene : Scene
 
         // Skip Light Tints checkbox
         int skipTintTextY = haloSliderTrackY + haloSliderTrackH + 15;
-        int skipTintBoxSize = MeshViewerVisibleItems;
+        int skipTintBoxSize = 16;
         bool skipTintChecked = _weatherSystem?.SkipLightTints ?? false;
         spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, skipTintTextY, skipTintBoxSize, skipTintBoxSize), new Color(60, 60, 70));
         spriteBatch.Draw(Game.Pixel, new Rectangle(contentX, skipTintTextY, skipTintBoxSize, 1), Color.Gray);

@@ -47,7 +47,7 @@ public partial class WorldScene : Scene
             else
             {
                 found = System.Linq.Enumerable.FirstOrDefault<RenraDex.Core.Models.Entities.Player>(worldState.Players, new System.Func<RenraDex.Core.Models.Entities.Player, bool>((RenraDex.Core.Models.Entities.Player p) => {
-                    return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+                    return p.UID == uid;
                 }));
             }
 
@@ -101,7 +101,7 @@ public partial class WorldScene : Scene
                 // The list is searched a second time here. The player list may have changed since
                 // the earlier lookup, and the callback below uses whatever this search finds.
                 foundCompanion = System.Linq.Enumerable.FirstOrDefault<RenraDex.Core.Models.Entities.Player>(currentWorldState.Players, new System.Func<RenraDex.Core.Models.Entities.Player, bool>((RenraDex.Core.Models.Entities.Player p) => {
-                    return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+                    return p.UID == uid;
                 }));
             }
 
@@ -126,12 +126,12 @@ public partial class WorldScene : Scene
         public WorldScene.CompanionTalkHandler handler;
         internal bool MatchesExistingUid(RenraDex.Core.Models.Entities.Player p)
         {
-            return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+            return p.UID == uid;
         }
 
         internal bool MatchesCompanionUid(RenraDex.Core.Models.Entities.Player p)
         {
-            return ((RenraDex.Core.Models.Entities.Entity)p).UID == uid;
+            return p.UID == uid;
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ public partial class WorldScene : Scene
             // The match ignores case and only considers companions. A companion with a null name
             // never matches, and if two companions share a name, FirstOrDefault-style callers get
             // the first one.
-            return p.IsCompanion && ((RenraDex.Core.Models.Entities.Entity)p).Name != null && ((RenraDex.Core.Models.Entities.Entity)p).Name.Equals(targetName, System.StringComparison.OrdinalIgnoreCase);
+            return p.IsCompanion && p.Name != null && p.Name.Equals(targetName, System.StringComparison.OrdinalIgnoreCase);
         }
 
         internal void ApplyActions(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
@@ -519,7 +519,7 @@ public partial class WorldScene : Scene
         public uint targetUID;
         internal bool MatchesTargetUid(RenraDex.Core.Models.Entities.Player p)
         {
-            return ((RenraDex.Core.Models.Entities.Entity)p).UID == targetUID;
+            return p.UID == targetUID;
         }
     }
 

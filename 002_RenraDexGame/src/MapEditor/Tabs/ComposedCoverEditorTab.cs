@@ -182,23 +182,21 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 	private void LoadAvailableCovers()
 	{
 		_availableCovers.Clear();
-		ComposedCoverSystem? composedCoverSystem = _composedCoverSystem;
-		if (composedCoverSystem == null)
+		if (_composedCoverSystem == null)
 		{
 			LogFile.Write("[ComposedCoverEditorTab] ComposedCoverSystem not available");
 			return;
 		}
-		string text = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "ComposedCovers");
-		if (!ContentFile.DirectoryExists(text))
+		string coversFolder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "ComposedCovers");
+		if (!ContentFile.DirectoryExists(coversFolder))
 		{
-			LogFile.Write("[ComposedCoverEditorTab] Directory not found: " + text);
+			LogFile.Write("[ComposedCoverEditorTab] Directory not found: " + coversFolder);
 			return;
 		}
-		string[] directories = ContentFile.GetDirectories(text);
-		foreach (string text2 in directories)
+		foreach (string directory in ContentFile.GetDirectories(coversFolder))
 		{
-			string fileName = System.IO.Path.GetFileName(text2);
-			if (ContentFile.Exists(System.IO.Path.Combine(text2, "config.json")))
+			string fileName = System.IO.Path.GetFileName(directory);
+			if (ContentFile.Exists(System.IO.Path.Combine(directory, "config.json")))
 			{
 				_availableCovers.Add(fileName);
 			}
@@ -225,24 +223,23 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		{
 			return;
 		}
-		foreach (ComposedCoverPlacement item in currentMap.ComposedCovers.Items)
+		foreach (ComposedCoverPlacement placement in currentMap.ComposedCovers.Items)
 		{
-			ComposedCoverSystem.CoverInfo coverInfoAt = _composedCoverSystem.GetCoverInfoAt(item.X, item.Y, 0.5f);
+			ComposedCoverSystem.CoverInfo coverInfoAt = _composedCoverSystem.GetCoverInfoAt(placement.X, placement.Y, 0.5f);
 			if (coverInfoAt != null)
 			{
-				_placedCovers.Add((coverInfoAt.Id, item.X, item.Y, item.Name, item.FlipHorizontal, item.Scale, item.OffsetX, item.OffsetY));
+				_placedCovers.Add((coverInfoAt.Id, placement.X, placement.Y, placement.Name, placement.FlipHorizontal, placement.Scale, placement.OffsetX, placement.OffsetY));
 			}
 		}
 	}
 
 	public void Update(GameTime gameTime, MouseState mouseState, KeyboardState keyState, ToolType tool, int hoveredEntityX, int hoveredEntityY, bool hasHoveredPosition, Rectangle contentRect)
 	{
-		Point point = new Point(mouseState.X, mouseState.Y);
-		// The three flags are press edge, held, and release edge, all found by comparing with the
+		Point mousePos = new Point(mouseState.X, mouseState.Y);
+		// The two flags are press edge and held; the press edge is found by comparing with the
 		// previous frame's mouse state.
-		bool flag = mouseState.LeftButton == ButtonState.Pressed && _previousMouseState.LeftButton == ButtonState.Released;
-		bool flag2 = mouseState.LeftButton == ButtonState.Pressed;
-		bool flag3 = mouseState.LeftButton == ButtonState.Released && _previousMouseState.LeftButton == ButtonState.Pressed;
+		bool leftClicked = mouseState.LeftButton == ButtonState.Pressed && _previousMouseState.LeftButton == ButtonState.Released;
+		bool leftDown = mouseState.LeftButton == ButtonState.Pressed;
 		_hoveredEntityX = hoveredEntityX;
 		_hoveredEntityY = hoveredEntityY;
 		_hasHoveredPosition = hasHoveredPosition;
@@ -263,28 +260,28 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		// This layout must match the one in Draw, which uses the same header spacing (three rows
 		// of 20) and the same 242 px reserved below the list. Controls are hit-tested here and
 		// drawn there, so a change to one must be made in the other.
-		int num = contentRect.Y + 20 + 20 + 20;
-		int num2 = contentRect.Height - (num - contentRect.Y) - 242;
-		_listRect = new Rectangle(contentRect.X, num, contentRect.Width - 10 - 2, num2);
-		_scrollbarRect = new Rectangle(contentRect.X + contentRect.Width - 10, num, 10, num2);
+		int y = contentRect.Y + 20 + 20 + 20;
+		int listHeight = contentRect.Height - (y - contentRect.Y) - 242;
+		_listRect = new Rectangle(contentRect.X, y, contentRect.Width - 10 - 2, listHeight);
+		_scrollbarRect = new Rectangle(contentRect.X + contentRect.Width - 10, y, 10, listHeight);
 		// Skips the 10 px gap plus the "Editing/Selected" and "Placed" text rows, landing on the
 		// flip and reload buttons.
-		num += num2 + 10 + 20 + 20;
-		_flipButtonRect = new Rectangle(contentRect.X, num, 80, 22);
-		_reloadButtonRect = new Rectangle(contentRect.X + 90, num, 70, 22);
-		_reloadButtonHovered = _reloadButtonRect.Contains(point);
-		num += 28;
-		_scaleSliderRect = new Rectangle(contentRect.X + 50, num, contentRect.Width - 60, 16);
-		num += 22;
-		_offsetXSliderRect = new Rectangle(contentRect.X + 50, num, contentRect.Width - 60, 16);
-		num += 22;
-		_offsetYSliderRect = new Rectangle(contentRect.X + 50, num, contentRect.Width - 60, 16);
-		num += 22;
-		_depthOffsetSliderRect = new Rectangle(contentRect.X + 50, num, contentRect.Width - 60, 16);
+		y += listHeight + 10 + 20 + 20;
+		_flipButtonRect = new Rectangle(contentRect.X, y, 80, 22);
+		_reloadButtonRect = new Rectangle(contentRect.X + 90, y, 70, 22);
+		_reloadButtonHovered = _reloadButtonRect.Contains(mousePos);
+		y += 28;
+		_scaleSliderRect = new Rectangle(contentRect.X + 50, y, contentRect.Width - 60, 16);
+		y += 22;
+		_offsetXSliderRect = new Rectangle(contentRect.X + 50, y, contentRect.Width - 60, 16);
+		y += 22;
+		_offsetYSliderRect = new Rectangle(contentRect.X + 50, y, contentRect.Width - 60, 16);
+		y += 22;
+		_depthOffsetSliderRect = new Rectangle(contentRect.X + 50, y, contentRect.Width - 60, 16);
 		// Sliders are laid out and handled before the button and list checks. A click can start at
 		// most one slider drag, because the branches are checked in order.
-		HandleSliderInput(mouseState, flag, flag2, point);
-		if (flag && _flipButtonRect.Contains(point))
+		HandleSliderInput(mouseState, leftClicked, leftDown, mousePos);
+		if (leftClicked && _flipButtonRect.Contains(mousePos))
 		{
 			// Toggling flip also rewrites the selected instance, so while a cover is selected the
 			// button edits it rather than only the next placement.
@@ -294,36 +291,36 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 				UpdateSelectedCoverProperty();
 			}
 		}
-		if (flag && _reloadButtonRect.Contains(point))
+		if (leftClicked && _reloadButtonRect.Contains(mousePos))
 		{
 			ReloadComposedCovers();
 		}
 		// One wheel notch is 120 units. Scrolling down lowers ScrollWheelValue, so previous minus
 		// current gives +1 row per notch downward.
-		int num3 = (_previousMouseState.ScrollWheelValue - mouseState.ScrollWheelValue) / 120;
-		if (_listRect.Contains(point) || _scrollbarRect.Contains(point))
+		int scrollRows = (_previousMouseState.ScrollWheelValue - mouseState.ScrollWheelValue) / 120;
+		if (_listRect.Contains(mousePos) || _scrollbarRect.Contains(mousePos))
 		{
 			// Visible rows are the list height divided by the 24 px item height. The offset is
 			// clamped so the last page stays full, and it stays at 0 when everything fits.
-			int y = _listRect.Height / 24;
-			int num4 = Math.Max(0, _availableCovers.Count - y);
-			_scrollOffset = Math.Clamp(_scrollOffset + num3, 0, num4);
+			int visibleRows = _listRect.Height / 24;
+			int maxOffset = Math.Max(0, _availableCovers.Count - visibleRows);
+			_scrollOffset = Math.Clamp(_scrollOffset + scrollRows, 0, maxOffset);
 		}
-		if (flag && _scrollbarRect.Contains(point))
+		if (leftClicked && _scrollbarRect.Contains(mousePos))
 		{
 			_isDraggingScrollbar = true;
-			_scrollDragStartY = point.Y;
+			_scrollDragStartY = mousePos.Y;
 			_scrollDragStartOffset = _scrollOffset;
 		}
 		if (_isDraggingScrollbar)
 		{
-			if (flag2)
+			if (leftDown)
 			{
 				// The drag maps pixel distance to rows in proportion to the whole list. For
 				// example, a 240 px list with 40 covers dragged 60 px gives 0.25 * 40 = 10 rows.
-				float num5 = (float)(point.Y - _scrollDragStartY) / (float)_listRect.Height;
-				int num6 = Math.Max(0, _availableCovers.Count - _listRect.Height / 24);
-				_scrollOffset = Math.Clamp(_scrollDragStartOffset + (int)(num5 * (float)_availableCovers.Count), 0, num6);
+				float dragFraction = (float)(mousePos.Y - _scrollDragStartY) / (float)_listRect.Height;
+				int maxOffset = Math.Max(0, _availableCovers.Count - _listRect.Height / 24);
+				_scrollOffset = Math.Clamp(_scrollDragStartOffset + (int)(dragFraction * (float)_availableCovers.Count), 0, maxOffset);
 			}
 			else
 			{
@@ -332,16 +329,16 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 			}
 		}
 		_hoveredIndex = -1;
-		if (_listRect.Contains(point))
+		if (_listRect.Contains(mousePos))
 		{
-			int num7 = point.Y - _listRect.Y;
-			int num8 = _scrollOffset + num7 / 24;
-			if (num8 >= 0 && num8 < _availableCovers.Count)
+			int relativeY = mousePos.Y - _listRect.Y;
+			int index = _scrollOffset + relativeY / 24;
+			if (index >= 0 && index < _availableCovers.Count)
 			{
-				_hoveredIndex = num8;
-				if (flag)
+				_hoveredIndex = index;
+				if (leftClicked)
 				{
-					_selectedCoverIndex = num8;
+					_selectedCoverIndex = index;
 					// Picking a list entry drops the instance selection, so later slider changes
 					// stop editing the placed cover and only affect the next placement.
 					_selectedCoverId = -1;
@@ -388,9 +385,9 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		{
 			// Mouse X is turned into a 0..1 fraction of the slider width and clamped, so dragging
 			// past either end pins the value.
-			float num = Math.Clamp((float)(mousePos.X - _scaleSliderRect.X) / (float)_scaleSliderRect.Width, 0f, 1f);
+			float fraction = Math.Clamp((float)(mousePos.X - _scaleSliderRect.X) / (float)_scaleSliderRect.Width, 0f, 1f);
 			// Scale runs from 0.1 to 3.0. The midpoint gives 0.1 + 0.5 * 2.9 = 1.55.
-			_newScale = 0.1f + num * 2.9f;
+			_newScale = 0.1f + fraction * 2.9f;
 			if (_selectedCoverId >= 0)
 			{
 				UpdateSelectedCoverProperty();
@@ -398,9 +395,9 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		}
 		else if (_isDraggingOffsetXSlider && leftDown)
 		{
-			float num2 = Math.Clamp((float)(mousePos.X - _offsetXSliderRect.X) / (float)_offsetXSliderRect.Width, 0f, 1f);
+			float fraction = Math.Clamp((float)(mousePos.X - _offsetXSliderRect.X) / (float)_offsetXSliderRect.Width, 0f, 1f);
 			// The X and Y offsets each run from -50 to 50, with the midpoint at 0.
-			_newOffsetX = -50f + num2 * 100f;
+			_newOffsetX = -50f + fraction * 100f;
 			if (_selectedCoverId >= 0)
 			{
 				UpdateSelectedCoverProperty();
@@ -408,8 +405,8 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		}
 		else if (_isDraggingOffsetYSlider && leftDown)
 		{
-			float num3 = Math.Clamp((float)(mousePos.X - _offsetYSliderRect.X) / (float)_offsetYSliderRect.Width, 0f, 1f);
-			_newOffsetY = -50f + num3 * 100f;
+			float fraction = Math.Clamp((float)(mousePos.X - _offsetYSliderRect.X) / (float)_offsetYSliderRect.Width, 0f, 1f);
+			_newOffsetY = -50f + fraction * 100f;
 			if (_selectedCoverId >= 0)
 			{
 				UpdateSelectedCoverProperty();
@@ -417,9 +414,9 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		}
 		else if (_isDraggingDepthOffsetSlider && leftDown)
 		{
-			float num4 = Math.Clamp((float)(mousePos.X - _depthOffsetSliderRect.X) / (float)_depthOffsetSliderRect.Width, 0f, 1f);
+			float fraction = Math.Clamp((float)(mousePos.X - _depthOffsetSliderRect.X) / (float)_depthOffsetSliderRect.Width, 0f, 1f);
 			// Depth runs from -100 to 100, with the midpoint at 0.
-			_newDepthOffset = -100f + num4 * 200f;
+			_newDepthOffset = -100f + fraction * 200f;
 			if (_selectedCoverId >= 0)
 			{
 				UpdateSelectedCoverProperty();
@@ -444,14 +441,7 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 	{
 		if (_composedCoverSystem != null && _selectedCoverId >= 0)
 		{
-			ComposedCoverSystem composedCoverSystem = _composedCoverSystem;
-			int coverId = _selectedCoverId;
-			bool? flipHorizontal = _newFlipHorizontal;
-			float? scale = _newScale;
-			float? offsetX = _newOffsetX;
-			float? offsetY = _newOffsetY;
-			float? depthOffset = _newDepthOffset;
-			composedCoverSystem.UpdateCover(coverId, flipHorizontal, scale, offsetX, offsetY, null, null, depthOffset);
+			_composedCoverSystem.UpdateCover(_selectedCoverId, _newFlipHorizontal, _newScale, _newOffsetX, _newOffsetY, null, null, _newDepthOffset);
 			// Map data is updated from the cover as the system reports it after the update, not
 			// from the slider fields.
 			UpdateMapDataForCover(_selectedCoverId);
@@ -460,12 +450,11 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 
 	private void ReloadComposedCovers()
 	{
-		ComposedCoverSystem? composedCoverSystem = _composedCoverSystem;
-		if (composedCoverSystem != null)
+		if (_composedCoverSystem != null)
 		{
 			// Configs are reloaded before the folder list is rebuilt. The selected index is kept
 			// as an index, not as a name.
-			composedCoverSystem.ReloadConfigs();
+			_composedCoverSystem.ReloadConfigs();
 			LoadAvailableCovers();
 			DebugConsole.Instance.Log("Composed covers reloaded from disk");
 		}
@@ -487,15 +476,15 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		{
 			return;
 		}
-		foreach (ComposedCoverPlacement item in currentMap.ComposedCovers.Items)
+		foreach (ComposedCoverPlacement placement in currentMap.ComposedCovers.Items)
 		{
-			if (item.X == cover.EntityX && item.Y == cover.EntityY && item.Name == cover.CoverName)
+			if (placement.X == cover.EntityX && placement.Y == cover.EntityY && placement.Name == cover.CoverName)
 			{
-				item.FlipHorizontal = cover.FlipHorizontal;
-				item.Scale = cover.InstanceScale;
-				item.OffsetX = cover.InstanceOffsetX;
-				item.OffsetY = cover.InstanceOffsetY;
-				item.DepthOffset = cover.InstanceDepthOffset;
+				placement.FlipHorizontal = cover.FlipHorizontal;
+				placement.Scale = cover.InstanceScale;
+				placement.OffsetX = cover.InstanceOffsetX;
+				placement.OffsetY = cover.InstanceOffsetY;
+				placement.DepthOffset = cover.InstanceDepthOffset;
 				break;
 			}
 		}
@@ -515,123 +504,122 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 	public void Draw(SpriteBatch spriteBatch, FontSystem fontSystem, Rectangle contentRect, Texture2D pixel)
 	{
 		DynamicSpriteFont font = fontSystem.GetFont(12f);
-		DynamicSpriteFont font2 = fontSystem.GetFont(11f);
-		int num = contentRect.Y;
+		DynamicSpriteFont smallFont = fontSystem.GetFont(11f);
+		int y = contentRect.Y;
 		int x = contentRect.X;
 		int width = contentRect.Width;
-		((SpriteFontBase)font).DrawText(spriteBatch, "Composed Covers", new System.Numerics.Vector2(x, num), LabelColor);
-		num += 20;
-		((SpriteFontBase)font2).DrawText(spriteBatch, "Covers with effects (e.g., torches with fire)", new System.Numerics.Vector2(x, num), new Color(150, 150, 160));
-		num += 20;
-		((SpriteFontBase)font).DrawText(spriteBatch, $"Available ({_availableCovers.Count}):", new System.Numerics.Vector2(x, num), LabelColor);
-		num += 20;
+		font.DrawText(spriteBatch, "Composed Covers", new System.Numerics.Vector2(x, y), LabelColor);
+		y += 20;
+		smallFont.DrawText(spriteBatch, "Covers with effects (e.g., torches with fire)", new System.Numerics.Vector2(x, y), new Color(150, 150, 160));
+		y += 20;
+		font.DrawText(spriteBatch, $"Available ({_availableCovers.Count}):", new System.Numerics.Vector2(x, y), LabelColor);
+		y += 20;
 		// This must equal the list height computed in Update, which is based on the same top
 		// offset and the same 242 px reserve.
-		int num2 = contentRect.Height - (num - contentRect.Y) - 242;
+		int listHeight = contentRect.Height - (y - contentRect.Y) - 242;
 		DrawRect(spriteBatch, pixel, _listRect, ItemBg);
-		int num3 = _listRect.Height / 24;
-		for (int i = 0; i < num3 && _scrollOffset + i < _availableCovers.Count; i++)
+		int visibleRows = _listRect.Height / 24;
+		for (int i = 0; i < visibleRows && _scrollOffset + i < _availableCovers.Count; i++)
 		{
-			int num4 = _scrollOffset + i;
+			int index = _scrollOffset + i;
 			Rectangle rect = new Rectangle(_listRect.X, _listRect.Y + i * 24, _listRect.Width, 24);
 			Color color = ItemBg;
-			if (num4 == _selectedCoverIndex)
+			if (index == _selectedCoverIndex)
 			{
 				color = ItemSelectedBg;
 			}
-			else if (num4 == _hoveredIndex)
+			else if (index == _hoveredIndex)
 			{
 				color = ItemHoverBg;
 			}
 			DrawRect(spriteBatch, pixel, rect, color);
-			string text = _availableCovers[num4];
-			((SpriteFontBase)font).DrawText(spriteBatch, text, new System.Numerics.Vector2(rect.X + 8, rect.Y + (24 - ((SpriteFontBase)font).LineHeight) / 2), (num4 == _selectedCoverIndex) ? ValueColor : LabelColor);
+			font.DrawText(spriteBatch, _availableCovers[index], new System.Numerics.Vector2(rect.X + 8, rect.Y + (24 - font.LineHeight) / 2), (index == _selectedCoverIndex) ? ValueColor : LabelColor);
 		}
 		DrawRect(spriteBatch, pixel, _scrollbarRect, ScrollbarBg);
 		// A thumb is drawn only when the list overflows. Its size is the visible fraction, with a
 		// minimum of 20 px so it stays grabbable.
-		if (_availableCovers.Count > num3)
+		if (_availableCovers.Count > visibleRows)
 		{
-			float num5 = (float)num3 / (float)_availableCovers.Count;
-			int num6 = Math.Max(20, (int)((float)_scrollbarRect.Height * num5));
+			float visibleFraction = (float)visibleRows / (float)_availableCovers.Count;
+			int thumbHeight = Math.Max(20, (int)((float)_scrollbarRect.Height * visibleFraction));
 			// The divisor is kept at 1 or more, so an offset fraction is always defined. At an
 			// offset of 0 the thumb sits at the top, and at the maximum offset it sits at the
 			// bottom.
-			float num7 = (float)_scrollOffset / (float)Math.Max(1, _availableCovers.Count - num3);
-			int num8 = _scrollbarRect.Y + (int)((float)(_scrollbarRect.Height - num6) * num7);
-			Rectangle rect2 = new Rectangle(_scrollbarRect.X + 1, num8, _scrollbarRect.Width - 2, num6);
-			DrawRect(spriteBatch, pixel, rect2, ScrollbarThumb);
+			float scrollFraction = (float)_scrollOffset / (float)Math.Max(1, _availableCovers.Count - visibleRows);
+			int thumbY = _scrollbarRect.Y + (int)((float)(_scrollbarRect.Height - thumbHeight) * scrollFraction);
+			Rectangle thumbRect = new Rectangle(_scrollbarRect.X + 1, thumbY, _scrollbarRect.Width - 2, thumbHeight);
+			DrawRect(spriteBatch, pixel, thumbRect, ScrollbarThumb);
 		}
-		num += num2 + 10;
+		y += listHeight + 10;
 		if (_selectedCoverId >= 0)
 		{
 			ComposedCoverSystem.ActiveComposedCover? activeComposedCover = _composedCoverSystem?.GetCover(_selectedCoverId);
 			if (activeComposedCover != null)
 			{
-				((SpriteFontBase)font).DrawText(spriteBatch, $"Editing: {activeComposedCover.CoverName} (ID:{_selectedCoverId})", new System.Numerics.Vector2(x, num), SelectedHighlight);
+				font.DrawText(spriteBatch, $"Editing: {activeComposedCover.CoverName} (ID:{_selectedCoverId})", new System.Numerics.Vector2(x, y), SelectedHighlight);
 			}
 		}
 		else if (_selectedCoverIndex >= 0 && _selectedCoverIndex < _availableCovers.Count)
 		{
-			((SpriteFontBase)font).DrawText(spriteBatch, "Selected: " + _availableCovers[_selectedCoverIndex], new System.Numerics.Vector2(x, num), ValueColor);
+			font.DrawText(spriteBatch, "Selected: " + _availableCovers[_selectedCoverIndex], new System.Numerics.Vector2(x, y), ValueColor);
 		}
-		num += 20;
-		((SpriteFontBase)font).DrawText(spriteBatch, $"Placed: {_placedCovers.Count}", new System.Numerics.Vector2(x, num), new Color(150, 150, 160));
-		num += 20;
-		DrawPropertyControls(spriteBatch, fontSystem, pixel, x, num, width);
+		y += 20;
+		font.DrawText(spriteBatch, $"Placed: {_placedCovers.Count}", new System.Numerics.Vector2(x, y), new Color(150, 150, 160));
+		y += 20;
+		DrawPropertyControls(spriteBatch, fontSystem, pixel, x, y, width);
 		// This 122 px step skips past the flip row and the four slider rows drawn by
 		// DrawPropertyControls.
-		num += 122;
-		((SpriteFontBase)font2).DrawText(spriteBatch, "Left click: Place/Select | Right click: Remove", new System.Numerics.Vector2(x, num), new Color(150, 150, 160));
-		num += 16;
-		((SpriteFontBase)font2).DrawText(spriteBatch, "Delete: Remove selected | M: Move selected", new System.Numerics.Vector2(x, num), new Color(150, 150, 160));
+		y += 122;
+		smallFont.DrawText(spriteBatch, "Left click: Place/Select | Right click: Remove", new System.Numerics.Vector2(x, y), new Color(150, 150, 160));
+		y += 16;
+		smallFont.DrawText(spriteBatch, "Delete: Remove selected | M: Move selected", new System.Numerics.Vector2(x, y), new Color(150, 150, 160));
 	}
 
 	private void DrawPropertyControls(SpriteBatch spriteBatch, FontSystem fontSystem, Texture2D pixel, int x, int y, int width)
 	{
 		DynamicSpriteFont font = fontSystem.GetFont(11f);
-		Color rect = (_newFlipHorizontal ? ButtonActiveBg : ButtonBg);
-		DrawRect(spriteBatch, pixel, _flipButtonRect, rect);
+		Color flipButtonColor = (_newFlipHorizontal ? ButtonActiveBg : ButtonBg);
+		DrawRect(spriteBatch, pixel, _flipButtonRect, flipButtonColor);
 		DrawRectOutline(spriteBatch, pixel, _flipButtonRect, TooltipBorder);
-		((SpriteFontBase)font).DrawText(spriteBatch, _newFlipHorizontal ? "Flipped" : "Normal", new System.Numerics.Vector2(_flipButtonRect.X + 8, _flipButtonRect.Y + 4), LabelColor);
-		Color rect2 = (_reloadButtonHovered ? ButtonHoverBg : ButtonBg);
-		DrawRect(spriteBatch, pixel, _reloadButtonRect, rect2);
+		font.DrawText(spriteBatch, _newFlipHorizontal ? "Flipped" : "Normal", new System.Numerics.Vector2(_flipButtonRect.X + 8, _flipButtonRect.Y + 4), LabelColor);
+		Color reloadButtonColor = (_reloadButtonHovered ? ButtonHoverBg : ButtonBg);
+		DrawRect(spriteBatch, pixel, _reloadButtonRect, reloadButtonColor);
 		DrawRectOutline(spriteBatch, pixel, _reloadButtonRect, TooltipBorder);
-		((SpriteFontBase)font).DrawText(spriteBatch, "Reload", new System.Numerics.Vector2(_reloadButtonRect.X + 10, _reloadButtonRect.Y + 4), ValueColor);
+		font.DrawText(spriteBatch, "Reload", new System.Numerics.Vector2(_reloadButtonRect.X + 10, _reloadButtonRect.Y + 4), ValueColor);
 		y += 28;
-		((SpriteFontBase)font).DrawText(spriteBatch, "Scale:", new System.Numerics.Vector2(x, y), LabelColor);
+		font.DrawText(spriteBatch, "Scale:", new System.Numerics.Vector2(x, y), LabelColor);
 		// Each slider position reverses its mapping in HandleSliderInput. For example, a scale of
 		// 1.55 gives (1.55 - 0.1) / 2.9 = 0.5.
 		DrawSlider(spriteBatch, pixel, _scaleSliderRect, (_newScale - 0.1f) / 2.9f);
-		((SpriteFontBase)font).DrawText(spriteBatch, $"{_newScale:F2}", new System.Numerics.Vector2(_scaleSliderRect.Right + 5, y), ValueColor);
+		font.DrawText(spriteBatch, $"{_newScale:F2}", new System.Numerics.Vector2(_scaleSliderRect.Right + 5, y), ValueColor);
 		y += 22;
-		((SpriteFontBase)font).DrawText(spriteBatch, "Off X:", new System.Numerics.Vector2(x, y), LabelColor);
+		font.DrawText(spriteBatch, "Off X:", new System.Numerics.Vector2(x, y), LabelColor);
 		DrawSlider(spriteBatch, pixel, _offsetXSliderRect, (_newOffsetX + 50f) / 100f);
-		((SpriteFontBase)font).DrawText(spriteBatch, $"{_newOffsetX:F0}", new System.Numerics.Vector2(_offsetXSliderRect.Right + 5, y), ValueColor);
+		font.DrawText(spriteBatch, $"{_newOffsetX:F0}", new System.Numerics.Vector2(_offsetXSliderRect.Right + 5, y), ValueColor);
 		y += 22;
-		((SpriteFontBase)font).DrawText(spriteBatch, "Off Y:", new System.Numerics.Vector2(x, y), LabelColor);
+		font.DrawText(spriteBatch, "Off Y:", new System.Numerics.Vector2(x, y), LabelColor);
 		DrawSlider(spriteBatch, pixel, _offsetYSliderRect, (_newOffsetY + 50f) / 100f);
-		((SpriteFontBase)font).DrawText(spriteBatch, $"{_newOffsetY:F0}", new System.Numerics.Vector2(_offsetYSliderRect.Right + 5, y), ValueColor);
+		font.DrawText(spriteBatch, $"{_newOffsetY:F0}", new System.Numerics.Vector2(_offsetYSliderRect.Right + 5, y), ValueColor);
 		y += 22;
-		((SpriteFontBase)font).DrawText(spriteBatch, "Depth:", new System.Numerics.Vector2(x, y), LabelColor);
+		font.DrawText(spriteBatch, "Depth:", new System.Numerics.Vector2(x, y), LabelColor);
 		DrawSlider(spriteBatch, pixel, _depthOffsetSliderRect, (_newDepthOffset + 100f) / 200f);
-		((SpriteFontBase)font).DrawText(spriteBatch, $"{_newDepthOffset:F0}", new System.Numerics.Vector2(_depthOffsetSliderRect.Right + 5, y), ValueColor);
+		font.DrawText(spriteBatch, $"{_newDepthOffset:F0}", new System.Numerics.Vector2(_depthOffsetSliderRect.Right + 5, y), ValueColor);
 	}
 
 	private void DrawSlider(SpriteBatch spriteBatch, Texture2D pixel, Rectangle rect, float value)
 	{
 		DrawRect(spriteBatch, pixel, rect, SliderBg);
-		int num = (int)((float)rect.Width * Math.Clamp(value, 0f, 1f));
-		if (num > 0)
+		int fillWidth = (int)((float)rect.Width * Math.Clamp(value, 0f, 1f));
+		if (fillWidth > 0)
 		{
-			Rectangle rect2 = new Rectangle(rect.X, rect.Y, num, rect.Height);
-			DrawRect(spriteBatch, pixel, rect2, SliderFill);
+			Rectangle fillRect = new Rectangle(rect.X, rect.Y, fillWidth, rect.Height);
+			DrawRect(spriteBatch, pixel, fillRect, SliderFill);
 		}
 		// The 6 px handle is centred on the fill edge, so at 0 or 1 it extends 3 px past the
 		// track.
-		int num2 = rect.X + num - 3;
-		Rectangle rect3 = new Rectangle(num2, rect.Y - 2, 6, rect.Height + 4);
-		DrawRect(spriteBatch, pixel, rect3, LabelColor);
+		int handleX = rect.X + fillWidth - 3;
+		Rectangle handleRect = new Rectangle(handleX, rect.Y - 2, 6, rect.Height + 4);
+		DrawRect(spriteBatch, pixel, handleRect, LabelColor);
 	}
 
 	public void DrawWorldOverlay(SpriteBatch spriteBatch, FontSystem fontSystem, MapRenderer mapRenderer, MapEditorRenderer editorRenderer)
@@ -642,10 +630,10 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		}
 		// Placed covers are outlined in orange, and the selected one is drawn thicker in the
 		// highlight colour.
-		foreach (var (num, x, y, _, _, _, _, _) in _placedCovers)
+		foreach (var (id, x, y, _, _, _, _, _) in _placedCovers)
 		{
-			Color color = ((num == _selectedCoverId) ? SelectedHighlight : Color.Orange);
-			int thickness = ((num == _selectedCoverId) ? 3 : 2);
+			Color color = ((id == _selectedCoverId) ? SelectedHighlight : Color.Orange);
+			int thickness = ((id == _selectedCoverId) ? 3 : 2);
 			editorRenderer.DrawIsometricTileOutline(spriteBatch, mapRenderer, x, y, color, thickness);
 		}
 		// The hover outline is skipped for the selected cover so it does not hide the selection
@@ -681,57 +669,53 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 			return;
 		}
 		DynamicSpriteFont font = fontSystem.GetFont(10f);
-		Vector2 vector = mapRenderer.EntityToWorld(cover.EntityX, cover.EntityY);
-		Vector2 screenPos = mapRenderer.WorldToScreen(vector);
+		Vector2 coverWorldPos = mapRenderer.EntityToWorld(cover.EntityX, cover.EntityY);
+		Vector2 screenPos = mapRenderer.WorldToScreen(coverWorldPos);
 		DrawCrosshair(spriteBatch, screenPos, Color.White, 8, "Origin");
 		if (anchorPoints.CoverOffset.X != 0f || anchorPoints.CoverOffset.Y != 0f)
 		{
 			// The cover anchor offset is multiplied by the instance scale, while effect anchors
 			// below are added unscaled. DrawAnchorLabels places its labels with the same rules, so
 			// the two must change together.
-			Vector2 vector2 = vector + anchorPoints.CoverOffset * cover.InstanceScale;
-			Vector2 screenPos2 = mapRenderer.WorldToScreen(vector2);
-			DrawCrosshair(spriteBatch, screenPos2, Color.Cyan, 6, "Cover Anchor");
+			Vector2 coverAnchorScreenPos = mapRenderer.WorldToScreen(coverWorldPos + anchorPoints.CoverOffset * cover.InstanceScale);
+			DrawCrosshair(spriteBatch, coverAnchorScreenPos, Color.Cyan, 6, "Cover Anchor");
 		}
 		foreach (var effectAnchor in anchorPoints.EffectAnchors)
 		{
-			string item = effectAnchor.Item1;
-			Vector2 item2 = effectAnchor.Item2;
-			Vector2 vector3 = vector + item2;
-			Vector2 screenPos3 = mapRenderer.WorldToScreen(vector3);
-			DrawCrosshair(spriteBatch, screenPos3, Color.Yellow, 6, item);
+			string anchorName = effectAnchor.Item1;
+			Vector2 anchorOffset = effectAnchor.Item2;
+			Vector2 anchorScreenPos = mapRenderer.WorldToScreen(coverWorldPos + anchorOffset);
+			DrawCrosshair(spriteBatch, anchorScreenPos, Color.Yellow, 6, anchorName);
 		}
-		DrawAnchorLabels(spriteBatch, font, mapRenderer, vector, anchorPoints, cover.InstanceScale);
+		DrawAnchorLabels(spriteBatch, font, mapRenderer, coverWorldPos, anchorPoints, cover.InstanceScale);
 	}
 
 	private void DrawCrosshair(SpriteBatch spriteBatch, Vector2 screenPos, Color color, int size, string? label = null)
 	{
 		if (_pixel != null)
 		{
-			int num = size / 2;
+			int halfSize = size / 2;
 			int x = (int)screenPos.X;
 			int y = (int)screenPos.Y;
-			spriteBatch.Draw(_pixel, new Rectangle(x - num, y, size, 2), color);
-			spriteBatch.Draw(_pixel, new Rectangle(x, y - num, 2, size), color);
+			spriteBatch.Draw(_pixel, new Rectangle(x - halfSize, y, size, 2), color);
+			spriteBatch.Draw(_pixel, new Rectangle(x, y - halfSize, 2, size), color);
 			spriteBatch.Draw(_pixel, new Rectangle(x - 1, y - 1, 3, 3), color);
 		}
 	}
 
 	private void DrawAnchorLabels(SpriteBatch spriteBatch, DynamicSpriteFont font, MapRenderer mapRenderer, Vector2 coverWorldPos, ComposedCoverSystem.AnchorPointInfo anchorInfo, float instanceScale)
 	{
-		Vector2 vector = mapRenderer.WorldToScreen(coverWorldPos);
-		((SpriteFontBase)font).DrawText(spriteBatch, "Origin", new System.Numerics.Vector2(vector.X + 10f, vector.Y - 5f), Color.White);
+		Vector2 originScreenPos = mapRenderer.WorldToScreen(coverWorldPos);
+		font.DrawText(spriteBatch, "Origin", new System.Numerics.Vector2(originScreenPos.X + 10f, originScreenPos.Y - 5f), Color.White);
 		if (anchorInfo.CoverOffset.X != 0f || anchorInfo.CoverOffset.Y != 0f)
 		{
-			Vector2 vector2 = coverWorldPos + anchorInfo.CoverOffset * instanceScale;
-			Vector2 vector3 = mapRenderer.WorldToScreen(vector2);
-			((SpriteFontBase)font).DrawText(spriteBatch, $"Cover ({anchorInfo.CoverOffset.X:F0},{anchorInfo.CoverOffset.Y:F0})", new System.Numerics.Vector2(vector3.X + 10f, vector3.Y - 5f), Color.Cyan);
+			Vector2 coverAnchorScreenPos = mapRenderer.WorldToScreen(coverWorldPos + anchorInfo.CoverOffset * instanceScale);
+			font.DrawText(spriteBatch, $"Cover ({anchorInfo.CoverOffset.X:F0},{anchorInfo.CoverOffset.Y:F0})", new System.Numerics.Vector2(coverAnchorScreenPos.X + 10f, coverAnchorScreenPos.Y - 5f), Color.Cyan);
 		}
-		foreach (var (text, vector5) in anchorInfo.EffectAnchors)
+		foreach (var (anchorName, anchorOffset) in anchorInfo.EffectAnchors)
 		{
-			Vector2 vector4 = coverWorldPos + vector5;
-			Vector2 vector6 = mapRenderer.WorldToScreen(vector4);
-			((SpriteFontBase)font).DrawText(spriteBatch, $"{text} ({vector5.X:F0},{vector5.Y:F0})", new System.Numerics.Vector2(vector6.X + 10f, vector6.Y - 5f), Color.Yellow);
+			Vector2 anchorScreenPos = mapRenderer.WorldToScreen(coverWorldPos + anchorOffset);
+			font.DrawText(spriteBatch, $"{anchorName} ({anchorOffset.X:F0},{anchorOffset.Y:F0})", new System.Numerics.Vector2(anchorScreenPos.X + 10f, anchorScreenPos.Y - 5f), Color.Yellow);
 		}
 	}
 
@@ -743,7 +727,7 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		}
 		DynamicSpriteFont font = fontSystem.GetFont(11f);
 		ComposedCoverSystem.CoverInfo hoveredCoverInfo = _hoveredCoverInfo;
-		List<string> list = new List<string>
+		List<string> lines = new List<string>
 		{
 			hoveredCoverInfo.Name ?? "",
 			$"Position: ({hoveredCoverInfo.EntityX}, {hoveredCoverInfo.EntityY})",
@@ -752,49 +736,48 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 			hoveredCoverInfo.FlipHorizontal ? "Flipped: Yes" : "Flipped: No",
 			hoveredCoverInfo.CastsLight ? $"Light: Yes ({hoveredCoverInfo.EffectCount} effects)" : "Light: No"
 		};
-		float num = 0f;
-		foreach (string item in list)
+		float maxLineWidth = 0f;
+		foreach (string line in lines)
 		{
-			Vector2 vector = ((SpriteFontBase)font).MeasureString(item);
-			if (vector.X > num)
+			Vector2 lineSize = font.MeasureString(line);
+			if (lineSize.X > maxLineWidth)
 			{
-				num = vector.X;
+				maxLineWidth = lineSize.X;
 			}
 		}
-		int num2 = (int)num + 16;
+		int tooltipWidth = (int)maxLineWidth + 16;
 		// Each line takes 14 px, plus 12 px of padding. With the six lines below, the tooltip is
 		// 96 px tall.
-		int num3 = list.Count * 14 + 12;
-		Vector2 vector2 = mapRenderer.EntityToWorld(_hoveredCoverInfo.EntityX, _hoveredCoverInfo.EntityY);
-		Vector2 vector3 = mapRenderer.WorldToScreen(vector2);
-		int num4 = (int)vector3.X + 20;
-		int num5 = (int)vector3.Y - num3 - 10;
+		int tooltipHeight = lines.Count * 14 + 12;
+		Vector2 coverScreenPos = mapRenderer.WorldToScreen(mapRenderer.EntityToWorld(_hoveredCoverInfo.EntityX, _hoveredCoverInfo.EntityY));
+		int tooltipX = (int)coverScreenPos.X + 20;
+		int tooltipY = (int)coverScreenPos.Y - tooltipHeight - 10;
 		if (_graphicsDevice != null)
 		{
 			Viewport viewport = _graphicsDevice.Viewport;
 			// The tooltip is pulled left when it would cross the right edge of the viewport. When
 			// it would go above the top, it is shown below the cover instead.
-			if (num4 + num2 > viewport.Width)
+			if (tooltipX + tooltipWidth > viewport.Width)
 			{
-				num4 = viewport.Width - num2 - 5;
+				tooltipX = viewport.Width - tooltipWidth - 5;
 			}
-			if (num5 < 5)
+			if (tooltipY < 5)
 			{
-				num5 = (int)vector3.Y + 20;
+				tooltipY = (int)coverScreenPos.Y + 20;
 			}
 		}
-		Rectangle rect = new Rectangle(num4, num5, num2, num3);
+		Rectangle rect = new Rectangle(tooltipX, tooltipY, tooltipWidth, tooltipHeight);
 		DrawRect(spriteBatch, _pixel, rect, TooltipBg);
 		DrawRectOutline(spriteBatch, _pixel, rect, TooltipBorder);
-		int num6 = num5 + 6;
-		int num7 = 0;
-		foreach (string item2 in list)
+		int lineY = tooltipY + 6;
+		int lineIndex = 0;
+		foreach (string line in lines)
 		{
 			// The first line, the cover name, is drawn in the value colour so it stands out.
-			Color color = ((num7 == 0) ? ValueColor : LabelColor);
-			((SpriteFontBase)font).DrawText(spriteBatch, item2, new System.Numerics.Vector2(num4 + 8, num6), color);
-			num6 += 14;
-			num7++;
+			Color color = ((lineIndex == 0) ? ValueColor : LabelColor);
+			font.DrawText(spriteBatch, line, new System.Numerics.Vector2(tooltipX + 8, lineY), color);
+			lineY += 14;
+			lineIndex++;
 		}
 	}
 
@@ -829,35 +812,35 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 			DebugConsole.Instance.Log("ERROR: No composed cover selected");
 			return;
 		}
-		string text = _availableCovers[_selectedCoverIndex];
+		string coverName = _availableCovers[_selectedCoverIndex];
 		// A depth of exactly 0 is passed as null, and is saved as null in the map data.
-		float? num = ((_newDepthOffset == 0f) ? ((float?)null) : new float?(_newDepthOffset));
-		int num2 = _composedCoverSystem.SpawnCover(text, entityX, entityY, _newFlipHorizontal, _newScale, _newOffsetX, _newOffsetY, num);
+		float? depthOffset = ((_newDepthOffset == 0f) ? ((float?)null) : new float?(_newDepthOffset));
+		int coverId = _composedCoverSystem.SpawnCover(coverName, entityX, entityY, _newFlipHorizontal, _newScale, _newOffsetX, _newOffsetY, depthOffset);
 		// A negative id means the spawn failed. In that case nothing is added to the mirror or the
 		// map data.
-		if (num2 >= 0)
+		if (coverId >= 0)
 		{
-			_placedCovers.Add((num2, entityX, entityY, text, _newFlipHorizontal, _newScale, _newOffsetX, _newOffsetY));
-			DebugConsole.Instance.Log($"Placed: {text} at ({entityX}, {entityY})");
+			_placedCovers.Add((coverId, entityX, entityY, coverName, _newFlipHorizontal, _newScale, _newOffsetX, _newOffsetY));
+			DebugConsole.Instance.Log($"Placed: {coverName} at ({entityX}, {entityY})");
 			MapData? currentMap = _mapLoader.CurrentMap;
 			if (currentMap != null)
 			{
 				currentMap.ComposedCovers.Items.Add(new ComposedCoverPlacement
 				{
-					Name = text,
+					Name = coverName,
 					X = entityX,
 					Y = entityY,
 					FlipHorizontal = _newFlipHorizontal,
 					Scale = _newScale,
 					OffsetX = _newOffsetX,
 					OffsetY = _newOffsetY,
-					DepthOffset = num
+					DepthOffset = depthOffset
 				});
 			}
 		}
 		else
 		{
-			DebugConsole.Instance.Log("ERROR: Failed to place " + text);
+			DebugConsole.Instance.Log("ERROR: Failed to place " + coverName);
 		}
 	}
 
@@ -894,11 +877,11 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		_composedCoverSystem.RemoveCover(coverId);
 		// The loops run backwards and stop at the first hit, so only one matching entry is removed
 		// from each list.
-		for (int num = _placedCovers.Count - 1; num >= 0; num--)
+		for (int i = _placedCovers.Count - 1; i >= 0; i--)
 		{
-			if (_placedCovers[num].id == coverId)
+			if (_placedCovers[i].id == coverId)
 			{
-				_placedCovers.RemoveAt(num);
+				_placedCovers.RemoveAt(i);
 				DebugConsole.Instance.Log($"Removed: {coverName} at ({entityX}, {entityY})");
 				break;
 			}
@@ -906,12 +889,12 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		MapData? currentMap = _mapLoader.CurrentMap;
 		if (currentMap != null)
 		{
-			for (int num2 = currentMap.ComposedCovers.Items.Count - 1; num2 >= 0; num2--)
+			for (int i = currentMap.ComposedCovers.Items.Count - 1; i >= 0; i--)
 			{
-				ComposedCoverPlacement composedCoverPlacement = currentMap.ComposedCovers.Items[num2];
-				if (composedCoverPlacement.X == entityX && composedCoverPlacement.Y == entityY && composedCoverPlacement.Name == coverName)
+				ComposedCoverPlacement placement = currentMap.ComposedCovers.Items[i];
+				if (placement.X == entityX && placement.Y == entityY && placement.Name == coverName)
 				{
-					currentMap.ComposedCovers.Items.RemoveAt(num2);
+					currentMap.ComposedCovers.Items.RemoveAt(i);
 					break;
 				}
 			}
@@ -995,13 +978,13 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 		MapData? currentMap = _mapLoader.CurrentMap;
 		if (currentMap != null)
 		{
-			foreach (ComposedCoverPlacement item in currentMap.ComposedCovers.Items)
+			foreach (ComposedCoverPlacement placement in currentMap.ComposedCovers.Items)
 			{
 				// The saved placement is matched on the old position, captured before the update.
-				if (item.X == entityX && item.Y == entityY && item.Name == cover.CoverName)
+				if (placement.X == entityX && placement.Y == entityY && placement.Name == cover.CoverName)
 				{
-					item.X = newX;
-					item.Y = newY;
+					placement.X = newX;
+					placement.Y = newY;
 					break;
 				}
 			}
@@ -1037,6 +1020,6 @@ public class ComposedCoverEditorTab : IEditorTab, IDisposable
 	/// </summary>
 	public void Dispose()
 	{
-		(_pixel as IDisposable)?.Dispose();
+		_pixel?.Dispose();
 	}
 }

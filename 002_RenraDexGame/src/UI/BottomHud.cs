@@ -1471,34 +1471,34 @@ public class BottomHud : IUiSurface
 
         if (_orbHoverZone == OrbHoverZone.None || _player == null) return;
         string label;
-        string text2;
-        Color color2;
+        string valueText;
+        Color labelColor;
         float pct;
         switch (_orbHoverZone)
         {
             case OrbHoverZone.HP:
                 label = "Hit Points";
-                text2 = $"{_player.HitPoints} / {_player.MaxHitPoints}";
-                color2 = new Color(220, 60, 60);
+                valueText = $"{_player.HitPoints} / {_player.MaxHitPoints}";
+                labelColor = new Color(220, 60, 60);
                 pct = _player.MaxHitPoints > 0 ? (float)_player.HitPoints / _player.MaxHitPoints : 0f;
                 break;
             case OrbHoverZone.MP:
                 label = "Mana";
-                text2 = $"{_player.Mana} / {_player.MaxMana}";
-                color2 = new Color(70, 130, 255);
+                valueText = $"{_player.Mana} / {_player.MaxMana}";
+                labelColor = new Color(70, 130, 255);
                 pct = _player.MaxMana > 0 ? (float)_player.Mana / _player.MaxMana : 0f;
                 break;
             default:
                 label = "Stamina";
-                text2 = $"{_player.Stamina} / {_player.MaxStamina}";
-                color2 = new Color(80, 200, 80);
+                valueText = $"{_player.Stamina} / {_player.MaxStamina}";
+                labelColor = new Color(80, 200, 80);
                 pct = _player.MaxStamina > 0 ? (float)_player.Stamina / _player.MaxStamina : 0f;
                 break;
         }
 
         string pctLine = $"{(int)(Math.Clamp(pct, 0f, 1f) * 100)}%";
         var m1 = font.MeasureString(label);
-        var m2 = font.MeasureString(text2);
+        var m2 = font.MeasureString(valueText);
         var m3 = font.MeasureString(pctLine);
         const int pad2 = 10;
         const int lineGap = 4;
@@ -1523,9 +1523,9 @@ public class BottomHud : IUiSurface
 
         int xx = tx2 + pad2;
         int yy = ty2 + pad2;
-        font.DrawText(spriteBatch, label, new Vector2(xx, yy), color2);
+        font.DrawText(spriteBatch, label, new Vector2(xx, yy), labelColor);
         yy += (int)m1.Y + lineGap;
-        font.DrawText(spriteBatch, text2, new Vector2(xx, yy), Color.White);
+        font.DrawText(spriteBatch, valueText, new Vector2(xx, yy), Color.White);
         yy += (int)m2.Y + lineGap;
         font.DrawText(spriteBatch, pctLine, new Vector2(xx, yy), new Color(200, 200, 200));
     }

@@ -666,8 +666,7 @@ namespace RenraDex.Core.Models.C3
             // A negative or overrunning length returns empty without consuming the bytes, so the
             // reader is left right after the length word.
             if (len < 0 || reader.BaseStream.Position + len > bodyEnd) return string.Empty;
-            byte[] b = reader.ReadBytes(len);
-            return Encoding.ASCII.GetString(b).TrimEnd('\0');
+            return Encoding.ASCII.GetString(reader.ReadBytes(len)).TrimEnd('\0');
         }
 
         /// <summary>
@@ -687,36 +686,36 @@ namespace RenraDex.Core.Models.C3
                 int grid = reader.ReadInt32(); // atlas cells per side (4 = 16 particles)
                 // An out-of-range grid falls back to one cell instead of rejecting the chunk.
                 if (grid < 1 || grid > 16) grid = 1;
-                int _maxP = reader.ReadInt32(); int frames = reader.ReadInt32();
-                if (frames <= 0 || frames > 4096 || _maxP < 0 || _maxP > 65536) return null;
+                int maxParticles = reader.ReadInt32(); int frames = reader.ReadInt32();
+                if (frames <= 0 || frames > 4096 || maxParticles < 0 || maxParticles > 65536) return null;
 
-                var system = new LoadedParticleSystem { ParticleCount = _maxP, FrameCount = frames, GridN = grid };
+                var system = new LoadedParticleSystem { ParticleCount = maxParticles, FrameCount = frames, GridN = grid };
                 for (int f = 0; f < frames; f++)
                 {
                     if (reader.BaseStream.Position + 4 > bodyEnd)
                         return system.Frames.Count > 0 ? system : null;
                     int n = reader.ReadInt32();
-                    var pf = new ParticleFrame();
+                    var frame = new ParticleFrame();
                     if (n > 0)
                     {
                         // Each live frame needs n*20 bytes (12 position, 4 skipped, 4 size) plus a
                         // 64-byte emitter. n may exceed maxParticles by one. Running short keeps
                         // the frames already read.
-                        if (n > _maxP + 1 || reader.BaseStream.Position + n * 20L + 64 > bodyEnd)
+                        if (n > maxParticles + 1 || reader.BaseStream.Position + n * 20L + 64 > bodyEnd)
                             return system.Frames.Count > 0 ? system : null;
                         for (int i = 0; i < n; i++)
                         {
                             float x = reader.ReadSingle(), y = reader.ReadSingle(), z = reader.ReadSingle();
-                            pf.Positions.Add(new Vector3(x, y, z));
+                            frame.Positions.Add(new Vector3(x, y, z));
                         }
                         // The four bytes per particle after the positions are skipped; ParticleIds
                         // and AtlasProgress stay empty for PTCL, so GetPtc3AtlasCell always
                         // returns 0 here.
                         reader.BaseStream.Position += n * 4L; // uv2
-                        for (int i = 0; i < n; i++) pf.Sizes.Add(reader.ReadSingle());
-                        pf.Emitter = ReadRowMajorMatrix(reader); // emitter matrix
+                        for (int i = 0; i < n; i++) frame.Sizes.Add(reader.ReadSingle());
+                        frame.Emitter = ReadRowMajorMatrix(reader); // emitter matrix
                     }
-                    system.Frames.Add(pf);
+                    system.Frames.Add(frame);
                 }
                 int first = -1, last = -1;
                 for (int i = 0; i < system.Frames.Count; i++)
@@ -814,8 +813,7 @@ namespace RenraDex.Core.Models.C3
             {
                 // No valid keyType - keep 8-byte header (the 4 keyType bytes are the start of the first matrix)
                 animation.KeyType = "";
-                int unknown = BitConverter.ToInt32(keyBytes, 0);
-                animation.KeyframeCountHint = unknown;
+                animation.KeyframeCountHint = BitConverter.ToInt32(keyBytes, 0);
                 LogFile.WriteVerbose($"[DirectC3] MOTI: Bones={animation.BoneCount}, Frames={animation.FrameCount}, KeyType=(none), 8-byte header (sequential frames)");
             }
             
@@ -1084,9 +1082,9 @@ namespace RenraDex.Core.Models.C3
                     float m31 = reader.ReadSingle();
                     float m32 = reader.ReadSingle();
                     float m33 = reader.ReadSingle();
-                    float tx1 = reader.ReadSingle();
-                    float ty1 = reader.ReadSingle();
-                    float tz1 = reader.ReadSingle();
+                    float tx = reader.ReadSingle();
+                    float ty = reader.ReadSingle();
+                    float tz = reader.ReadSingle();
                     
                     // Diagnostic only: logs a few bones of the first key; the matrix is built from
                     // the same values below either way.
@@ -1095,7 +1093,7 @@ namespace RenraDex.Core.Models.C3
                         bool isDebugBone = (bone == 0 || bone == 1 || bone == 5 || bone == 10 || bone == 20);
                         if (isDebugBone)
                         {
-                            LogFile.WriteVerbose($"[DirectC3] XKEY: Bone{bone} raw: rot=({m11:F4},{m22:F4},{m33:F4}), trans=({tx1:F4},{ty1:F4},{tz1:F4})");
+                            LogFile.WriteVerbose($"[DirectC3] XKEY: Bone{bone} raw: rot=({m11:F4},{m22:F4},{m33:F4}), trans=({tx:F4},{ty:F4},{tz:F4})");
                             
                             float rotMagnitude = Math.Abs(m11) + Math.Abs(m12) + Math.Abs(m13) +
                                                Math.Abs(m21) + Math.Abs(m22) + Math.Abs(m23) +
@@ -1120,7 +1118,7 @@ namespace RenraDex.Core.Models.C3
                             1, 0, 0, 0,
                             0, 1, 0, 0,
                             0, 0, 1, 0,
-                            tx1, ty1, tz1, 1
+                            tx, ty, tz, 1
                         );
                     }
                     else
@@ -1130,7 +1128,7 @@ namespace RenraDex.Core.Models.C3
                             m11, m12, m13, 0,
                             m21, m22, m23, 0,
                             m31, m32, m33, 0,
-                            tx1, ty1, tz1, 1
+                            tx, ty, tz, 1
                         );
                     }
                     
@@ -1316,12 +1314,12 @@ namespace RenraDex.Core.Models.C3
                     uint b1 = reader.ReadUInt32(); // bone index (byte0)
                     float w0 = reader.ReadSingle();
                     float w1 = reader.ReadSingle();
-                    var mv = new MeshVertex {
+                    var vertex = new MeshVertex {
                         Position0 = pos, Position1 = pos, Position2 = pos, Position3 = pos,
                         U = u, V = v, Color = 0xFFFFFFFF,
                         BoneIndex0 = b0 & 0xFF, BoneIndex1 = b1 & 0xFF,
                         BoneWeight0 = w0 > 0 ? w0 : 1.0f, BoneWeight1 = w1 };
-                    mesh.Vertices.Add(mv);
+                    mesh.Vertices.Add(vertex);
                 }
             }
             else if (remainingBytes >= vertexCount * vertexSizeCompact)
@@ -1389,8 +1387,7 @@ namespace RenraDex.Core.Models.C3
                 
                 for (int i = 0; i < totalIndices; i++)
                 {
-                    ushort idx = reader.ReadUInt16();
-                    mesh.NormalIndices.Add(idx);
+                    mesh.NormalIndices.Add(reader.ReadUInt16());
                 }
             }
             
@@ -1406,33 +1403,32 @@ namespace RenraDex.Core.Models.C3
                 
                 for (int i = 0; i < totalIndices; i++)
                 {
-                    ushort idx = reader.ReadUInt16();
-                    mesh.AlphaIndices.Add(idx);
+                    mesh.AlphaIndices.Add(reader.ReadUInt16());
                 }
             }
             
             // Optional effect section: name block and fixed header, atlas cell
             // count, then alpha, draw and cell tracks (16-byte records) and an
             // optional "STEP" record with the UV step.
-            long _afterVerts = reader.BaseStream.Position;
+            long effectSectionStart = reader.BaseStream.Position;
             try
             {
-                int tb = reader.ReadInt32();
+                int nameBlockLength = reader.ReadInt32();
                 // The name block plus at least 96 bytes (88 fixed, the cell count, the alpha
                 // record count) must fit.
-                if (tb >= 0 && tb < 256 && reader.BaseStream.Position + tb + 96 <= chunkEnd)
+                if (nameBlockLength >= 0 && nameBlockLength < 256 && reader.BaseStream.Position + nameBlockLength + 96 <= chunkEnd)
                 {
-                    reader.BaseStream.Position += tb + 88; // name block + fixed header
+                    reader.BaseStream.Position += nameBlockLength + 88; // name block + fixed header
                     int ncells = reader.ReadInt32();
                     if (ncells >= 1 && ncells <= 16) mesh.TexRow = ncells;
-                    int bnd = reader.ReadInt32();
-                    if (bnd >= 0 && bnd < 4096 && reader.BaseStream.Position + bnd * 16L <= chunkEnd)
+                    int alphaRecordCount = reader.ReadInt32();
+                    if (alphaRecordCount >= 0 && alphaRecordCount < 4096 && reader.BaseStream.Position + alphaRecordCount * 16L <= chunkEnd)
                     {
                         int atLastFrame = -1;
                         bool validTrack = true;
                         int frame;
                         float rawAlpha;
-                        for (int k = 0; k < bnd; k++)
+                        for (int k = 0; k < alphaRecordCount; k++)
                         {
                             frame = reader.ReadInt32(); rawAlpha = reader.ReadSingle(); reader.ReadUInt32(); reader.ReadUInt32();
                             // Alpha records must not go backwards in frame and alpha must be
@@ -1450,16 +1446,16 @@ namespace RenraDex.Core.Models.C3
                         if (!validTrack) mesh.AlphaTrack.Clear();
                         if (validTrack && reader.BaseStream.Position + 4 <= chunkEnd)
                         {
-                            int sc = reader.ReadInt32();
+                            int drawRecordCount = reader.ReadInt32();
                             // The extra 4 bytes reserve room for the cell-track count that follows
                             // the draw records.
-                            if (sc >= 0 && sc < 4096 && reader.BaseStream.Position + sc * 16L + 4 <= chunkEnd)
+                            if (drawRecordCount >= 0 && drawRecordCount < 4096 && reader.BaseStream.Position + drawRecordCount * 16L + 4 <= chunkEnd)
                             {
                                 int lastFrame = -1;
                                 bool validShow = true;
                                 int showsAt;
                                 uint showBits;
-                                for (int k = 0; k < sc; k++)
+                                for (int k = 0; k < drawRecordCount; k++)
                                 {
                                     showsAt = reader.ReadInt32(); reader.ReadSingle(); showBits = reader.ReadUInt32(); reader.ReadInt32();
                                     if (showsAt < lastFrame || showsAt < 0 || showsAt > 100000)
@@ -1476,13 +1472,13 @@ namespace RenraDex.Core.Models.C3
                                 // wherever reading stopped.
                                 if (!validShow) mesh.DrawTrack.Clear();
                                 // Cell-advance track [frame, cell].
-                                int cb = reader.ReadInt32();
-                                if (cb >= 0 && cb < 4096 && reader.BaseStream.Position + cb * 16L <= chunkEnd)
+                                int cellRecordCount = reader.ReadInt32();
+                                if (cellRecordCount >= 0 && cellRecordCount < 4096 && reader.BaseStream.Position + cellRecordCount * 16L <= chunkEnd)
                                 {
                                     int lastCellFrame = -1;
                                     bool validCell = true;
                                     int cellAt, cell;
-                                    for (int k = 0; k < cb; k++)
+                                    for (int k = 0; k < cellRecordCount; k++)
                                     {
                                         cellAt = reader.ReadInt32(); reader.ReadUInt32(); reader.ReadUInt32(); cell = reader.ReadInt32();
                                         if (cellAt < lastCellFrame || cellAt < 0 || cellAt > 100000 || cell < 0 || cell > 4096)
@@ -1517,16 +1513,15 @@ namespace RenraDex.Core.Models.C3
                 }
             }
             catch { mesh.AlphaTrack.Clear(); mesh.DrawTrack.Clear(); mesh.CellTrack.Clear(); mesh.UvStepU = mesh.UvStepV = 0; }
-            reader.BaseStream.Position = _afterVerts;
+            reader.BaseStream.Position = effectSectionStart;
             // Trailing texture-name block ("<name>.TGA"): resource-relative
             // (store the bare name).
             if (reader.BaseStream.Position + 4 <= chunkEnd)
             {
-                int n = reader.ReadInt32();
-                if (n > 0 && n < 256 && reader.BaseStream.Position + n <= chunkEnd)
+                int trailingNameLength = reader.ReadInt32();
+                if (trailingNameLength > 0 && trailingNameLength < 256 && reader.BaseStream.Position + trailingNameLength <= chunkEnd)
                 {
-                    byte[] tn = reader.ReadBytes(n);
-                    mesh.TextureName = Encoding.ASCII.GetString(tn).TrimEnd('\0');
+                    mesh.TextureName = Encoding.ASCII.GetString(reader.ReadBytes(trailingNameLength)).TrimEnd('\0');
                 }
             }
 

@@ -338,9 +338,8 @@ public class BottomHud : IUiSurface
         var visibleHudWidth = Math.Min(screenWidth, MaxHudContentWidth);
         var visibleHudX = (screenWidth - visibleHudWidth) / 2 + _uiOffset.X;
         var startX = visibleHudX + 80 + 30;
-        // ChannelButtonWidth (60) is reused here as the vertical offset of the hotkey row below
-        // the HUD top. Draw uses the same constant.
-        var y = hudY + ChannelButtonWidth;
+        // The hotkey row sits 60 pixels below the HUD top, as Draw places it.
+        var y = hudY + 60;
         return new Rectangle(startX + slot * (HotkeySlotSize + 2), y, HotkeySlotSize, HotkeySlotSize);
     }
 
@@ -1425,7 +1424,7 @@ public class BottomHud : IUiSurface
         var topRowY = hudY + (hudHeight - rowHeight) / 2;
         DrawButtonGrid(spriteBatch, pixel, titleFont, startX, topRowY);
 
-        var hotkeyY = hudY + ChannelButtonWidth;
+        var hotkeyY = hudY + 60;
         DrawHotkeyBar(spriteBatch, pixel, smallFont, visibleHudX + 80 + 30, hotkeyY);
 
         DrawExpBar(spriteBatch, pixel, smallFont, screenWidth, screenHeight);
@@ -2813,17 +2812,16 @@ public class BottomHud : IUiSurface
     bool IUiSurface.UiVisible => true;
 
     /// <summary>
-    /// The surface covers the HUD plus the chat history above it, with 12 extra pixels of height
-    /// (HotkeySlotCount is reused as a pixel amount).
+    /// The surface covers the HUD plus the chat history above it, with 12 extra pixels of height.
     /// </summary>
     Rectangle IUiSurface.UiBounds => new Rectangle((_game.GraphicsDevice.Viewport.Width - Math.Min(_game.GraphicsDevice.Viewport.Width, MaxHudContentWidth)) / 2 + _uiOffset.X,
-        _game.GraphicsDevice.Viewport.Height - GetHudHeight() - _chatHistoryLines * 20 - HotkeySlotCount + _uiOffset.Y,
-        Math.Min(_game.GraphicsDevice.Viewport.Width, MaxHudContentWidth), GetHudHeight() + _chatHistoryLines * 20 + HotkeySlotCount);
+        _game.GraphicsDevice.Viewport.Height - GetHudHeight() - _chatHistoryLines * 20 - 12 + _uiOffset.Y,
+        Math.Min(_game.GraphicsDevice.Viewport.Width, MaxHudContentWidth), GetHudHeight() + _chatHistoryLines * 20 + 12);
     /// <summary>
     /// The drag strip is 8 pixels tall at the HUD's top edge, starts right of the chat history, and
     /// is never narrower than 20 pixels.
     /// </summary>
-    Rectangle IUiSurface.UiDragBounds => new Rectangle(((IUiSurface)this).UiBounds.X + ChatHistoryWidth + HotkeySlotCount, _game.GraphicsDevice.Viewport.Height - GetHudHeight() + _uiOffset.Y,
+    Rectangle IUiSurface.UiDragBounds => new Rectangle(((IUiSurface)this).UiBounds.X + ChatHistoryWidth + 12, _game.GraphicsDevice.Viewport.Height - GetHudHeight() + _uiOffset.Y,
         Math.Max(20, ((IUiSurface)this).UiBounds.Width - ChatHistoryWidth - 24), 8);
     void IUiSurface.UiMove(Point d) => _uiOffset += d;
     bool IUiSurface.UiHitTest(Point point) => IsMouseOver(point.X, point.Y);

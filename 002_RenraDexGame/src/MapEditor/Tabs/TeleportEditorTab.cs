@@ -118,7 +118,7 @@ namespace RenraDex.Game.MapEditor.Tabs
             // Overlay toggle button
             if (mouseClicked)
             {
-                var toggleRect = new Rectangle(contentRect.X, contentRect.Y + BtnW, contentRect.Width, 18);
+                var toggleRect = new Rectangle(contentRect.X, contentRect.Y + 22, contentRect.Width, 18);
                 if (toggleRect.Contains(mousePos))
                 {
                     _showOverlay = !_showOverlay;
@@ -413,12 +413,12 @@ namespace RenraDex.Game.MapEditor.Tabs
 
             // Title
             font.DrawText(spriteBatch, "Teleport Editor", new Vector2(x, y), LabelColor);
-            y += BtnW;
+            y += 22;
 
             // Show overlay toggle
             string overlayText = _showOverlay ? "[x] Show Zones" : "[ ] Show Zones";
             font.DrawText(spriteBatch, overlayText, new Vector2(x, y), LabelColor);
-            y += BtnW;
+            y += 22;
 
             // Zone definition status
             if (_definingZone)

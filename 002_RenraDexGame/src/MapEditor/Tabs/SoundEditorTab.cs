@@ -232,12 +232,12 @@ public class SoundEditorTab : IEditorTab, IDisposable
 
         // Title
         font.DrawText(spriteBatch, "Sound Region Editor", new Vector2(x, y), LabelColor);
-        y += ButtonW;
+        y += 22;
 
         // Show overlay toggle
         string overlayText = _showOverlay ? "[x] Show Sound Regions" : "[ ] Show Sound Regions";
         font.DrawText(spriteBatch, overlayText, new Vector2(x, y), LabelColor);
-        y += ButtonW;
+        y += 22;
 
         // ---- Properties panel: selected region or new-region defaults ----
         var selected = GetSelectedRegion();
@@ -325,9 +325,7 @@ public class SoundEditorTab : IEditorTab, IDisposable
         AddButton(sb, pixel, small, controlX + presetBtn + 2, rowY, ">", () => { region.SoundId = NextPreset(region.SoundId, +1); });
         DrawSoundIdField(sb, pixel, small, controlX + presetBtn * 2 + sidGap, rowY, region.SoundId,
             _selectedRegionIndex ?? -2, isDefaults: false);
-        // Row advance reuses ButtonW (22) as the row pitch, giving 4px between the 18px-tall
-        // controls.
-        rowY += ButtonW;
+        rowY += 22;
 
         // ---- Inner / Outer / Volume rows ----
         small.DrawText(sb, "Inner:", new Vector2(innerX, rowY + 3), LabelColor);
@@ -336,14 +334,14 @@ public class SoundEditorTab : IEditorTab, IDisposable
         // Inner stays at least one below outer, so the inner circle is always smaller than the
         // outer.
         AddButton(sb, pixel, small, controlX + ButtonW + 2, rowY, "+", () => region.InnerRadius = Math.Min(region.InnerRadius + 1, region.Radius - 1));
-        rowY += ButtonW;
+        rowY += 22;
 
         small.DrawText(sb, "Outer:", new Vector2(innerX, rowY + 3), LabelColor);
         small.DrawText(sb, region.Radius.ToString(), new Vector2(controlX + presetBtn * 2 + sidGap, rowY + 3), ValueColor);
         // Outer never drops to or below inner, and is capped at 100 by "+".
         AddButton(sb, pixel, small, controlX, rowY, "-", () => region.Radius = Math.Max(region.Radius - 1, region.InnerRadius + 1));
         AddButton(sb, pixel, small, controlX + ButtonW + 2, rowY, "+", () => region.Radius = Math.Min(region.Radius + 1, 100));
-        rowY += ButtonW;
+        rowY += 22;
 
         small.DrawText(sb, "Vol:", new Vector2(innerX, rowY + 3), LabelColor);
         small.DrawText(sb, region.Volume.ToString("F1"), new Vector2(controlX + presetBtn * 2 + sidGap, rowY + 3), ValueColor);
@@ -357,7 +355,7 @@ public class SoundEditorTab : IEditorTab, IDisposable
             region.Loop ? "Loop: On" : "Loop: Off",
             () => region.Loop = !region.Loop, loopBtnW);
 
-        rowY += ButtonW;
+        rowY += 22;
 
         AddButton(sb, pixel, small, innerX, rowY, "Deselect", () => { _selectedRegionIndex = null; _editingSoundIdFor = null; }, 70);
 
@@ -389,20 +387,20 @@ public class SoundEditorTab : IEditorTab, IDisposable
         DrawSoundIdField(sb, pixel, small, controlX + ButtonW * 2 + 6, rowY, _soundId, -1, isDefaults: true);
         AddButton(sb, pixel, small, controlX, rowY, "<", () => _soundId = NextPreset(_soundId, -1));
         AddButton(sb, pixel, small, controlX + ButtonW + 2, rowY, ">", () => _soundId = NextPreset(_soundId, +1));
-        rowY += ButtonW;
+        rowY += 22;
 
         // Inner / Outer / Volume rows
         small.DrawText(sb, "Inner:", new Vector2(innerX, rowY + 3), LabelColor);
         small.DrawText(sb, _innerRadius.ToString(), new Vector2(controlX + ButtonW * 2 + 6, rowY + 3), ValueColor);
         AddButton(sb, pixel, small, controlX, rowY, "-", () => _innerRadius = Math.Max(_innerRadius - 1, 0));
         AddButton(sb, pixel, small, controlX + ButtonW + 2, rowY, "+", () => _innerRadius = Math.Min(_innerRadius + 1, _radius - 1));
-        rowY += ButtonW;
+        rowY += 22;
 
         small.DrawText(sb, "Outer:", new Vector2(innerX, rowY + 3), LabelColor);
         small.DrawText(sb, _radius.ToString(), new Vector2(controlX + ButtonW * 2 + 6, rowY + 3), ValueColor);
         AddButton(sb, pixel, small, controlX, rowY, "-", () => _radius = Math.Max(_radius - 1, _innerRadius + 1));
         AddButton(sb, pixel, small, controlX + ButtonW + 2, rowY, "+", () => _radius = Math.Min(_radius + 1, 100));
-        rowY += ButtonW;
+        rowY += 22;
 
         small.DrawText(sb, "Vol:", new Vector2(innerX, rowY + 3), LabelColor);
         small.DrawText(sb, _volume.ToString("F1"), new Vector2(controlX + ButtonW * 2 + 6, rowY + 3), ValueColor);
@@ -413,7 +411,7 @@ public class SoundEditorTab : IEditorTab, IDisposable
         AddButton(sb, pixel, small, x + width - loopBtnW - 14, rowY,
             _loop ? "Loop: On" : "Loop: Off", () => _loop = !_loop, loopBtnW);
 
-        rowY += ButtonW;
+        rowY += 22;
 
         return panelRect.Bottom + 8;
     }
@@ -517,7 +515,7 @@ public class SoundEditorTab : IEditorTab, IDisposable
     // Button helpers
     // =========================================================================
 
-    private void AddButton(SpriteBatch sb, Texture2D pixel, SpriteFontBase font, int x, int y, string label, Action onClick, int widthOverride = 22)
+    private void AddButton(SpriteBatch sb, Texture2D pixel, SpriteFontBase font, int x, int y, string label, Action onClick, int widthOverride = ButtonW)
     {
         var rect = new Rectangle(x, y, widthOverride, ButtonH);
         // Hover uses last frame's mouse position, one frame behind the click test.

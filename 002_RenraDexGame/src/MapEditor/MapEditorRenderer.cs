@@ -15,10 +15,6 @@ public class MapEditorRenderer : IDisposable
     private readonly GraphicsDevice _graphicsDevice;
     private Texture2D _pixel;
     private SpriteBatch _spriteBatch;
-    /// <summary>
-    /// TileWidth is 64, so half a tile is 32, which is the TileHeight value reused as the diamond's
-    /// horizontal half-extent below. Changing either constant changes the shape of the diamonds.
-    /// </summary>
     private const float TileWidth = 64f;
     private const float TileHeight = 32f;
     private static readonly Color GridColor = new(255, 255, 255, 40);
@@ -92,7 +88,7 @@ public class MapEditorRenderer : IDisposable
         float zoom = useNative ? mapRenderer.Zoom : mapRenderer.EffectiveZoom;
         // At zoom 1 the half-width is 32 and the half-height is 16, giving a 64x32 diamond. At
         // zoom 0.5 the half-width is 16 and the half-height is 8.
-        float halfWidth = TileHeight * zoom;
+        float halfWidth = 32f * zoom;
         float halfHeight = 16f * zoom;
 
         // The upper loop fills rows from the top tip down to just above the centre, widening
@@ -134,7 +130,7 @@ public class MapEditorRenderer : IDisposable
             ? mapRenderer.WorldToScreenNative(worldPos)
             : mapRenderer.WorldToScreen(worldPos);
         float zoom = useNative ? mapRenderer.Zoom : mapRenderer.EffectiveZoom;
-        float tileW = TileHeight * zoom;
+        float tileW = 32f * zoom;
         float tileH = 16f * zoom;
 
         var top = new Vector2(screen.X, screen.Y - tileH);

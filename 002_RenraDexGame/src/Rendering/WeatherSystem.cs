@@ -537,9 +537,7 @@ public class WeatherSystem : IDisposable
     /// </summary>
     private void CreateWindTexture(GraphicsDevice graphicsDevice)
     {
-        // The streak length is taken from MaxLightSources (32), and its alpha peak from
-        // LightGlowIntensity.
-        int width = MaxLightSources;
+        int width = 32;
         int height = 2;
         _windTexture = new Texture2D(graphicsDevice, width, height);
         
@@ -556,7 +554,7 @@ public class WeatherSystem : IDisposable
             
             for (int y = 0; y < height; y++)
             {
-                pixels[y * width + x] = new Color(0.9f, 0.9f, 0.9f, t * LightGlowIntensity);
+                pixels[y * width + x] = new Color(0.9f, 0.9f, 0.9f, t * 0.3f);
             }
         }
         
@@ -1421,9 +1419,8 @@ public class WeatherSystem : IDisposable
     private void CreateFallbackLeafTexture(GraphicsDevice graphicsDevice)
     {
         // Create a simple 32x32 leaf shape as fallback
-        int atlasSize = MaxLightSources; // 32
-        // The 32x32 size is taken from MaxLightSources, and DrawLeaves cuts the whole texture as
-        // one leaf.
+        int atlasSize = 32;
+        // DrawLeaves cuts the whole texture as one leaf.
         _weatherAtlas = new Texture2D(graphicsDevice, atlasSize, atlasSize);
         Color[] pixels = new Color[atlasSize * atlasSize];
         

@@ -2433,7 +2433,7 @@ public class WeatherSystem : IDisposable
             Alpha = 0.6f,
             Life = life,
             MaxLife = life,
-            AnimationTime = (float)_random.NextDouble() * DustFrameDuration * 4, // Random animation offset
+            AnimationTime = (float)_random.NextDouble() * DustFrameDuration * DustTotalFrames, // Random animation offset
             CurrentFrame = 0
         });
     }

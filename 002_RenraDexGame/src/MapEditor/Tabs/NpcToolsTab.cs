@@ -498,9 +498,8 @@ public class NpcToolsTab : IEditorTab, IDisposable
         bool hasSelectedNpc = _selectedNpcUID.HasValue && _npcListCache.Any(e => e.UID == _selectedNpcUID.Value);
         bool hasMeshes = hasSelectedNpc && _availableMeshes.Count > 0;
         // The detail area adds one 16-pixel row for the scale line and another for the mesh line.
-        // BrowserMaxVisibleItems (16) doubles here as a row height. With both rows shown, the list
-        // starts 32 pixels lower than with no selection.
-        int detailExtraHeight = (hasSelectedNpc ? BrowserMaxVisibleItems : 0) + (hasMeshes ? BrowserMaxVisibleItems : 0);
+        // With both rows shown, the list starts 32 pixels lower than with no selection.
+        int detailExtraHeight = (hasSelectedNpc ? 16 : 0) + (hasMeshes ? 16 : 0);
         // The 50 covers the hint line and the first detail line above the list. Draw reads
         // _listRect from here, so this math must stay in step with the row advances in
         // DrawNpcList.
@@ -563,9 +562,9 @@ public class NpcToolsTab : IEditorTab, IDisposable
                 // detailLineY lands on the scale row: it skips the toggle button, the 4-pixel gap,
                 // and the 16-pixel hint line. The mesh row below uses +32, one more 16-pixel row,
                 // and both must match the yPos steps in DrawNpcList.
-                int detailLineY = contentRect.Y + buttonHeight + 4 + BrowserMaxVisibleItems;
+                int detailLineY = contentRect.Y + buttonHeight + 4 + 16;
                 int smallBtnSize = 24;
-                int smallBtnH = BrowserMaxVisibleItems;
+                int smallBtnH = 16;
                 int rightX = contentRect.X + contentRect.Width - 70;
 
                 // Scale - / +
@@ -646,7 +645,7 @@ public class NpcToolsTab : IEditorTab, IDisposable
         {
             // The status line is pinned 16 pixels above the bottom of the panel, whichever mode is
             // showing.
-            float statusY = contentRect.Y + contentRect.Height - BrowserMaxVisibleItems;
+            float statusY = contentRect.Y + contentRect.Height - 16;
             fontSmall.DrawText(spriteBatch, _statusMessage, new System.Numerics.Vector2(contentRect.X + 10, statusY), WarningColor);
         }
 
@@ -755,7 +754,7 @@ public class NpcToolsTab : IEditorTab, IDisposable
                           "Use toolbar tools";
         fontSmall.DrawText(spriteBatch, toolHint, new System.Numerics.Vector2(contentRect.X + 10, yPos),
             _waitingForMoveTarget ? WarningColor : TextDimColor);
-        yPos += BrowserMaxVisibleItems;
+        yPos += 16;
 
         // Selected NPC details with mesh<>/scale- buttons
         if (_selectedNpcUID.HasValue)
@@ -773,7 +772,7 @@ public class NpcToolsTab : IEditorTab, IDisposable
 
                 fontSmall.DrawText(spriteBatch, detail, new System.Numerics.Vector2(contentRect.X + 10, yPos), TextColor);
                 fontSmall.DrawText(spriteBatch, typeLabel, new System.Numerics.Vector2(contentRect.X + contentRect.Width - 60, yPos), AccentColor);
-                yPos += BrowserMaxVisibleItems;
+                yPos += 16;
 
                 // Scale row with +/- buttons
                 string scaleStr = $"Scale: {npc.Scale}%";
@@ -784,7 +783,7 @@ public class NpcToolsTab : IEditorTab, IDisposable
                 // Mesh row with < > buttons
                 if (_availableMeshes.Count > 0)
                 {
-                    yPos += BrowserMaxVisibleItems;
+                    yPos += 16;
                     var meshName = _meshNameResolver?.Invoke((int)npc.Mesh) ?? "";
                     bool meshInList = _availableMeshes.Contains((int)npc.Mesh);
                     // "(no sprite)" is shown only when the resolver gives no name and the mesh is

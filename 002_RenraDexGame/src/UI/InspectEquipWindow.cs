@@ -246,7 +246,7 @@ public class InspectEquipWindow : IUiSurface
             int y = gridY + row * 64;
             var cellRect = new Rectangle(x, y, SlotSize, SlotSize);
             
-            spriteBatch.Draw(pixel, cellRect, new Microsoft.Xna.Framework.Color(30, TitleBarHeight, 35, 220));
+            spriteBatch.Draw(pixel, cellRect, new Microsoft.Xna.Framework.Color(30, 28, 35, 220));
             spriteBatch.Draw(pixel, new Rectangle(x, y, SlotSize, 1), new Microsoft.Xna.Framework.Color(120, 110, 90));
             spriteBatch.Draw(pixel, new Rectangle(x, y + SlotSize - 1, SlotSize, 1), new Microsoft.Xna.Framework.Color(120, 110, 90));
             spriteBatch.Draw(pixel, new Rectangle(x, y, 1, SlotSize), new Microsoft.Xna.Framework.Color(120, 110, 90));

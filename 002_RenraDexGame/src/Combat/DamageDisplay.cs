@@ -549,7 +549,7 @@ namespace RenraDex.Game.Combat
                                 fontObj.DrawText(spriteBatch, damageText,
                                     screenPosition + new Vector2(ox * innerOutline, oy * innerOutline)
                                         - textSize,
-                                    outlineColor * ExpAccumFadeDuration, 0,
+                                    outlineColor * 0.8f, 0,
                                     new Vector2(0, 0), null, 0, 0, 0, default!, default!);
                             }
                         }

@@ -626,7 +626,7 @@ namespace RenraDex.Game.UI
             ProceduralUI.DrawPanel(spriteBatch, pixel, windowBg, _theme.Palette, _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture);
 
             // --- Title banner + header divider + close button ---
-            var headerRect = new Rectangle(x + SlotStartY, y - 16, 180, 32);
+            var headerRect = new Rectangle(x + 48, y - 16, 180, 32);
             ProceduralUI.DrawCartouche(spriteBatch, pixel, headerRect, _theme.Palette, "WAREHOUSE", cinzel);
 
             // Close button

@@ -977,9 +977,9 @@ namespace RenraDex.Game.UI
                 FieldDef field = CurrentFields().FirstOrDefault(f => f.Key == key);
                 if (field != null)
                 {
-                    // Holding shift multiplies the step by Padding, which is 10: a scale step of
-                    // 0.1 becomes 1.0 and an offset step of 5 becomes 50.
-                    double step = field.Step * (shift ? Padding : 1);
+                    // Holding shift multiplies the step by 10: a scale step of 0.1 becomes 1.0 and
+                    // an offset step of 5 becomes 50.
+                    double step = field.Step * (shift ? 10 : 1);
                     // A missing key reads as 0 clamped into the field's range, so the first "+" on
                     // an absent scale (min 0.1, step 0.1) writes 0.2 and an absent offset steps from 0.
                     double cur = GetNum(field.Key, Math.Clamp(0, field.Min, field.Max));

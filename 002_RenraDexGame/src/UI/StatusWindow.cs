@@ -819,7 +819,7 @@ public class StatusWindow : IUiSurface
         Rectangle panel = new(_windowX, _windowY, WindowWidth, WindowHeight);
         ProceduralUI.DrawPanel(spriteBatch, pixel, panel, palette, _theme.PanelEffect,
             _theme.NoiseTexture, _theme.StainTexture, 1f);
-        Rectangle cartouche = new(_windowX + 235, _windowY - SmallButtonSize, 190, 36);
+        Rectangle cartouche = new(_windowX + 235, _windowY - 18, 190, 36);
         ProceduralUI.DrawCartouche(spriteBatch, pixel, cartouche, palette, "CHARACTER", titles, icon: UiIcon.Character);
 
         Rectangle close = new(_windowX + WindowWidth - 24, _windowY + 6, SmallButtonSize, 18);

@@ -233,7 +233,7 @@ namespace RenraDex.Game.UI
             // HandleBoneStep from dividing by zero.
             if (_totalBones <= 0) return;
 
-            int btnW = TabBarHeight; // 32
+            int btnW = 32;
             int btnH = 26;
             int btnY = selectorY + (BoneSelectorHeight - btnH) / 2;
             int startX = winX + 12;
@@ -646,7 +646,7 @@ namespace RenraDex.Game.UI
 
         private void DrawBoneSelector(SpriteBatch spriteBatch, Texture2D pixel, SpriteFontBase boneFont, SpriteFontBase font, int winX, int selectorY, ThemePalette palette)
         {
-            int btnW = TabBarHeight; // 32
+            int btnW = 32;
             int btnH = 26;
             int btnY = selectorY + (BoneSelectorHeight - btnH) / 2;
             int startX = winX + 12;

@@ -142,7 +142,7 @@ namespace RenraDex.Game.UI
             // Width is capped 24 px below the viewport and height 48 px below it. MinWidth and
             // MinHeight give way when the viewport is smaller. At 1280x720 the caps are 1256x672,
             // so a 520x640 window fits and is first centered at (380, 40).
-            int maxW = Math.Max(1, width - ScrollBarMinThumb);
+            int maxW = Math.Max(1, width - 24);
             int maxH = Math.Max(1, height - 48);
             _windowWidth = Math.Clamp(_windowWidth, Math.Min(MinWidth, maxW), maxW);
             _windowHeight = Math.Clamp(_windowHeight, Math.Min(MinHeight, maxH), maxH);
@@ -160,7 +160,7 @@ namespace RenraDex.Game.UI
             // where the title cartouche hangs 16 px above the frame. Math.Max keeps the upper
             // bound at or above the lower one when the window fills the viewport.
             _windowX = Math.Clamp(_windowX, 12, Math.Max(12, width - _windowWidth - 12));
-            _windowY = Math.Clamp(_windowY, ScrollBarMinThumb, Math.Max(ScrollBarMinThumb, height - _windowHeight - 12));
+            _windowY = Math.Clamp(_windowY, 24, Math.Max(24, height - _windowHeight - 12));
         }
 
         private void EndInteraction()
@@ -866,7 +866,7 @@ namespace RenraDex.Game.UI
             ProceduralUI.DrawPanel(spriteBatch, pixel, windowRect, p, _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture, 1f);
 
             // Title cartouche hanging off the top border.
-            Rectangle titleRect = new Rectangle(_windowX + (_windowWidth - 180) / 2, _windowY - ResizeHandleSize, 180, 32);
+            Rectangle titleRect = new Rectangle(_windowX + (_windowWidth - 180) / 2, _windowY - 16, 180, 32);
             ProceduralUI.DrawCartouche(spriteBatch, pixel, titleRect, p, "OPTIONS", cinzelFontSystem, null, null);
 
             // Close button (X)
@@ -1321,7 +1321,7 @@ namespace RenraDex.Game.UI
         /// The bounds cover the cartouche above the frame so the shared UI layer treats it as part
         /// of the window.
         /// </summary>
-        Rectangle IUiSurface.UiBounds => new Rectangle(_windowX, _windowY - ResizeHandleSize, _windowWidth, _windowHeight + ResizeHandleSize);
+        Rectangle IUiSurface.UiBounds => new Rectangle(_windowX, _windowY - 16, _windowWidth, _windowHeight + 16);
         /// <summary>
         /// The drag strip is the 16 px band at the top of those bounds, inset 8 px on the left and
         /// 48 px on the right. Math.Max keeps the width from going negative.

@@ -547,7 +547,7 @@ namespace RenraDex.Game.UI
             // The stride is 66 px per column and row, equal to IngredientSlotSize (56) plus
             // IngredientSlotSpacing (10). For example, relX 70 gives col 1 with 4 px into that
             // slot, and relX 60 gives col 0 but falls in the 10 px gap.
-            int slotWithSpacing = IngredientGridStartX;
+            int slotWithSpacing = IngredientSlotSize + IngredientSlotSpacing;
             int col = relX / slotWithSpacing;
             int row = relY / slotWithSpacing;
 
@@ -919,9 +919,8 @@ namespace RenraDex.Game.UI
         private void DrawIngredientItem(SpriteBatch spriteBatch, Texture2D pixel, SpriteFontBase smallFont,
             GameItem item, int slotX, int slotY)
         {
-            // The icon is 40 px, reusing CookButtonHeight. With an 8 px inset it leaves 8 px on
-            // each side of the 56 px slot.
-            int iconSize = CookButtonHeight;
+            // The icon is 40 px. With an 8 px inset it leaves 8 px on each side of the 56 px slot.
+            int iconSize = 40;
             int iconX = slotX + 8;
             int iconY = slotY + 8;
 

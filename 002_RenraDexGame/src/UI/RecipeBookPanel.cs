@@ -710,7 +710,7 @@ namespace RenraDex.Game.UI
             Rectangle r = GetFilterCheckboxRect();
 
             // The checkmark strokes below use fixed offsets that fit this 18px size.
-            int boxSz = Padding;   // a 18px square checkbox
+            int boxSz = 18;   // a 18px square checkbox
             int boxY  = r.Y + (r.Height - boxSz) / 2;
             Rectangle box = new Rectangle(r.X, boxY, boxSz, boxSz);
 

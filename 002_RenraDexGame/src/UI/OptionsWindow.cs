@@ -1326,7 +1326,7 @@ namespace RenraDex.Game.UI
         /// The drag strip is the 16 px band at the top of those bounds, inset 8 px on the left and
         /// 48 px on the right. Math.Max keeps the width from going negative.
         /// </summary>
-        Rectangle IUiSurface.UiDragBounds => new Rectangle(((IUiSurface)this).UiBounds.X + 8, ((IUiSurface)this).UiBounds.Y, System.Math.Max(0, ((IUiSurface)this).UiBounds.Width - 56), ResizeHandleSize);
+        Rectangle IUiSurface.UiDragBounds => new Rectangle(((IUiSurface)this).UiBounds.X + 8, ((IUiSurface)this).UiBounds.Y, System.Math.Max(0, ((IUiSurface)this).UiBounds.Width - 56), 16);
         void IUiSurface.UiMove(Point delta) { _windowX += delta.X; _windowY += delta.Y; }
 
         // Performance-tab toggle rows, shared by the draw and input code.

@@ -424,7 +424,7 @@ namespace RenraDex.Game.UI
             // ── Title cartouche ──
             var titleCart = new Rectangle(
                 _windowRect.X + (_windowRect.Width - 180) / 2,
-                _windowRect.Y - ListLabelHeight,
+                _windowRect.Y - 16,
                 180, 32);
             ProceduralUI.DrawCartouche(sb, pixel, titleCart, p, "LOCATOR", cinzelFont);
 

@@ -606,7 +606,7 @@ namespace RenraDex.Game.UI
             var contentRect = new Rectangle(contentX, wy, ContentWidth, WindowHeight);
             ProceduralUI.DrawPanel(spriteBatch, pixel, contentRect, _theme.Palette, _theme.PanelEffect, _theme.NoiseTexture, _theme.StainTexture, 1f);
 
-            var nameCartouche = new Rectangle(contentRect.X + 120, contentRect.Y - 16, 180, TabBarHeight);
+            var nameCartouche = new Rectangle(contentRect.X + 120, contentRect.Y - 16, 180, 32);
             ProceduralUI.DrawCartouche(spriteBatch, pixel, nameCartouche, _theme.Palette, "MATERIALS", titleFonts, null, null);
 
             var closeRect = GetCloseButtonRect();

@@ -249,7 +249,7 @@ namespace RenraDex.Game.UI
             if (!string.IsNullOrEmpty(locText))
             {
                 ProceduralUI.DrawTextSmooth(sb, smallFont, locText,
-                    new Vector2(rowRect.X + 10, rowRect.Y + SubTabBarHeight),
+                    new Vector2(rowRect.X + 10, rowRect.Y + 28),
                     _theme.Palette.InkDark * 0.75f);
             }
 

@@ -220,12 +220,11 @@ namespace RenraDex.Game.Scenes
                 DrawInventory(spriteBatch, pixel, uiFont, smallFont);
             }
 
-            // The inspect window needs the Cinzel font system and is skipped without it. Its title
-            // font size comes from JumpMaxHeight.
+            // The inspect window needs the Cinzel font system and is skipped without it.
             if (_inspectEquipWindow != null && Game.CinzelFontSystem != null)
             {
                 var invUiFont = Game.CinzelFontSystem.GetFont(14);
-                var invTitleFont = Game.CinzelFontSystem.GetFont(JumpMaxHeight);
+                var invTitleFont = Game.CinzelFontSystem.GetFont(12);
                 var vp = Game.GraphicsDevice.Viewport;
                 _inspectEquipWindow.Draw(spriteBatch, pixel, invUiFont, invTitleFont, Game.CinzelFontSystem, vp.Width, vp.Height);
             }
@@ -233,7 +232,7 @@ namespace RenraDex.Game.Scenes
             if (_forgeLogWindow != null && Game.CinzelFontSystem != null)
             {
                 var invUiFont = Game.CinzelFontSystem.GetFont(14);
-                var invTitleFont = Game.CinzelFontSystem.GetFont(JumpMaxHeight);
+                var invTitleFont = Game.CinzelFontSystem.GetFont(12);
                 _forgeLogWindow.Draw(spriteBatch, pixel, invUiFont, invTitleFont);
             }
 

@@ -506,10 +506,10 @@ public partial class WorldScene : Scene
             0f);
 
         // 2) Two head lines drawn from the arrow tip.
-        const float jumpMaxHeightPixels = JumpMaxHeight;
+        const float minHeadLength = 12f;
         var headTip = shadowCenter + heading * arrowLen;
-        // Head length never falls below JumpMaxHeight pixels, whatever the zoom.
-        var headLength = MathF.Max(jumpMaxHeightPixels * zoom, jumpMaxHeightPixels);
+        // Head length never falls below 12 pixels, whatever the zoom.
+        var headLength = MathF.Max(minHeadLength * zoom, minHeadLength);
         float headThick = arrowThick;
 
         // Left head line (+135 deg)

@@ -244,7 +244,7 @@ public partial class WorldScene : Scene
             // screen.
             _floorLootFocus.Add(
                 item.UID, source.ScreenPos.X / scale, source.ScreenPos.Y / scale,
-                Math.Min(size.X / scale + JumpMaxHeight, 260f), size.Y / scale + 8f,
+                Math.Min(size.X / scale + 12f, 260f), size.Y / scale + 8f,
                 source.Important, source.IconSize / scale / 2f);
         }
 
@@ -389,7 +389,7 @@ public partial class WorldScene : Scene
                     player is null || _floorLootSoundsInWindow >= 4 ||
                     (now - _lastFloorLootSound) / (double)Stopwatch.Frequency < 0.09 ||
                     Math.Max(Math.Abs(player.VisualX - item.VisualX),
-                             Math.Abs(player.VisualY - item.VisualY)) > JumpMaxHeight)
+                             Math.Abs(player.VisualY - item.VisualY)) > 12f)
                     continue;
 
                 _lastFloorLootSound = now;
@@ -559,7 +559,7 @@ public partial class WorldScene : Scene
             else
             {
                 Vector2 markerOrigin = source.ScreenPos;
-                DrawLootRectangle(spriteBatch, pixel, markerOrigin, -6f, -6f, JumpMaxHeight, JumpMaxHeight,
+                DrawLootRectangle(spriteBatch, pixel, markerOrigin, -6f, -6f, 12f, 12f,
                     new Color(62, 46, 25) * source.Opacity, floorItemZoom);
                 DrawLootRectangle(spriteBatch, pixel, markerOrigin, -4f, -4f, 8f, 8f,
                     GetFloorItemColor(source.Item) * source.Opacity, floorItemZoom);
@@ -597,7 +597,7 @@ public partial class WorldScene : Scene
                     float angle = ringBead * MathF.Tau / 8f;
                     Vector2 ringPos = fid.GroundPos + new Vector2(
                         MathF.Cos(angle) * (5f + 23f * burst),
-                        MathF.Sin(angle) * (3f + JumpMaxHeight * burst)) * floorItemZoom;
+                        MathF.Sin(angle) * (3f + 12f * burst)) * floorItemZoom;
                     DrawLootRectangle(spriteBatch, pixel, ringPos, -1f, -1f, 3f, 3f, ringColor,
                         floorItemZoom);
                 }

@@ -518,14 +518,14 @@ namespace RenraDex.Game.Scenes
                 var color = isLocal ? Color.Cyan : Color.Yellow;
                 spriteBatch.Draw(
                     pixel,
-                    new Rectangle((int)(wp.X - JumpMaxHeight), (int)(wp.Y - 24), 24, PlayerSpriteSize),
+                    new Rectangle((int)(wp.X - 12), (int)(wp.Y - 24), 24, PlayerSpriteSize),
                     color);
 
                 var dirOffset = new Vector2(RenraDex.Core.Models.Entities.DirectionHelper.GetDeltaX(player.Direction) * 10, RenraDex.Core.Models.Entities.DirectionHelper.GetDeltaY(player.Direction) * 5);
-                spriteBatch.Draw(pixel, new Rectangle((int)(wp.X + dirOffset.X - 3), (int)(wp.Y - JumpMaxHeight + dirOffset.Y - 3), 6, 6), Color.Red);
+                spriteBatch.Draw(pixel, new Rectangle((int)(wp.X + dirOffset.X - 3), (int)(wp.Y - 12 + dirOffset.Y - 3), 6, 6), Color.Red);
             }
 
-            var menuFont = Game.FontSystem.GetFont(JumpMaxHeight);
+            var menuFont = Game.FontSystem.GetFont(12f);
             var nameSize = menuFont.MeasureString(player.Name);
             // The name is placed above the sprite's height, or above 24px in the fallback, to
             // match what was drawn.

@@ -425,7 +425,7 @@ public partial class WorldScene : Scene
         int panelHeight = 40 + weatherButtonCount * buttonHeight + 80 + 10 + 30;
 
         var smallFont = Game.FontSystem.GetFont(10f);
-        var normalFont = Game.FontSystem.GetFont(JumpMaxHeight);
+        var normalFont = Game.FontSystem.GetFont(12f);
         var palette = Theme?.Palette ?? new ThemePalette();
         ProceduralUI.DrawPanel(spriteBatch, Game.Pixel, new Rectangle(_weatherPanelX, _weatherPanelY, panelWidth, panelHeight), palette, Theme?.PanelEffect, null);
         ProceduralUI.DrawCartouche(spriteBatch, Game.Pixel, new Rectangle(_weatherPanelX + 4, _weatherPanelY + 1, 112, ShadowHeight), palette, "Weather (F8)", normalFont, null, UiIcon.Settings);

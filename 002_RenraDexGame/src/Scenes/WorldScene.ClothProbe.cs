@@ -106,7 +106,7 @@ namespace RenraDex.Game.Scenes
             // grows linearly from JumpMinDuration up to JumpMinDuration + 0.5s. For example, a
             // 10.5-tile jump gives norm 0.5 and adds 0.25s. Jumps of 1 tile or less, and of 20
             // tiles or more, are clamped to the ends of that range.
-            float norm = (distance - 1f) / (20f - 1f);
+            float norm = (distance - JumpMinDistance) / (JumpMaxDistance - JumpMinDistance);
             float clampedNorm = Math.Clamp(norm, 0f, 1f);
             float scaledDuration = JumpMinDuration + clampedNorm * 0.5f;
             

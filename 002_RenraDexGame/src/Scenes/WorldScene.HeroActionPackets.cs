@@ -328,7 +328,7 @@ namespace RenraDex.Game.Scenes
                             // JumpMaxDistance, clamped. At t = 0.5 the duration is JumpMinDuration
                             // + 0.25 s and the peak height is 3 + 4.5 = 7.5. A zero-length jump
                             // gives a negative raw value that clamps to 0.
-                            float t = System.Math.Clamp((jumpDist - 1f) / (JumpMaxDistance - 1f), 0f, 1f);
+                            float t = System.Math.Clamp((jumpDist - JumpMinDistance) / (JumpMaxDistance - JumpMinDistance), 0f, 1f);
                             otherPlayer.JumpDuration = JumpMinDuration + t * 0.5f;
                             otherPlayer.JumpPeakHeight = 3f + t * 9f;
 

@@ -630,10 +630,10 @@ public partial class WorldScene
         float ddy = jumpAction.Y - local.JumpStartY;
         float jumpDist = MathF.Sqrt(ddx * ddx + ddy * ddy);
         // Duration 0.6–1.1s by distance.
-        float distNorm = Math.Clamp((jumpDist - 1f) / (20f - 1f), 0f, 1f);
-        local.JumpDuration = JumpMinDuration + distNorm * (1.1f - JumpMinDuration);
+        float distNorm = Math.Clamp((jumpDist - JumpMinDistance) / (JumpMaxDistance - JumpMinDistance), 0f, 1f);
+        local.JumpDuration = JumpMinDuration + distNorm * (JumpMaxDuration - JumpMinDuration);
         // Peak 3–12px by distance.
-        local.JumpPeakHeight = 3f + distNorm * (12f - 3f);
+        local.JumpPeakHeight = JumpMinHeight + distNorm * (JumpMaxHeight - JumpMinHeight);
 
         local.IsMoving = false;
         local.MoveProgress = 0f;

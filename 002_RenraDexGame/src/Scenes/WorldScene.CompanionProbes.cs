@@ -340,7 +340,7 @@ public partial class WorldScene : Scene
                 var position = new Vector3(-world.X, MeasuredActorHeight(world), -world.Y * SkinnedModelRenderer.DepthScale);
                 projectedHeight = _characterModelManager.GetCompanionProjectedHeight(
                     npc.Mesh, position,
-                    _playerModelZoom * (npc.Scale / NpcHitWidth), Game.GraphicsDevice.PresentationParameters.BackBufferHeight);
+                    _playerModelZoom * (npc.Scale / 100f), Game.GraphicsDevice.PresentationParameters.BackBufferHeight);
             }
             _characterModelManager?.UpdateCompanion(npc.UID, npc.Mesh, default,
                 (float)gameTime.ElapsedGameTime.TotalSeconds, false, projectedHeight);
@@ -362,7 +362,7 @@ public partial class WorldScene : Scene
         var world = _mapRenderer.EntityToWorld(npc.VisualX, npc.VisualY);
         var position = new Vector3(-world.X, MeasuredActorHeight(world), -world.Y * SkinnedModelRenderer.DepthScale);
         var rotation = CharacterModelManager.CompanionDirectionToRotation(npc.Direction);
-        var scale = _playerModelZoom * (npc.Scale / NpcHitWidth);
+        var scale = _playerModelZoom * (npc.Scale / 100f);
         // Until the model can be drawn, a loading placeholder is drawn at the same position,
         // rotation and scale.
         if (!_characterModelManager.DrawMaleCompanion(

@@ -280,9 +280,9 @@ public partial class WorldScene : Scene
             }
         }
 
-        // NPC scale is relative to NpcHitWidth. A Scale equal to NpcHitWidth draws at the plain
+        // NPC scale is a percentage. A Scale of 100 draws at the plain
         // player zoom.
-        var rotZoom = _playerModelZoom * (npc.Scale / NpcHitWidth);
+        var rotZoom = _playerModelZoom * (npc.Scale / 100f);
         _characterModelManager.DrawNpc(npc.Mesh, worldPos3D, npcRotation, rotZoom);
     }
 
@@ -336,7 +336,7 @@ public partial class WorldScene : Scene
         var npcRotation = GetNpcRotation(sobNpc.X, sobNpc.Y, sobNpc.UID, rotDirIndex);
 
         var worldPos3D = new Vector3(-worldPos2D.X, MeasuredActorHeight(worldPos2D), -worldPos2D.Y * SkinnedModelRenderer.DepthScale);
-        var rotZoom = _playerModelZoom * (sobNpc.Scale / NpcHitWidth);
+        var rotZoom = _playerModelZoom * (sobNpc.Scale / 100f);
         _characterModelManager.DrawNpc(sobNpc.Mesh, worldPos3D, npcRotation, rotZoom);
     }
 
@@ -368,7 +368,7 @@ public partial class WorldScene : Scene
         float gridDistSq = dx * dx + dy * dy;
 
         // Skip within 10 tiles: always use 3D model (crisp, lighting, shadows)
-        if (gridDistSq <= NpcHitWidth)
+        if (gridDistSq <= 100f)
             return false;
 
         // Hover zone (10-20 tiles): use 3D model if mouse is near
@@ -379,7 +379,7 @@ public partial class WorldScene : Scene
             // The hover box is 60 × zoom pixels either side of the anchor. At zoom 1 it spans 120
             // pixels wide.
             var hoverHalfW = cellSize * zoom;
-            var hoverHeight = NpcHitWidth * zoom;
+            var hoverHeight = 100f * zoom;
 
             var npcPos2D = _mapRenderer.WorldToScreen(_mapRenderer.EntityToWorld(npc.VisualX, npc.VisualY));
             var mx = (float)_cachedBillboardMouseState.X;
@@ -411,7 +411,7 @@ public partial class WorldScene : Scene
         var screenPos = _mapRenderer.WorldToScreen(_mapRenderer.EntityToWorld(npc.VisualX, npc.VisualY));
         // A Scale of zero or below falls back to a factor of 1, which avoids a zero-size or
         // mirrored sprite.
-        var scaleFactor = npc.Scale > 0 ? npc.Scale / NpcHitWidth : 1f;
+        var scaleFactor = npc.Scale > 0 ? npc.Scale / 100f : 1f;
         var scale = _mapRenderer.EffectiveZoom * scaleFactor;
         _billboardSpriteBatch.Draw(
             texture,
@@ -636,7 +636,7 @@ public partial class WorldScene : Scene
             var rotDirIndex = (int)npc.Direction;
             var npcRotation = GetNpcRotation(npc.X, npc.Y, npc.UID, rotDirIndex);
 
-            var rotZoom = _playerModelZoom * (npc.Scale / NpcHitWidth);
+            var rotZoom = _playerModelZoom * (npc.Scale / 100f);
             _characterModelManager.DrawNpc(npc.Mesh, worldPos3D, npcRotation, rotZoom);
         }
 
@@ -648,7 +648,7 @@ public partial class WorldScene : Scene
             var rotDirIndex = (int)sobNpc.Direction;
             var npcRotation = GetNpcRotation(sobNpc.X, sobNpc.Y, sobNpc.UID, rotDirIndex);
 
-            var rotZoom = _playerModelZoom * (sobNpc.Scale / NpcHitWidth);
+            var rotZoom = _playerModelZoom * (sobNpc.Scale / 100f);
             _characterModelManager.DrawNpc(sobNpc.Mesh, worldPos3D, npcRotation, rotZoom);
         }
         _characterModelManager.EndNpcShadowBatch();

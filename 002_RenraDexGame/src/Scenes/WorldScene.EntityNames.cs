@@ -87,7 +87,7 @@ public partial class WorldScene : Scene
                     // units of headroom. For example, bounds spanning Y 0..1.5 with a factor of
                     // 100 give 150 + 8 = 158.
                     modernCharHeight = (qualarexBounds.Item2.Y - qualarexBounds.Item1.Y)
-                        * (NpcHitWidth * _playerModelZoom) + 8f;
+                        * (100f * _playerModelZoom) + 8f;
                 }
             }
             Vector2 entityScreen = _characterModelManager.WorldToScreen(
@@ -207,8 +207,8 @@ public partial class WorldScene : Scene
                     Vector2 modelScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, 0f);
                     float zoom = _mapRenderer.EffectiveZoom;
                     float hitHalfW = 30f * zoom;
-                    float hitH = NpcHitWidth * zoom;
-                    // The body hitbox is 60 units wide times zoom and NpcHitWidth times zoom tall,
+                    float hitH = 100f * zoom;
+                    // The body hitbox is 60 units wide times zoom and 100 times zoom tall,
                     // with its bottom edge at the model's feet.
                     Rectangle hitRect = new Rectangle(
                         (int)(modelScreen.X - hitHalfW),
@@ -320,7 +320,7 @@ public partial class WorldScene : Scene
                     Vector2 modelScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, 0f);
                     float modelZoom = _mapRenderer.EffectiveZoom;
                     float hitHalfW = 30f * modelZoom;
-                    float hitH = NpcHitWidth * modelZoom;
+                    float hitH = 100f * modelZoom;
                     Rectangle modelRect = new Rectangle(
                         (int)(modelScreen.X - hitHalfW),
                         (int)(modelScreen.Y - hitH),
@@ -415,12 +415,12 @@ public partial class WorldScene : Scene
             float nameOpacity = GetNameOpacityForDistance(npc.VisualX, npc.VisualY);
             Vector2 worldPos = _mapRenderer.EntityToWorld(npc.VisualX, npc.VisualY);
             // Modern companion meshes use their live name height, with zoom adjusted by npc.Scale
-            // relative to NpcHitWidth. FootstepMinIntervalMs is used as the height when none is
-            // returned. Other NPCs use NpcHitWidth as the height.
+            // relative to 100. A height of 150 is used when none is
+            // returned. Other NPCs use 100 as the height.
             float modernCHeight = Companion3DPolicy.IsModernCompanionMesh(npc.Mesh)
-                ? _characterModelManager.GetLiveCompanionNameHeight(npc.Mesh, _playerModelZoom * (npc.Scale / NpcHitWidth))
-                    ?? FootstepMinIntervalMs
-                : NpcHitWidth;
+                ? _characterModelManager.GetLiveCompanionNameHeight(npc.Mesh, _playerModelZoom * (npc.Scale / 100f))
+                    ?? 150f
+                : 100f;
             Vector2 npcScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, modernCHeight);
 
             // Simulated NPCs have billboard sprites above their heads —
@@ -464,7 +464,7 @@ public partial class WorldScene : Scene
                 Vector2 modelScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, 0f);
                 float modelZoom = _mapRenderer.EffectiveZoom;
                 float hitHalfW = 30f * modelZoom;
-                float hitH = NpcHitWidth * modelZoom;
+                float hitH = 100f * modelZoom;
                 Rectangle modelRect = new Rectangle(
                     (int)(modelScreen.X - hitHalfW),
                     (int)(modelScreen.Y - hitH),
@@ -496,9 +496,9 @@ public partial class WorldScene : Scene
             string name = sobNpc.Name;
             float nameOpacity = GetNameOpacityForDistance(sobNpc.VisualX, sobNpc.VisualY);
             Vector2 worldPos = _mapRenderer.EntityToWorld(sobNpc.VisualX, sobNpc.VisualY);
-            // Sob NPCs use a fixed label height of NpcHitWidth. No model-based height applies to
+            // Sob NPCs use a fixed label height of 100. No model-based height applies to
             // them.
-            Vector2 npcScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, NpcHitWidth);
+            Vector2 npcScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, 100f);
 
             // Simulated NPCs have billboard sprites above their heads —
             // raise the name tag so it doesn't overlap the glyph.
@@ -529,7 +529,7 @@ public partial class WorldScene : Scene
                 Vector2 modelScreen = _characterModelManager.WorldToScreen(-worldPos.X, -worldPos.Y, 0f);
                 float modelZoom = _mapRenderer.EffectiveZoom;
                 float hitHalfW = 30f * modelZoom;
-                float hitH = NpcHitWidth * modelZoom;
+                float hitH = 100f * modelZoom;
                 Rectangle modelRect = new Rectangle(
                     (int)(modelScreen.X - hitHalfW),
                     (int)(modelScreen.Y - hitH),

@@ -251,7 +251,7 @@ public partial class WorldScene : Scene
         // Without input, the cursor is placed far off screen so no label becomes hovered or
         // selected.
         _floorLootFocus.Arrange(inputAvailable ? mouse.X : -10000, inputAvailable ? mouse.Y : -10000,
-            width, Math.Max(NpcHitWidth, height - 170f), _inspectFloorLoot);
+            width, Math.Max(100f, height - 170f), _inspectFloorLoot);
         // Recorded so GetFloorLootLabelAt can reject rectangles laid out on another map.
         _floorLootLabelsMap = _worldState.CurrentMapID;
 

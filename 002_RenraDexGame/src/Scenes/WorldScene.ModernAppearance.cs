@@ -509,8 +509,8 @@ public partial class WorldScene : Scene
     {
         if (_modernPlayers == null || _characterModelManager == null || _mapRenderer == null) return false;
         if (!_modernPlayers.HandlesPlayer(player)) return false;
-        // The distance is in units of NPC hit width rather than world units.
-        float distance = Vector3.Distance(position, _cachedCameraTarget) / NpcHitWidth;
+        // The distance is in units of 100 world units.
+        float distance = Vector3.Distance(position, _cachedCameraTarget) / 100f;
         uint localUid = _worldState.LocalPlayer?.UID ?? 0;
         int actorLod = ModernPlayerLodPolicy.ForActor(
             _modernLocalLod >= 0 ? _modernLocalLod : 2,

@@ -466,10 +466,10 @@ namespace RenraDex.Game.Scenes
                 gd.Clear(Color.Transparent);
                 // With a 1280x720 target the view is 300 units tall and 300*720/1280 = 168.75
                 // units in the other dimension. The camera height is 50 plus 168.75/720 of
-                // NpcHitWidth.
+                // 100.
                 float hitHeight = 300f;
                 float width = hitHeight * RenderHeight / RenderWidth;
-                float cameraY = 50f + width / RenderHeight * NpcHitWidth;
+                float cameraY = 50f + width / RenderHeight * 100f;
                 var cameraPosition = new Vector3(0f, cameraY, 200f);
                 var cameraTarget = new Vector3(0f, cameraY, 0f);
                 _characterModelManager.SetOrthographicCamera(

@@ -583,14 +583,14 @@ namespace RenraDex.Game.Scenes
                 const float orthoHeight = orthoWidth * RenderHeight / RenderWidth;
                 // Aim at half the NPC hit height, shifted by the vertical origin offset.
                 const float camZ = 200f;
-                // Converts NpcHitWidth from render target pixels into world units, using
+                // Converts 100 render target pixels into world units, using
                 // orthoHeight / RenderHeight as world units per pixel. This shifts the look-at
                 // point upward.
-                float originY = orthoHeight / RenderHeight * NpcHitWidth;
-                var target = new Vector3(0f, NpcHitWidth * 0.5f + originY, 0f);
+                float originY = orthoHeight / RenderHeight * 100f;
+                var target = new Vector3(0f, 100f * 0.5f + originY, 0f);
                 // The camera sits 140 units above the target and camZ in front of it, so the model
                 // is viewed from slightly above and stays centred in the frame.
-                var camera = new Vector3(0f, NpcHitWidth * 0.5f + originY + 140f, camZ);
+                var camera = new Vector3(0f, 100f * 0.5f + originY + 140f, camZ);
 
                 _characterModelManager.SetOrthographicCamera(
                     orthoWidth,

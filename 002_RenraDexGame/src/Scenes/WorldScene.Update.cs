@@ -710,9 +710,9 @@ namespace RenraDex.Game.Scenes
                 {
                     int dir = (int)npc.Direction;
                     Vector2 worldPos = _mapRenderer.WorldToScreen(_mapRenderer.EntityToWorld(npc.VisualX, npc.VisualY));
-                    // Depth is the entity's scale relative to the hit width, with 1 used when the
+                    // Depth is the entity's scale relative to 100, with 1 used when the
                     // scale is zero or negative.
-                    float entityDepth = npc.Scale > 0 ? npc.Scale / NpcHitWidth : 1f;
+                    float entityDepth = npc.Scale > 0 ? npc.Scale / 100f : 1f;
                     _simulatedNpcSystem.UpdateNpc(npc.Mesh, dir, npc.UID, worldPos, _mapRenderer.EffectiveZoom, entityDepth);
                 }
                 foreach (var sob in _worldState.SobNpcs)
@@ -722,7 +722,7 @@ namespace RenraDex.Game.Scenes
                     {
                         int dir = (int)sob.Direction;
                         Vector2 worldPos = _mapRenderer.WorldToScreen(_mapRenderer.EntityToWorld(sob.VisualX, sob.VisualY));
-                        float entityDepth = sob.Scale > 0 ? sob.Scale / NpcHitWidth : 1f;
+                        float entityDepth = sob.Scale > 0 ? sob.Scale / 100f : 1f;
                         _simulatedNpcSystem.UpdateNpc(sob.Mesh, dir, sob.UID, worldPos, _mapRenderer.EffectiveZoom, entityDepth);
                     }
                 }

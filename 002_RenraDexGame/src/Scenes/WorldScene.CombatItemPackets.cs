@@ -188,7 +188,7 @@ public partial class WorldScene : Scene
                             RenraDex.Core.LogFile.Write($"[Arrow] Hit at ({impactTarget.VisualX:F1},{impactTarget.VisualY:F1}) from attacker ({capturedAttackerVX:F1},{capturedAttackerVY:F1})");
                         }
                         impactTarget.IsBeingHit = true;
-                        impactTarget.HitTimer = CycloneAttackCooldownTime;
+                        impactTarget.HitTimer = 0.3f;
                         impactTarget.NotifyCompanionHurt(
                             capturedDamage,
                             isHit: true,
@@ -254,7 +254,7 @@ public partial class WorldScene : Scene
             if (!isBowAttack && targetEntity != null && damage > 0)
             {
                 targetEntity.IsBeingHit = true;
-                targetEntity.HitTimer = CycloneAttackCooldownTime; // Brief flinch animation
+                targetEntity.HitTimer = 0.3f; // Brief flinch animation
                 targetEntity.NotifyCompanionHurt(damage, true, false, attack.AtkType);
                 
                 // Weapon slash effect when the attacker holds a weapon

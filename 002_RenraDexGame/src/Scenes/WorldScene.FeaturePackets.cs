@@ -521,8 +521,7 @@ public partial class WorldScene : Scene
                     if (recipient != null)
                     {
                         recipient.IsBeingHit = true;
-                        // Being hit stops after the cyclone cooldown time.
-                        recipient.HitTimer = CycloneAttackCooldownTime;
+                        recipient.HitTimer = 0.3f;
                         if (rhythmRecipientUids.Add(target.UID))
                         {
                             recipient.NotifyCompanionHurt(

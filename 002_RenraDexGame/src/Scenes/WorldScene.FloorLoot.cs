@@ -539,7 +539,7 @@ public partial class WorldScene : Scene
                 spriteBatch.Draw(_shadowTexture, new Rectangle(shadowX, shadowY, indicatorWidth, indicatorHeight), Color.White * (0.5f * source.Opacity));
             else
                 DrawLootRectangle(spriteBatch, pixel, new Vector2(shadowX, shadowY), 2f, 2f, 22f, 6f,
-                    Color.Black * (CycloneAttackCooldownTime * source.Opacity), floorItemZoom);
+                    Color.Black * (0.3f * source.Opacity), floorItemZoom);
         }
 
         for (int i = 0; i < _floorItemRenderCache.Count; i++)
@@ -662,7 +662,7 @@ public partial class WorldScene : Scene
                 float fadeOut = Math.Min((1f - t) * 3f, 1f);
                 float segAlpha = fadeIn * fadeOut;
 
-                float pullAlpha = 0.7f + CycloneAttackCooldownTime *
+                float pullAlpha = 0.7f + 0.3f *
                     (float)Math.Sin(floorLootSeconds * 8f + phaseOff);
                 segAlpha *= pullAlpha * fid.Opacity;
                 if (segAlpha < 0.1f) continue;
@@ -672,7 +672,7 @@ public partial class WorldScene : Scene
                 // or more.
                 int starSize = 2 + (int)(starPulse * 2f);
 
-                Color gold = Color.Lerp(Color.White, Color.LightYellow, CycloneAttackCooldownTime) * segAlpha;
+                Color gold = Color.Lerp(Color.White, Color.LightYellow, 0.3f) * segAlpha;
                 Vector2 gluePos = new Vector2(pooX, py);
                 DrawLootRectangle(spriteBatch, pixel, gluePos, -1f, -1f, 2f, 2f, gold, floorItemZoom);
                 if (starSize >= 3)

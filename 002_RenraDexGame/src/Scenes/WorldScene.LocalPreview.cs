@@ -178,7 +178,7 @@ namespace RenraDex.Game.Scenes
                 // The zoom changes exponentially, by a factor of e per second while held. The
                 // upper bound is 3.0.
                 float zoom = Math.Clamp(_mapRenderer.TargetZoom * MathF.Exp(zoomDirection * (float)gameTime.ElapsedGameTime.TotalSeconds),
-                    CycloneAttackCooldownTime, 3.0f);
+                    0.3f, 3.0f);
                 _mapRenderer.Zoom = zoom;
                 _camera.SetZoom(zoom);
             }

@@ -282,7 +282,7 @@ public partial class WorldScene
             target.IsDead || target.CombatLifeRevision != recipientLife)
             return;
         target.IsBeingHit = true;
-        target.HitTimer = CycloneAttackCooldownTime;
+        target.HitTimer = 0.3f;
         target.NotifyCompanionHurt(attackType: MsgAttack.AttackType.Archer);
         if (target.IsMonster)
         {

@@ -327,7 +327,7 @@ private IEnumerable<Player> EnumeratePlayersWithLocal()
             var lp = _worldState.LocalPlayer;
             if (lp != null && lp.HasStatus(StatusFlags.Cyclone))
                 return CycloneAttackCooldownTime;
-            return 1.0f;
+            return AttackCooldownTime;
         }
         /// <summary>
         /// Example: a right weapon ID of 500123 gives 500123 / 1000 = 500, which yields range 8.

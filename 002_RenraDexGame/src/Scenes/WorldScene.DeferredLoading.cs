@@ -316,7 +316,7 @@ namespace RenraDex.Game.Scenes
                     Audio.BGMSystem.Instance.StopLoginMusic();
 
                     // Create single shadow texture (per-entity oval shadows)
-                    _shadowTexture = CreateShadowTexture(Game.GraphicsDevice, 45, ShadowHeight);
+                    _shadowTexture = CreateShadowTexture(Game.GraphicsDevice, ShadowWidth, ShadowHeight);
 
                     // Initialize ComposedCoverSystem (dynamic multi-layer map effects)
                     _composedCoverSystem = new ComposedCoverSystem(Game.GraphicsDevice, RenraDex.Game.Content.GameContentManager.ContentRoot);

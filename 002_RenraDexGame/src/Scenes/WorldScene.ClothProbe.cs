@@ -312,7 +312,7 @@ namespace RenraDex.Game.Scenes
                 else if (overallElapsed < 1.8f) { delta = new Vector2(-0.72f, -(overallElapsed - 0.9f) * 0.8f); direction = ConquerAngle.South; }
                 else { delta = new Vector2(-0.72f, -0.72f); direction = ConquerAngle.SouthEast; }
             }
-            else if (phase.Motion == "TeleportAndReturn" && measured >= JumpMinDuration && measured < 1.8f)
+            else if (phase.Motion == "TeleportAndReturn" && measured >= 0.6f && measured < 1.8f)
             {
                 delta = new Vector2(6, 0);
             }

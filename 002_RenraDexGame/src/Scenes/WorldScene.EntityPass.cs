@@ -167,9 +167,7 @@ namespace RenraDex.Game.Scenes
                     Vector2 screenPos = _mapRenderer.WorldToScreen(entityCenter);
 
                     int halfW = 32;
-                    // The half-height of the diamond comes from MeshViewerVisibleItems rather than
-                    // a tile constant.
-                    int halfH = MeshViewerVisibleItems;
+                    int halfH = 16;
 
                     Vector2 topLocal = new Vector2(entityCenter.X, entityCenter.Y - halfH);
                     Vector2 rightLocal = new Vector2(entityCenter.X + halfW, entityCenter.Y);
@@ -220,7 +218,7 @@ namespace RenraDex.Game.Scenes
                     Vector2 screenPos = _characterModelManager.WorldToScreen(-entityCenter.X, -entityCenter.Y, 0);
 
                     int halfW = 32;
-                    int halfH = MeshViewerVisibleItems;
+                    int halfH = 16;
 
                     Vector2 topWorld = _mapRenderer.EntityToWorld(x, y);
                     Vector2 rightWorld = new Vector2(topWorld.X + halfW, topWorld.Y);

@@ -283,7 +283,7 @@ public partial class WorldScene : Scene
             if (_floorLootFocus.HiddenLabelCount > 0)
                 hint = $"{_floorLootFocus.HiddenLabelCount} more drops | Point to an item to inspect it";
             Vector2 hintSize = font.MeasureString(hint);
-            Vector2 hintPos = new(Math.Max(8f, (width * scale - hintSize.X) / 2f), (height - FootstepMinIntervalMs) * scale);
+            Vector2 hintPos = new(Math.Max(8f, (width * scale - hintSize.X) / 2f), (height - 150f) * scale);
             font.DrawText(batch, hint, hintPos + Vector2.One, Color.Black);
             font.DrawText(batch, hint, hintPos, palette.InkDark);
         }
@@ -649,7 +649,7 @@ public partial class WorldScene : Scene
                 if (age < 0f || age > cycleAge) continue;
 
                 float t = age / cycleAge;
-                float xOff = ((seed >> MeshViewerVisibleItems) & 0xFFu) / 255f * 32f - 16f;
+                float xOff = ((seed >> 16) & 0xFFu) / 255f * 32f - 16f;
                 float speedScale = ((seed >> 8) & 0xFFu) / 255f * 0.4f + 0.8f;
                 float phaseOff = ((seed >> 24) & 0xFFu) / 255f * 6.28f;
 

@@ -189,7 +189,7 @@ public partial class WorldScene : Scene
         // Minimum time into the stage before capturing, so the animation has reached a
         // representative pose. Short actions are taken at 0.2 s, a jump at 0.4 s, and the default
         // is 2 s.
-        float minimum = _correctionProbe && state == "AttackConflict" ? JumpMinDuration
+        float minimum = _correctionProbe && state == "AttackConflict" ? 0.6f
             : _correctionProbe && state == "Turn" ? 1f : (_finalCompanionsProbe && state is "Attack" or "Hurt") ? 0.2f
             : _finalCompanionsProbe && state == "Jump" ? 0.4f : 2f;
         // A stage at or below the last captured stage is skipped, so each stage is saved once.

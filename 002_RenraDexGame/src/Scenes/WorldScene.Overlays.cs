@@ -465,7 +465,7 @@ namespace RenraDex.Game.Scenes
         private void DrawIsometricTile(SpriteBatch spriteBatch, Texture2D pixel, Vector2 screenPos, Color color)
         {
             int w = 32;
-            int h = MeshViewerVisibleItems;
+            int h = 16;
             spriteBatch.Draw(
                 pixel,
                 new Rectangle((int)(screenPos.X - w / 2), (int)(screenPos.Y - h / 2), w, h),

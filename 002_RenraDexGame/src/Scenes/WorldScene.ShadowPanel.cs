@@ -340,7 +340,7 @@ public partial class WorldScene : Scene
         UI.ProceduralUI.DrawCartouche(
             spriteBatch,
             Game.Pixel,
-            new Rectangle(_shadowPanelX + 4, _shadowPanelY + 1, 160, ShadowHeight),
+            new Rectangle(_shadowPanelX + 4, _shadowPanelY + 1, 160, 22),
             panelTheme,
             "Shadows (F7)",
             titleFont,

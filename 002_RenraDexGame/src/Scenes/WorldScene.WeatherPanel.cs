@@ -428,7 +428,7 @@ public partial class WorldScene : Scene
         var normalFont = Game.FontSystem.GetFont(12f);
         var palette = Theme?.Palette ?? new ThemePalette();
         ProceduralUI.DrawPanel(spriteBatch, Game.Pixel, new Rectangle(_weatherPanelX, _weatherPanelY, panelWidth, panelHeight), palette, Theme?.PanelEffect, null);
-        ProceduralUI.DrawCartouche(spriteBatch, Game.Pixel, new Rectangle(_weatherPanelX + 4, _weatherPanelY + 1, 112, ShadowHeight), palette, "Weather (F8)", normalFont, null, UiIcon.Settings);
+        ProceduralUI.DrawCartouche(spriteBatch, Game.Pixel, new Rectangle(_weatherPanelX + 4, _weatherPanelY + 1, 112, 22), palette, "Weather (F8)", normalFont, null, UiIcon.Settings);
 
         int activeCount = _weatherSystem?.ActiveWeathers.Count ?? 0;
         string statusText = activeCount > 0 ? $"Active: {activeCount}" : "None";

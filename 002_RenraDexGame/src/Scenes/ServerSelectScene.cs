@@ -337,13 +337,13 @@ public class ServerSelectScene : Scene
             int colPing = listX + (int)(listW * 0.85f);
             int headerY = ListTopMargin + 22;
             headerFont.DrawText(spriteBatch, "SERVER", new System.Numerics.Vector2(colName, headerY),
-                new Color(180, ListTopMargin, ListSidePadding));
+                new Color(180, 160, 120));
             headerFont.DrawText(spriteBatch, "REGION", new System.Numerics.Vector2(colRegion, headerY),
-                new Color(180, ListTopMargin, ListSidePadding));
+                new Color(180, 160, 120));
             headerFont.DrawText(spriteBatch, "PLAYERS", new System.Numerics.Vector2(colStatus, headerY),
-                new Color(180, ListTopMargin, ListSidePadding));
+                new Color(180, 160, 120));
             headerFont.DrawText(spriteBatch, "PING", new System.Numerics.Vector2(colPing, headerY),
-                new Color(180, ListTopMargin, ListSidePadding));
+                new Color(180, 160, 120));
 
             spriteBatch.Draw(pixel, new Rectangle(listX, ListTopMargin + HeaderHeight - 1, listW, 1), new Color(80, 70, 50));
 

@@ -90,8 +90,7 @@ public static class ModernEquipmentPlanner
     private static InvalidDataException Invalid(string message) => new(message);
     private static void Identifier(string value)
     {
-        // The length limit reuses MaxPieces, so identifiers are capped at 128 characters.
-        if (string.IsNullOrEmpty(value) || value.Length > MaxPieces || value.Any(c => char.IsAsciiLetterOrDigit(c) is false && c is not ('_' or '-' or '.' or '/')))
+        if (string.IsNullOrEmpty(value) || value.Length > 128 || value.Any(c => char.IsAsciiLetterOrDigit(c) is false && c is not ('_' or '-' or '.' or '/')))
             throw Invalid("Invalid equipment asset or slot identifier.");
     }
 }

@@ -236,7 +236,7 @@ public partial class WorldScene : Scene
         // Check for drag start on title bar
         if (mouseState.LeftButton == ButtonState.Pressed && previousMouseState.LeftButton == ButtonState.Released)
         {
-            int titleHeight = 24;
+            int titleHeight = ShadowPanelTitleHeight;
             if (mx >= _shadowPanelX && mx <= _shadowPanelX + ShadowPanelWidth &&
                 my >= _shadowPanelY && my <= _shadowPanelY + titleHeight)
             {
@@ -248,8 +248,8 @@ public partial class WorldScene : Scene
         }
         
         // Handle slider/toggle interactions (only on click)
-        int innerX = _shadowPanelX + 8;
-        int innerY = _shadowPanelY + 24 + 8;
+        int innerX = _shadowPanelX + ShadowPanelPadding;
+        int innerY = _shadowPanelY + ShadowPanelTitleHeight + ShadowPanelPadding;
         int sliderWidth = ShadowPanelWidth - 16;
         int rowHeight = 8;
         
@@ -351,8 +351,8 @@ public partial class WorldScene : Scene
         labelFont.DrawText(spriteBatch, statusStr, new Vector2(_shadowPanelX + ShadowPanelWidth - 30, _shadowPanelY + 6), statusColor);
         
         // Layout positions
-        int innerX = _shadowPanelX + 8;
-        int innerY = _shadowPanelY + 24 + 8;
+        int innerX = _shadowPanelX + ShadowPanelPadding;
+        int innerY = _shadowPanelY + ShadowPanelTitleHeight + ShadowPanelPadding;
         int sliderWidth = ShadowPanelWidth - 16;
         int rowHeight = 8;
         

@@ -58,7 +58,7 @@ public partial class WorldScene : Scene
         _uiLayout.Track(
             _weatherSurface ??= new UiSurfaceBinding(
                 () => _showWeatherPanel,
-                () => new Rectangle(_weatherPanelX, _weatherPanelY, 180, 544),
+                () => new Rectangle(_weatherPanelX, _weatherPanelY, WeatherPanelWidth, 544),
                 delta => { _weatherPanelX += delta.X; _weatherPanelY += delta.Y; }),
             required: false);
         _uiLayout.Track(
@@ -238,7 +238,7 @@ public partial class WorldScene : Scene
         // This height has to match the one DrawWeatherPanel computes, or hovering and drawing will
         // cover different areas.
         int panelHeight = 40 + (12 * 32) + 80 + 10 + 30; // header + buttons + sliders
-        return mouseX >= _weatherPanelX && mouseX <= _weatherPanelX + 180 &&
+        return mouseX >= _weatherPanelX && mouseX <= _weatherPanelX + WeatherPanelWidth &&
                mouseY >= _weatherPanelY && mouseY <= _weatherPanelY + panelHeight;
     }
 
@@ -249,7 +249,7 @@ public partial class WorldScene : Scene
 
         int mouseX = mouseState.X;
         int mouseY = mouseState.Y;
-        int panelWidth = 180;
+        int panelWidth = WeatherPanelWidth;
         int buttonHeight = 32;
         int itemHeight = 28;
 
@@ -276,7 +276,7 @@ public partial class WorldScene : Scene
         if (mouseState.LeftButton == ButtonState.Pressed &&
             previousMouseState.LeftButton == ButtonState.Released &&
             mouseX >= _weatherPanelX && mouseX <= _weatherPanelX + panelWidth &&
-            mouseY >= _weatherPanelY && mouseY <= _weatherPanelY + 24)
+            mouseY >= _weatherPanelY && mouseY <= _weatherPanelY + WeatherPanelTitleHeight)
         {
             _weatherPanelDragging = true;
             _weatherPanelDragOffsetX = mouseX - _weatherPanelX;
@@ -284,9 +284,9 @@ public partial class WorldScene : Scene
             return;
         }
 
-        int panelPadding = 8;
+        int panelPadding = WeatherPanelPadding;
         int contentX = _weatherPanelX + panelPadding;
-        int contentStartY = _weatherPanelY + 24 + panelPadding;
+        int contentStartY = _weatherPanelY + WeatherPanelTitleHeight + panelPadding;
 
         int buttonWidth = panelWidth - (panelPadding * 2);
 
@@ -415,7 +415,7 @@ public partial class WorldScene : Scene
         if (!_showWeatherPanel)
             return;
 
-        int panelWidth = 180;
+        int panelWidth = WeatherPanelWidth;
         int buttonHeight = 32;
         int itemHeight = 28;
 
@@ -435,9 +435,9 @@ public partial class WorldScene : Scene
         smallFont.DrawText(spriteBatch, statusText, new Vector2(_weatherPanelX + panelWidth - 60, _weatherPanelY + 6), Color.Yellow);
 
         // Weather buttons
-        int panelPadding = 8;
+        int panelPadding = WeatherPanelPadding;
         int contentX = _weatherPanelX + panelPadding;
-        int contentStartY = _weatherPanelY + 24 + panelPadding;
+        int contentStartY = _weatherPanelY + WeatherPanelTitleHeight + panelPadding;
         int buttonWidth = panelWidth - (panelPadding * 2);
 
         WeatherType[] weatherTypes = new[]

@@ -37,7 +37,7 @@ public partial class WorldScene : Scene
         _waterCollectionProgress += deltaTime;
 
         // Complete water collection after 3 seconds
-        if (_waterCollectionProgress >= 3f)
+        if (_waterCollectionProgress >= WaterCollectionDuration)
         {
             CompleteWaterCollection();
         }
@@ -290,10 +290,10 @@ public partial class WorldScene : Scene
         {
             float px = _worldState.LocalPlayer.VisualX;
             float py = _worldState.LocalPlayer.VisualY;
-            const float MaxDistSq = 15f * 15f; // generous proximity gate
+            const float MaxDistSq = MaterialBankerProximityTiles * MaterialBankerProximityTiles; // generous proximity gate
             foreach (var sob in _worldState.SobNpcs)
             {
-                if (sob.Mesh != 4266)
+                if (sob.Mesh != MaterialBankerMesh)
                     continue;
                 float dx = sob.X - px;
                 float dy = sob.Y - py;
@@ -476,7 +476,7 @@ public partial class WorldScene : Scene
         }
 
         // Complete after 5 seconds
-        if (_woodcuttingProgress >= 5.0f)
+        if (_woodcuttingProgress >= WoodcuttingDuration)
         {
             CompleteWoodcutting();
         }
@@ -639,7 +639,7 @@ public partial class WorldScene : Scene
     private void DrawWoodcuttingProgressBar(SpriteBatch spriteBatch, Texture2D pixel, SpriteFontBase font)
     {
         // Woodcutting takes 5 seconds total.
-        float progress = Math.Clamp(_woodcuttingProgress / 5f, 0f, 1f);
+        float progress = Math.Clamp(_woodcuttingProgress / WoodcuttingDuration, 0f, 1f);
         DrawCircularProgressBelowPlayer(spriteBatch, pixel, font, progress, new Color(80, 200, 80), "Woodcutting");
     }
 
@@ -649,7 +649,7 @@ public partial class WorldScene : Scene
     /// </summary>
     private void DrawWaterCollectionProgressBar(SpriteBatch spriteBatch, Texture2D pixel, SpriteFontBase font)
     {
-        float progress = Math.Clamp(_waterCollectionProgress / 3f, 0f, 1f);
+        float progress = Math.Clamp(_waterCollectionProgress / WaterCollectionDuration, 0f, 1f);
         DrawCircularProgressBelowPlayer(spriteBatch, pixel, font, progress, new Color(60, 140, 220), "Collecting Water");
     }
 

@@ -124,7 +124,7 @@ public partial class WorldScene
         local.JumpProgress = 0f;
         local.IsJumping = true;
         local.JumpHeightOffset = 0f;
-        local.JumpDuration = 0.5f;   // slide window
+        local.JumpDuration = FatalStrikeDashDuration;   // slide window
         local.JumpPeakHeight = 0f;
         local.IsMoving = false;
         local.MoveProgress = 0f;

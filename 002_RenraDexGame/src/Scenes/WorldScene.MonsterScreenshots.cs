@@ -399,7 +399,7 @@ namespace RenraDex.Game.Scenes
                 // capture resets the count through AdvanceToNextMonsterMesh.
                 _monsterScreenshotWaitFrames++;
                 // Safety timeout: 300 frames ≈ 5 seconds at 60fps
-                if (_monsterScreenshotWaitFrames > 300)
+                if (_monsterScreenshotWaitFrames > MonsterScreenshotTimeout)
                 {
                     // After more than 300 frames the mesh is skipped and never retried in this
                     // run.

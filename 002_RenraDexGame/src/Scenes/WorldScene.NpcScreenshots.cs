@@ -456,7 +456,7 @@ namespace RenraDex.Game.Scenes
                 _npcScreenshotWaitFrames++;
                 // Roughly five seconds at 60 frames per second. The counter is reset by every
                 // advance or skip, so the limit applies per direction.
-                if (_npcScreenshotWaitFrames > 300)
+                if (_npcScreenshotWaitFrames > NpcScreenshotTimeout)
                 {
                     LogFile.Write($"{skipLogTag} Timeout waiting for mesh {meshId}, skipping");
                     if (_companionCaptureMode)

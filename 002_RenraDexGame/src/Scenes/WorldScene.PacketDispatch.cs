@@ -759,13 +759,13 @@ public partial class WorldScene : Scene
                 _centerBroadcastText = msg.Message;
                 // Broadcast and top messages each stay up for 6 seconds. A new one replaces the
                 // text and restarts the timer.
-                _centerBroadcastTimer = 6.0f;
+                _centerBroadcastTimer = CenterBroadcastDuration;
             }
             // Center top message: Mode 2011 with non-empty text.
             else if ((int)msg.Mode == (int)ChatMode.CenterTopMessage && !string.IsNullOrWhiteSpace(msg.Message))
             {
                 _centerTopText = msg.Message;
-                _centerTopTimer = 6.0f;
+                _centerTopTimer = CenterTopDuration;
             }
 
             // Create Chat Bubble if target UID is set

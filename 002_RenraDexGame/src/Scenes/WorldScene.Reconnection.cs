@@ -56,7 +56,7 @@ namespace RenraDex.Game.Scenes
                 // counts down before any task is created.
                 _reconnecting = true;
                 _reconnectAttempt = 0;
-                _reconnectTimer = 2f;
+                _reconnectTimer = ReconnectDelay;
                 _reconnectStatusMessage = "Connection lost. Reconnecting...";
                 LogFile.Write("[Reconnect] Disconnect detected, starting reconnection");
             }
@@ -112,7 +112,7 @@ namespace RenraDex.Game.Scenes
 
                 // Attempts 1 to 3 retry the server the session was on. Attempt 4 and later go
                 // through the alternate server list.
-                if (_reconnectAttempt <= 3)
+                if (_reconnectAttempt <= SameServerAttempts)
                 {
                     _reconnectStatusMessage = $"Reconnecting... (attempt {_reconnectAttempt}/6)";
                     LogFile.Write($"[Reconnect] Attempt {_reconnectAttempt} — same server");
@@ -167,7 +167,7 @@ namespace RenraDex.Game.Scenes
                     ReconnectionState.Clear();
                     return;
                 }
-                else if (_reconnectAttempt >= 6)
+                else if (_reconnectAttempt >= MaxReconnectAttempts)
                 {
                     LogFile.Error($"[Reconnect] All attempts exhausted");
                     _reconnecting = false;
@@ -180,7 +180,7 @@ namespace RenraDex.Game.Scenes
                 {
                     // Any other failure, including a null result, schedules the next attempt 2
                     // seconds later.
-                    _reconnectTimer = 2f;
+                    _reconnectTimer = ReconnectDelay;
                     LogFile.Write($"[Reconnect] Attempt {_reconnectAttempt} failed ({result?.ErrorMessage}), retrying in 2s");
                 }
             }

@@ -219,7 +219,7 @@ namespace RenraDex.Game.Scenes
                     {
                         // Three extra frames let the camera and viewport settle before the curtain
                         // animation reads them.
-                        _curtainSettlingFrames = 3; // Wait 3 frames for settling
+                        _curtainSettlingFrames = CurtainSettlingFrameCount; // Wait 3 frames for settling
                         LogFile.Write("[WorldScene] Waiting for settling frames before curtain animation");
                     }
                 }
@@ -234,9 +234,9 @@ namespace RenraDex.Game.Scenes
                     // The opening decision uses the same admission check as the post-teleport
                     // gate. The load-request flag becomes true after 0.5 s, and the 15 s timeout
                     // opens the curtain even if loading never reports complete.
-                    bool hasLoadRequest = _npcPreloadRequested || _npcPreloadTimeout >= 0.5f;
+                    bool hasLoadRequest = _npcPreloadRequested || _npcPreloadTimeout >= MeshListWaitSeconds;
                     bool fullyLoaded = IsWorldFullyLoaded;
-                    bool timedOut = _npcPreloadTimeout >= 15f;
+                    bool timedOut = _npcPreloadTimeout >= NpcPreloadTimeoutSeconds;
                     if (ModernWorldAdmission.CanOpen(
                             _modernAdmission.Ready,
                             hasLoadRequest,
@@ -343,7 +343,7 @@ namespace RenraDex.Game.Scenes
                 // Dividing by 2 makes a full open take at least 2 s. For example, 60 fps gives
                 // 0.0167/2 per frame, about 120 frames.
                 float curtainDeltaTime = Math.Min(deltaTime, 0.033f);
-                _curtainProgress += (curtainDeltaTime / 2f);
+                _curtainProgress += (curtainDeltaTime / CurtainAnimationDuration);
                 if (_curtainProgress >= 1f)
                 {
                     _curtainProgress = 1f;
@@ -946,9 +946,9 @@ namespace RenraDex.Game.Scenes
 
                 // A load request counts as made once NPC preload was requested or 0.5 s have
                 // passed. The 15 s timeout opens the gate even if loading never completes.
-                bool hasLoadRequest = _npcPreloadRequested || _npcPreloadTimeout >= 0.5f;
+                bool hasLoadRequest = _npcPreloadRequested || _npcPreloadTimeout >= MeshListWaitSeconds;
                 bool fullyLoaded = IsWorldFullyLoaded;
-                bool timedOut = _npcPreloadTimeout >= 15;
+                bool timedOut = _npcPreloadTimeout >= NpcPreloadTimeoutSeconds;
                 if (ModernWorldAdmission.CanOpen(
                         _modernAdmission.Ready,
                         hasLoadRequest,

@@ -40,7 +40,7 @@ public partial class WorldScene : Scene
             localUid = localUidValue.GetValueOrDefault();
             RenraDex.Core.Models.Entities.WorldState worldState = scene._worldState;
             RenraDex.Core.Models.Entities.Player found;
-            if ((object)worldState == null)
+            if (worldState == null)
             {
                 found = null;
             }
@@ -54,7 +54,7 @@ public partial class WorldScene : Scene
             existing = found;
             // Another player's companion only gets a rejection line. A companion with master 0
             // passes through to the AI dialog here.
-            if ((object)existing != null && existing.IsCompanion && existing.CivilianMasterUID != 0 && existing.CivilianMasterUID != localUid)
+            if (existing != null && existing.IsCompanion && existing.CivilianMasterUID != 0 && existing.CivilianMasterUID != localUid)
             {
                 scene._dialogSystem.AddText(WorldScene.GetCompanionRejectionLine(mesh));
                 scene._dialogSystem.SetAvatar((ushort)mesh);
@@ -92,7 +92,7 @@ public partial class WorldScene : Scene
             scene._currentNpcMesh = (ushort)mesh;
             RenraDex.Core.Models.Entities.WorldState currentWorldState = scene._worldState;
             RenraDex.Core.Models.Entities.Player foundCompanion;
-            if ((object)currentWorldState == null)
+            if (currentWorldState == null)
             {
                 foundCompanion = null;
             }
@@ -110,7 +110,7 @@ public partial class WorldScene : Scene
             // world, the AI reply still shows, but it has no effect on the companion.
             scene._dialogSystem.OpenCompanionAIDialog(mesh, name, playerName, scene.BuildGameContext, delegate(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
             {
-                if ((object)companion != null)
+                if (companion != null)
                 {
                     scene.ApplyCompanionActions(companion, actions);
                 }
@@ -139,7 +139,7 @@ public partial class WorldScene : Scene
         /// </summary>
         internal void ApplyActions(System.Collections.Generic.IReadOnlyList<CompanionAction> actions)
         {
-            if ((object)companion != null)
+            if (companion != null)
             {
                 handler.scene.ApplyCompanionActions(companion, actions);
             }
@@ -384,7 +384,7 @@ public partial class WorldScene : Scene
             // The model is updated first and the player Body second. A null model manager still
             // lets the Body change go through.
             ManagedCharacter managedCharacter = scene._characterModelManager?.GetOrCreateCharacter(scene._worldState.LocalPlayer);
-            if ((object)managedCharacter != null)
+            if (managedCharacter != null)
             {
                 managedCharacter.SetDebugBodyType(bodyType);
             }
@@ -408,7 +408,7 @@ public partial class WorldScene : Scene
             // player.
             scene._worldState.LocalPlayer.Hair = hairId;
             ManagedCharacter managedCharacter = scene._characterModelManager?.GetOrCreateCharacter(scene._worldState.LocalPlayer);
-            if ((object)managedCharacter == null)
+            if (managedCharacter == null)
             {
                 return;
             }
@@ -420,7 +420,7 @@ public partial class WorldScene : Scene
         {
             scene._weaponBoneIndex = boneIdx;
             ManagedCharacter managedCharacter = scene._characterModelManager?.GetOrCreateCharacter(scene._worldState.LocalPlayer);
-            if ((object)managedCharacter != null)
+            if (managedCharacter != null)
             {
                 managedCharacter.SetRightHandBoneIndex(boneIdx);
             }
@@ -451,7 +451,7 @@ public partial class WorldScene : Scene
             ManagedCharacter.DrawSkeletonInSamePass = on;
             // 0 means no skeleton is drawn for any uid. It is used when the overlay is off or
             // there is no local player.
-            ManagedCharacter.DrawSkeletonForUID = ((!on || (object)scene._worldState.LocalPlayer == null) ? 0u : scene._worldState.LocalPlayer.UID);
+            ManagedCharacter.DrawSkeletonForUID = ((!on || scene._worldState.LocalPlayer == null) ? 0u : scene._worldState.LocalPlayer.UID);
         }
 
         internal bool IsOverModernAnimBrowser(int mx, int my)
@@ -488,7 +488,7 @@ public partial class WorldScene : Scene
                 // Any load failure is logged and becomes null. A successful load is premultiplied
                 // so it blends correctly.
                 Texture2D texture2D = textureLoader.LoadTexture(path, false);
-                if ((object)texture2D != null)
+                if (texture2D != null)
                 {
                     texture2D = textureLoader.EnsurePremultiplied(texture2D, true);
                 }

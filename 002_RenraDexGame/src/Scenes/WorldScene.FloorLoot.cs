@@ -244,14 +244,14 @@ public partial class WorldScene : Scene
             // screen.
             _floorLootFocus.Add(
                 item.UID, source.ScreenPos.X / scale, source.ScreenPos.Y / scale,
-                Math.Min(size.X / scale + JumpMaxHeight, 260f), size.Y / scale + 8f,
+                Math.Min(size.X / scale + 12f, 260f), size.Y / scale + 8f,
                 source.Important, source.IconSize / scale / 2f);
         }
 
         // Without input, the cursor is placed far off screen so no label becomes hovered or
         // selected.
         _floorLootFocus.Arrange(inputAvailable ? mouse.X : -10000, inputAvailable ? mouse.Y : -10000,
-            width, Math.Max(NpcHitWidth, height - 170f), _inspectFloorLoot);
+            width, Math.Max(100f, height - 170f), _inspectFloorLoot);
         // Recorded so GetFloorLootLabelAt can reject rectangles laid out on another map.
         _floorLootLabelsMap = _worldState.CurrentMapID;
 
@@ -283,7 +283,7 @@ public partial class WorldScene : Scene
             if (_floorLootFocus.HiddenLabelCount > 0)
                 hint = $"{_floorLootFocus.HiddenLabelCount} more drops | Point to an item to inspect it";
             Vector2 hintSize = font.MeasureString(hint);
-            Vector2 hintPos = new(Math.Max(8f, (width * scale - hintSize.X) / 2f), (height - FootstepMinIntervalMs) * scale);
+            Vector2 hintPos = new(Math.Max(8f, (width * scale - hintSize.X) / 2f), (height - 150f) * scale);
             font.DrawText(batch, hint, hintPos + Vector2.One, Color.Black);
             font.DrawText(batch, hint, hintPos, palette.InkDark);
         }
@@ -389,7 +389,7 @@ public partial class WorldScene : Scene
                     player is null || _floorLootSoundsInWindow >= 4 ||
                     (now - _lastFloorLootSound) / (double)Stopwatch.Frequency < 0.09 ||
                     Math.Max(Math.Abs(player.VisualX - item.VisualX),
-                             Math.Abs(player.VisualY - item.VisualY)) > JumpMaxHeight)
+                             Math.Abs(player.VisualY - item.VisualY)) > 12f)
                     continue;
 
                 _lastFloorLootSound = now;
@@ -539,7 +539,7 @@ public partial class WorldScene : Scene
                 spriteBatch.Draw(_shadowTexture, new Rectangle(shadowX, shadowY, indicatorWidth, indicatorHeight), Color.White * (0.5f * source.Opacity));
             else
                 DrawLootRectangle(spriteBatch, pixel, new Vector2(shadowX, shadowY), 2f, 2f, 22f, 6f,
-                    Color.Black * (CycloneAttackCooldownTime * source.Opacity), floorItemZoom);
+                    Color.Black * (0.3f * source.Opacity), floorItemZoom);
         }
 
         for (int i = 0; i < _floorItemRenderCache.Count; i++)
@@ -559,7 +559,7 @@ public partial class WorldScene : Scene
             else
             {
                 Vector2 markerOrigin = source.ScreenPos;
-                DrawLootRectangle(spriteBatch, pixel, markerOrigin, -6f, -6f, JumpMaxHeight, JumpMaxHeight,
+                DrawLootRectangle(spriteBatch, pixel, markerOrigin, -6f, -6f, 12f, 12f,
                     new Color(62, 46, 25) * source.Opacity, floorItemZoom);
                 DrawLootRectangle(spriteBatch, pixel, markerOrigin, -4f, -4f, 8f, 8f,
                     GetFloorItemColor(source.Item) * source.Opacity, floorItemZoom);
@@ -597,7 +597,7 @@ public partial class WorldScene : Scene
                     float angle = ringBead * MathF.Tau / 8f;
                     Vector2 ringPos = fid.GroundPos + new Vector2(
                         MathF.Cos(angle) * (5f + 23f * burst),
-                        MathF.Sin(angle) * (3f + JumpMaxHeight * burst)) * floorItemZoom;
+                        MathF.Sin(angle) * (3f + 12f * burst)) * floorItemZoom;
                     DrawLootRectangle(spriteBatch, pixel, ringPos, -1f, -1f, 3f, 3f, ringColor,
                         floorItemZoom);
                 }
@@ -649,7 +649,7 @@ public partial class WorldScene : Scene
                 if (age < 0f || age > cycleAge) continue;
 
                 float t = age / cycleAge;
-                float xOff = ((seed >> MeshViewerVisibleItems) & 0xFFu) / 255f * 32f - 16f;
+                float xOff = ((seed >> 16) & 0xFFu) / 255f * 32f - 16f;
                 float speedScale = ((seed >> 8) & 0xFFu) / 255f * 0.4f + 0.8f;
                 float phaseOff = ((seed >> 24) & 0xFFu) / 255f * 6.28f;
 
@@ -662,7 +662,7 @@ public partial class WorldScene : Scene
                 float fadeOut = Math.Min((1f - t) * 3f, 1f);
                 float segAlpha = fadeIn * fadeOut;
 
-                float pullAlpha = 0.7f + CycloneAttackCooldownTime *
+                float pullAlpha = 0.7f + 0.3f *
                     (float)Math.Sin(floorLootSeconds * 8f + phaseOff);
                 segAlpha *= pullAlpha * fid.Opacity;
                 if (segAlpha < 0.1f) continue;
@@ -672,7 +672,7 @@ public partial class WorldScene : Scene
                 // or more.
                 int starSize = 2 + (int)(starPulse * 2f);
 
-                Color gold = Color.Lerp(Color.White, Color.LightYellow, CycloneAttackCooldownTime) * segAlpha;
+                Color gold = Color.Lerp(Color.White, Color.LightYellow, 0.3f) * segAlpha;
                 Vector2 gluePos = new Vector2(pooX, py);
                 DrawLootRectangle(spriteBatch, pixel, gluePos, -1f, -1f, 2f, 2f, gold, floorItemZoom);
                 if (starSize >= 3)

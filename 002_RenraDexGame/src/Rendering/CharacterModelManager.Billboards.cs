@@ -746,7 +746,7 @@ public partial class CharacterModelManager : IDisposable
         _maleDrainingLoads.RemoveAll(slot => slot.WorkerCompleted);
         // One budget is shared by promotion and cache pumping within this call, so both draw from
         // the same upload allowance.
-        var budget = new GpuUploadBudget(2.0, 4L << 20, SilhouetteWidth);
+        var budget = new GpuUploadBudget(2.0, 4L << 20, 128);
         ReconcileCompanionGpuCaches();
         foreach (var (meshId, slot) in _maleAssets)
         {

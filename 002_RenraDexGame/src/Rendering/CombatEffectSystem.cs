@@ -669,7 +669,7 @@ public class CombatEffectSystem
         // The 32 and 16 multipliers are half of TileWidth and TileHeight, as a 2:1 isometric
         // diamond needs. Example: tile (3, 1) maps to pixel ((3-1)*32, (3+1)*16) = (64, 64). The
         // four inverse formulas in the draw and query methods assume exactly these factors.
-        float pixelX = (entityX - entityY) * TileHeight;
+        float pixelX = (entityX - entityY) * 32f;
         float pixelY = (entityX + entityY) * 16f;
         return new Vector2(pixelX, pixelY);
     }
@@ -911,8 +911,8 @@ public class CombatEffectSystem
                     // (px/32 + py/16)/2 and y = (py/16 - px/32)/2. Example: pixel (32, 48) gives x
                     // = (1 + 3)/2 = 2, y = (3 - 1)/2 = 1. Changing the forward projection means
                     // changing this and the three copies below.
-                    float entityX = (effect.WorldPixelX / TileHeight + effect.WorldPixelY / 16f) * 0.5f;
-                    float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / TileHeight) * 0.5f;
+                    float entityX = (effect.WorldPixelX / 32f + effect.WorldPixelY / 16f) * 0.5f;
+                    float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / 32f) * 0.5f;
                     float dx = entityX - playerEntityX;
                     float dy = entityY - playerEntityY;
                     if (dx * dx + dy * dy > distSq) continue;
@@ -958,8 +958,8 @@ public class CombatEffectSystem
             // Distance check
             if (renderDistTiles > 0)
             {
-                float entityX = (effect.WorldPixelX / TileHeight + effect.WorldPixelY / 16f) * 0.5f;
-                float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / TileHeight) * 0.5f;
+                float entityX = (effect.WorldPixelX / 32f + effect.WorldPixelY / 16f) * 0.5f;
+                float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / 32f) * 0.5f;
                 float dx = entityX - playerEntityX;
                 float dy = entityY - playerEntityY;
                 if (dx * dx + dy * dy > distSq) continue;
@@ -1101,8 +1101,8 @@ public class CombatEffectSystem
             {
                 if (renderDistTiles > 0)
                 {
-                    float entityX = (effect.WorldPixelX / TileHeight + effect.WorldPixelY / 16f) * 0.5f;
-                    float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / TileHeight) * 0.5f;
+                    float entityX = (effect.WorldPixelX / 32f + effect.WorldPixelY / 16f) * 0.5f;
+                    float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / 32f) * 0.5f;
                     float dx = entityX - playerEntityX;
                     float dy = entityY - playerEntityY;
                     if (dx * dx + dy * dy > distSq) continue;
@@ -1129,8 +1129,8 @@ public class CombatEffectSystem
                 // Distance check
                 if (renderDistTiles > 0)
                 {
-                    float entityX = (effect.WorldPixelX / TileHeight + effect.WorldPixelY / 16f) * 0.5f;
-                    float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / TileHeight) * 0.5f;
+                    float entityX = (effect.WorldPixelX / 32f + effect.WorldPixelY / 16f) * 0.5f;
+                    float entityY = (effect.WorldPixelY / 16f - effect.WorldPixelX / 32f) * 0.5f;
                     float dx = entityX - playerEntityX;
                     float dy = entityY - playerEntityY;
                     if (dx * dx + dy * dy > distSq) continue;

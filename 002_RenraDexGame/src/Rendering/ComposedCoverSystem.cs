@@ -1134,8 +1134,8 @@ namespace RenraDex.Game.Rendering
         /// </summary>
         private Vector2 EntityToWorldPixels(float entityX, float entityY)
         {
-            float screenX = (entityX - entityY) * (TileHeight);
-            float screenY = (entityX + entityY) * (TileWidth / 4);
+            float screenX = (entityX - entityY) * 32f;
+            float screenY = (entityX + entityY) * 16f;
             return new Vector2(screenX, screenY);
         }
 
@@ -1145,8 +1145,8 @@ namespace RenraDex.Game.Rendering
         /// </summary>
         public Vector2 WorldPixelsToEntity(float worldX, float worldY)
         {
-            float entityX = ((worldX / TileHeight) + (worldY / (TileWidth / 4))) / 2f;
-            float entityY = ((worldY / (TileWidth / 4)) - (worldX / TileHeight)) / 2f;
+            float entityX = ((worldX / 32f) + (worldY / 16f)) / 2f;
+            float entityY = ((worldY / 16f) - (worldX / 32f)) / 2f;
             return new Vector2(entityX, entityY);
         }
 

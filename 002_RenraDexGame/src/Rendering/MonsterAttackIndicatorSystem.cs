@@ -472,7 +472,7 @@ public class MonsterAttackIndicatorSystem : IDisposable
     private Vector2 EntityToWorldPixels(float entityX, float entityY)
     {
         // Conquer 2.0 isometric transformation
-        float x = (entityX - entityY) * TileHeight;
+        float x = (entityX - entityY) * 32f;
         float y = (entityX + entityY) * 16f;
         return new Vector2(x, y);
     }

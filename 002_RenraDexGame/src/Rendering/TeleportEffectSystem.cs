@@ -189,7 +189,7 @@ public class TeleportEffectSystem : IDisposable
     private Vector2 EntityToWorldPixels(float entityX, float entityY)
     {
         // Isometric projection formula
-        float isoX = (entityX - entityY) * TileHeight;
+        float isoX = (entityX - entityY) * 32f;
         // The vertical axis uses half the horizontal factor, for a 2:1 diamond. For example,
         // entity (2,1) maps to x = (2-1)*32 = 32 and y = (2+1)*16 = 48.
         float rawIsoY = (entityX + entityY) * (TileHeight / 2f);
@@ -350,7 +350,7 @@ public class TeleportEffectSystem : IDisposable
                 SwirlDirection = _random.NextDouble() > 0.5 ? 1f : -1f,
                 RiseSpeed = 20f + (float)_random.NextDouble() * 30f,
                 Life = 1.0f + (float)_random.NextDouble() * 0.5f,
-                MaxLife = SwirlSpeed,
+                MaxLife = 1.5f,
                 Alpha = 0.6f + (float)_random.NextDouble() * 0.3f,
                 InitialAlpha = 0.9f,
                 Scale = 0.3f + (float)_random.NextDouble() * 0.2f,
@@ -427,7 +427,7 @@ public class TeleportEffectSystem : IDisposable
         );
         // The scale is about 1.5 ± 0.2, so the 128 px texture covers roughly 166 to 218 px before
         // renderScale is applied.
-        float outerGlowScale = (SwirlSpeed + MathF.Sin(zone.Phase * 0.7f) * 0.2f) * renderScale;
+        float outerGlowScale = (1.5f + MathF.Sin(zone.Phase * 0.7f) * 0.2f) * renderScale;
         spriteBatch.Draw(
             _glowTexture!,
             screenPos,

@@ -469,7 +469,7 @@ namespace RenraDex.Game.Rendering
                 Alpha = 0f,
                 TargetAlpha = 0.15f + (float)_random.NextDouble() * 0.15f,
                 Life = 0f,
-                MaxLife = FadeInDuration + (float)_random.NextDouble() * FadeInDuration
+                MaxLife = 0.8f + (float)_random.NextDouble() * 0.8f
             };
             
             _shineParticles.Add(particle);
@@ -631,7 +631,7 @@ namespace RenraDex.Game.Rendering
                 
                 // Update position
                 p.Position += p.Velocity * deltaTime;
-                p.Velocity.X += (float)(_random.NextDouble() - 0.5) * TextGlowSize * deltaTime;
+                p.Velocity.X += (float)(_random.NextDouble() - 0.5) * 10f * deltaTime;
                 
                 // Update alpha with smooth fade
                 float lifeRatio = p.Life / p.MaxLife;

@@ -618,7 +618,7 @@ public class WeatherSystem : IDisposable
                 float coreGlow = MathF.Exp(-dist * dist / (8000));
                 
                 // Additional radial glow
-                float radialGlow = MathF.Exp(-dist / LightGlowBaseSize) * 0.5f;
+                float radialGlow = MathF.Exp(-dist / 200f) * 0.5f;
                 
                 // Star-like light rays (16 rays) - outer halo
                 float rays = 0f;
@@ -633,7 +633,7 @@ public class WeatherSystem : IDisposable
                     float rayIntensity = MathF.Exp(-angleDiff * angleDiff / (rayWidth * rayWidth));
                     
                     float rayFade = MathF.Exp(-dist / (300 + (i % 4) * 50));
-                    rays += rayIntensity * rayFade * (LightGlowIntensity + (i % 2) * 0.2f);
+                    rays += rayIntensity * rayFade * (0.3f + (i % 2) * 0.2f);
                 }
                 rays = Math.Min(rays, 1f);
                 
@@ -657,7 +657,7 @@ public class WeatherSystem : IDisposable
                     {
                         // Donut pattern: bright at border, dark in center
                         float donutDist = MathF.Abs(fdist - radius * 0.8f);
-                        float donutRing = MathF.Exp(-donutDist * donutDist / 8f) * LightGlowIntensity;
+                        float donutRing = MathF.Exp(-donutDist * donutDist / 8f) * 0.3f;
                         // Add subtle center fill
                         float centerFill = MathF.Exp(-fdist * fdist / (radius * radius * 0.5f)) * 0.15f;
                         fakeLightSource += donutRing + centerFill;

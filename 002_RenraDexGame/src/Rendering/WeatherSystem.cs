@@ -2117,10 +2117,10 @@ public class WeatherSystem : IDisposable
             switch (_targetWeather)
             {
                 case WeatherType.Rain:
-                    UpdateRain(deltaTime, 800, windMod);
+                    UpdateRain(deltaTime, MaxRainParticles, windMod);
                     break;
                 case WeatherType.HeavyRain:
-                    UpdateRain(deltaTime, 1500, windMod);
+                    UpdateRain(deltaTime, MaxHeavyRainParticles, windMod);
                     break;
                 case WeatherType.Snow:
                     UpdateSnow(deltaTime, windMod);
@@ -2135,7 +2135,7 @@ public class WeatherSystem : IDisposable
                     UpdateSandstorm(deltaTime, windMod);
                     break;
                 case WeatherType.Thunderstorm:
-                    UpdateRain(deltaTime, 1500, windMod);
+                    UpdateRain(deltaTime, MaxHeavyRainParticles, windMod);
                     UpdateLightning(deltaTime);
                     break;
                 case WeatherType.Cloudy:
@@ -2157,10 +2157,10 @@ public class WeatherSystem : IDisposable
         switch (weather)
         {
             case WeatherType.Rain:
-                UpdateRain(deltaTime, 800, windMod);
+                UpdateRain(deltaTime, MaxRainParticles, windMod);
                 break;
             case WeatherType.HeavyRain:
-                UpdateRain(deltaTime, 1500, windMod);
+                UpdateRain(deltaTime, MaxHeavyRainParticles, windMod);
                 break;
             case WeatherType.Snow:
                 UpdateSnow(deltaTime, windMod);
@@ -2175,7 +2175,7 @@ public class WeatherSystem : IDisposable
                 UpdateSandstorm(deltaTime, windMod);
                 break;
             case WeatherType.Thunderstorm:
-                UpdateRain(deltaTime, 1500, windMod);
+                UpdateRain(deltaTime, MaxHeavyRainParticles, windMod);
                 UpdateLightning(deltaTime);
                 break;
             case WeatherType.Cloudy:
@@ -2230,7 +2230,7 @@ public class WeatherSystem : IDisposable
 
     private void UpdateSnow(float deltaTime, float windMod)
     {
-        int targetCount = (int)(400 * _weatherIntensity);
+        int targetCount = (int)(MaxSnowParticles * _weatherIntensity);
 
         // Spawn new particles
         while (_snowParticles.Count < targetCount)
@@ -2276,7 +2276,7 @@ public class WeatherSystem : IDisposable
 
     private void UpdateWind(float deltaTime)
     {
-        int targetCount = (int)(200 * _weatherIntensity);
+        int targetCount = (int)(MaxWindParticles * _weatherIntensity);
 
         while (_windParticles.Count < targetCount)
         {
@@ -2319,7 +2319,7 @@ public class WeatherSystem : IDisposable
 
     private void UpdateLeaves(float deltaTime, float windMod)
     {
-        int targetCount = (int)(100 * _weatherIntensity);
+        int targetCount = (int)(MaxLeafParticles * _weatherIntensity);
 
         while (_leafParticles.Count < targetCount)
         {
@@ -2377,7 +2377,7 @@ public class WeatherSystem : IDisposable
 
     private void UpdateSandstorm(float deltaTime, float windMod)
     {
-        int targetCount = (int)(600 * _weatherIntensity);
+        int targetCount = (int)(MaxSandParticles * _weatherIntensity);
 
         while (_sandParticles.Count < targetCount)
         {
@@ -2471,7 +2471,7 @@ public class WeatherSystem : IDisposable
 
     private void UpdateFog(float deltaTime)
     {
-        int targetCount = (int)(50 * _weatherIntensity);
+        int targetCount = (int)(MaxFogParticles * _weatherIntensity);
 
         while (_fogParticles.Count < targetCount)
         {

@@ -2076,9 +2076,9 @@ public class WeatherSystem : IDisposable
         // Update transition
         if (_transitionProgress < 1f)
         {
-            // Progress goes from 0 to 1 over 2 seconds, the same as TransitionDuration. With
-            // deltaTime 0.016 it gains 0.008 per frame, about 125 frames in all.
-            _transitionProgress += deltaTime / 2.0f; // 2 second transition
+            // Progress goes from 0 to 1 over TransitionDuration (2 seconds). With deltaTime
+            // 0.016 it gains 0.008 per frame, about 125 frames in all.
+            _transitionProgress += deltaTime / TransitionDuration;
             if (_transitionProgress >= 1f)
             {
                 _transitionProgress = 1f;
@@ -2461,10 +2461,9 @@ public class WeatherSystem : IDisposable
             if (_random.NextDouble() < (0.02 * _weatherIntensity))
             {
                 _lightningFlashAlpha = 1.0f;
-                // The cooldown is drawn from 3-8 s, the same range as MinLightningInterval and
-                // MaxLightningInterval. It starts counting down at the same time as the 0.15 s
-                // flash.
-                _lightningCooldown = 3f + (float)_random.NextDouble() * 5f;
+                // The cooldown is drawn from 3-8 s. It starts counting down at the same time as
+                // the 0.15 s flash.
+                _lightningCooldown = MinLightningInterval + (float)_random.NextDouble() * (MaxLightningInterval - MinLightningInterval);
             }
         }
     }

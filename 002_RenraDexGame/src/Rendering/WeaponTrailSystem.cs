@@ -689,7 +689,7 @@ namespace RenraDex.Game.Rendering
             {
                 // Ghost opacity decreases with age (older = more transparent)
                 // i=0 is the most recent ghost (closest to current frame)
-                float ghostAlpha = (4 - i) * GhostAlphaStep;
+                float ghostAlpha = (GhostCount - i) * GhostAlphaStep;
 
                 // Reuse same renderer with modified diffuse color for tinting
                 var effect = renderer.Effect;

@@ -34,6 +34,6 @@ public readonly struct LoginFormLayout
 
     public Rectangle Username => Rect(54, 163, 352, 42);
     public Rectangle Password => Rect(54, 247, 352, 42);
-    public Rectangle Button => Rect(54, 328, 168, 56);
-    public Rectangle Register => Rect(238, 328, 168, 56);
+    public Rectangle Button => Rect(54, 328, ButtonWidth, ButtonHeight);
+    public Rectangle Register => Rect(238, 328, ButtonWidth, ButtonHeight);
 }

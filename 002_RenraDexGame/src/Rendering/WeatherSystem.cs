@@ -25,10 +25,9 @@ public class WeatherSystem : IDisposable
     // Performance optimization: Reusable arrays for shader data to avoid per-frame allocations
     private GraphicsDevice _graphicsDevice;
     /// <summary>
-    /// The length must stay equal to MaxLightSources. DrawOverlay fills indices up to that
-    /// constant.
+    /// DrawOverlay fills indices up to MaxLightSources.
     /// </summary>
-    private Vector4[] _lightSourceData = new Vector4[32]; // Pre-allocated, reused every frame
+    private Vector4[] _lightSourceData = new Vector4[MaxLightSources]; // Pre-allocated, reused every frame
     
     // Weather state
     private float _weatherIntensity = 1.0f;

@@ -270,7 +270,7 @@ internal sealed class IndependentPalaceMeasuredWildlifeMesh
         Color mottle = amber ? new(106, 77, 38) : new(120, 116, 79);
         builder.Ellipsoid(new(0, -0.0008f, -0.017f), new(0.0034f, 0.0037f, 0.018f), body, 8, 5);
         builder.Ellipsoid(new(0, 0, 0.005f), new(0.0048f, 0.0051f, 0.008f), mottle, 8, 5);
-        builder.Ellipsoid(new(0, 0.0008f, 0.016f), new(0.0036f, HingeX, 0.0038f), body, 8, 4);
+        builder.Ellipsoid(new(0, 0.0008f, 0.016f), new(0.0036f, 0.0035f, 0.0038f), body, 8, 4);
         foreach (int side in new[] { -1, 1 })
         {
             builder.Ellipsoid(new(side * 0.0028f, 0.0014f, 0.0178f), new(0.0015f, 0.0018f, 0.0018f), new(40, 36, 25), 6, 3);

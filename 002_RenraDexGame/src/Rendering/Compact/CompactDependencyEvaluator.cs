@@ -66,19 +66,19 @@ public sealed class CompactDependencyEvaluator
             switch (node.Op)
             {
                 // An empty source span marks the UV pass; UVs are widened to Vector3 with Z = 0.
-                case 0: v = source.IsEmpty ? new Vector3(uv[(int)node.A], 0) : source[(int)node.A]; break;
+                case 0: v = source.IsEmpty ? new Vector3(uv[node.A], 0) : source[node.A]; break;
                 case 1:
                 {
-                    var a = scratch[(int)node.A]; var b = scratch[(int)node.B]; var c2 = scratch[(int)node.C];
+                    var a = scratch[node.A]; var b = scratch[node.B]; var c2 = scratch[node.C];
                     v = new Vector3(Mix(a.X, b.X, c2.X, node.X, node.Y, node.Z), Mix(a.Y, b.Y, c2.Y, node.X, node.Y, node.Z), Mix(a.Z, b.Z, c2.Z, node.X, node.Y, node.Z));
                     break;
                 }
-                case 2: { var a = scratch[(int)node.A]; v = new((float)(Half)a.X, (float)(Half)a.Y, (float)(Half)a.Z); break; }
+                case 2: { var a = scratch[node.A]; v = new((float)(Half)a.X, (float)(Half)a.Y, (float)(Half)a.Z); break; }
                 default:
                 {
                     // Squared length via the same strict Mix, e.g. (3,4,0) gives 25 and an inverse
                     // of 0.2.
-                    var a = scratch[(int)node.A]; float len = Mix(a.X, a.Y, a.Z, a.X, a.Y, a.Z);
+                    var a = scratch[node.A]; float len = Mix(a.X, a.Y, a.Z, a.X, a.Y, a.Z);
                     // Rejects zero, denormal-scale or non-finite lengths rather than producing NaN
                     // normals.
                     if (!float.IsFinite(len) || len < 1e-20f) throw new InvalidDataException("Invalid normal length");

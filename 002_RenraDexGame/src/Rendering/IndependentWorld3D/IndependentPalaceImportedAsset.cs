@@ -154,7 +154,7 @@ internal sealed class IndependentPalaceImportedAsset:IDisposable
                     throw new InvalidDataException("Model LOD triangle counts must not increase: "+full);
             }
             vertexBytes+=parts.Sum(p=>(long)p.Vertices.Length*44L+p.Indices.Length*4L);
-            if((long)vertexBytes>256L*1024*1024)throw new InvalidDataException("Model exceeds shared geometry budget: "+path);
+            if(vertexBytes>256L*1024*1024)throw new InvalidDataException("Model exceeds shared geometry budget: "+path);
             // Each LOD adds 44 bytes per vertex and 4 per index to one running total, so the 256
             // MiB limit applies to all LODs together. The error names the asset path, not the LOD
             // file.

@@ -133,7 +133,7 @@ public partial class ManagedCharacter : IDisposable
 
         // Log top bone references
         var topBones = boneReferenceCount.OrderByDescending(kv => kv.Value).Take(20).ToList();
-        LogFile.WriteVerbose($"[C3] ComputeAnchorsFromMesh: Top bones by vertex count: {string.Join(", ", topBones.Select(kv => (string)$"{kv.Key}:{kv.Value}"))}");
+        LogFile.WriteVerbose($"[C3] ComputeAnchorsFromMesh: Top bones by vertex count: {string.Join(", ", topBones.Select(kv => $"{kv.Key}:{kv.Value}"))}");
 
         // Compute head anchor from node_head* weighted vertices from nude body model
         var headVertices = new List<Vector3>();

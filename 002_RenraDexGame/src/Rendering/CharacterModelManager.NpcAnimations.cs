@@ -45,8 +45,7 @@ public partial class CharacterModelManager : IDisposable
         float topScreenY = top.Y / top.W;
         // Normalized device Y spans -1 to 1, so half the viewport height converts it to pixels. A
         // difference of 0.2 on a 1080-pixel viewport gives 0.2 * 1080 * 0.5 = 108 pixels.
-        float screenHeight = MathF.Abs(topScreenY - originScreenY) * viewportHeight * 0.5f;
-        return screenHeight;
+        return MathF.Abs(topScreenY - originScreenY) * viewportHeight * 0.5f;
     }
 
     public bool IsCompanionAttackLocked(uint uid) => _maleInstances.Get(uid)?.IsAttackLocked == true;

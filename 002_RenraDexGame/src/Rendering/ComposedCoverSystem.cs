@@ -77,10 +77,9 @@ namespace RenraDex.Game.Rendering
             // torn down and restarted every frame.
             if (_currentTimeOfDay != timeOfDay)
             {
-                var _prevTimeOfDay = _currentTimeOfDay;
-                _previousTimeOfDay = _prevTimeOfDay;
+                _previousTimeOfDay = _currentTimeOfDay;
                 _currentTimeOfDay = timeOfDay;
-                LogFile.Write($"[ComposedCoverSystem] Time of day changed from {_prevTimeOfDay} to: {timeOfDay}");
+                LogFile.Write($"[ComposedCoverSystem] Time of day changed from {_previousTimeOfDay} to: {timeOfDay}");
 
                 // Refresh all active covers to show day/night variant
                 RefreshActiveCoversForTimeChange();
@@ -136,22 +135,6 @@ namespace RenraDex.Game.Rendering
             {
                 LogFile.Write($"[ComposedCoverSystem] Refreshed {updatedCount} covers for time change");
             }
-        }
-
-        /// <summary>
-        /// Maps the current time to a fixed predecessor: Day to Night, Sunrise to Night, Sunset to
-        /// Day, Night to Day.
-        /// </summary>
-        private TimeOfDay GetPreviousTimeOfDay()
-        {
-            return _currentTimeOfDay switch
-            {
-                TimeOfDay.Day => TimeOfDay.Night,
-                TimeOfDay.Night => TimeOfDay.Day,
-                TimeOfDay.Sunrise => TimeOfDay.Night,
-                TimeOfDay.Sunset => TimeOfDay.Day,
-                _ => TimeOfDay.Day
-            };
         }
 
         /// <summary>

@@ -88,8 +88,8 @@ public class MapEditorRenderer : IDisposable
         float zoom = useNative ? mapRenderer.Zoom : mapRenderer.EffectiveZoom;
         // At zoom 1 the half-width is 32 and the half-height is 16, giving a 64x32 diamond. At
         // zoom 0.5 the half-width is 16 and the half-height is 8.
-        float halfWidth = 32f * zoom;
-        float halfHeight = 16f * zoom;
+        float halfWidth = TileWidth / 2 * zoom;
+        float halfHeight = TileHeight / 2 * zoom;
 
         // The upper loop fills rows from the top tip down to just above the centre, widening
         // linearly. Truncating halfHeight drops a partial row at fractional zoom.
@@ -130,8 +130,8 @@ public class MapEditorRenderer : IDisposable
             ? mapRenderer.WorldToScreenNative(worldPos)
             : mapRenderer.WorldToScreen(worldPos);
         float zoom = useNative ? mapRenderer.Zoom : mapRenderer.EffectiveZoom;
-        float tileW = 32f * zoom;
-        float tileH = 16f * zoom;
+        float tileW = TileWidth / 2 * zoom;
+        float tileH = TileHeight / 2 * zoom;
 
         var top = new Vector2(screen.X, screen.Y - tileH);
         var right = new Vector2(screen.X + tileW, screen.Y);

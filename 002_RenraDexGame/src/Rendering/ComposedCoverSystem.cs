@@ -1117,8 +1117,8 @@ namespace RenraDex.Game.Rendering
         /// </summary>
         private Vector2 EntityToWorldPixels(float entityX, float entityY)
         {
-            float screenX = (entityX - entityY) * 32f;
-            float screenY = (entityX + entityY) * 16f;
+            float screenX = (entityX - entityY) * (TileWidth / 2f);
+            float screenY = (entityX + entityY) * (TileHeight / 2f);
             return new Vector2(screenX, screenY);
         }
 
@@ -1128,8 +1128,8 @@ namespace RenraDex.Game.Rendering
         /// </summary>
         public Vector2 WorldPixelsToEntity(float worldX, float worldY)
         {
-            float entityX = ((worldX / 32f) + (worldY / 16f)) / 2f;
-            float entityY = ((worldY / 16f) - (worldX / 32f)) / 2f;
+            float entityX = ((worldX / (TileWidth / 2f)) + (worldY / (TileHeight / 2f))) / 2f;
+            float entityY = ((worldY / (TileHeight / 2f)) - (worldX / (TileWidth / 2f))) / 2f;
             return new Vector2(entityX, entityY);
         }
 

@@ -353,7 +353,7 @@ public class DustParticleSystem
     private Vector2 EntityToWorldPixels(float entityX, float entityY)
     {
         // Half a 64-wide tile is 32; tile (3,1) maps to pixel (64, 32).
-        float pixelX = (entityX - entityY) * 32f;
+        float pixelX = (entityX - entityY) * (TileWidth / 2f);
         float pixelY = (entityX + entityY) * (TileHeight / 2f);
         return new Vector2(pixelX, pixelY);
     }
@@ -543,8 +543,8 @@ public class DustParticleSystem
             if (renderDistTiles > 0)
             {
                 // Convert world pixel back to entity tile space
-                float entityX = (particle.WorldPixelX / 32f + particle.WorldPixelY / (TileHeight / 2f)) / 2.0f;
-                float entityY = ((particle.WorldPixelY / (TileHeight / 2f)) - particle.WorldPixelX / 32f) / 2.0f;
+                float entityX = (particle.WorldPixelX / (TileWidth / 2f) + particle.WorldPixelY / (TileHeight / 2f)) / 2.0f;
+                float entityY = ((particle.WorldPixelY / (TileHeight / 2f)) - particle.WorldPixelX / (TileWidth / 2f)) / 2.0f;
                 
                 float dx = entityX - playerEntityX;
                 float dy = entityY - playerEntityY;

@@ -283,10 +283,10 @@ namespace RenraDex.Game.Rendering
         private Vector2 EntityToWorldPixels(float entityX, float entityY)
         {
             // Isometric projection formula (same as IsometricRenderer)
-            float pixelX = (entityX - entityY) * 32f;
+            float pixelX = (entityX - entityY) * (TileWidth / 2f);
             // Half a tile is 32 across and 16 down, giving a 2:1 isometric projection.
             // Tile (1, 0) maps to (32, 16) and tile (1, 1) maps to (0, 32).
-            float pixelY = (entityX + entityY) * 16f;
+            float pixelY = (entityX + entityY) * (TileHeight / 2f);
             return new Vector2(pixelX, pixelY);
         }
 

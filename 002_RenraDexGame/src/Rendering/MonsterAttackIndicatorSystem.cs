@@ -472,8 +472,8 @@ public class MonsterAttackIndicatorSystem : IDisposable
     private Vector2 EntityToWorldPixels(float entityX, float entityY)
     {
         // Conquer 2.0 isometric transformation
-        float x = (entityX - entityY) * 32f;
-        float y = (entityX + entityY) * 16f;
+        float x = (entityX - entityY) * (TileWidth / 2f);
+        float y = (entityX + entityY) * (TileHeight / 2f);
         return new Vector2(x, y);
     }
 

@@ -189,7 +189,7 @@ public class TeleportEffectSystem : IDisposable
     private Vector2 EntityToWorldPixels(float entityX, float entityY)
     {
         // Isometric projection formula
-        float isoX = (entityX - entityY) * 32f;
+        float isoX = (entityX - entityY) * (TileWidth / 2f);
         // The vertical axis uses half the horizontal factor, for a 2:1 diamond. For example,
         // entity (2,1) maps to x = (2-1)*32 = 32 and y = (2+1)*16 = 48.
         float rawIsoY = (entityX + entityY) * (TileHeight / 2f);

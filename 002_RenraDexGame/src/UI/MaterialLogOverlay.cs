@@ -384,7 +384,7 @@ namespace RenraDex.Game.UI
                 FillRect(sb, pixel, r, new Color(p.ParchmentDark, item.Alpha));
 
                 // Icon
-                var iconRect = new Rectangle(r.X + 6, r.Y + 6, Math.Max(1, r.Width - 12), Math.Max(1, r.Height - 12));
+                var iconRect = new Rectangle(r.X + IconInset, r.Y + IconInset, Math.Max(1, r.Width - IconInset * 2), Math.Max(1, r.Height - IconInset * 2));
                 var tex = _iconLoader.GetIcon(item.ItemID) as Texture2D;
                 if (tex != null)
                     sb.Draw(tex, iconRect, Color.White * item.Alpha);

@@ -69,7 +69,6 @@ namespace RenraDex.Game.Rendering
         
         // Text glow settings
         private const float TextGlowIntensity = 0.5f;
-        private const float TextGlowSize = 10f;
         
         // Refined color palette - softer, more elegant blue
         private static readonly Color BlueGlowColor = new Color(80, 140, 255);  // Softer blue

@@ -75,7 +75,6 @@ public class BottomHud : IUiSurface
 
     private const int ChatInputHeight = 22;
     private const int ChatInputWidth = 350;
-    private const int ChannelButtonWidth = 60;
 
     private const int ButtonWidth = 50;
     private const int ButtonHeight = 20;

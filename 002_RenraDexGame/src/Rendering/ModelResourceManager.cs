@@ -1893,7 +1893,6 @@ public class ModelResourceManager : IDisposable
     public void RegisterNpcModelCache(int lookfaceId, LoadedModel model)
     {
         string npcDir = Path.Combine(_contentBasePath, "models", "modern", "characters", "npcs", lookfaceId.ToString());
-        string modelFull = Path.Combine(npcDir, "model_Full.glb");
         string modelDefault = Path.Combine(npcDir, "model.glb");
         // The cache key follows the same rule as TryLoadModernNpcModel. The model.glb path is
         // used even when the full-detail file exists.

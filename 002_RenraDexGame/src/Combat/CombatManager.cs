@@ -237,11 +237,12 @@ public class CombatManager
         // Validate range for targeted spells
         if ((spell.Data.RequiresTarget || spell.Data.IsGroundTarget) && _targetUID != 0)
         {
-            var targetPlayer = _worldState.GetPlayer(_targetUID);
-            if (targetPlayer != null)
+            // Players are entities too, so one lookup finds a player or an NPC target.
+            var target = _worldState.GetEntity(_targetUID);
+            if (target != null)
             {
-                int dx = Math.Abs(localPlayer.X - targetPlayer.X);
-                int dy = Math.Abs(localPlayer.Y - targetPlayer.Y);
+                int dx = Math.Abs(localPlayer.X - target.X);
+                int dy = Math.Abs(localPlayer.Y - target.Y);
                 int distance = Math.Max(dx, dy); // Chebyshev distance
                 
                 if (distance > spell.Data.Range)
@@ -250,27 +251,8 @@ public class CombatManager
                     return false;
                 }
                 
-                _targetX = targetPlayer.X;
-                _targetY = targetPlayer.Y;
-            }
-            else
-            {
-                var npcEntity = _worldState.GetEntity(_targetUID);
-                if (npcEntity != null)
-                {
-                    int dx = Math.Abs(localPlayer.X - npcEntity.X);
-                    int dy = Math.Abs(localPlayer.Y - npcEntity.Y);
-                    int distance = Math.Max(dx, dy); // Chebyshev distance
-                    
-                    if (distance > spell.Data.Range)
-                    {
-                        LogFile.Write($"[CombatManager] Target out of range for {spell.Data.Name} (distance: {distance}, range: {spell.Data.Range})");
-                        return false;
-                    }
-                    
-                    _targetX = (ushort)npcEntity.X;
-                    _targetY = (ushort)npcEntity.Y;
-                }
+                _targetX = target.X;
+                _targetY = target.Y;
             }
         }
         

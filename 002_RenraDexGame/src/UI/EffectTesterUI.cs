@@ -187,10 +187,10 @@ namespace RenraDex.Game.UI
             _isVisible = !_isVisible;
             if (_isVisible)
             {
+                _filterText = "";
                 RefreshEffectLists();
                 _scrollOffset = 0;
                 _selectedIndex = -1;
-                _filterText = "";
                 _filterFocused = false;
             }
         }

@@ -1,7 +1,11 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Models.Items;
 using RenraDex.Core.Models.Skills;
+using RenraDex.Game.Rendering;
+using RenraDex.Game.Rendering.Effects;
 using RenraDex.Game.UI;
 using Xunit;
 
@@ -124,5 +128,27 @@ public class UiTests
             for (int j = i + 1; j < at.Length; j++)
                 Assert.False(at[i].Intersects(at[j]), $"windows {i} and {j} overlap");
         layout.Dispose();
+    }
+
+    [Fact]
+    public void EffectTesterReopensUnfilteredAfterClosingWithAFilterTyped()
+    {
+        string content = Directory.CreateTempSubdirectory("rdx-fx-").FullName;
+        foreach (var name in new[] { "BigFire", "IceShard" })
+        {
+            Directory.CreateDirectory(Path.Combine(content, "effects", "modern", name));
+            File.WriteAllText(Path.Combine(content, "effects", "modern", name, "effect.json"), "{}");
+        }
+        var resources = (ModelResourceManager)RuntimeHelpers.GetUninitializedObject(typeof(ModelResourceManager));
+        var tester = new EffectTesterUI(new EffectManager(null, resources, null, content), () => 0, null);
+        var view = new Rectangle(0, 0, 1280, 720);
+        tester.Toggle();
+        // A click on the filter box (x 950..1250, y 170..196) and "f" in the same frame.
+        tester.Update(new GameTime(), Mouse(1000, 180, true), new KeyboardState(Keys.F), view);
+        tester.Toggle();
+        tester.Toggle();
+        var shown = (List<string>)typeof(EffectTesterUI).GetField("_filteredModernEffects", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tester);
+        Assert.Equal(new[] { "BigFire", "IceShard" }, shown);
+        Directory.Delete(content, true);
     }
 }

@@ -4,6 +4,8 @@ using RenraDex.Core.Content;
 using RenraDex.Core.Maps;
 using RenraDex.Game.Combat;
 using RenraDex.Game.Content;
+using RenraDex.Game.MapEditor;
+using RenraDex.Game.MapEditor.Tabs;
 using RenraDex.Game.Maps;
 using Xunit;
 
@@ -163,5 +165,18 @@ public class SystemsTests : IDisposable
         hybrid.LoadChunksFromDirectory(Path.Combine(_root, "chunks"));
         Assert.Equal(new[] { "ui/a.txt", "ui/sub/c.txt" }, hybrid.EnumerateFilesUnder("ui").Order().ToArray());
         hybrid.Dispose();
+    }
+
+    [Fact]
+    public void WalkablePaint_KeepsTheCellsAltitude()
+    {
+        var map = new MapData { Header = new MapHeader { Name = "Hill", MapId = 1, Width = 2, Height = 2 } };
+        map.Walkable.Initialize(2, 2);
+        map.Walkable.SetCell(1, 0, new WalkableCell(true, altitude: 7));
+        var loader = new MapLoader(null, null, initializeCoverLibrary: false);
+        loader.LoadMap(map);
+        new WalkableEditorTab(loader, null).OnMapClick(1, 0, ToolType.Add);
+        var cell = map.Walkable.GetCell(1, 0);
+        Assert.Equal((false, (short)7), (cell.NoAccess, cell.Altitude));
     }
 }

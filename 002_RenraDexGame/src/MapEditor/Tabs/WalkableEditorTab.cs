@@ -10,7 +10,7 @@ namespace RenraDex.Game.MapEditor.Tabs;
 
 /// <summary>
 /// Editor tab for painting walkable/blocked cells into the current map's walkable layer, with floor
-/// type, altitude and brush size applied to every painted cell.
+/// type and brush size applied to every painted cell; a painted cell keeps its altitude.
 /// </summary>
 public class WalkableEditorTab : IEditorTab, IDisposable
 {
@@ -347,7 +347,6 @@ public class WalkableEditorTab : IEditorTab, IDisposable
                 var cell = map.Walkable.GetCell(cellX, cellY);
                 cell.NoAccess = !walkable;
                 cell.FloorType = (short)_selectedFloorType;
-                cell.Altitude = _paintAltitude;
                 map.Walkable.SetCell(cellX, cellY, cell);
             }
         }

@@ -721,14 +721,14 @@ internal sealed partial class TriangleSurface
     }
     internal SurfaceTrajectoryCertificate CertifyTrajectory(Vector3 a0, Vector3 b0, Vector3 a1, Vector3 b1, bool edge, int attachedRoot = -1)
     {
-        // attachedRoot is -1 for none, 0 when b is the fixed root, or 1 when a is the fixed root,
+        // attachedRoot is -1 for none, 0 when a is the fixed root, or 1 when b is the fixed root,
         // and only edges may have one.
         if (attachedRoot is < -1 or > 1 || (attachedRoot >= 0 && !edge))
             throw new ArgumentException("Invalid attached endpoint");
         if (attachedRoot >= 0)
         {
             Vector3 root = attachedRoot == 0 ? b0 : a0;
-            // The fixed root's own path is certified first as a point, with full margin. The
+            // The free endpoint's own path is certified first as a point, with full margin. The
             // attached-edge margin only relaxes the edge itself.
             var rootTrajectory = CertifyTrajectory(root, root, attachedRoot == 0 ? b1 : a1, attachedRoot == 0 ? b1 : a1, false);
             if (rootTrajectory.State != SurfaceSweepState.Clear) return rootTrajectory;
@@ -1327,7 +1327,7 @@ internal sealed partial class TriangleSurface
     }
     internal float MeasureCurrentResidual(Vector3 a, Vector3 b, bool edge, int attachedRoot = -1)
     {
-        // An attached edge also reports its fixed root's own point residual.
+        // An attached edge also reports its free endpoint's own point residual.
         double residual = attachedRoot >= 0 ? MeasureCurrentResidual(attachedRoot == 0 ? b : a, attachedRoot == 0 ? b : a, false, -1) : 0;
         D3 p = D3.From(a), e = D3.From(b);
         foreach (int face in Query(Vector3.Min(a, b), Vector3.Max(a, b)))

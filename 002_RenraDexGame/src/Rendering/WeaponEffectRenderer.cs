@@ -91,9 +91,9 @@ namespace RenraDex.Game.Rendering
         Shield = 900,
         Backsword = 421,
         Katana = 601,
-        Pistol = 610,
+        Pistol = 612,
         Rapier = 611,
-        Beads = 421,
+        Beads = 610,
         Fan = 619,
     }
 

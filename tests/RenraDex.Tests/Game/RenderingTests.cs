@@ -168,4 +168,12 @@ public class RenderingTests
         skeleton.Bones.Add(bone);
         Assert.Single(RenraDex.Game.Rendering.ModernAssets.ModernEquipmentRigBinding.ValidateSkeleton(skeleton));
     }
+
+    [Fact]
+    public void GetWeaponType_KeepsPrayerBeadsApartFromBacksword()
+    {
+        // Item types follow the core's numbering: 610 prayer beads, 421 backsword.
+        Assert.Equal(WeaponType.Beads, CharacterEquipmentSystem.GetWeaponType(610001));
+        Assert.NotEqual(WeaponType.Beads, CharacterEquipmentSystem.GetWeaponType(421001));
+    }
 }

@@ -519,8 +519,8 @@ namespace RenraDex.Game.Rendering
         /// <summary>
         /// Apply LSPO Irradiance - colored irradiance glow across the scene.
         /// 
-        /// The blur is cached and only regenerated every OTHER frame.
-        /// The composite pass runs every frame.
+        /// With the separable blur, the blur is cached and only regenerated every OTHER frame,
+        /// and the composite pass runs every frame. The fallback pass runs every frame.
         /// </summary>
         private void ApplyLSPOIrradiance(Texture2D source, RenderTarget2D target)
         {
@@ -549,11 +549,12 @@ namespace RenraDex.Game.Rendering
             _lspoIrradianceEffect.Parameters["OcclusionIntensity"]?.SetValue(LSPOIrrOcclusionIntensity);
             _lspoIrradianceEffect.Parameters["OcclusionIrradianceRecovery"]?.SetValue(LSPOIrrOcclusionIrradianceRecovery);
             
-            // Irradiance and blur are recomputed only on even counts, and the composite reuses the
-            // cached blur on odd ones. CreateRenderTargets resets the counter to 0, so the first
-            // frame after the targets are recreated always refills the new, empty _lspoCachedBlur
-            // before it is sampled.
-            bool computeIrradiance = (_lspoFrameCounter % 2 == 0);
+            // On the separable path irradiance and blur are recomputed only on even counts, and the
+            // composite reuses the cached blur on odd ones. The fallback shows only the cached
+            // image, so it recomputes every frame. CreateRenderTargets resets the counter to 0, so
+            // the first frame after the targets are recreated always refills the new, empty
+            // _lspoCachedBlur before it is sampled.
+            bool computeIrradiance = (_lspoFrameCounter % 2 == 0) || !_lspoHasSeparableBlur;
             _lspoFrameCounter++;
             
             if (_lspoHasSeparableBlur)

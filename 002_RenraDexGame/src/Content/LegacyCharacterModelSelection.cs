@@ -52,14 +52,14 @@ internal static class LegacyCharacterModelSelection {
 internal static class LegacyHairSelection {
     /// <summary>
     /// Mesh-folder hair uses the texture with the same name. Otherwise the set comes from the body,
-    /// or from sex for other bodies. When the last three digits of the mesh name differ from hairId
+    /// or from sex for other bodies. When the last two digits of the mesh name, its style, differ from hairId
     /// % 100, the file is the clamped hundreds digit of hairId (3-9) times 100 plus those digits,
     /// e.g. hairId 512 on mesh "x007" gives 507.
     /// </summary>
-    internal static string? TexturePath(string meshPath, int hairId, int body, bool isMale) { string f=Path.GetFileNameWithoutExtension(meshPath); if(meshPath.Contains("/mesh/")||meshPath.Contains("\\mesh\\")||meshPath.StartsWith("mesh/",StringComparison.OrdinalIgnoreCase)||meshPath.StartsWith("mesh\\",StringComparison.OrdinalIgnoreCase))return"texture/"+f+".dds"; int set=body==2001?1:body==2002?2:body==1003?3:body==1004?4:isMale?4:2,i=-1;if(f.Length>=3)int.TryParse(f[^3..],out i);int file=i>=0&&i!=hairId%100?Math.Clamp(hairId/100,3,9)*100+i:hairId;return$"hair/00{set}119{file:D3}.dds"; }
+    internal static string? TexturePath(string meshPath, int hairId, int body, bool isMale) { string f=Path.GetFileNameWithoutExtension(meshPath); if(meshPath.Contains("/mesh/")||meshPath.Contains("\\mesh\\")||meshPath.StartsWith("mesh/",StringComparison.OrdinalIgnoreCase)||meshPath.StartsWith("mesh\\",StringComparison.OrdinalIgnoreCase))return"texture/"+f+".dds"; int set=body==2001?1:body==2002?2:body==1003?3:body==1004?4:isMale?4:2,i=-1;if(f.Length>=3)int.TryParse(f[^2..],out i);int file=i>=0&&i!=hairId%100?Math.Clamp(hairId/100,3,9)*100+i:hairId;return$"hair/00{set}119{file:D3}.dds"; }
     /// <summary>
     /// Falls back to the 300 series, e.g. mesh "x007" gives file 307. Gives null for mesh-folder
     /// hair.
     /// </summary>
-    internal static string? DefaultTexturePath(string meshPath, int hairId, int body, bool isMale) { if(TexturePath(meshPath,hairId,body,isMale)is not string p||!p.StartsWith("hair/",StringComparison.Ordinal))return null;string f=Path.GetFileNameWithoutExtension(meshPath);int i=-1;if(f.Length>=3)int.TryParse(f[^3..],out i);int set=body==2001?1:body==2002?2:body==1003?3:body==1004?4:isMale?4:2;return$"hair/00{set}119{300+(i>=0?i:hairId%100):D3}.dds"; }
+    internal static string? DefaultTexturePath(string meshPath, int hairId, int body, bool isMale) { if(TexturePath(meshPath,hairId,body,isMale)is not string p||!p.StartsWith("hair/",StringComparison.Ordinal))return null;string f=Path.GetFileNameWithoutExtension(meshPath);int i=-1;if(f.Length>=3)int.TryParse(f[^2..],out i);int set=body==2001?1:body==2002?2:body==1003?3:body==1004?4:isMale?4:2;return$"hair/00{set}119{300+(i>=0?i:hairId%100):D3}.dds"; }
 }

@@ -176,4 +176,12 @@ public class RenderingTests
         Assert.Equal(WeaponType.Beads, CharacterEquipmentSystem.GetWeaponType(610001));
         Assert.NotEqual(WeaponType.Beads, CharacterEquipmentSystem.GetWeaponType(421001));
     }
+
+    [Fact]
+    public void LegacyHairTexture_FollowsTheMeshStyleFromItsLastTwoDigits()
+    {
+        // Mesh 1119342 is color 3, style 42: hair 342 takes its own texture, then the 300 series.
+        Assert.Equal("hair/001119342.dds", LegacyHairSelection.TexturePath("c3/hair/1119342.c3", 342, 2001, true));
+        Assert.Equal("hair/001119342.dds", LegacyHairSelection.DefaultTexturePath("c3/hair/1119342.c3", 342, 2001, true));
+    }
 }

@@ -143,16 +143,15 @@ public partial class WorldScene : Scene
             _chatBubbleDisplay!.AddBubble(_worldState.LocalPlayer.UID, message, playerFont, 200f * renderScale);
         }
 
-        // The service is created lazily once. Its ActionsReceived closure captures the first
-        // companion talked to, so later actions go to that entity even when another companion is
-        // addressed.
+        // The service is created lazily once. Its ActionsReceived handler is set on every message,
+        // so actions go to the companion addressed now.
         if (_worldChatService == null)
         {
             _worldChatService = new CompanionChatService();
             _worldChatService.GameContextProvider = BuildGameContext;
-            // Actions parsed from the AI reply are applied as companion toggle packets.
-            _worldChatService.ActionsReceived = actions => ApplyCompanionActions(companion, actions);
         }
+        // Actions parsed from the AI reply are applied as companion toggle packets.
+        _worldChatService.ActionsReceived = actions => ApplyCompanionActions(companion, actions);
 
         // An open conversation is reused as is, so switching to a different companion does not
         // call OpenConversation again with the new name.

@@ -1,5 +1,9 @@
+using System.Collections.Concurrent;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Builder;
+using RenraDex.Core.Chat;
+using RenraDex.Core.Models.Entities;
 using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Packets;
 using RenraDex.Game.AI;
@@ -82,6 +86,34 @@ public sealed class OnlineTests : IDisposable
         await reply;
         Assert.Empty((List<string>)typeof(DialogSystem).GetField("_textLines", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dialog)!);
         dialog.Close();
+    }
+
+    [Fact]
+    public void CompanionActionsGoToTheCompanionAddressedLast()
+    {
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+        // A manager marked connected with no socket keeps what it is handed in its send queue.
+        var net = new NetworkManager();
+        typeof(NetworkManager).GetProperty("State")!.SetValue(net, ConnectionState.Connected);
+        var world = new WorldState();
+        world.SpawnPlayer(new MsgSpawnPlayer { UID = 501, Name = "Qualarex", Mesh = 50010, IsCivilian = true });
+        world.SpawnPlayer(new MsgSpawnPlayer { UID = 502, Name = "Ying", Mesh = 50030, IsCivilian = true });
+        var scene = (WorldScene)RuntimeHelpers.GetUninitializedObject(typeof(WorldScene));
+        foreach (var (field, value) in new (string, object)[] { ("_worldState", world), ("_networkManager", net), ("_chatManager", new ChatManager(net)) })
+            typeof(WorldScene).GetField(field, Private)!.SetValue(scene, value);
+        // The scene has no bubble display, so each send stops before it asks the chat proxy.
+        ChatTokenManager.SetToken("token");
+        var talk = typeof(WorldScene).GetMethod("HandleCompanionChatMessage", Private)!;
+        talk.Invoke(scene, ["hello", "Qualarex"]);
+        talk.Invoke(scene, ["follow me", "Ying"]);
+        ChatTokenManager.SetToken(null);
+
+        // The proxy's reply to "follow me" carries set_follow.
+        var chat = (CompanionChatService)typeof(WorldScene).GetField("_worldChatService", Private)!.GetValue(scene)!;
+        chat.ActionsReceived!([new CompanionAction("set_follow", true)]);
+        var sent = (ConcurrentQueue<byte[]>)typeof(NetworkManager).GetField("_outgoingPackets", Private)!.GetValue(net)!;
+        Assert.True(sent.TryDequeue(out var packet));
+        Assert.Equal(502u, BitConverter.ToUInt32(packet, 4));
     }
 
     public void Dispose()

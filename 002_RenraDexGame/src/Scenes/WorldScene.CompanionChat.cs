@@ -81,6 +81,9 @@ public partial class WorldScene : Scene
 
     // ==================== Companion Chat System ====================
 
+    /// <summary>UID of the companion the world chat conversation was opened with.</summary>
+    private uint _worldChatCompanionUid;
+
     /// <summary>
     /// Intercepts local chat messages addressed to a spawned companion.
     /// A companion owned by another player answers with a rejection line. Otherwise the
@@ -153,10 +156,11 @@ public partial class WorldScene : Scene
         // Actions parsed from the AI reply are applied as companion toggle packets.
         _worldChatService.ActionsReceived = actions => ApplyCompanionActions(companion, actions);
 
-        // An open conversation is reused as is, so switching to a different companion does not
-        // call OpenConversation again with the new name.
-        if (!_worldChatService.IsConversationActive)
+        // An open conversation is reused only for the companion it was opened with; addressing a
+        // different companion opens that companion's own conversation.
+        if (!_worldChatService.IsConversationActive || _worldChatCompanionUid != companion.UID)
             _worldChatService.OpenConversation(localPlayerName, targetName);
+        _worldChatCompanionUid = companion.UID;
 
         // The send runs fire-and-forget. It returns true at once so the message is treated as
         // handled, and the reply is shown whenever the task completes.

@@ -88,32 +88,51 @@ public sealed class OnlineTests : IDisposable
         dialog.Close();
     }
 
-    [Fact]
-    public void CompanionActionsGoToTheCompanionAddressedLast()
+    /// <summary>
+    /// Says "hello" to the companion Qualarex (UID 501), then "follow me" to Ying (502), in a world scene with
+    /// no bubble display, so each send stops before it asks the chat proxy. Returns the chat service and the
+    /// conversation that was open after "hello".
+    /// </summary>
+    private static (CompanionChatService Chat, object? QualarexTalk) TalkToQualarexThenYing(NetworkManager net)
     {
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-        // A manager marked connected with no socket keeps what it is handed in its send queue.
-        var net = new NetworkManager();
-        typeof(NetworkManager).GetProperty("State")!.SetValue(net, ConnectionState.Connected);
         var world = new WorldState();
         world.SpawnPlayer(new MsgSpawnPlayer { UID = 501, Name = "Qualarex", Mesh = 50010, IsCivilian = true });
         world.SpawnPlayer(new MsgSpawnPlayer { UID = 502, Name = "Ying", Mesh = 50030, IsCivilian = true });
         var scene = (WorldScene)RuntimeHelpers.GetUninitializedObject(typeof(WorldScene));
         foreach (var (field, value) in new (string, object)[] { ("_worldState", world), ("_networkManager", net), ("_chatManager", new ChatManager(net)) })
             typeof(WorldScene).GetField(field, Private)!.SetValue(scene, value);
-        // The scene has no bubble display, so each send stops before it asks the chat proxy.
         ChatTokenManager.SetToken("token");
         var talk = typeof(WorldScene).GetMethod("HandleCompanionChatMessage", Private)!;
         talk.Invoke(scene, ["hello", "Qualarex"]);
+        var chat = (CompanionChatService)typeof(WorldScene).GetField("_worldChatService", Private)!.GetValue(scene)!;
+        var qualarexTalk = chat.Messages;
         talk.Invoke(scene, ["follow me", "Ying"]);
         ChatTokenManager.SetToken(null);
+        return (chat, qualarexTalk);
+    }
+
+    [Fact]
+    public void CompanionActionsGoToTheCompanionAddressedLast()
+    {
+        // A manager marked connected with no socket keeps what it is handed in its send queue.
+        var net = new NetworkManager();
+        typeof(NetworkManager).GetProperty("State")!.SetValue(net, ConnectionState.Connected);
+        var (chat, _) = TalkToQualarexThenYing(net);
 
         // The proxy's reply to "follow me" carries set_follow.
-        var chat = (CompanionChatService)typeof(WorldScene).GetField("_worldChatService", Private)!.GetValue(scene)!;
         chat.ActionsReceived!([new CompanionAction("set_follow", true)]);
-        var sent = (ConcurrentQueue<byte[]>)typeof(NetworkManager).GetField("_outgoingPackets", Private)!.GetValue(net)!;
+        var sent = (ConcurrentQueue<byte[]>)typeof(NetworkManager).GetField("_outgoingPackets", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(net)!;
         Assert.True(sent.TryDequeue(out var packet));
         Assert.Equal(502u, BitConverter.ToUInt32(packet, 4));
+    }
+
+    [Fact]
+    public void AddressingAnotherCompanionOpensItsOwnConversation()
+    {
+        // Ying's line must not be sent, answered or kept as part of the talk with Qualarex.
+        var (chat, qualarexTalk) = TalkToQualarexThenYing(new NetworkManager(true));
+        Assert.NotSame(qualarexTalk, chat.Messages);
     }
 
     public void Dispose()

@@ -95,6 +95,16 @@ public class NetworkTests
         Assert.Throws<InvalidDataException>(() => ChunkFormat.ReadIndex(reader, header));
     }
 
+    [Fact]
+    public void AuthCipherDecryptUndoesEncrypt()
+    {
+        var data = Ascii("tester:secret1 login exchange");
+        var sent = (byte[])data.Clone();
+        new AuthCryptography().Encrypt(sent);
+        new AuthCryptography().Decrypt(sent);
+        Assert.Equal(data, sent);
+    }
+
     private static byte[] Ascii(string s) => Encoding.ASCII.GetBytes(s);
 
     // Header, 6 data bytes at 24, index at 30, then the paths.

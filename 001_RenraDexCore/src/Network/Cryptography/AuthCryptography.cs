@@ -67,12 +67,12 @@ namespace RenraDex.Core.Network.Cryptography
                 byte b1 = unchecked((byte)(_encryptCounter & 0xFF));
                 byte b2 = unchecked((byte)(_encryptCounter >> 8));
 
-                // Step 1: XOR with keys
-                buffer[offset + i] = unchecked((byte)(buffer[offset + i] ^ (CryptKey1[b1] ^ CryptKey2[b2])));
+                // Step 1: XOR with 0xAB (the reverse of Decrypt's steps, so Decrypt undoes it)
+                buffer[offset + i] = unchecked((byte)(buffer[offset + i] ^ 0xAB));
                 // Step 2: Swap nibbles + bit rotate
                 buffer[offset + i] = unchecked((byte)((buffer[offset + i] >> 4) | (buffer[offset + i] << 4)));
-                // Step 3: XOR with 0xAB
-                buffer[offset + i] = unchecked((byte)(buffer[offset + i] ^ 0xAB));
+                // Step 3: XOR with keys
+                buffer[offset + i] = unchecked((byte)(buffer[offset + i] ^ (CryptKey1[b1] ^ CryptKey2[b2])));
                 _encryptCounter++;
             }
         }

@@ -79,14 +79,14 @@ public class SceneManager : IDisposable
     
     private void ProcessPendingChanges()
     {
-        // A pop on an empty stack is kept pending until a scene exists to pop.
+        // A pop on an empty stack has nothing to pop and is dropped.
         if (_pendingPop && _sceneStack.Count > 0)
         {
             var oldScene = _sceneStack.Pop();
             oldScene.OnExit();
             oldScene.Dispose();
-            _pendingPop = false;
         }
+        _pendingPop = false;
         
         if (_pendingScene != null)
         {

@@ -51,6 +51,18 @@ public class StartTests
     }
 
     [Fact]
+    public void ChangeSceneOnAnEmptyStackKeepsTheFirstScene()
+    {
+        var manager = new SceneManager(null);
+        var first = new Probe();
+        manager.ChangeScene(first);
+        manager.Update(new GameTime());
+        manager.Update(new GameTime());
+        Assert.Same(first, manager.CurrentScene);
+        Assert.True(first.Loaded);
+    }
+
+    [Fact]
     public void SettingsPersistUnderTheirNamesAndLoadBack()
     {
         string dir = Path.Combine(Path.GetTempPath(), "renradex-settings-" + Guid.NewGuid().ToString("N"));

@@ -63,6 +63,21 @@ public class StartTests
     }
 
     [Fact]
+    public void PopSceneEntersTheSceneBelowAgain()
+    {
+        var manager = new SceneManager(null);
+        var login = new Probe();
+        manager.PushScene(login);
+        manager.Update(new GameTime());
+        manager.PushScene(new Probe());
+        manager.Update(new GameTime());
+        manager.PopScene();
+        manager.Update(new GameTime());
+        Assert.Same(login, manager.CurrentScene);
+        Assert.Equal(2, login.Entered);
+    }
+
+    [Fact]
     public void SettingsPersistUnderTheirNamesAndLoadBack()
     {
         string dir = Path.Combine(Path.GetTempPath(), "renradex-settings-" + Guid.NewGuid().ToString("N"));

@@ -1,6 +1,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using RenraDex.Core.Network.Connection;
 using RenraDex.Core.Network.Handlers;
 using RenraDex.Core.Network.Packets;
 
@@ -13,6 +14,7 @@ namespace RenraDex.Game.Scenes;
 public class CharacterSelectScene : Scene
 {
     private readonly GameClient _gameClient;
+    private readonly NetworkManager _network;
     private readonly List<CharacterInfo> _characters = new();
     private int _selectedIndex;
     private KeyboardState _previousKeyState;
@@ -36,10 +38,11 @@ public class CharacterSelectScene : Scene
         };
     }
 
-    public CharacterSelectScene(Game1 game, GameClient gameClient)
+    public CharacterSelectScene(Game1 game, GameClient gameClient, NetworkManager network)
         : base(game)
     {
         _gameClient = gameClient;
+        _network = network;
     }
 
     public override void LoadContent()
@@ -135,7 +138,7 @@ public class CharacterSelectScene : Scene
     {
         _statusMessage = $"Entering world as {character.Name}...";
         
-        MsgAction.CreateSetLocation(character.UID, 0, 0, 0);
+        _network.SendRaw(MsgAction.CreateSetLocation(character.UID, 0, 0, 0).ToBytes());
         _gameClient.PlayerUID = character.UID;
         _gameClient.PlayerName = character.Name;
     }

@@ -2,6 +2,7 @@ using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using RenraDex.Core.Network.Connection;
+using RenraDex.Core.Network.Packets;
 using RenraDex.Game.Scenes;
 using RenraDex.Stubs.HttpServices;
 using RenraDex.Tests.Stubs;
@@ -33,6 +34,22 @@ public class FrontTests
         // Draw shows the error for the Error state with an empty list.
         Assert.Equal("Error", typeof(ServerSelectScene).GetField("_state", Private)!.GetValue(scene)!.ToString());
         Assert.Empty((List<ServerEntry>)typeof(ServerSelectScene).GetField("_servers", Private)!.GetValue(scene)!);
+    }
+
+    [Fact]
+    public async Task EnterOnACharacterSendsTheEnterWorldRequest()
+    {
+        using var servers = new StandInServers();
+        servers.Store.SetAccount("picker", "secret1");
+        using var session = await servers.LoginAsync("picker", "secret1");
+        await session.WaitFor(GamePackets.Message);
+        session.Net.SendRaw(new MsgRegister { Name = "Picker", Body = MsgRegister.Bodies.MaleSlim, Class = MsgRegister.Classes.Trojan }.ToBytes());
+        var hero = MsgHeroInfo.Parse(await session.WaitFor(GamePackets.HeroInfo));
+        var scene = new CharacterSelectScene(null, session.Client, session.Net);
+        typeof(CharacterSelectScene).GetMethod("SelectCharacter", Private)!.Invoke(scene,
+            new object[] { new CharacterSelectScene.CharacterInfo { UID = hero.UID, Name = hero.Name } });
+        // The server answers the location request with the hero's map.
+        await session.WaitFor(GamePackets.Action);
     }
 
     [Fact]

@@ -85,11 +85,11 @@ public class SceneManager : IDisposable
             var oldScene = _sceneStack.Pop();
             oldScene.OnExit();
             oldScene.Dispose();
+            _pendingPop = false;
             // Without a change the scene below is shown again; a change it asks for as it enters
             // stays pending for the next Update.
             if (_pendingScene == null)
             {
-                _pendingPop = false;
                 CurrentScene?.OnEnter();
                 return;
             }
